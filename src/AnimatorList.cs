@@ -1,0 +1,7 @@
+using UnityEngine;
+using TalvaTo;
+
+public class AnimatorList : MonoBehaviour
+{
+    public SwingAnimator[] largeAnimators;
+}

@@ -1,0 +1,19 @@
+using HutongGames.PlayMaker;
+
+
+namespace DynamoDB
+{
+    // DynamoDB 피드백1
+    [ActionCategory("AWS DynamoDB")]
+    [Tooltip("setup data")]
+    public class SetData : FsmStateAction
+    {
+        /// <summary>
+        /// Does no work; finishing at once lets the state machine move straight on.
+        /// </summary>
+        public override void OnEnter()
+        {
+            Finish();
+        }
+    } // class end
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class OpenBrowser : MonoBehaviour
+{
+    public string URL;
+
+    public void Do()
+    {
+        Application.OpenURL(URL);
+    }
+}

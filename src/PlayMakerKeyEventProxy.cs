@@ -1,0 +1,60 @@
+using HutongGames.PlayMaker;
+using UnityEngine;
+
+public class PlayMakerKeyEventProxy : MonoBehaviour
+{
+    private PlayMakerFSM _fsm;
+
+    private FsmEventTarget _fsmEventTarget;
+
+    public string eventName;
+
+    [SerializeField]
+    private KeyCode key;
+
+    [SerializeField]
+    private float delay;
+
+    [SerializeField]
+    private bool instantStart;
+
+    private float remainedDelay;
+
+    void Start()
+    {
+        // Sends to the first PlayMakerFSM found in the scene, not necessarily one on this object.
+        _fsm = FindObjectOfType<PlayMakerFSM>();
+        if(_fsm == null)
+        {
+            _fsm = gameObject.AddComponent<PlayMakerFSM>();
+        }
+
+        _fsmEventTarget = new FsmEventTarget {
+            target = FsmEventTarget.EventTarget.FSMComponent,
+            excludeSelf = new FsmBool() { Value = false }
+        };
+
+        if(instantStart)
+        {
+            remainedDelay = delay;
+        }
+    }
+
+    void Update()
+    {
+        if(Input.GetKeyDown(key))
+        {
+            // With instantStart the first press fires at once. Otherwise each press adds only one
+            // frame's time until delay is reached, so many presses may be needed.
+            if(delay <= remainedDelay)
+            {
+                _fsm.Fsm.Event(_fsmEventTarget, eventName);
+                remainedDelay = 0;
+            }
+            else
+            {
+                remainedDelay += Time.deltaTime;
+            }
+        }
+    }
+}
