@@ -88,40 +88,54 @@ public class Debug
 	[Conditional("ENABLE_LOG")]
 	public static void Log(object message)
 	{
+		UnityEngine.Debug.Log(message);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void Log(object message, Object context)
 	{
+		UnityEngine.Debug.Log(message, context);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogError(object message)
 	{
+		UnityEngine.Debug.LogError(message);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogError(object message, Object context)
 	{
+		UnityEngine.Debug.LogError(message, context);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogException(Exception exception)
 	{
+		UnityEngine.Debug.LogException(exception);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogException(Exception exception, Object context)
 	{
+		UnityEngine.Debug.LogException(exception, context);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogWarning(object message)
 	{
+		UnityEngine.Debug.LogWarning(message);
 	}
 
 	[Conditional("ENABLE_LOG")]
 	public static void LogWarning(object message, Object context)
 	{
+		UnityEngine.Debug.LogWarning(message, context);
+	}
+
+	[Conditional("ENABLE_LOG")]
+	public static void LogFormat(string format, params object[] args)
+	{
+		UnityEngine.Debug.LogFormat(format, args);
 	}
 }
