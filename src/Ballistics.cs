@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using GISTerrainLoaderTool;
 
 /// <summary>
 /// Steps a golf ball shot frame by frame: set start to true to launch, and end becomes true once

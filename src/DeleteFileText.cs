@@ -4,9 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using UMA;
-using UMA.CharacterSystem;
-using UMA.AssetBundles;
 using TalvaTo;
 
 

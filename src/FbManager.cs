@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using UnityEngine.UI;
-using DG.Tweening;
 using HutongGames.PlayMaker;
 using System;
 using Firebase;

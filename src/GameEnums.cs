@@ -49,12 +49,6 @@ public enum ClubType
     max,
 }
 
-public enum CollarFixupMode
-{
-    PrebakedMeshAsset,
-    RuntimeMaterial,
-}
-
 public enum DIFFICULTY
 {
     Biginner,
@@ -79,12 +73,6 @@ public enum HandType
     Right,
     Left,
     max,
-}
-
-public enum ObFixupMode
-{
-    SplatOnly,
-    PrefabFloor,
 }
 
 public enum SharftType

@@ -3,7 +3,6 @@ using System.Dynamic;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using RenderHeads.Media.AVProVideo;
 using Lean.Localization;
 using TalvaTo;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using HC.Utill;
 using TalvaTo;
 using System.Linq;
 

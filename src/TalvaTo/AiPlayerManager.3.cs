@@ -6,7 +6,6 @@ using Photon.Realtime;
 using ExitGames.Client.Photon;
 using System.Collections.Generic;
 using HutongGames.PlayMaker;
-using TMPro;
 using Newtonsoft.Json;
 
 namespace TalvaTo

@@ -1,5 +1,4 @@
 using System.Collections;
-using UMA;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -7,7 +6,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using Debug = UnityEngine.Debug;
-using DG.Tweening;
 
 namespace TalvaTo
 {

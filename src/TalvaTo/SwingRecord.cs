@@ -9,8 +9,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.Events;
-using UMA;
-using UMA.CharacterSystem;
 using Debug = UnityEngine.Debug;
 
 

@@ -4,7 +4,6 @@ using OpenCVForUnity.CoreModule;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.UnityUtils;
 using OpenCVForUnity.UnityUtils.Helper;
-using TalvaTo.HighFPS;
 using UnityEngine;
 
 namespace TalvaTo.HighSpeedCapture

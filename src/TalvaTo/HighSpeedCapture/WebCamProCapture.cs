@@ -7,7 +7,6 @@ using OpenCVForUnity.CoreModule;
 using OpenCVForUnity.ImgcodecsModule;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.UnityUtils.Helper;
-using TalvaTo.HighFPS;
 using UnityEngine;
 
 namespace TalvaTo.HighSpeedCapture

@@ -43,7 +43,6 @@ namespace UnityEngine
                 case WaitForEndOfFrame _: return when == When.EndOfFrame;
                 case WaitForFixedUpdate _: return when == When.FixedUpdate;
                 case WaitForSeconds _: return when == When.Update && Time.time + 1e-6f >= m_WaitUntilTime;
-                case WaitForSecondsRealtime _: return when == When.Update && Time.realtimeSinceStartup + 1e-6f >= m_WaitUntilTime;
                 case CustomYieldInstruction c: return when == When.Update && !c.keepWaiting;
                 case Coroutine c: return when == When.Update && c.m_Done;
                 case AsyncOperation op: return when == When.Update && op.isDone;
@@ -53,7 +52,6 @@ namespace UnityEngine
 
         internal void Step()
         {
-            m_Started = m_Started || false;
             while (m_Stack.Count > 0)
             {
                 if (m_Done) return;
@@ -64,10 +62,9 @@ namespace UnityEngine
                 if (m_Done) return;
                 if (!more) { m_Stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is IEnumerator nested) { m_Stack.Push(nested); continue; }
+                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { m_Stack.Push(nested); continue; }
                 m_Wait = y;
                 if (y is WaitForSeconds w) m_WaitUntilTime = Time.time + w.m_Seconds;
-                else if (y is WaitForSecondsRealtime r) m_WaitUntilTime = Time.realtimeSinceStartup + r.waitTime;
                 return;
             }
             Stop();
@@ -91,9 +88,19 @@ namespace UnityEngine
     }
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        float m_WaitUntilTime = -1f;
         public float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting => false;
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_WaitUntilTime < 0f) m_WaitUntilTime = Time.realtimeSinceStartup + waitTime;
+                bool wait = Time.realtimeSinceStartup + 1e-6f < m_WaitUntilTime;
+                if (!wait) m_WaitUntilTime = -1f;
+                return wait;
+            }
+        }
     }
     public sealed class WaitUntil : CustomYieldInstruction
     {

@@ -7,11 +7,11 @@ using System.Text;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public partial class DownloadHandler : IDisposable
     {
         internal sealed class WriteException : Exception { public WriteException(Exception inner) : base(inner.Message, inner) { } }
 
-        protected readonly object m_Lock = new object();
+        internal readonly object m_Lock = new object();
         internal volatile bool m_Done;
         string m_ContentType;
         MemoryStream m_Stream;
@@ -58,12 +58,12 @@ namespace UnityEngine.Networking
         public void Dispose() => OnDispose();
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
+    public sealed partial class DownloadHandlerBuffer : DownloadHandler
     {
         public DownloadHandlerBuffer() { }
     }
 
-    public sealed class DownloadHandlerFile : DownloadHandler
+    public sealed partial class DownloadHandlerFile : DownloadHandler
     {
         readonly string m_Path;
         FileStream m_File;
@@ -105,7 +105,7 @@ namespace UnityEngine.Networking
         internal override void OnDispose() { lock (m_Lock) { m_File?.Dispose(); m_File = null; } }
     }
 
-    public sealed class DownloadHandlerTexture : DownloadHandler
+    public sealed partial class DownloadHandlerTexture : DownloadHandler
     {
         readonly bool m_Readable;
         Texture2D m_Texture;
@@ -119,7 +119,7 @@ namespace UnityEngine.Networking
         {
             byte[] d = GetData();
             var tex = new Texture2D(2, 2);
-            if (d == null || d.Length == 0 || !tex.LoadImage(d)) return "Failed to decode texture";
+            if (d == null || d.Length == 0 || !tex.LoadImage(d, !m_Readable)) return "Failed to decode texture";
             m_Texture = tex;
             return null;
         }
@@ -133,7 +133,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class UploadHandler : IDisposable
+    public partial class UploadHandler : IDisposable
     {
         internal byte[] m_Data;
         internal UploadHandler() { }
@@ -142,19 +142,19 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
 
-    public sealed class UploadHandlerRaw : UploadHandler
+    public sealed partial class UploadHandlerRaw : UploadHandler
     {
         public UploadHandlerRaw(byte[] data) { m_Data = data; }
     }
 
-    public class CertificateHandler : IDisposable
+    public partial class CertificateHandler : IDisposable
     {
         protected virtual bool ValidateCertificate(byte[] certificateData) => false;
         internal bool ValidateCertificateNative(byte[] certificateData) => ValidateCertificate(certificateData);
         public void Dispose() { }
     }
 
-    public static class UnityWebRequestTexture
+    public static partial class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerTexture(true) };

@@ -6,6 +6,7 @@
 // original host in the header X-Original-Host; `*` catches every host except loopback ones. Unmapped hosts are requested as given.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -31,6 +32,8 @@ namespace UnityEngine.Networking
         static readonly HttpClient s_Client = MakeClient(null);
         static readonly List<UnityWebRequest> s_Running = new List<UnityWebRequest>();
         static bool s_Hooked;
+        static readonly Stopwatch s_Clock = Stopwatch.StartNew();
+        static long s_LastPoll;
 
         static HttpClient MakeClient(CertificateHandler cert)
         {
@@ -57,9 +60,19 @@ namespace UnityEngine.Networking
             return Task.Run(() => Transfer(r, url, method, headers, body, bodyType, limit, cert, dh, ct));
         }
 
+        // While requests are in flight, frames are paced to real time (at most Engine.FrameStep of waiting per frame), so that
+        // game-time timeouts (Time.time, frame counts) measure no less than the real time the transfer takes.
         static void Poll()
         {
+            long now = s_Clock.ElapsedMilliseconds, last = s_LastPoll;
+            s_LastPoll = now;
             if (s_Running.Count == 0) return;
+            int wait = (int)(Engine.FrameStep * 1000f) - (int)Math.Min(int.MaxValue, now - last);
+            if (wait > 0 && !s_Running.Exists(x => x.m_Task.IsCompleted))
+            {
+                Task.WaitAny(s_Running.ConvertAll(x => (Task)x.m_Task).ToArray(), wait);
+                s_LastPoll = s_Clock.ElapsedMilliseconds;
+            }
             foreach (UnityWebRequest r in s_Running.ToArray())
             {
                 if (!r.m_Task.IsCompleted) continue;
@@ -67,7 +80,7 @@ namespace UnityEngine.Networking
                 Outcome o = r.m_Task.IsFaulted || r.m_Task.IsCanceled
                     ? new Outcome { result = UnityWebRequest.Result.ConnectionError, error = "Unknown Error", handler = r.downloadHandler }
                     : r.m_Task.Result;
-                try { r.Complete(o); } catch (Exception e) { Debug.LogException(e); }
+                try { r.Complete(o); } catch (Exception e) { UnityEngine.Debug.LogException(e); }
             }
         }
 

@@ -72,17 +72,6 @@ namespace UnityEngine
         {
             m_Width = w; m_Height = h; format = f;
             m_Pixels = new Color32[w * h];
-            // Unity fills a new texture with opaque white-grey; any fixed fill is a guess, transparent black is the plain one.
-        }
-
-        static Texture2D s_White, s_Black;
-        public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Filled("UnityWhite", new Color32(255, 255, 255, 255)));
-        public static Texture2D blackTexture => s_Black != null ? s_Black : (s_Black = Filled("UnityBlack", new Color32(0, 0, 0, 255)));
-        static Texture2D Filled(string name, Color32 c)
-        {
-            var t = new Texture2D(4, 4) { name = name };
-            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c;
-            return t;
         }
 
         void CheckReadable()
@@ -110,14 +99,6 @@ namespace UnityEngine
             if (wrapMode == TextureWrapMode.Mirror) { int p = ((v % (2 * n)) + 2 * n) % (2 * n); return p < n ? p : 2 * n - 1 - p; }
             if (wrapMode == TextureWrapMode.MirrorOnce) return Math.Clamp(Math.Abs(v), 0, n - 1);
             return ((v % n) + n) % n;
-        }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx), b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
         }
         public void SetPixel(int x, int y, Color color)
         {
@@ -155,7 +136,6 @@ namespace UnityEngine
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_Readable = false; }
-        public void Compress(bool highQuality) { }
 
         static int BytesPerPixel(TextureFormat f) => f switch
         {
@@ -339,11 +319,6 @@ namespace UnityEngine
             target.WriteBuffer(Texture.Resample(src, source.width, source.height, target.width, target.height));
         }
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            Color32[] s = src?.ReadBuffer();
-            if (s != null && dst != null && src.width == dst.width && src.height == dst.height) dst.WriteBuffer(s);
-        }
     }
 
     public sealed partial class Sprite : Object

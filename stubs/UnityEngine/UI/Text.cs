@@ -77,12 +77,7 @@ namespace UnityEngine.UI
             if (m_RichText) s = s_Tags.Replace(s, "");
             return s.Length == 0 ? new string[0] : s.Replace("\r", "").Split('\n');
         }
-        float CharWidth(char c)
-        {
-            bool wide = c >= 0x1100 && (c <= 0x115F || (c >= 0x2E80 && c <= 0xA4CF) || (c >= 0xAC00 && c <= 0xD7A3) || (c >= 0xF900 && c <= 0xFAFF) || (c >= 0xFF00 && c <= 0xFF60));
-            float w = m_FontSize * (wide ? 1f : 0.5f);
-            return m_FontStyle == FontStyle.Bold || m_FontStyle == FontStyle.BoldAndItalic ? w * 1.05f : w;
-        }
+        float CharWidth(char c) => TextGenerator.CharWidth(c, m_FontSize, m_FontStyle);
         float Width(string s) { float w = 0f; foreach (char c in s) w += CharWidth(c); return w; }
         int WrappedLineCount(string line, float limit)
         {
