@@ -13,7 +13,6 @@ using Firebase.Storage;
 using Firebase.Auth;
 using Firebase.Database;
 using Firebase.Extensions;
-using Photon.Chat;
 public class FbManager : MonoBehaviour
 {
     [Serializable] private class OtpCheckResp { public bool registered; public string uid; }

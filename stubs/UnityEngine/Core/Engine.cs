@@ -25,6 +25,8 @@ namespace UnityEngine
         public static event Action PhysicsStep;
         /// <summary>Raised after each whole frame.</summary>
         public static event Action FrameEnded;
+        /// <summary>Raised by Reset, so that service stand-ins forget what this run made.</summary>
+        public static event Action Resetting;
 
         sealed class InvokeEntry { public MonoBehaviour target; public string method; public float at; public float repeat; }
 
@@ -61,6 +63,7 @@ namespace UnityEngine
             s_Behaviours.Clear(); s_Coroutines.Clear(); s_Destroy.Clear(); s_Invokes.Clear();
             Time.Reset();
             SceneManager.ResetScenes();
+            Resetting?.Invoke();
         }
 
         public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }

@@ -143,12 +143,28 @@ namespace UnityEngine.Networking
             return d;
         }
 
+        // file:// URLs are read from disk, as the player does (no status code; a missing file is a connection error).
+        static Outcome ReadFile(UnityWebRequest r, Uri u, DownloadHandler dh, Outcome o)
+        {
+            if (!File.Exists(u.LocalPath)) { o.result = UnityWebRequest.Result.ConnectionError; o.error = "Cannot connect to destination host"; return o; }
+            byte[] data = File.ReadAllBytes(u.LocalPath);
+            Interlocked.Exchange(ref r.m_Length, data.Length);
+            dh?.BeginReceive(null, data.Length);
+            dh?.ReceiveData(data, data.Length);
+            Interlocked.Add(ref r.m_Received, data.Length);
+            dh?.EndReceive(false);
+            o.code = 0;
+            o.result = UnityWebRequest.Result.Success;
+            return o;
+        }
+
         static async Task<Outcome> Transfer(UnityWebRequest r, string url, string method, List<KeyValuePair<string, string>> headers,
             byte[] body, string bodyType, int limit, CertificateHandler cert, DownloadHandler dh, CancellationToken ct)
         {
             var o = new Outcome { handler = dh };
             Uri current = ParseUrl(url);
             if (current == null) { o.result = UnityWebRequest.Result.ConnectionError; o.error = "Malformed URL"; return o; }
+            if (current.IsFile) return ReadFile(r, current, dh, o);
             HttpClient client = cert == null ? s_Client : MakeClient(cert);
             bool receiving = false;
             try
