@@ -10,7 +10,6 @@ using HutongGames.PlayMaker;
 using Lean.Localization;
 using UnityEngine.Events;
 using TalvaTo.BLEScanManagement;
-using Debug = UnityEngine.Debug;
 using UnityEngine.EventSystems;
 
 /// <summary>
