@@ -94,7 +94,7 @@ public class BLEManager : MonoBehaviour
     public long lastDataTickCount = -1;
 
     /// <summary>센서 샘플 간격 (ms)</summary>
-    public float SampleIntervalMs = 5f;
+    public float SampleIntervalMs = 4f;
     /// <summary>결과 LED 유지 시간 (초)</summary>
     public float ResultLedHold = 2f;
 
@@ -484,7 +484,7 @@ public class BLEManager : MonoBehaviour
         responsed = false;
         if (mode != MODE_OFF)
         {
-            // 기기는 데이터 ON 때마다 프레임 번호를 1부터 다시 센다
+            // 프레임 카운터는 데이터 ON 마다 새로 센다
             _parser.ResetFrameCounters();
             _receiveOn = true;
         }

@@ -39,7 +39,7 @@ public class QtManager : MonoBehaviour
     // 가속도 → 헤드 속도 보정 계수 (씬에서 조정)
     public float Accel_Correction = 1f;
     // 초당 샘플 수 (샘플 간격에서 갱신)
-    public int FrameRate = 200;
+    public int FrameRate = 250;
 
     // 포화(측정 범위 끝) 카운터
     public int SaturationCount_accel_x = 0;

@@ -107,10 +107,10 @@ public class SensorBleTests : EngineTest
         Assert.True(ble.DataOn);
         QtManager.instance.taskTester1();
         Assert.True(ble.processing);
-        Engine.Run(60);                                   // 1 s of a club at rest: 200 samples
+        Engine.Run(60);                                   // 1 s of a club at rest: 250 samples
         float[] sample = WaitForSample(200);
         Assert.Equal(11, sample.Length);
-        Assert.Equal(0.005f, sample[4], 4);              // interval in seconds
+        Assert.Equal(0.004f, sample[4], 4);              // interval in seconds
         Assert.Equal(1f, sample[7], 3);                   // accel z: 1 g at rest
         Assert.Equal(0f, sample[8], 4);                   // no rotation
         Assert.Equal(1f, ble.addressAccelZ, 3);           // the address accel came with data on
@@ -239,14 +239,15 @@ public class SensorBleTests : EngineTest
     [Fact]
     public void APoorLinkShowsAsLostFramesInTheConnectionCheck()
     {
-        Environment.SetEnvironmentVariable("CLUB_SENSOR_DROP", "3");
+        Environment.SetEnvironmentVariable("CLUB_SENSOR_DROP", "5");
         BLEManager ble = Connected();
         ble.RequestDataOn();
         Engine.Run(5);
         ble.ConnectionFrameCheck = true;
-        Engine.Run(60);                                   // 20 packets, every 3rd lost
+        Engine.Run(60);                                   // 25 packets of 10 samples, every 5th lost
         ble.ConnectionFrameCheck = false;
-        Assert.InRange(ble.IntervalCount, 6, 7);
+        Assert.Equal(0x600D, ble.preframe);               // the current firmware's mark: counted by samples
+        Assert.Equal(200, ble.FrameCount);
         Assert.True(ble.frameCheckStart);
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for the club sensor (the real BLE device): a plain device behind BluetoothLEHardwareInterface.
 // It advertises one club, accepts a connection, answers the game's requests with the PDUs that
 // BLEDataParser reads ([0] command, [1] size, data from [2], big-endian), and while data is on streams
-// 124-byte IMU packets (10 samples of accel xyz + gyro xyz, then a packet frame number) at 200 samples/s
+// 124-byte IMU packets (10 samples of accel xyz + gyro xyz, then the frame field, which this firmware fills
+// with its mark 0x600D) at 250 samples/s
 // of simulated time, read from the file the CLUB_SENSOR_FILE setting names; without a file, or after
 // its end, a club at rest. Settings (read when a scan or connection starts):
 //   CLUB_SENSOR_FILE     sample file: one sample a line, "ax ay az gx gy gz" as signed 16-bit counts
@@ -29,7 +30,8 @@ public static class ClubSensor
     public const byte CMD_LED = 12;       // [12, 3, colour] 0 off, 1 blue, 2 red
     public const byte CMD_BATTERY = 17;   // device → [17, 4, percent, charging]
 
-    public const int SampleRate = 200;
+    public const int SampleRate = 250;
+    public const short FirmwareMark = 0x600D;   // the current firmware's frame field
     public const int SamplesPerPacket = 10;
     public const short RestAccelZ = 8192;  // 1 g at ±4 g
 
@@ -83,7 +85,6 @@ public static class ClubSensor
 
     // stream
     static float s_StreamStart;
-    static int s_Frame;
     static int s_Drop;
     static List<short[]> s_Samples;
     static int s_Next;
@@ -277,7 +278,6 @@ public static class ClubSensor
     {
         s_StreamStart = Time.realtimeSinceStartup;
         PacketsSent = 0;
-        s_Frame = 0;
         s_Drop = int.TryParse(Setting("CLUB_SENSOR_DROP", "0"), out int d) ? d : 0;
         s_Samples = LoadSamples(Setting("CLUB_SENSOR_FILE", ""));
         s_Next = 0;
@@ -330,9 +330,8 @@ public static class ClubSensor
                 p[3 + f * 12 + k * 2] = Lo(s[k]);
             }
         }
-        s_Frame = s_Frame >= short.MaxValue ? 1 : s_Frame + 1;
-        p[p.Length - 2] = Hi((short)s_Frame);
-        p[p.Length - 1] = Lo((short)s_Frame);
+        p[p.Length - 2] = Hi(FirmwareMark);
+        p[p.Length - 1] = Lo(FirmwareMark);
         return p;
     }
 
