@@ -39,7 +39,7 @@ namespace TalvaTo
             if (record == null) return true;                            // no shot recorded yet
             var sc = record.swingCurve != null ? record.swingCurve : SwingCurve.instance;
             var pc = sc != null ? sc.PlayerClub : null;
-            var clubHand = pc != null && pc.defaultClub != null ? pc.defaultClub.clubType : ClubType.None;
+            var clubHand = pc != null && pc.defaultClub != null ? pc.defaultClub.clubType : ClubType.none;
             var actual = clubHand;
             int actualIdx;
             // After saving, the club index from ClassData.GameClub overrides the held club when it
