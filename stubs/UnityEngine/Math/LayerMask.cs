@@ -1,4 +1,6 @@
 // Stand-in for Unity's LayerMask (UnityEngine): layer bit mask and the layer-name table.
+// The project's user layers (its TagManager) are not in the repository: the setting UNITY_LAYERS ("8=Ground,9=TreeLine",
+// read at each lookup) names them; by default the layers the game's code names, Ground = 8 and TreeLine = 9.
 namespace UnityEngine
 {
     public partial struct LayerMask
@@ -16,6 +18,25 @@ namespace UnityEngine
             return names;
         }
 
+        const string DefaultUserLayers = "8=Ground,9=TreeLine";
+        static string s_Applied;
+
+        // Applies UNITY_LAYERS when it differs from the one applied last.
+        static void ApplySetting()
+        {
+            string setting = System.Environment.GetEnvironmentVariable("UNITY_LAYERS") ?? DefaultUserLayers;
+            if (setting == s_Applied) return;
+            string[] names = CreateNames();
+            foreach (string part in setting.Split(','))
+            {
+                int eq = part.IndexOf('=');
+                if (eq > 0 && int.TryParse(part.Substring(0, eq).Trim(), out int layer) && layer >= 8 && layer < 32)
+                    names[layer] = part.Substring(eq + 1).Trim();
+            }
+            System.Array.Copy(names, s_Names, 32);
+            s_Applied = setting;
+        }
+
         int m_Mask;
 
         public int value { get { return m_Mask; } set { m_Mask = value; } }
@@ -25,21 +46,24 @@ namespace UnityEngine
 
         internal static void Define(int layer, string name)
         {
-            lock (s_Names) s_Names[layer] = string.IsNullOrEmpty(name) ? null : name;
+            lock (s_Names) { ApplySetting(); s_Names[layer] = string.IsNullOrEmpty(name) ? null : name; }
         }
 
         public static string LayerToName(int layer)
         {
             if (layer < 0 || layer > 31) return "";
-            return s_Names[layer] ?? "";
+            lock (s_Names) { ApplySetting(); return s_Names[layer] ?? ""; }
         }
 
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;
             lock (s_Names)
+            {
+                ApplySetting();
                 for (int i = 0; i < 32; i++)
                     if (s_Names[i] == layerName) return i;
+            }
             return -1;
         }
 

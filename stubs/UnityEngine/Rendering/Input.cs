@@ -1,5 +1,5 @@
-// Stand-in for Unity's Input (plain: no device is attached, so nothing is ever pressed or touched), KeyCode, Touch,
-// TouchPhase, TouchType, Gyroscope and Compass.
+// Stand-in for Unity's Input (plain: no device is attached, so nothing is ever pressed; the touches are those a host
+// hands in with SetTouches, none by default), KeyCode, Touch, TouchPhase, TouchType, Gyroscope and Compass.
 using System;
 
 namespace UnityEngine
@@ -68,9 +68,12 @@ namespace UnityEngine
         public static bool anyKey => false;
         public static bool anyKeyDown => false;
         public static string inputString => "";
-        public static int touchCount => 0;
-        public static Touch[] touches => new Touch[0];
-        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
+        static Touch[] s_Touches = new Touch[0];
+        // The host's part: the touches the screen reports from now on (none: no argument).
+        public static void SetTouches(params Touch[] current) { s_Touches = current != null ? (Touch[])current.Clone() : new Touch[0]; }
+        public static int touchCount => s_Touches.Length;
+        public static Touch[] touches => (Touch[])s_Touches.Clone();
+        public static Touch GetTouch(int index) => index >= 0 && index < s_Touches.Length ? s_Touches[index] : throw new ArgumentException("Index out of bounds.");
         public static bool touchSupported => false;
         public static bool multiTouchEnabled { get; set; } = true;
         public static Vector3 acceleration => Vector3.zero;
