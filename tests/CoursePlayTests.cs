@@ -495,4 +495,257 @@ public class CoursePlayTests : EngineTest
         for (int i = 0; i < 500 && fsm.ActiveStateName is "" or "Lookup"; i++) { Engine.Frame(); Thread.Sleep(10); }
         return fsm;
     }
+
+    // ---- the generic actions: one minimal run each ----
+
+    [Fact]
+    public void StringActionsAddToDateTimeStringJoinTextReplaceAndNewLine()
+    {
+        var date = Reset(new AddToDateTime()); date.startDate = "2024-01-31 23:59:30"; date.add = 45; date.dateFormat = "yyyy-MM-dd HH:mm:ss"; date.storeString = new FsmString();
+        var join = new StringJoin { stringArray = new FsmArray { stringValues = new[] { "a", "b" } }, separator = ", ", storeResult = new FsmString() };
+        var text = new GameObject("Label", typeof(RectTransform)).AddComponent<Text>();
+        text.text = "Hole {n} of {n}";
+        var replace = Reset(new UGUITextReplace()); replace.text = text; replace.replace = "{n}"; replace.with = "9";
+        var newLine = new GetNewLineCharacter { newLine = new FsmString() };
+        PlayMakerFSM fsm = RunFsm(date, join, replace, newLine);
+
+        Assert.Equal("Done", fsm.ActiveStateName);
+        Assert.Equal("2024-02-01 00:00:15", date.storeString.Value);
+        Assert.Equal("a, b", join.storeResult.Value);
+        Assert.Equal("Hole 9 of 9", text.text);
+        Assert.Equal(Environment.NewLine, newLine.newLine.Value);
+    }
+
+    [Fact]
+    public void CreateNewGameObjectPlacesItAtTheSpawnPointUnderTheParent()
+    {
+        var parent = new GameObject("Markers"); parent.transform.position = new Vector3(50f, 0f, 0f);
+        var spawn = new GameObject("Spawn"); spawn.transform.position = new Vector3(1f, 2f, 3f); spawn.transform.eulerAngles = new Vector3(0f, 90f, 0f);
+        var create = Reset(new CreateNewGameObject()); create.name = "Marker"; create.parent = parent; create.spawnPoint = spawn;
+        create.position = new Vector3(0f, 1f, 0f); create.storeObject = new FsmGameObject();
+        RunFsm(create);
+
+        GameObject made = create.storeObject.Value;
+        Assert.Equal("Marker", made.name);
+        Assert.Same(parent.transform, made.transform.parent);
+        Assert.Equal(new Vector3(1f, 3f, 3f), made.transform.position);
+        Assert.Equal(90f, made.transform.eulerAngles.y, 3);
+    }
+
+    [Fact]
+    public void DeleteAllChildrenAndDeleteGameObjectDestroyAtTheEndOfTheFrame()
+    {
+        var list = new GameObject("List");
+        for (int i = 0; i < 3; i++) Child(list, "Row" + i, Vector3.zero);
+        var popup = new GameObject("Popup");
+        var owner = new GameObject("Owner");
+        Fsm(owner, new NamedVariable[0], new DeleteAllChildren { target = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = list } },
+            new DeleteGameObject { target = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = popup } });
+        Engine.Frame();
+
+        Assert.Equal(0, list.transform.childCount);
+        Assert.True(popup == null);
+        Assert.True(list != null);
+    }
+
+    [Fact]
+    public void FsmInstantiateClonesUnderTheOwnerAndInstantiateToResourceLoadSkipsAMissingPrefab()
+    {
+        var original = new GameObject("Flag"); original.transform.position = new Vector3(9f, 9f, 9f);
+        Child(original, "Cloth", new Vector3(9f, 10f, 9f));
+        var owner = new GameObject("Holder"); owner.transform.position = new Vector3(1f, 0f, 0f);
+        var clone = new FsmInstantiate { gameObject = new FsmGameObject(), originalObject = original, parrent = new FsmOwnerDefault(), resetLocalPosition = true, resetLocalRotation = true };
+        var load = new InstantiateToResourceLoad { gameObject = new FsmGameObject(), Path = "Prefabs/NoSuchPrefab", parrent = owner, resetLocalPosition = true, resetLocalRotation = true };
+        PlayMakerFSM fsm = Fsm(owner, new NamedVariable[0], clone, load);
+        Engine.Frame();
+
+        GameObject made = clone.gameObject.Value;
+        Assert.NotSame(original, made);
+        Assert.Same(owner.transform, made.transform.parent);
+        Assert.Equal(new Vector3(1f, 0f, 0f), made.transform.position);
+        Assert.Equal("Cloth", made.transform.GetChild(0).name);
+        Assert.Null(load.gameObject.Value);
+        Assert.Equal("Done", fsm.ActiveStateName);
+    }
+
+    [Fact]
+    public void GetGameObjectFromTransformGetAnimatorAndSetLastSibling()
+    {
+        var avatar = new GameObject("Avatar");
+        Animator animator = avatar.AddComponent<Animator>();
+        var panel = new GameObject("Panel");
+        var first = Child(panel, "First", Vector3.zero);
+        Child(panel, "Second", Vector3.zero);
+        var fromTransform = new GetGameObjectFromTransform { target = avatar.transform, GameObject = new FsmGameObject() };
+        var getAnimator = new GetAnimator { animator = new FsmObject(), gameObject = avatar };
+        RunFsm(fromTransform, getAnimator, new SetLastSibling { targetProperty = first });
+
+        Assert.Same(avatar, fromTransform.GameObject.Value);
+        Assert.Same(animator, getAnimator.animator.Value);
+        Assert.Equal(1, first.transform.GetSiblingIndex());
+    }
+
+    [Fact]
+    public void MoveWithRaycastEasesToTheDestinationFollowingTheGround()
+    {
+        SlopeTerrain(null);
+        var cart = new GameObject("Cart"); cart.transform.position = new Vector3(20f, 2f, 100f);
+        var target = new GameObject("Target"); target.transform.position = new Vector3(150f, 15f, 100f);
+        var move = Reset(new MoveWithRaycast()); move.objectToMove = new FsmOwnerDefault(); move.destination = target; move.direction = Vector3.down; move.time = 0.5f;
+        PlayMakerFSM fsm = Fsm(cart, new NamedVariable[0], move);
+
+        Engine.Run(15);
+        Vector3 half = cart.transform.position;
+        Assert.InRange(half.x, 40f, 130f);
+        Assert.Equal(half.x * 0.1f, half.y, 1);                 // on the ground as it goes
+        Assert.True(Engine.RunUntil(() => fsm.ActiveStateName == "Done", 120));
+        Vector3 end = cart.transform.position;                  // the last eased step short of the target, grounded
+        Assert.InRange(end.x, 140f, 150f);
+        Assert.Equal(end.x * 0.1f, end.y, 1);
+    }
+
+    [Fact]
+    public void RayCastCollideAndRayCastCollideWithTagSendHitOrFail()
+    {
+        var shooter = new GameObject("Shooter");
+        var flag = Box("Flag", new Vector3(0f, 0f, 20f), Vector3.one, "FLAG");
+        var tree = Box("Tree", new Vector3(0f, 0f, 10f), Vector3.one, "TREE");
+
+        PlayMakerFSM Shoot(FsmStateAction a)
+        {
+            PlayMakerFSM f = Fsm(shooter, new NamedVariable[0], a);
+            f.Fsm.AddState("Hit"); f.Fsm.AddState("Miss");
+            f.Fsm.AddTransition("Run", "HIT", "Hit"); f.Fsm.AddTransition("Run", "MISS", "Miss");
+            return f;
+        }
+        var toFlag = new RayCastCollide { target = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = flag },
+            shooter = new FsmOwnerDefault(), direction = Vector3.forward, hitPoint = new FsmVector3(), hitEvent = FsmEvent.GetFsmEvent("HIT"), failEvent = FsmEvent.GetFsmEvent("MISS") };
+        var byTag = new RayCastCollideWithTag { tag = "TREE", shooter = new FsmOwnerDefault(), direction = Vector3.forward, hitPoint = new FsmVector3(),
+            hitEvent = FsmEvent.GetFsmEvent("HIT"), failEvent = FsmEvent.GetFsmEvent("MISS") };
+        PlayMakerFSM blocked = Shoot(toFlag), tagged = Shoot(byTag);
+        Engine.Frame();
+
+        Assert.Equal("Miss", blocked.ActiveStateName);            // the tree stands in front of the flag
+        Assert.Equal(9.5f, toFlag.hitPoint.Value.z, 3);
+        Assert.Equal("Hit", tagged.ActiveStateName);
+    }
+
+    [Fact]
+    public void SetControllerVelocityMovesTheCharacterByItsVelocity()
+    {
+        var player = new GameObject("Player");
+        player.AddComponent<CharacterController>();
+        var set = Reset(new SetControllerVelocity()); set.gameObject = new FsmOwnerDefault(); set.vector = new Vector3(0f, 0f, 6f); set.space = Space.World;
+        Fsm(player, new NamedVariable[0], set);
+        Engine.Frame();                                            // one frame's displacement: 6 * 1/60
+        Assert.Equal(0.1f, player.transform.position.z, 3);
+    }
+
+    [Fact]
+    public void StopAnimationStopsTheNamedClip()
+    {
+        var flag = new GameObject("Flag");
+        Animation anim = flag.AddComponent<Animation>();
+        anim.clip = new AnimationClip { name = "wave", legacy = true };
+        anim.Play("wave");
+        Assert.True(anim.isPlaying);
+        var stop = Reset(new StopAnimation()); stop.gameObject = new FsmOwnerDefault(); stop.animName = "wave";
+        Fsm(flag, new NamedVariable[0], stop);
+        Engine.Frame();
+        Assert.False(anim.isPlaying);
+    }
+
+    [Fact]
+    public void CollisionEventWithoutTagReportsWhatTheOwnerHit()
+    {
+        var ground = Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(20f, 1f, 20f));
+        var ball = new GameObject("GolfBall"); ball.transform.position = new Vector3(0f, 2f, 0f);
+        ball.AddComponent<SphereCollider>().radius = 0.5f;
+        ball.AddComponent<Rigidbody>();
+        var hit = Reset(new CollisionEventWithoutTag()); hit.sendEvent = FsmEvent.GetFsmEvent("LANDED"); hit.storeCollider = new FsmGameObject(); hit.storeForce = new FsmFloat();
+        PlayMakerFSM fsm = Fsm(ball, new NamedVariable[0], hit);
+        fsm.Fsm.AddState("Landed");
+        fsm.Fsm.AddTransition("Run", "LANDED", "Landed");
+
+        Assert.True(Engine.RunUntil(() => fsm.ActiveStateName == "Landed", 120));
+        Assert.Same(ground, hit.storeCollider.Value);
+        Assert.True(hit.storeForce.Value > 1f);
+    }
+
+    [Fact]
+    public void TouchEventSendsItsEventForTheTouchPhase()
+    {
+        var touch = Reset(new TouchEvent()); touch.touchPhase = TouchPhase.Began; touch.sendEvent = FsmEvent.GetFsmEvent("TOUCHED"); touch.storeFingerId = new FsmInt();
+        PlayMakerFSM fsm = Fsm(new GameObject("Screen"), new NamedVariable[0], touch);
+        fsm.Fsm.AddState("Touched");
+        fsm.Fsm.AddTransition("Run", "TOUCHED", "Touched");
+        try
+        {
+            Engine.Run(3);
+            Assert.Equal("Run", fsm.ActiveStateName);
+            Input.SetTouches(new Touch { fingerId = 4, phase = TouchPhase.Began });
+            Engine.Frame();
+            Assert.Equal("Touched", fsm.ActiveStateName);
+            Assert.Equal(4, touch.storeFingerId.Value);
+        }
+        finally { Input.SetTouches(); }
+    }
+
+    [Theory]
+    [InlineData(0f, 100f, -180f)]     // hole due north: the bearing to south is 180
+    [InlineData(100f, 0f, -90f)]      // hole due east
+    public void SetNorthDirectionGivesTheBearingFromTheTeeToHoleLine(float holeX, float holeZ, float expected)
+    {
+        var tee = new GameObject("Tee");
+        var hole = new GameObject("Hole"); hole.transform.position = new Vector3(holeX, 0f, holeZ);
+        var north = new SetNorthDirection { Tee = tee, Hole = hole, Direction = new FsmFloat() };
+        RunFsm(north);
+        Assert.Equal(expected, north.Direction.Value, 2);
+        Assert.Null(GameObject.Find("player"));                   // the helper objects are gone
+    }
+
+    [Fact]
+    public void SetRaycastShooterLiftsTheShooterOverTheGisGreen()
+    {
+        var hole = new GameObject("HOLE1");
+        var mesh = Child(hole, "HoleMesh_1", Vector3.zero);
+        var green = Child(mesh, "Green_1", new Vector3(30f, 7f, 40f));
+        green.AddComponent<MeshFilter>().sharedMesh = CubeMesh();
+        green.AddComponent<MeshRenderer>();
+        var cam = new GameObject("CamRoot"); cam.transform.position = new Vector3(5f, 5f, 5f);
+        var shooter = Child(cam, "RaycastShooter", new Vector3(6f, 0f, 8f));
+
+        RunFsm(new setRaycastShooter { GISFlag = true, RaycastShooter = shooter, CurrentHole = hole });
+        Assert.Equal(new Vector3(6f, 17f, 8f), shooter.transform.position);
+
+        RunFsm(new setRaycastShooter { GISFlag = false, RaycastShooter = shooter, CurrentHole = hole });
+        Assert.Equal(Vector3.zero, shooter.transform.localPosition);
+    }
+
+    static Mesh CubeMesh()
+    {
+        var m = new Mesh();
+        m.vertices = new[] { new Vector3(-1, -1, -1), new Vector3(1, 1, 1), new Vector3(1, -1, 1) };
+        m.triangles = new[] { 0, 1, 2 };
+        return m;
+    }
+
+    [Fact]
+    public void SetCameraPositionMovesTheCameraToTheNearestViewOfTheTarget()
+    {
+        var main = new GameObject("Main Camera");
+        var ball = new GameObject("GolfBall"); ball.transform.position = new Vector3(0f, 0f, 100f);
+        var near = new GameObject("Cam1"); near.transform.position = new Vector3(5f, 10f, 140f);
+        var far = new GameObject("Cam2"); far.transform.position = new Vector3(0f, 10f, 400f);
+        var holder = new GameObject("CameraPositions");
+        CameraPositions positions = holder.AddComponent<CameraPositions>();
+        positions.cameras = new[] { far.transform, near.transform };
+        positions.mainCamera = main;
+        positions.target = ball;
+
+        var set = Reset(new SetCameraPosition()); set.gameObject = new FsmOwnerDefault(); set.targetObject = holder;
+        Fsm(main, new NamedVariable[0], set);
+        Engine.Frame();
+        Assert.Equal(near.transform.position, main.transform.position);
+    }
 }
