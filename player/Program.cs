@@ -9,6 +9,7 @@ static class Program
     static int Main(string[] args)
     {
         int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 600;
+        if (Environment.GetEnvironmentVariable("GAME_SERVER") == "1") Console.Out.WriteLine("player: game server stand-in on 127.0.0.1:" + GameServer.Start());
         Engine.Boot(typeof(global::Debug).Assembly);
         for (int i = 0; i < frames && !Application.QuitRequested; i++) Engine.Frame();
         Engine.Quit();
