@@ -148,7 +148,7 @@ namespace TalvaTo.Coaching
             {
                 r.Item = CoachItem.Zone;
                 r.Grade = s.Zone == ShotZone.Nice ? CoachGrade.Great : CoachGrade.Good;
-                r.Dir = s.Zone == ShotZone.Nice ? CoachDir.ZoneNice : CoachDir.ZoneGood;
+                r.Dir = s.Zone == ShotZone.Nice ? CoachDir.Nice : CoachDir.Good;
                 r.Rule = "zone-nice-good";
                 return r;
             }
@@ -201,7 +201,7 @@ namespace TalvaTo.Coaching
                     bool left = s.Zone == ShotZone.Left;
                     r.Item = CoachItem.Zone;
                     r.Grade = CoachGrade.Bad;
-                    r.Dir = left ? CoachDir.ZoneMissLeft : CoachDir.ZoneMissRight;
+                    r.Dir = left ? CoachDir.Left : CoachDir.Right;
                     r.Symptom = left ? "ZoneLeft_Bad" : "ZoneRight_Bad";
                     r.HowToFix = "Zone_bad_how";
                     r.Rule = "zone-side";

@@ -136,7 +136,7 @@ namespace TalvaTo.Coaching
             {
                 // The grade is copied to a local before use; later reads go through og.
                 var og = gr;
-                if (og.Item == CoachItem.None || og.Grade == CoachGrade.None) continue;
+                if (og.Item == CoachItem.None || og.Grade == CoachGrade.NoData) continue;
                 string item = og.Item.ToString();
                 if (ng++ > 0) g.Append(',');
                 g.Append(Q(item)).Append(':').Append(Q(og.Grade.ToString()));
@@ -148,7 +148,7 @@ namespace TalvaTo.Coaching
                     d.Append(Q(item)).Append(':').Append(Q(og.Dir.ToString()));
                 }
             }
-            bool hasPick = r.Item != CoachItem.None && r.Grade != CoachGrade.None;
+            bool hasPick = r.Item != CoachItem.None && r.Grade != CoachGrade.NoData;
             // The shot is dropped only when neither any per-item grade nor a pick exists.
             if (ng == 0 && !hasPick) return null;
             var sb = new StringBuilder(320);

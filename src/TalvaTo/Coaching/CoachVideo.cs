@@ -397,7 +397,7 @@ namespace TalvaTo.Coaching
             if (c.Video < 1 || c.Video > 10) return null;
             // The language is read on every call, so a language change picks a different file and
             // cache entry.
-            return (CoachTexts.Lang == CoachTexts.EN ? "en/" : "ko/") + c.Video.ToString("00") + ".mp4";
+            return (CoachTexts.Lang == 0 ? "en/" : "ko/") + c.Video.ToString("00") + ".mp4";
         }
 
         private const string CacheVersion = "v1";

@@ -623,7 +623,7 @@ namespace TalvaTo.Coaching
             // A no-swing item shows its watch line; other lessons get their step line from the
             // next UpdateStage.
             if (NoSwing()) { ShowWatchStep(); }
-            if (m.Pic != Pic.None) { fPic.Show(m.Pic, Lefty); }
+            if (m.Pic != ExplainPic.None) { fPic.Show(m.Pic, Lefty); }
             else { fPic.Hide(); }
             AttachLeft();
         }
@@ -1341,7 +1341,7 @@ namespace TalvaTo.Coaching
         private void LayoutPanel(float w, float h)
         {
             var explain = current.Explain;
-            fPicBox.gameObject.SetActive(explain && current.Pic != Pic.None);
+            fPicBox.gameObject.SetActive(explain && current.Pic != ExplainPic.None);
             fExplainText.gameObject.SetActive(explain);
             fValueBig.gameObject.SetActive(!explain);
             fValueLine.gameObject.SetActive(!explain);
@@ -1356,7 +1356,7 @@ namespace TalvaTo.Coaching
                 const float top = 80f;
                 var bodyH = h - 16f - top;
                 var textX = 20f;
-                if (current.Pic != Pic.None)
+                if (current.Pic != ExplainPic.None)
                 {
                     var picW = Mathf.Floor((w - 60f) * 0.5f);
                     Place(fPicBox, 20f, top, picW, bodyH);

@@ -53,16 +53,16 @@ namespace TalvaTo.Coaching
                     var hs = r.Get(CoachItem.HeadSpeed).Grade;
                     // None means the item was not measured on this shot, so the shot is skipped
                     // instead of counting against the player.
-                    if (hs == CoachGrade.None) return LessonOutcome.Skip;
+                    if (hs == CoachGrade.NoData) return LessonOutcome.Skip;
                     return Pass(hs) ? LessonOutcome.Success : LessonOutcome.Fail;
                 case LessonKind.Face:
                     var fa = r.Get(CoachItem.Face).Grade;
-                    if (fa == CoachGrade.None) return LessonOutcome.Skip;
+                    if (fa == CoachGrade.NoData) return LessonOutcome.Skip;
                     return Pass(fa) ? LessonOutcome.Success : LessonOutcome.Fail;
                 case LessonKind.SmashAndGap:
                     var sm = r.Get(CoachItem.Smash).Grade;
                     var ag = r.Get(CoachItem.AngleGap).Grade;
-                    if (sm == CoachGrade.None || ag == CoachGrade.None) return LessonOutcome.Skip;
+                    if (sm == CoachGrade.NoData || ag == CoachGrade.NoData) return LessonOutcome.Skip;
                     return (Pass(sm) && Pass(ag)) ? LessonOutcome.Success : LessonOutcome.Fail;
                 case LessonKind.MaxSpeedAtImpact:
                     // NaN or a non-positive ratio means the speed trace could not be used, so the
@@ -76,7 +76,7 @@ namespace TalvaTo.Coaching
                     var oh = r.Get(CoachItem.HeadSpeed).Grade;
                     var of = r.Get(CoachItem.Face).Grade;
                     var op = r.Get(CoachItem.Path).Grade;
-                    if (oh == CoachGrade.None || of == CoachGrade.None || op == CoachGrade.None)
+                    if (oh == CoachGrade.NoData || of == CoachGrade.NoData || op == CoachGrade.NoData)
                         return LessonOutcome.Skip;
                     return (Pass(oh) && Pass(of) && Pass(op)) ? LessonOutcome.Success : LessonOutcome.Fail;
                 default:

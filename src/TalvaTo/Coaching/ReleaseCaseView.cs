@@ -113,7 +113,7 @@ namespace TalvaTo.Coaching
                 // A ground mark under the stamp.
                 Dot(vh, stamp + new Vector2(0f, -stampR), lw * 2.2f, C(Orange, alpha));
                 // Arrow length per case.
-                float co = Case == ReleaseCase.Speed ? 0.95f
+                float co = Topic == ReleaseTopic.Speed ? 0.95f
                          : Case == ReleaseCase.Late ? 0.78f : 0.55f;
                 // The arrow grows in from 0.35 s over 0.45 s.
                 float alen = Mathf.Clamp01((fz2 - 0.35f) / 0.45f);
@@ -236,7 +236,7 @@ namespace TalvaTo.Coaching
                 float alen = Mathf.Clamp01((fz - 0.15f) / 0.35f);
                 if (o.Stamped)
                     Poly(vh, r, o.Stamp, lw * 1.6f, C(Orange, alen));
-                float co = Case == ReleaseCase.Speed ? 0.95f
+                float co = Topic == ReleaseTopic.Speed ? 0.95f
                          : Case == ReleaseCase.Late ? 0.78f : 0.55f;
                 float dz = Mathf.Clamp01((fz - 0.35f) / 0.45f);
                 // The arrow points left for a left-handed overlay; Arrow flips its head by the

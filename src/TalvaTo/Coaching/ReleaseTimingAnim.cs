@@ -168,13 +168,13 @@ namespace TalvaTo.Coaching
 
                 // The avatar RawImage and the line figure share one rect; the figure sits on top
                 // so it can draw the overlay over the rendered avatar.
-                var vr = CoachUi.Box(plate.transform, "Avatar", 4, top: 40, w: pw - 8, h: ph - 34);
+                var vr = CoachUi.Box(plate.transform, "Avatar", 4, y: 40, w: pw - 8, h: ph - 34);
                 vr.gameObject.AddComponent<CanvasRenderer>();
                 shots[i] = vr.gameObject.AddComponent<RawImage>();
                 shots[i].raycastTarget = false;
                 shots[i].enabled = false;
 
-                var box = CoachUi.Box(plate.transform, "Figure", 4, top: 40, w: pw - 8, h: ph - 34);
+                var box = CoachUi.Box(plate.transform, "Figure", 4, y: 40, w: pw - 8, h: ph - 34);
                 box.gameObject.AddComponent<CanvasRenderer>();
                 var figure = box.gameObject.AddComponent<ReleaseCaseView>();
                 figure.raycastTarget = false;
