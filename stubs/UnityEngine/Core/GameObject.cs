@@ -65,7 +65,9 @@ namespace UnityEngine
         {
             // Unity activates parents before children (Awake, OnEnable), deactivates the same order.
             var nodes = new List<GameObject>();
-            Collect(this, nodes, nowActive);
+            // The object itself counts even though its own flag has already changed (deactivating).
+            nodes.Add(this);
+            foreach (Transform c in transform.m_Children.ToArray()) Collect(c.gameObject, nodes, nowActive);
             if (nowActive)
             {
                 foreach (GameObject go in nodes) foreach (Component c in go.m_Components.ToArray()) if (c is Behaviour b) Engine.Awaken(b);

@@ -1,9 +1,19 @@
-// Stand-in for Unity's TouchScreenKeyboard and XR settings: there is no soft keyboard and no XR device here.
+// Stand-in for Unity's TouchScreenKeyboard and XR settings. On a mobile platform the soft keyboard shows while an
+// InputField has the focus, as Unity opens it; its area is not reported (a zero rect, as on devices that cannot read
+// it). No XR device.
 namespace UnityEngine
 {
     public class TouchScreenKeyboard
     {
-        public static bool visible => false;
+        public static bool visible
+        {
+            get
+            {
+                if (!Application.isMobilePlatform) return false;
+                foreach (UI.InputField f in Object.FindObjectsOfType<UI.InputField>()) if (f.isFocused) return true;
+                return false;
+            }
+        }
         public static Rect area => new Rect(0, 0, 0, 0);
     }
 }
