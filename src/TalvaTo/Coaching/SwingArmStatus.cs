@@ -73,9 +73,9 @@ namespace TalvaTo.Coaching
 
             var gm = GameObject.Find("GameManager");
             var rec = Child(gm != null ? gm.transform : null, "RecordingManager");
-            var start = Child(rec, "Recording/Start");
-            var uni = Child(rec, "Recording/Universal");
-            var put = Child(rec, "Recording/Putter");
+            var start = Child(Child(rec, "Recording"), "Start");
+            var uni = Child(Child(rec, "Recording"), "Universal");
+            var put = Child(Child(rec, "Recording"), "Putter");
             addressCheck = Fsm(start, "Address Check");
             tryAgainStart = Fsm(start, "TryAgain");
             recUniversal = Fsm(uni, "Recording Start");
