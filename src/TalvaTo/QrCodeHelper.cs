@@ -84,7 +84,7 @@ namespace TalvaTo
             Texture2D tex = GenerateQrTexture(text, scale, margin);
             if (tex == null) return null;
             // The sprite shares the texture, so destroying the texture also breaks the sprite.
-            return Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+            return Sprite.Create(tex, new UnityEngine.Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
     }
 }

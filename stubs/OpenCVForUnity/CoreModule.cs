@@ -17,22 +17,25 @@ namespace OpenCVForUnity.CoreModule
         public const int CV_32FC1 = 5, CV_32FC2 = 13, CV_64FC1 = 6;
     }
 
-    public struct Point
+    public class Point
     {
         public double x, y;
+        public Point() { }
         public Point(double x, double y) { this.x = x; this.y = y; }
         internal Cv.Point Cv => new Cv.Point((int)Math.Round(x), (int)Math.Round(y));
         public override string ToString() => "{" + x + ", " + y + "}";
     }
-    public struct Size
+    public class Size
     {
         public double width, height;
+        public Size() { }
         public Size(double width, double height) { this.width = width; this.height = height; }
         internal Cv.Size Cv => new Cv.Size((int)width, (int)height);
     }
-    public struct Rect
+    public class Rect
     {
         public int x, y, width, height;
+        public Rect() { }
         public Rect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public int area() => width * height;
         internal Cv.Rect Cv => new Cv.Rect(x, y, width, height);
@@ -70,6 +73,7 @@ namespace OpenCVForUnity.CoreModule
         public int type() => (int)m.Type();
         public int depth() => m.Depth();
         public int channels() => m.Channels();
+        public bool IsDisposed => m.IsDisposed;
         public bool empty() => m.IsDisposed || m.Empty();
         public long total() => m.Total();
         public long elemSize() => m.ElemSize();

@@ -106,7 +106,7 @@ namespace TalvaTo.HighSpeedCapture
                     if (bm[p] != 0) dd = 0;
                     diffCache[p] = dd; diffDone[p] = true; return dd;
                 };
-                if (!HandsMean(rec.screenLm, out Vector2 cg) || !ArmAngleDeg(rec.screenLm, out float cl) ||
+                if (!HandsMean(rec.screenLm, out Vector2 cg) || !ArmAngleOf(rec.screenLm, out float cl) ||
                     PreDownswing(rec.idx)) continue;
                 int phase = BgPhaseOf(rec.idx, K, impactIdx);
                 float bgK = BgBlurK(phase), fwdLimit = BgFwdLimit(phase);

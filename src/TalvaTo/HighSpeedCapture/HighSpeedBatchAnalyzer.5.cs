@@ -232,7 +232,7 @@ namespace TalvaTo.HighSpeedCapture
                                 ts = ts,
                                 impact = isImpact,
                                 conf = data.confidence,
-                                lmJson = BuildLmJsonTimed(lms, sw, ref jsonMs),
+                                lmJson = BuildLmJson(lms),
                                 rotW = frame.cols(),
                                 rotH = frame.rows(),
                                 clubFound = club.found,
