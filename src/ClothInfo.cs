@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UMADataExample;
 
 /// <summary>
 /// Plain data for one clothing entry, with no behaviour of its own.

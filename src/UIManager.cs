@@ -1,10 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UMA;
-using UMA.CharacterSystem;
-using UMA.Dynamics;
-using UMA.Examples;
-using UMA.PoseTools;
 
 public class UIManager : MonoBehaviour
 {
