@@ -66,6 +66,23 @@ namespace UMA.CharacterSystem
 
         public int BuildCount { get; private set; }
 
+        // The avatar's shared colours by name (Eyes, Skin, Hair …).
+        public Dictionary<string, Color> ActiveColors = new Dictionary<string, Color>();
+
+        public void SetColor(string name, Color color)
+        {
+            ActiveColors[name] = color;
+            if (umaData != null) umaData.isTextureDirty = true;
+        }
+
+        // Applies the colours set so far: the avatar is updated with dirty textures.
+        public void UpdateColors(bool triggerDirtyUpdate = false)
+        {
+            if (umaData == null) umaData = GetComponent<UMAData>() ?? gameObject.AddComponent<UMAData>();
+            umaData.isTextureDirty = false;
+            if (triggerDirtyUpdate) CharacterUpdated.Invoke(umaData);
+        }
+
         UMADnaBase Dna
         {
             get

@@ -65,7 +65,7 @@ namespace UnityEngine
         {
             // Unity activates parents before children (Awake, OnEnable), deactivates the same order.
             var nodes = new List<GameObject>();
-            Collect(this, nodes, nowActive);
+            CollectFrom(this, nodes);
             if (nowActive)
             {
                 foreach (GameObject go in nodes) foreach (Component c in go.m_Components.ToArray()) if (c is Behaviour b) Engine.Awaken(b);
@@ -73,6 +73,12 @@ namespace UnityEngine
             }
             else
                 foreach (GameObject go in nodes) foreach (Component c in go.m_Components.ToArray()) if (c is Behaviour b && b.enabled) Engine.Disable(b);
+        }
+        // The changed object itself counts even when it was just deactivated (its OnDisable runs).
+        static void CollectFrom(GameObject root, List<GameObject> into)
+        {
+            into.Add(root);
+            foreach (Transform c in root.transform.m_Children.ToArray()) Collect(c.gameObject, into, false);
         }
         static void Collect(GameObject go, List<GameObject> into, bool activating)
         {
