@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using Firebase.Auth;
 using System;
 
 public class TVInputManager : MonoBehaviour

@@ -64,6 +64,7 @@ namespace UnityEngine
             GameObject.s_All.Clear(); Object.s_Loose.Clear();
             s_Behaviours.Clear(); s_Coroutines.Clear(); s_Destroy.Clear(); s_Invokes.Clear();
             Time.Reset();
+            Input.ResetKeys();
             SceneManager.ResetScenes();
         }
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity's Input (plain: no device is attached, so nothing is ever pressed or touched), KeyCode, Touch,
-// TouchPhase, TouchType, Gyroscope and Compass.
+// Stand-in for Unity's Input (plain: no device is attached, so nothing is touched; keys are pressed only by a test or
+// run calling Input.PressKey/ReleaseKey, see InputKeys.cs), KeyCode, Touch, TouchPhase, TouchType, Gyroscope and Compass.
 using System;
 
 namespace UnityEngine
@@ -44,15 +44,15 @@ namespace UnityEngine
         public double timestamp => 0.0;
     }
 
-    public static class Input
+    public static partial class Input
     {
         static readonly Gyroscope s_Gyro = new Gyroscope();
         static readonly Compass s_Compass = new Compass();
-        public static bool GetKey(KeyCode key) => false;
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => s_DownAt.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => s_UpAt.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
