@@ -1,7 +1,7 @@
 // Stand-in for Final IK (RootMotion, asset-store package): BipedReferences (bone detection from a humanoid
 // Animator), FullBodyBipedIK with its solver's effectors, arm chains and update hooks, and GrounderFBBIK with its
-// grounding solver. Plain: the solver does not bend bones; each LateUpdate it raises its hooks in the package's
-// order (OnPreRead, OnPreUpdate, OnPostUpdate) with the effector values the game set.
+// grounding solver. Plain: no limb chain is solved; each LateUpdate the solver raises OnPreRead and OnPreUpdate, moves
+// each hand/foot bone toward its effector by the effector's weights, then raises OnPostUpdate.
 using System;
 using UnityEngine;
 
@@ -166,6 +166,16 @@ namespace RootMotion.FinalIK
             rightHandEffector.bone = references.rightHand;
             leftFootEffector.bone = references.leftFoot;
             rightFootEffector.bone = references.rightFoot;
+        }
+
+        protected override void OnUpdate()
+        {
+            foreach (IKEffector e in new[] { leftHandEffector, rightHandEffector, leftFootEffector, rightFootEffector })
+            {
+                if (e.bone == null) continue;
+                if (e.positionWeight > 0f) e.bone.position = Vector3.Lerp(e.bone.position, e.position, Mathf.Clamp01(e.positionWeight));
+                if (e.rotationWeight > 0f) e.bone.rotation = Quaternion.Slerp(e.bone.rotation, e.rotation, Mathf.Clamp01(e.rotationWeight));
+            }
         }
 
         public void Read()
