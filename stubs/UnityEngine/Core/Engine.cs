@@ -25,6 +25,8 @@ namespace UnityEngine
         public static event Action PhysicsStep;
         /// <summary>Raised after each whole frame.</summary>
         public static event Action FrameEnded;
+        /// <summary>Raised by Reset, so that the stand-ins of outside services forget their state too.</summary>
+        public static event Action Resetting;
 
         sealed class InvokeEntry { public MonoBehaviour target; public string method; public float at; public float repeat; }
 
@@ -66,6 +68,7 @@ namespace UnityEngine
             Time.Reset();
             Input.ResetKeys();
             SceneManager.ResetScenes();
+            Resetting?.Invoke();
         }
 
         public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
