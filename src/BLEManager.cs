@@ -62,6 +62,8 @@ public class BLEManager : MonoBehaviour
     public int battery = -1;
 
     public AsyncServer asyncServer;
+    // 센서 (태그 "IMU")
+    public MPU9250 IMU;
 
     // ========== 상태 ==========
     public bool Connected { get; private set; }
@@ -139,6 +141,11 @@ public class BLEManager : MonoBehaviour
             if (server != null) asyncServer = server.GetComponent<AsyncServer>();
         }
         if (asyncServer == null) asyncServer = gameObject.AddComponent<AsyncServer>();
+        if (IMU == null)
+        {
+            GameObject imu = GameObject.FindGameObjectWithTag("IMU");
+            if (imu != null) IMU = imu.GetComponent<MPU9250>();
+        }
 
         // 등록된 기기
         UUID_Putter = PlayerPrefs.GetString("UUID_Putter", "");
@@ -419,7 +426,9 @@ public class BLEManager : MonoBehaviour
     /// <summary>연결된 기기를 퍼터/클럽으로 등록 (PlayerPrefs 에도 저장)</summary>
     private void RegisterDevice()
     {
-        if (DeviceName.IndexOf("Putter", StringComparison.OrdinalIgnoreCase) >= 0)
+        bool putter = DeviceName.IndexOf("Putter", StringComparison.OrdinalIgnoreCase) >= 0;
+        if (IMU != null) IMU.Putter = putter;
+        if (putter)
         {
             UUID_Putter = DeviceAddress;
             Name_Putter = DeviceName;
@@ -597,6 +606,8 @@ public class BLEManager : MonoBehaviour
     private void OnButton(int key)
     {
         asyncServer.pushedKey = true;
+        // 센서 버튼으로 데이터가 멈춤
+        if (IMU != null) IMU.buttonStop = true;
         Events.Publish_ButtonPressed(key);
     }
 

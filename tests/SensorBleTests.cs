@@ -9,13 +9,13 @@ using TalvaTo;
 using UnityEngine;
 using Xunit;
 
-public class SensorBleTests : EngineTest
+public abstract class SensorTestBase : EngineTest
 {
     protected const string ClubAddress = "D4:36:39:A1:00:01";
     static readonly string[] Settings = { "CLUB_SENSOR_FILE", "CLUB_SENSOR_NAME", "CLUB_SENSOR_ADDRESS", "CLUB_SENSOR_HAND",
                                           "CLUB_SENSOR_CLUB", "CLUB_SENSOR_DROP", "CLUB_SENSOR_OFF" };
 
-    public SensorBleTests()
+    protected SensorTestBase()
     {
         foreach (string s in Settings) Environment.SetEnvironmentVariable(s, null);
     }
@@ -44,6 +44,10 @@ public class SensorBleTests : EngineTest
         return ble;
     }
 
+}
+
+public class SensorBleTests : SensorTestBase
+{
     static PlayMakerFSM Fsm(string name, params (string state, FsmStateAction[] actions)[] states)
     {
         var go = new GameObject(name);

@@ -62,6 +62,7 @@ public static class ClubSensor
     static ClubSensor()
     {
         Engine.FrameEnded += Tick;
+        Engine.Resetting += PowerCycle;
     }
 
     internal static void After(float seconds, Action act)
