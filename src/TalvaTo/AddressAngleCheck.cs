@@ -19,10 +19,10 @@ namespace TalvaTo
         public FsmObject SwingInfoOBJ;
         SwingInfo swingInfo;
         public FsmObject swingcurveOBJ;
-        public FsmObject AddresSliderOBJ;
+        public FsmGameObject AddresSliderOBJ;
         public FsmObject YZ_sliderOBJ;
         public FsmObject XZ_sliderOBJ;
-        public FsmObject rotateOBJ;
+        public FsmGameObject rotateOBJ;
         public FsmObject TimerImage;
         public FsmFloat YZ_Range_Min;
         public FsmFloat YZ_Range_Max;

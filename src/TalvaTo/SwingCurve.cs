@@ -3234,6 +3234,9 @@ namespace TalvaTo
             UseVelocity = 6,
             UseVelocityMultiply = 7,
             UseMaxAfterVelocityMultiply = 8,
+            totalTarget = 9,
+            totalTargetParabloa = 10,
+            totalTargetAI = 11,
         }
 
         public enum RotateCorrectionType

@@ -9,7 +9,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.Events;
-using Debug = UnityEngine.Debug;
 
 
 namespace TalvaTo
@@ -391,7 +390,7 @@ namespace TalvaTo
                             swingCurve.maxAngle = swingCurve.topAngle;
                             try
                             {
-                                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                                     string.Format("[{0:HH:mm:ss.fff}] [RecordExcute] ★ TOP-DETECT topAngle={1:F1} curRollAngle={2:F1} IMU.time={3:F3}\n",
                                         System.DateTime.Now, swingCurve.topAngle, curRollAngle, IMU.time));
                             }
@@ -444,7 +443,7 @@ namespace TalvaTo
                         {
                             try
                             {
-                                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                                     string.Format("[{0:HH:mm:ss.fff}] [RecordExcute] ★ IMPACT-DETECT recordEnd=true curRollAngle={1:F1} maxAngle={2:F1} limitUnit={3:F1}\n",
                                         System.DateTime.Now, curRollAngle, swingCurve.maxAngle, limitUnit));
                             }
@@ -463,7 +462,7 @@ namespace TalvaTo
                         {
                             try
                             {
-                                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                                     string.Format("[{0:HH:mm:ss.fff}] [RecordExcute] ★ ENDCHECKER-TIMEOUT recordEnd=true endChecker={1} frameRate={2}\n",
                                         System.DateTime.Now, endChecker, QtManager.instance.FrameRate));
                             }
@@ -520,7 +519,7 @@ namespace TalvaTo
 
             try
             {
-                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                     string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.RecordingStart] called clubGeo={1} ", System.DateTime.Now,  (clubGeometry != null))
                     + string.Format("swingMapper={0} replaying={1} ", (swingMapper != null), swingMapper?.isReplaying)
                     + string.Format("onMapping={0}\n", swingMapper?.swingCurve?.onMapping));
@@ -573,7 +572,7 @@ namespace TalvaTo
 
             try
             {
-                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                     string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.RecordingStop] ENTER onMapping={1} topPoint={2}\n",
                         System.DateTime.Now, swingCurve.onMapping, topPoint));
             }
@@ -630,7 +629,7 @@ namespace TalvaTo
         {
             try
             {
-                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                     string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.DataTimerCheckStart] called recording={1}\n",
                         System.DateTime.Now, recording));
             }
@@ -660,7 +659,7 @@ namespace TalvaTo
                         // 스윙 녹화 시작 직후 SwingMapper 상태 스냅샷
                         try
                         {
-                            TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                            BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                                 string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.DataTimer] recording=true recordSW={1}ms ", System.DateTime.Now, recordStopWatch.ElapsedMilliseconds)
                                 + string.Format("→ setting realtimeMapping=true replaying={0} ", swingMapper?.isReplaying)
                                 + string.Format("clubGeo={0} largeShotAni={1} IMU={2}\n",
@@ -676,7 +675,7 @@ namespace TalvaTo
 
                         try
                         {
-                            TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                            BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                                 string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.DataTimer] AFTER: onMapping={1} realtimeMapping={2}\n",
                                     System.DateTime.Now, swingMapper?.swingCurve?.onMapping, swingMapper?.realtimeMapping));
                         }
@@ -698,7 +697,7 @@ namespace TalvaTo
                 {
                     try
                     {
-                        TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
+                        BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor", "ble_scan_result.txt"),
                             string.Format("[{0:HH:mm:ss.fff}] [SwingRecord.DataTimer] TIMEOUT 10s ? StartInit={1} recording={2} onMapping={3}\n",
                                 System.DateTime.Now, StartInit, recording, swingMapper?.swingCurve?.onMapping));
                     }

@@ -68,7 +68,7 @@ namespace TalvaTo
         {
             // Logging errors are swallowed so the broadcast below still runs.
             try {
-                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor","ble_scan_result.txt"),
+                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor","ble_scan_result.txt"),
                     string.Format("[{0:HH:mm:ss.fff}] [SwingRecordProxy] OnRecordingStopped → broadcasting '{1}'\n",
                     System.DateTime.Now, eventOnRecordingStopped));
             } catch {}
@@ -78,7 +78,7 @@ namespace TalvaTo
         void OnRecordingTimeEnd()
         {
             try {
-                TalvaTo.BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor","ble_scan_result.txt"),
+                BleScanFileLogger.Append(System.IO.Path.Combine(UnityEngine.Application.dataPath, "Editor","ble_scan_result.txt"),
                     string.Format("[{0:HH:mm:ss.fff}] [SwingRecordProxy] OnRecordingTimeEnd → broadcasting '{1}'\n",
                     System.DateTime.Now, eventOnRecordingTimeEnd));
             } catch {}
