@@ -56,7 +56,7 @@ namespace UnityEngine
         }
     }
 
-    public static class QualitySettings
+    public static partial class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
