@@ -1,5 +1,6 @@
-// Stand-in for Unity's Input (plain: no device is attached, so nothing is ever pressed or touched), KeyCode, Touch,
-// TouchPhase, TouchType, Gyroscope and Compass.
+// Stand-in for Unity's Input (plain: no device is attached; the touches are those a host hands in with SetTouches,
+// none by default; keys are pressed only by a test or run calling Input.PressKey/ReleaseKey, see InputKeys.cs),
+// KeyCode, Touch, TouchPhase, TouchType, Gyroscope and Compass.
 using System;
 
 namespace UnityEngine
@@ -44,15 +45,15 @@ namespace UnityEngine
         public double timestamp => 0.0;
     }
 
-    public static class Input
+    public static partial class Input
     {
         static readonly Gyroscope s_Gyro = new Gyroscope();
         static readonly Compass s_Compass = new Compass();
-        public static bool GetKey(KeyCode key) => false;
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => s_DownAt.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => s_UpAt.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
@@ -68,9 +69,12 @@ namespace UnityEngine
         public static bool anyKey => false;
         public static bool anyKeyDown => false;
         public static string inputString => "";
-        public static int touchCount => 0;
-        public static Touch[] touches => new Touch[0];
-        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
+        static Touch[] s_Touches = new Touch[0];
+        // The host's part: the touches the screen reports from now on (none: no argument).
+        public static void SetTouches(params Touch[] current) { s_Touches = current != null ? (Touch[])current.Clone() : new Touch[0]; }
+        public static int touchCount => s_Touches.Length;
+        public static Touch[] touches => (Touch[])s_Touches.Clone();
+        public static Touch GetTouch(int index) => index >= 0 && index < s_Touches.Length ? s_Touches[index] : throw new ArgumentException("Index out of bounds.");
         public static bool touchSupported => false;
         public static bool multiTouchEnabled { get; set; } = true;
         public static Vector3 acceleration => Vector3.zero;
