@@ -59,7 +59,7 @@ public static partial class GameServer
         {
             if (!Running)
             {
-                if (s_Routes.Count == 0) AddRoutes();
+                if (s_Routes.Count == 0) { AddRoutes(); AddSyncRoutes(); }
                 for (int attempt = 0; ; attempt++)
                 {
                     var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -89,6 +89,7 @@ public static partial class GameServer
         {
             s_Files.Clear();
             ResetState();
+            ResetSync();
         }
     }
 
