@@ -1,5 +1,5 @@
 // Stand-in for Unity's Resources and TextAsset: assets are files under <dataPath>/Resources (text files as
-// TextAsset, images as Texture2D/Sprite); what has no file there (prefabs, art) is not found.
+// TextAsset, images as Texture2D/Sprite, PCM WAV files as AudioClip); what has no file there (prefabs, art) is not found.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,7 @@ namespace UnityEngine
     {
         static readonly string[] TextExt = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".md" };
         static readonly string[] ImageExt = { ".png", ".jpg", ".jpeg" };
+        static readonly string[] AudioExt = { ".wav" };
         static string Root => Path.Combine(Application.dataPath, "Resources");
 
         static string FindFile(string path, string[] exts)
@@ -40,6 +41,8 @@ namespace UnityEngine
             string n = Path.GetFileNameWithoutExtension(file);
             if (type.IsAssignableFrom(typeof(TextAsset)) && TextExt.Contains(Path.GetExtension(file).ToLowerInvariant()))
                 return new TextAsset(File.ReadAllBytes(file), n);
+            if (AudioExt.Contains(Path.GetExtension(file).ToLowerInvariant()))
+                return type.IsAssignableFrom(typeof(AudioClip)) ? Wav(File.ReadAllBytes(file), n) : null;
             if (ImageExt.Contains(Path.GetExtension(file).ToLowerInvariant()))
             {
                 var tex = new Texture2D(2, 2) { name = n };
@@ -50,11 +53,42 @@ namespace UnityEngine
             return null;
         }
 
+        // A 16-bit PCM RIFF/WAVE file as a clip with its samples; anything else is not loaded.
+        static AudioClip Wav(byte[] b, string name)
+        {
+            if (b.Length < 12 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE") return null;
+            int channels = 0, rate = 0, bits = 0;
+            for (int at = 12; at + 8 <= b.Length;)
+            {
+                string id = Encoding.ASCII.GetString(b, at, 4);
+                int size = BitConverter.ToInt32(b, at + 4);
+                if (size < 0 || at + 8 + size > b.Length) return null;
+                if (id == "fmt " && size >= 16)
+                {
+                    if (BitConverter.ToInt16(b, at + 8) != 1) return null;
+                    channels = BitConverter.ToInt16(b, at + 10);
+                    rate = BitConverter.ToInt32(b, at + 12);
+                    bits = BitConverter.ToInt16(b, at + 22);
+                }
+                else if (id == "data" && channels > 0 && bits == 16)
+                {
+                    int n = size / 2;
+                    var data = new float[n];
+                    for (int i = 0; i < n; i++) data[i] = BitConverter.ToInt16(b, at + 8 + i * 2) / 32768f;
+                    AudioClip clip = AudioClip.Create(name, n / channels, channels, rate, false);
+                    clip.SetData(data, 0);
+                    return clip;
+                }
+                at += 8 + size + (size & 1);
+            }
+            return null;
+        }
+
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path, Type systemTypeInstance)
         {
-            string f = FindFile(path, TextExt.Concat(ImageExt).ToArray());
+            string f = FindFile(path, TextExt.Concat(ImageExt).Concat(AudioExt).ToArray());
             return f == null ? null : LoadFile(f, systemTypeInstance);
         }
         public static T[] LoadAll<T>(string path) where T : Object
