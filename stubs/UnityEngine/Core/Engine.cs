@@ -25,6 +25,8 @@ namespace UnityEngine
         public static event Action PhysicsStep;
         /// <summary>Raised after each whole frame.</summary>
         public static event Action FrameEnded;
+        /// <summary>Raised by Reset, so that service stand-ins forget what this run made.</summary>
+        public static event Action Resetting;
 
         sealed class InvokeEntry { public MonoBehaviour target; public string method; public float at; public float repeat; }
 
@@ -56,16 +58,13 @@ namespace UnityEngine
         /// <summary>Forgets every object and timer, as a fresh player would start (for tests).</summary>
         public static void Reset()
         {
-            foreach (GameObject g in GameObject.s_All.ToArray())
-            {
-                g.m_Destroyed = true;
-                foreach (Component c in g.m_Components) c.m_Destroyed = true;   // statics holding a component see null
-            }
+            foreach (GameObject g in GameObject.s_All.ToArray()) { g.m_Destroyed = true; foreach (Component c in g.m_Components) c.m_Destroyed = true; }
             GameObject.s_All.Clear(); Object.s_Loose.Clear();
             s_Behaviours.Clear(); s_Coroutines.Clear(); s_Destroy.Clear(); s_Invokes.Clear();
             Time.Reset();
             Input.ResetKeys();
             SceneManager.ResetScenes();
+            Resetting?.Invoke();
         }
 
         public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
