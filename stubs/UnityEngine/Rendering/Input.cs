@@ -1,6 +1,6 @@
-// Stand-in for Unity's Input (plain: no device is attached; the keys pressed are those a test or run presses with
-// PressKey/ReleaseKey (InputKeys.cs), the touches those a host hands in with SetTouches, none by default), KeyCode,
-// Touch, TouchPhase, TouchType, Gyroscope and Compass.
+// Stand-in for Unity's Input (plain: no device is attached; the touches are those a host hands in with SetTouches,
+// none by default; keys are pressed only by a test or run calling Input.PressKey/ReleaseKey, see InputKeys.cs),
+// KeyCode, Touch, TouchPhase, TouchType, Gyroscope and Compass.
 using System;
 
 namespace UnityEngine
