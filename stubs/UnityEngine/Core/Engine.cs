@@ -58,15 +58,11 @@ namespace UnityEngine
         /// <summary>Forgets every object and timer, as a fresh player would start (for tests).</summary>
         public static void Reset()
         {
-<<<<<<< HEAD
-            foreach (GameObject g in GameObject.s_All.ToArray()) { g.m_Destroyed = true; foreach (Component c in g.m_Components) c.m_Destroyed = true; }
-=======
             foreach (GameObject g in GameObject.s_All.ToArray())
             {
                 g.m_Destroyed = true;
                 foreach (Component c in g.m_Components) c.m_Destroyed = true;   // statics holding a component see null
             }
->>>>>>> main
             GameObject.s_All.Clear(); Object.s_Loose.Clear();
             s_Behaviours.Clear(); s_Coroutines.Clear(); s_Destroy.Clear(); s_Invokes.Clear();
             Time.Reset();

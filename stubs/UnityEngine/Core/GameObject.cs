@@ -65,13 +65,7 @@ namespace UnityEngine
         {
             // Unity activates parents before children (Awake, OnEnable), deactivates the same order.
             var nodes = new List<GameObject>();
-<<<<<<< HEAD
-            // The object itself counts even though its own flag has already changed (deactivating).
-            nodes.Add(this);
-            foreach (Transform c in transform.m_Children.ToArray()) Collect(c.gameObject, nodes, nowActive);
-=======
             CollectFrom(this, nodes);
->>>>>>> main
             if (nowActive)
             {
                 foreach (GameObject go in nodes) foreach (Component c in go.m_Components.ToArray()) if (c is Behaviour b) Engine.Awaken(b);
@@ -79,6 +73,12 @@ namespace UnityEngine
             }
             else
                 foreach (GameObject go in nodes) foreach (Component c in go.m_Components.ToArray()) if (c is Behaviour b && b.enabled) Engine.Disable(b);
+        }
+        // The changed object itself counts even when it was just deactivated (its OnDisable runs).
+        static void CollectFrom(GameObject root, List<GameObject> into)
+        {
+            into.Add(root);
+            foreach (Transform c in root.transform.m_Children.ToArray()) Collect(c.gameObject, into, false);
         }
         static void Collect(GameObject go, List<GameObject> into, bool activating)
         {
