@@ -1,7 +1,10 @@
 // Shot, ball flight and the on-course readouts: each job runs through the game's own component in the engine loop,
 // over objects made in code as a scene holds them (ball, ground with the tags the code reads, club).
 using System;
+using System.Linq;
 using System.Reflection;
+using HutongGames.PlayMaker;
+using Lean.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -86,5 +89,153 @@ public class FlightTests : EngineTest
         Assert.True(right > 1f && left < -1f, $"face -6: {right}, face +6: {left}");
         float pathRight = Again(b, 40f, 0f, 6f).x;
         Assert.True(pathRight > 1f, $"path +6: {pathRight}");
+    }
+
+    static Text UiText(GameObject parent, string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent.transform, false);
+        return go.AddComponent<Text>();
+    }
+
+    [Fact]
+    public void HoleYardageHud_holds_the_hole_total_counts_the_remainder_and_switches_units()
+    {
+        var yard = new FsmBool("speedUnit") { Value = false };
+        PlayMakerGlobals.Instance.Variables.AddVariable(yard);
+        var pin = new GameObject("Pin");
+        pin.transform.position = new Vector3(0, 0, 300);
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmGameObject("holepoint") { Value = pin });
+        var ball = new GameObject("GolfBall");
+
+        var hud = new GameObject("HUD", typeof(RectTransform));
+        var total = new GameObject("Distance", typeof(RectTransform)); total.transform.SetParent(hud.transform, false);
+        var remain = new GameObject("Remain distance", typeof(RectTransform)); remain.transform.SetParent(hud.transform, false);
+        Text totalValue = UiText(total, "Value"), totalUnit = UiText(total, "Unit");
+        Text remainValue = UiText(remain, "Value"), remainUnit = UiText(remain, "Unit");
+        hud.AddComponent<HoleYardageHud>();
+
+        Engine.Run(3);
+        Assert.Equal("300.0", totalValue.text);
+        Assert.Equal("300.0", remainValue.text);
+        Assert.Equal("m", remainUnit.text);
+
+        // past the 2 s tee window the ball flies: the total stays, the remainder counts down
+        Engine.Run(150);
+        ball.transform.position = new Vector3(0, 0, 180);
+        Engine.Run(2);
+        Assert.Equal("300.0", totalValue.text);
+        Assert.Equal("120.0", remainValue.text);
+        Assert.Equal(120f, HoleYardageHud.FreshRemainingMeters, 3);
+
+        yard.Value = true;
+        Engine.Run(1);
+        Assert.Equal("328.1", totalValue.text);
+        Assert.Equal("131.2", remainValue.text);
+        Assert.Equal("yds", totalUnit.text);
+    }
+
+    [Fact]
+    public void GreenCheck_reads_the_line_to_the_hole()
+    {
+        LeanLocalization.CurrentLanguage = "English";
+        // a green on the Ground layer, rising 0.5 m across its width (left side higher), with the hole 12 m ahead and 1 m up
+        var green = new GameObject("Green") { tag = "Green", layer = LayerMask.NameToLayer("Ground") };
+        var col = green.AddComponent<BoxCollider>();
+        col.size = new Vector3(40, 1, 40);
+        green.transform.position = new Vector3(0, -0.5f, 10);
+        green.transform.rotation = Quaternion.Euler(0, 0, -2f);
+        var play = new GameObject("FieldPlay");
+        var ui = new GameObject("Panel");
+        ui.SetActive(false);
+        var gc = new GameObject("GreenCheck").AddComponent<GreenCheck>();
+        gc.fieldPlay = play;
+        gc.TextPanel = ui;
+        gc.TextUI = UiText(ui, "A");
+        gc.AiTextUI = UiText(ui, "B");
+        gc.AiTextUI2 = UiText(ui, "C");
+        gc.holeDistance = 12.4f;
+        gc.targetHeight = 1f;
+
+        gc.GreenNotice();
+        Assert.True(ui.activeSelf);
+        Assert.Equal("The distance to the hole is 12m.", gc.AiTextUI.text);
+        Assert.Contains("uphill", gc.AiTextUI2.text);
+        Assert.Contains("breaks to the right", gc.AiTextUI2.text);
+
+        gc.targetHeight = -1f;
+        green.transform.rotation = Quaternion.Euler(0, 0, 2f);
+        gc.GreenNotice();
+        Assert.Contains("downhill", gc.AiTextUI2.text);
+        Assert.Contains("breaks to the left", gc.AiTextUI2.text);
+        // flat within the height range: no slope words
+        gc.targetHeight = 0.05f;
+        green.transform.rotation = Quaternion.identity;
+        gc.GreenNotice();
+        Assert.Equal("", gc.AiTextUI2.text);
+    }
+
+    [Fact]
+    public void FieldCheck_plots_the_height_profile_from_tee_to_hole()
+    {
+        // ground: flat, then a 4 m high plateau from z = 40 on
+        Box("Low", new Vector3(0, -0.5f, 15), new Vector3(20, 1, 50)).layer = LayerMask.NameToLayer("Ground");
+        Box("High", new Vector3(0, 3.5f, 70), new Vector3(20, 1, 60)).layer = LayerMask.NameToLayer("Ground");
+        var hole = new GameObject("Holecup");
+        hole.transform.position = new Vector3(0, 10, 100);
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmGameObject("Holecup") { Value = hole });
+        var tee = new GameObject("Tee");
+        tee.transform.position = new Vector3(0, 10, 0);
+
+        var canvas = new GameObject("Graph", typeof(RectTransform));
+        var graph = (RectTransform)canvas.transform;
+        graph.sizeDelta = new Vector2(200, 100);
+        var lineGo = new GameObject("Line", typeof(RectTransform));
+        lineGo.transform.SetParent(canvas.transform, false);
+        var line = lineGo.AddComponent<UiLineRenderer>();
+        var point = new GameObject("Point", typeof(RectTransform));
+        point.transform.SetParent(canvas.transform, false);
+        var fcGo = new GameObject("FieldCheck");
+        fcGo.transform.SetParent(tee.transform, false);
+        var fc = fcGo.AddComponent<FieldCheck>();
+        fc.LineRenderer = line; fc.Graph = graph; fc.Point = (RectTransform)point.transform;
+        fc.height = 5f; fc.interval = 10f;
+
+        fc.MakeHeightGraph();
+        Assert.Equal(8, line.points.Count);
+        Assert.Equal(-100f, line.points[0].x, 3);
+        // the profile climbs where the plateau starts, relative to the mean height
+        Assert.True(line.points[0].y < 0f && line.points.Last().y > 0f, string.Join(" ", line.points));
+        Assert.Equal(20f, line.points.Last().y - line.points[0].y, 2);
+    }
+
+    [Fact]
+    public void DrawBoard_drapes_the_putting_grid_over_the_green_toward_the_cup()
+    {
+        var green = Box("Green", new Vector3(0, -0.5f, 0), new Vector3(60, 1, 60), "Green");
+        var ball = new GameObject("GolfBall");
+        ball.transform.position = new Vector3(0, 0.02f, 0);
+        var cup = new GameObject("Cup");
+        cup.transform.position = new Vector3(10, 0, 10);
+        var boardGo = new GameObject("DrawBoard");
+        boardGo.SetActive(false);
+        var board = boardGo.AddComponent<DrawBoard>();
+        board.standard = ball.transform;
+        board.cup = cup.transform;
+        board.width = 3; board.height = 3; board.interval = 2f; board.lineWidth = 0.1f;
+        boardGo.SetActive(true);
+        Engine.Run(2);
+
+        var lines = boardGo.GetComponentsInChildren<DrawBoardLine>();
+        Assert.Equal(3 * 2 + 3 * 2, lines.Length);
+        foreach (var l in lines)
+        {
+            var lr = l.GetComponent<LineRenderer>();
+            Assert.Equal(11, lr.positionCount);
+            Assert.Equal(0.05f, lr.GetPosition(5).y, 3);
+        }
+        // the grid faces the cup: its lines run along or across the ball-to-cup direction
+        Vector3 d = (lines[0].End - lines[0].Point).normalized;
+        Assert.Equal(1f, Mathf.Abs(Vector3.Dot(d, new Vector3(1, 0, 1).normalized)), 2);
     }
 }
