@@ -255,6 +255,8 @@ public static partial class GameServer
             return Response.Text("DAppUser updated successfully");
         });
 
+        AddRtdbRoutes();
+
         // ---- outside look-ups the game makes ----
         On("www.google.com", "generate_204", r => Response.Status(204));   // the Date header is what the game reads
         // ip-api answers a loopback caller that the address is in a reserved range (no country).
