@@ -115,7 +115,7 @@ namespace TalvaTo
 			{
 				return;
 			}
-			Vector3 position = ((Component)_activeBall).transform.position;
+			Vector3 position = _activeBall.transform.position;
 			// A new hole clears all per-shot and relocation state. _obRelocLastCp is set to -2,
 			// which no player index matches.
 			if (_holeNumVar != null && _holeNumVar.Value != _obPrevHole)
@@ -129,7 +129,7 @@ namespace TalvaTo
 				_obRelocLastCp = -2;
 				_shotFlew = false;
 			}
-			Rigidbody component = ((Component)_activeBall).GetComponent<Rigidbody>();
+			Rigidbody component = _activeBall.GetComponent<Rigidbody>();
 			float num = ((component != (Object)null) ? component.linearVelocity.magnitude : 0f);
 			// A jump longer than SB_WAIT_TIMEOUT while slower than 10 is taken as a teleport by
 			// the game, not as a shot. Shot tracking restarts there and this rest is marked as
@@ -164,7 +164,7 @@ namespace TalvaTo
 					_maxReach = num2;
 					_maxReachPos = position;
 				}
-				Rigidbody component2 = ((Component)_activeBall).GetComponent<Rigidbody>();
+				Rigidbody component2 = _activeBall.GetComponent<Rigidbody>();
 				if (component2 != (Object)null && component2.linearVelocity.magnitude > 5f)
 				{
 					_shotFlew = true;
@@ -280,9 +280,9 @@ namespace TalvaTo
 						if (_holepointVar != null && (Object)(object)_holepointVar.Value != (Object)null && (Object)(object)_activeBall != (Object)null)
 						{
 							Vector3 position2 = _holepointVar.Value.transform.position;
-							ScoreTrace.Log("[OB-DROP] " + text2 + " (OB지점 " + obB.ToString("F0") + ") ball " + position.ToString("F0") + " -> " + ((Component)_activeBall).transform.position.ToString("F0") + " | 홀까지 " + Vector3.Distance(position, position2).ToString("F1") + " -> " + Vector3.Distance(((Component)_activeBall).transform.position, position2).ToString("F1") + " yd | 샷 시작점에서 " + Vector3.Distance(((Component)_activeBall).transform.position, val3).ToString("F0"));
+							ScoreTrace.Log("[OB-DROP] " + text2 + " (OB지점 " + obB.ToString("F0") + ") ball " + position.ToString("F0") + " -> " + _activeBall.transform.position.ToString("F0") + " | 홀까지 " + Vector3.Distance(position, position2).ToString("F1") + " -> " + Vector3.Distance(_activeBall.transform.position, position2).ToString("F1") + " yd | 샷 시작점에서 " + Vector3.Distance(_activeBall.transform.position, val3).ToString("F0"));
 						}
-						_shotStartLie = ((Object)(object)_activeBall != (Object)null) ? ((Component)_activeBall).transform.position : val;
+						_shotStartLie = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : val;
 					}
 				}
 				else
@@ -308,7 +308,7 @@ namespace TalvaTo
 				else
 				{
 					_obHoldFrames--;
-					Rigidbody component3 = ((Component)_activeBall).GetComponent<Rigidbody>();
+					Rigidbody component3 = _activeBall.GetComponent<Rigidbody>();
 					float num5 = ((component3 != (Object)null) ? component3.linearVelocity.magnitude : 0f);
 					float num6 = Vector3.Distance(position, _obHoldTarget);
 					if (num5 > 5f)
@@ -317,7 +317,7 @@ namespace TalvaTo
 					}
 					else if (num5 < 1f && num6 > 2f)
 					{
-						((Component)_activeBall).transform.position = _obHoldTarget;
+						_activeBall.transform.position = _obHoldTarget;
 						if (component3 != (Object)null)
 						{
 							component3.linearVelocity = Vector3.zero;
@@ -353,7 +353,7 @@ namespace TalvaTo
 		private void DropBallTowardHole()
 		{
 			EnsureActiveBall();
-			DropBallTowardHoleFrom(((Object)(object)_activeBall != (Object)null) ? ((Component)_activeBall).transform.position : Vector3.zero);
+			DropBallTowardHoleFrom(((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : Vector3.zero);
 		}
 
 		/// <summary>
@@ -427,8 +427,8 @@ namespace TalvaTo
 					continue;
 				}
 				Vector3 val7 = hitInfo.point + Vector3.up * 0.1f;
-				((Component)_activeBall).transform.position = val7;
-				Rigidbody component = ((Component)_activeBall).GetComponent<Rigidbody>();
+				_activeBall.transform.position = val7;
+				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
 				if (component != (Object)null)
 				{
 					component.linearVelocity = Vector3.zero;
@@ -502,10 +502,10 @@ namespace TalvaTo
 				}
 				_fieldPlayTr = val.transform;
 			}
-			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? ((Component)_activeBall).transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
+			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
 			if (!atShot && (Object)(object)_activeBall != (Object)null)
 			{
-				Rigidbody component = ((Component)_activeBall).GetComponent<Rigidbody>();
+				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
 				if (component != (Object)null && component.linearVelocity.magnitude > 1f)
 				{
 					return;
@@ -720,7 +720,7 @@ namespace TalvaTo
 					return;
 				}
 			}
-			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? ((Component)_activeBall).transform.position : _umaAvatar.position;
+			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : _umaAvatar.position;
 			Vector3 val3 = _holepointVar.Value.transform.position - val2;
 			val3.y = 0f;
 			if (!(val3.sqrMagnitude <= 0.25f))

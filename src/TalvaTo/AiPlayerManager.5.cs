@@ -1,48 +1,47 @@
 using UnityEngine;
 using HutongGames.PlayMaker;
-using UI = UnityEngine.UI;
 
 namespace TalvaTo
 {
     public partial class AiPlayerManager : MonoBehaviour
     {
         #region Opponent-distance HUD refresh (topLine bot + NextHole)
-        private static UI.Text[] RowCells(Transform sb, string row)
+        private static UnityEngine.UI.Text[] RowCells(Transform sb, string row)
         {
             Transform r = sb.Find(row);
             if (r == null) return null;
             // cells live under "Hole number", otherwise under "Score number"
             Transform cont = r.Find("Hole number") ?? r.Find("Score number");
             if (cont == null) return null;
-            UI.Text[] cells = new UI.Text[cont.childCount];
+            UnityEngine.UI.Text[] cells = new UnityEngine.UI.Text[cont.childCount];
             for (int i = 0; i < cont.childCount; i++)
-                cells[i] = cont.GetChild(i).GetComponentInChildren<UI.Text>(true);
+                cells[i] = cont.GetChild(i).GetComponentInChildren<UnityEngine.UI.Text>(true);
             return cells;
         }
 
-        private static UI.Text RowTotal(Transform sb, string row)
+        private static UnityEngine.UI.Text RowTotal(Transform sb, string row)
         {
             Transform r = sb.Find(row);
             if (r == null) return null;
             foreach (Transform t in r.GetComponentsInChildren<Transform>(true))
                 if (t != null && t.name == "Total")
                 {
-                    UI.Text tx = t.GetComponentInChildren<UI.Text>(true);
+                    UnityEngine.UI.Text tx = t.GetComponentInChildren<UnityEngine.UI.Text>(true);
                     if (tx != null) return tx;
                 }
             return null;
         }
 
-        private static int SumCells(UI.Text[] cells)
+        private static int SumCells(UnityEngine.UI.Text[] cells)
         {
             int s = 0;
-            if (cells != null) foreach (UI.Text c in cells)
+            if (cells != null) foreach (UnityEngine.UI.Text c in cells)
                     if (c != null && int.TryParse(c.text, out int v)) s += v;
             return s;
         }
 
         // Finds the "Value" text under the first object with the given name.
-        private UI.Text FindNameplateValue(string parentName)
+        private UnityEngine.UI.Text FindNameplateValue(string parentName)
         {
             // Scans every Transform, including inactive ones, so this is expensive; callers
             // throttle it with a frame cooldown.
@@ -50,7 +49,7 @@ namespace TalvaTo
             {
                 if (t == null || t.name != parentName) continue;
                 Transform v = t.Find("Value");
-                if (v != null) return v.GetComponent<UI.Text>();
+                if (v != null) return v.GetComponent<UnityEngine.UI.Text>();
             }
             return null;
         }
@@ -511,7 +510,7 @@ namespace TalvaTo
             if (board == null) return 0;
             Transform btnTr = board.Find("Game Continue Message/ContinueBtn");
             if (btnTr == null) return 0;
-            UI.Button btn = btnTr.GetComponent<UI.Button>();
+            UnityEngine.UI.Button btn = btnTr.GetComponent<UnityEngine.UI.Button>();
             if (btn == null) return 0;
             btn.onClick.AddListener(OnContinuePressed);
             return 1;
