@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.Events;
+using UMA.CharacterSystem;
 
 
 namespace TalvaTo

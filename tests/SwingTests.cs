@@ -1,0 +1,553 @@
+// Sensor-to-swing jobs: a swing streamed as IMU samples is recorded by SwingCurve/SwingRecord and analysed into
+// SwingInfo; calibration and address checks; the result display actions; the saved swing and its list; the rules.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
+using TalvaTo;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The objects a game scene holds for the swing (made in code, wired as the inspector would) and a synthetic
+/// club sensor: samples of [quaternion x,y,z,w, interval, accel x,y,z (g), gyro x,y,z (rad/s)].
+/// </summary>
+public class SwingScene
+{
+    public const float Dt = 0.0033f;
+    public const float Lie = 50f;
+    public GameObject System, RecordObj, GeometryObj, ClubObj, ImuObj;
+    public SwingCurve Curve;
+    public SwingRecord Record;
+    public SwingAnalyser Analyser;
+    public SwingMapper Mapper;
+    public ClubGeometry Geometry;
+    public SwingInfo Info;
+    public MPU9250 Imu;
+    public QtManager Qt;
+    public BLEManager Ble;
+    public PlayerClub PlayerClub;
+    public DistanceCoeCurve Distance;
+    public PlayMakerFSM BallManager, Recording;
+
+    public static void Set(object target, string field, object value)
+    {
+        FieldInfo f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        f.SetValue(target, value);
+    }
+
+    static Club MakeClub(ClubType type, float length)
+    {
+        var c = new Club();
+        c.clubType = type;
+        c.length = length;
+        c.weight = 0.3f;
+        c.SweetSpot = 1.45f;
+        return c;
+    }
+
+    public static FsmVariables Globals => PlayMakerGlobals.Instance.Variables;
+
+    public SwingScene(bool rightHanded)
+    {
+        PlayerPrefs.SetString("Handed", rightHanded ? "Right" : "Left");
+        Globals.AddVariable(new FsmInt("shaft") { Value = 0 });
+        Globals.AddVariable(new FsmInt("clubMode") { Value = 0 });
+        Globals.AddVariable(new FsmInt("mode") { Value = 3 });
+        Globals.AddVariable(new FsmString("messageText"));
+        Globals.AddVariable(new FsmBool("unitBool") { Value = true });
+        Globals.AddVariable(new FsmBool("Hand") { Value = rightHanded });
+        Globals.AddVariable(new FsmBool("ReplayEnd"));
+        Globals.AddVariable(new FsmInt("currentPlayer"));
+
+        new GameObject("PlayerInfo").AddComponent<PlayerInfo>();
+        var bluetooth = new GameObject("BLEManager") { tag = "Bluetooth" };
+        bluetooth.AddComponent<AsyncServer>();
+        Ble = bluetooth.AddComponent<BLEManager>();
+        Qt = new GameObject("QtManager").AddComponent<QtManager>();
+        ImuObj = new GameObject("IMU") { tag = "IMU" };
+        Imu = ImuObj.AddComponent<MPU9250>();
+        new GameObject("FbManager").AddComponent<FbManager>();
+        Distance = new GameObject("DistanceCoeCurve").AddComponent<DistanceCoeCurve>();
+        // ball speed = head speed × 1.4 for every iron
+        Distance.Iron7Curve = AnimationCurve.Constant(0f, 200f, 1.4f);
+        Distance.DriverCurve = AnimationCurve.Constant(0f, 200f, 1.5f);
+
+        var clubPosition = new GameObject("ClubPosition");
+        var pc = new GameObject("PlayerClub") { tag = "PlayerClub" };
+        pc.AddComponent<GyroCoeCurve>();
+        PlayerClub = pc.AddComponent<PlayerClub>();
+        // ClubList order: Driver, Wood2, Iron3..Iron9, PW, GW, SW, LW, Putter, Hybrid3
+        var types = new[] { ClubType.Driver, ClubType.Wood2, ClubType.Iron3, ClubType.Iron4, ClubType.Iron5, ClubType.Iron6, ClubType.Iron7, ClubType.Iron8,
+            ClubType.Iron9, ClubType.Pitch, ClubType.Gap, ClubType.Sand, ClubType.Lob, ClubType.Putter, ClubType.Hybrid3 };
+        for (int i = 0; i < types.Length; i++)
+            PlayerClub.ClubList[i] = MakeClub(types[i], types[i] == ClubType.Driver ? 1.15f : 0.95f);
+        Set(PlayerClub, "GyroCoeCurve", pc.GetComponent<GyroCoeCurve>());
+        PlayerClub.SendMessage("Awake");   // the list is filled after AddComponent, as the inspector had it before Awake
+
+        GeometryObj = new GameObject("SwingGeometry");
+        RecordObj = new GameObject("SwingRecord");
+        System = new GameObject("SwingCurve");
+        ClubObj = new GameObject("ClubObj");
+        ClubObj.transform.SetParent(clubPosition.transform, false);
+
+        // The curve's Awake reads these, so they are set on an inactive object first (as the inspector held them).
+        System.SetActive(false);
+        Info = System.AddComponent<SwingInfo>();
+        Analyser = System.AddComponent<SwingAnalyser>();
+        Mapper = System.AddComponent<SwingMapper>();
+        Curve = System.AddComponent<SwingCurve>();
+        string sample = SampleJson(MakeSwing(rightHanded, 0f, 0f, 16f), rightHanded);
+        Curve.RightswingString = new TextAsset(SampleJson(MakeSwing(true, 0f, 0f, 16f), true));
+        Curve.LeftswingString = new TextAsset(SampleJson(MakeSwing(false, 0f, 0f, 16f), false));
+        Curve.clubHand = rightHanded;
+        Curve.OnRecordingStarted = new UnityEvent();
+        Curve.OnRecordingStopped = new UnityEvent();
+        Curve.OnRecordingTimeEnd = new UnityEvent();
+        Curve.swingInfo = Info;
+        Curve.swingMapper = Mapper;
+        Curve.swingAnalyser = Analyser;
+        Curve.QtManager_ = Qt;
+        Curve.checkTopLimit = -60f;
+
+        Geometry = GeometryObj.AddComponent<ClubGeometry>();
+        Geometry.ClubPosition = clubPosition.transform;
+        Geometry.clubObj = ClubObj.transform;
+        Set(Geometry, "swingCurve", Curve);
+        Set(Geometry, "swingInfo", Info);
+        Curve.clubGeometry = Geometry;
+
+        Record = RecordObj.AddComponent<SwingRecord>();
+        Record.swingCurve = Curve;
+        Record.swingMapper = Mapper;
+        Record.swingInfo = Info;
+        Record.clubGeometry = Geometry;
+        Record.IMU = Imu;
+        Record.swingAnalyser = Analyser;
+        Record.fbManager = GameObject.Find("FbManager").GetComponent<FbManager>();
+        Record.onRecordingStarted = new UnityEvent();
+        Record.onRecordingStopped = new UnityEvent();
+        Record.onRecordingTimeEnd = new UnityEvent();
+        Record.TimerSlider = new GameObject("TimerSlider").AddComponent<Slider>();
+        Record.TimerSlider.maxValue = 10000;
+
+        Set(Analyser, "swingInfo", Info);
+        Set(Analyser, "swingCurve", Curve);
+        Set(Analyser, "IMU", Imu);
+        Set(Analyser, "swingRecord", Record);
+        Analyser.ballspeedParameter = 200f;
+        Analyser.Mapper_ = Mapper;
+        var magnus = new GameObject("GolfBall").AddComponent<MagnusPhysics>();
+        Analyser.MagnusPhysics_ = magnus;
+        Analyser.MagnusPhysics_fakeball = new GameObject("FakeBall").AddComponent<MagnusPhysics>();
+        Analyser.swingSound = System.AddComponent<AudioSource>();
+        BallManager = new GameObject("Ball_Manager").AddComponent<PlayMakerFSM>();
+        BallManager.FsmName = "Ball Manager";
+        BallManager.Fsm.AddState("Idle");
+        Analyser.fsm_BallManager = BallManager;
+        Recording = new GameObject("Recording").AddComponent<PlayMakerFSM>();
+        Recording.Fsm.AddState("Idle");
+        Analyser.fsm_Recording = Recording;
+        Analyser.TryAgain_AngleGapOBJ = new GameObject("TryAgain");
+        Analyser.TryAgain_AngleGapOBJ.SetActive(false);
+        Analyser.TryAgain_GolfClubImage = new GameObject("TryAgainClub").transform;
+        Analyser.TryAgain_SwingLineImage = new GameObject("TryAgainLine").transform;
+
+        Mapper.swingCurve = Curve;
+        Mapper.clubGeometry = Geometry;
+        Mapper.IMU = Imu;
+
+        System.SetActive(true);
+        Engine.Run(2);   // Start: calibrate, load the sample swing
+        PlayerClub.ChangeDefaultClubType(ClubType.Iron7);
+        Ble.StartConnect(null, "TalvaTo-WE2", "D4:36:39:A1:00:01");
+        Assert.True(Engine.RunUntil(() => Ble.Connected, 120), "the club did not connect");
+    }
+
+    /// <summary>
+    /// The club sensor's sample file of a swing (README: one line per 4 ms, "ax ay az gx gy gz" in counts; 8192 = 1 g,
+    /// 16.384 = 1 °/s): 1 s at address, then the swing of <see cref="Angles"/>.
+    /// </summary>
+    public static string SensorFile(string folder, bool rightHanded, float pathTilt, float face, float speed)
+    {
+        var lines = new List<string>();
+        var angles = Angles(rightHanded, pathTilt, face, speed, FileDt, 1.0f);
+        for (int i = 0; i < angles.Count; i++)
+        {
+            var (theta, tilt, yaw) = angles[i];
+            var (pt, ptilt, pyaw) = i > 0 ? angles[i - 1] : angles[i];
+            Vector3 gyro = new Vector3(tilt - ptilt, yaw - pyaw, theta - pt) / FileDt;      // °/s
+            Vector3 accel = Quaternion.Inverse(Quaternion.Euler(0f, 0f, theta)) * new Vector3(0f, 0.77f, 0.64f);
+            accel.x += gyro.z * Mathf.Deg2Rad * 0.1f;
+            lines.Add(string.Join(" ", (int)(accel.x * 8192), (int)(accel.y * 8192), (int)(accel.z * 8192),
+                (int)(gyro.x * 16.384f), (int)(gyro.y * 16.384f), (int)(gyro.z * 16.384f)));
+        }
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, rightHanded ? "swing-right.txt" : "swing-left.txt");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    public const float FileDt = 0.004f;
+
+    /// <summary>
+    /// The swing as roll, plane tilt and face angles (°) every dt: address, 0.8 s back to a 100° top, 0.25 s down
+    /// through impact to an 80° finish, 0.15 s falling back to 60°. A right-hander's roll goes negative on the way
+    /// back (a left-hander's is the mirror). pathTilt tips the plane through impact, face turns the face there;
+    /// speed scales the downswing (1 = 180° in 0.25 s).
+    /// </summary>
+    public static List<(float theta, float tilt, float yaw)> Angles(bool rightHanded, float pathTilt, float face, float speed, float dt, float address)
+    {
+        var a = new List<(float, float, float)>();
+        float s = rightHanded ? 1f : -1f;
+        for (float t = 0; t < address; t += dt) a.Add((0f, 0f, 0f));
+        for (float t = 0; t < 0.8f; t += dt) a.Add((s * 100f * Smooth(t / 0.8f), 0f, 0f));
+        float down = 0.25f / speed;
+        for (float t = 0; t < down; t += dt)
+        {
+            float u = t / down;
+            float theta = 100f - 180f * u * u;
+            float nearImpact = Mathf.Clamp(-theta / 40f, -1f, 1f);
+            a.Add((s * theta, pathTilt * nearImpact, s * face * Mathf.Clamp01(1f - Mathf.Abs(theta) / 40f)));
+        }
+        for (float t = 0; t < 0.15f; t += dt) a.Add((s * (-80f + 20f * Smooth(t / 0.15f)), 0f, 0f));
+        return a;
+    }
+
+    // ---- the synthetic club sensor ----
+
+    static float Smooth(float t) => t * t * (3f - 2f * t);
+
+    /// <summary>
+    /// A full swing about the shaft-roll axis: 0.3 s at address, 0.8 s back to a 100° top, 0.25 s down through
+    /// impact to an 80° finish, then 0.15 s falling back to 60°. Right-handed roll goes negative on the way back.
+    /// pathTilt (°) tips the swing plane from in-to-out (positive) through impact; face (°) turns the face open;
+    /// peakGyro is the downswing's roll rate at impact (rad/s).
+    /// </summary>
+    public static List<float[]> MakeSwing(bool rightHanded, float pathTilt, float face, float peakGyro)
+    {
+        var thetas = new List<(float theta, float tilt, float yaw)>();
+        float s = rightHanded ? 1f : -1f;
+        for (float t = 0; t < 0.3f; t += Dt) thetas.Add((0f, 0f, 0f));
+        for (float t = 0; t < 0.8f; t += Dt) thetas.Add((100f * Smooth(t / 0.8f), 0f, 0f));
+        for (float t = 0; t < 0.25f; t += Dt)
+        {
+            float u = t / 0.25f;
+            float theta = 100f - 180f * u * u;                     // accelerating down to -80
+            float nearImpact = Mathf.Clamp(-theta / 40f, -1f, 1f);  // -1..1 across ±40° of roll
+            thetas.Add((theta, pathTilt * nearImpact, face * Mathf.Clamp01(1f - Mathf.Abs(theta) / 40f)));
+        }
+        for (float t = 0; t < 0.15f; t += Dt) thetas.Add((-80f + 20f * Smooth(t / 0.15f), 0f, 0f));
+
+        var samples = new List<float[]>();
+        for (int i = 0; i < thetas.Count; i++)
+        {
+            var (theta, tilt, yaw) = thetas[i];
+            float prev = i > 0 ? thetas[i - 1].theta : theta;
+            float rate = (theta - prev) / Dt * Mathf.Deg2Rad;      // rad/s about z
+            if (rate < -3f) rate = -peakGyro * Mathf.Clamp01(-rate / 25f);
+            // the shaft leans 50° at address (its lie); gravity seen by the sensor turns with the roll only
+            Quaternion q = Quaternion.Euler(Lie + tilt, s * yaw, s * theta);
+            Vector3 accel = Quaternion.Inverse(Quaternion.Euler(0f, 0f, s * theta)) * new Vector3(0f, 0.77f, 0.64f);
+            accel.x += rate * 0.1f * s;
+            samples.Add(new[] { q.x, q.y, q.z, q.w, Dt, accel.x, accel.y, accel.z, 0f, 0f, s * rate });
+        }
+        return samples;
+    }
+
+    /// <summary>A saved swing (the sample swing a scene holds as a TextAsset), made from samples.</summary>
+    public static string SampleJson(List<float[]> samples, bool rightHanded)
+    {
+        var data = new SwingDataClass();
+        data.createKFDS(samples.Count);
+        float time = 0f, top = 0f, topAngle = 0f;
+        for (int i = 0; i < samples.Count; i++)
+        {
+            float[] p = samples[i];
+            var q = new Quaternion(p[0], p[1], p[2], p[3]);
+            Vector3 up = q * Vector3.up;
+            float roll = Vector3.Angle(new Vector3(up.x, up.y, 0f), Vector3.up) * (up.x < 0 ? -1f : 1f);
+            if (rightHanded ? roll < topAngle : roll > topAngle) { topAngle = roll; top = time; }
+            data.KFDSinit(i, time, roll, q, new Vector3(p[5], p[6], p[7]), new Vector3(p[8], p[9], p[10]), p[6]);
+            time += Dt;
+        }
+        data.SwingDataReset("offline", 1, 0, 170f, 70f, rightHanded ? 0 : 1, 7, "7", top, top + 0.2f, time, "2020-01-01-00-00-00",
+            0f, 0f, 80f, 0f, 0f, 1.4f, 3f, "-", 50f, 90f, 0f, 50f, 0f, 0f, 0f);
+        return JsonUtility.ToJson(data);
+    }
+
+    /// <summary>Streams samples into the sensor queue at their own pace, as the BLE link delivers them.</summary>
+    public Thread Stream(List<float[]> samples)
+    {
+        var feeder = new Thread(() =>
+        {
+            var sw = Stopwatch.StartNew();
+            for (int i = 0; i < samples.Count; i++)
+            {
+                while (sw.Elapsed.TotalSeconds < i * Dt) Thread.Sleep(0);
+                lock (Qt.quats1) Qt.quats1.Enqueue(samples[i]);
+            }
+        }) { IsBackground = true };
+        feeder.Start();
+        return feeder;
+    }
+
+    /// <summary>The recording start action of a "Data Request" FSM (it starts the sampling thread).</summary>
+    public InitialRecordingStart DataRequest() => new InitialRecordingStart
+    {
+        BLEManager = new FsmObject { Value = Ble }, Geometry = new FsmObject { Value = Geometry }, QtManager = new FsmObject { Value = Qt },
+        SwingAnalyser = new FsmObject { Value = Analyser }, MPU9250 = new FsmObject { Value = Imu }, SwingInfo = new FsmObject { Value = Info },
+    };
+
+    /// <summary>Streams one held pose at the sensor's pace until the returned flag is cleared.</summary>
+    public Func<bool> Hold(float[] sample, out Action stop)
+    {
+        bool run = true;
+        var feeder = new Thread(() =>
+        {
+            while (run)
+            {
+                lock (Qt.quats1) { if (Qt.quats1.Count < 50) Qt.quats1.Enqueue(sample); }
+                Thread.Sleep(3);
+            }
+        }) { IsBackground = true };
+        feeder.Start();
+        stop = () => { run = false; feeder.Join(); };
+        return () => run;
+    }
+
+    /// <summary>The address pose: shaft at its lie, accel (x, 0.77, 0.64) g.</summary>
+    public static float[] Address(float accelX)
+    {
+        Quaternion q = Quaternion.Euler(Lie, 0f, 0f);
+        return new[] { q.x, q.y, q.z, q.w, Dt, accelX, 0.77f, 0.64f, 0f, 0f, 0f };
+    }
+
+    /// <summary>An FSM on its own object with the given states in order, each going on to the next when it finishes.</summary>
+    public static PlayMakerFSM Fsm(string name, params (string state, FsmStateAction action)[] states)
+    {
+        var fsm = new GameObject(name).AddComponent<PlayMakerFSM>();
+        fsm.FsmName = name;
+        for (int i = 0; i < states.Length; i++)
+        {
+            if (states[i].action != null) fsm.Fsm.AddState(states[i].state, states[i].action);
+            else fsm.Fsm.AddState(states[i].state);
+            if (i > 0) fsm.Fsm.AddTransition(states[i - 1].state, "FINISHED", states[i].state);
+        }
+        return fsm;
+    }
+
+    public static Slider AngleSlider(string name)
+    {
+        var slider = new GameObject(name).AddComponent<Slider>();
+        slider.minValue = -90f;
+        slider.maxValue = 90f;
+        return slider;
+    }
+
+    /// <summary>A UI object as a scene's result panel holds it: a Text with its RectTransform.</summary>
+    public static GameObject Label(string name, string text = "")
+    {
+        var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        go.AddComponent<Text>().text = text;
+        return go;
+    }
+
+    /// <summary>Runs frames in real time until the condition holds (the sampling thread runs on the wall clock).</summary>
+    public static bool Until(Func<bool> condition, double seconds)
+    {
+        var sw = Stopwatch.StartNew();
+        double frameStart = 0;
+        while (sw.Elapsed.TotalSeconds < seconds)
+        {
+            if (condition()) return true;
+            Engine.Frame();
+            // frames keep pace with the wall clock, as a player's do
+            frameStart += Time.deltaTime;
+            int ms = (int)((frameStart - sw.Elapsed.TotalSeconds) * 1000);
+            if (ms > 0) Thread.Sleep(ms);
+        }
+        return condition();
+    }
+
+    /// <summary>
+    /// A "Data Request" FSM whose first state starts the recording as the game does (InitialRecordingStart), the
+    /// mapping switched on, then the swing streamed until the record stops and the curve is analysed.
+    /// </summary>
+    public void RecordSwing(string sensorFile)
+    {
+        Environment.SetEnvironmentVariable("CLUB_SENSOR_FILE", sensorFile);
+        var fsm = Fsm("Data Request",
+            ("On", new DataOnRequest { bleManagerOBJ = new FsmObject { Value = Ble }, sendEvent = FsmEvent.GetFsmEvent("NO REPLY") }),
+            ("Start", DataRequest()),
+            ("Address", new YzAngleCheck { FinishEvent = FsmEvent.Finished, ErrorEvent = FsmEvent.GetFsmEvent("ERROR") }),
+            ("Idle", null));
+        fsm.Fsm.AddState("Analyse", new StartAnalyzeCurve { TestImpctOBJ = new FsmObject { Value = Curve } });
+        fsm.Fsm.AddTransition("Idle", "ANALYSE", "Analyse");
+        Curve.Calibrate();
+        Curve.onAddress = true;
+        fsm.Fsm.SetState("On");
+        Assert.True(Until(() => Record.OnRecording && fsm.ActiveStateName == "Idle", 2), "recording did not start: " + fsm.ActiveStateName);
+        // the address is still held: the mapping takes over from here (a scene's FSM sets it)
+        Curve.onAddress = false;
+        Curve.onMapping = true;
+        Assert.True(Until(() => !Record.OnRecording && Curve.curvecompleted, 6), $"the swing was not recorded to its end: rec {Record.OnRecording} top {Record.topPoint} roll {Curve.rollAngle} q {Curve.AngleQueue.Count} t {Imu.time} disc {Ble.isDisconnecting} end {Record.recordEnd}");
+        fsm.SendEvent("ANALYSE");
+        Engine.Frame();
+    }
+
+    public void Stop()
+    {
+        Environment.SetEnvironmentVariable("CLUB_SENSOR_FILE", null);
+        if (Curve != null) Curve.Calculating = false;
+        if (Ble != null) Ble.processing = false;
+    }
+}
+
+public class SwingTests : EngineTest
+{
+    SwingScene scene;
+
+    SwingScene Scene(bool rightHanded) => scene = new SwingScene(rightHanded);
+
+    // Destroying the scene (not only forgetting it) ends the sampling thread (SwingCurve.OnDisable) and lets the
+    // singletons of the next test's scene take over.
+    public override void Dispose()
+    {
+        scene?.Stop();
+        foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (t != null && t.parent == null) UnityEngine.Object.DestroyImmediate(t.gameObject);
+        Thread.Sleep(10);
+        base.Dispose();
+    }
+
+    [Fact]
+    public void RightHandedSwingIsRecordedFromSamplesAndAnalysed()
+    {
+        var s = Scene(true);
+        s.RecordSwing(SwingScene.SensorFile(DataRoot, true, 6f, 4f, 1f));
+
+        Assert.True(s.Curve.dataEnabled);
+        Assert.InRange(s.Curve.topAngle, -105f, -90f);                 // top of the backswing (negative roll)
+        Assert.InRange(s.Curve.topTime, 0.5f, 1.2f);
+        Assert.True(s.Curve.impactTime > s.Curve.topTime);
+        Assert.True(s.Curve.analyzed);
+        Assert.True(s.Info.HeadSpeed > 10f && s.Info.HeadSpeed < 130f, "head speed " + s.Info.HeadSpeed);
+        System.Console.WriteLine($"R: head {s.Info.HeadSpeed} ball {s.Info.BallSpeed} path {s.Info.PathAngle} face {s.Info.FaceAngle} smash {s.Info.SmashFactor} addr {s.Info.AddressAngle} impact {s.Info.ImpactAngle} gap {s.Info.AngleGap} top {s.Curve.topTime} {s.Curve.topAngle} imp {s.Curve.impactTime} tot {s.Curve.totalTime} aspd {s.Curve.speedAIswitch}");
+        Assert.Equal(s.Info.HeadSpeed * 0.95f * 1.4f, s.Info.BallSpeed, 2);    // the iron's distance curve; sex 1 takes 5 %
+        Assert.True(s.Info.PathAngle != 0f, "path");
+        Assert.InRange(s.Info.SmashFactor, 0.8f, 1.45f);
+    }
+
+    [Fact]
+    public void LeftHandedSwingIsRecordedAndAnalysedMirrored()
+    {
+        var s = Scene(false);
+        s.RecordSwing(SwingScene.SensorFile(DataRoot, false, 6f, 4f, 1f));
+
+        Assert.True(s.Curve.analyzed);
+        Assert.InRange(s.Curve.topAngle, 90f, 105f);                   // a left-hander's top is positive roll
+        Assert.True(s.Curve.impactTime > s.Curve.topTime);
+        Assert.True(s.Info.HeadSpeed > 10f && s.Info.HeadSpeed < 130f, "head speed " + s.Info.HeadSpeed);
+        Assert.Equal(s.Info.HeadSpeed * 0.95f * 1.4f, s.Info.BallSpeed, 2);
+        System.Console.WriteLine($"L: head {s.Info.HeadSpeed} path {s.Info.PathAngle} face {s.Info.FaceAngle} smash {s.Info.SmashFactor} impact {s.Info.ImpactAngle}");
+    }
+
+    [Fact]
+    public void AppCalibrationStoresSixTenthsOfTheAverageAddressXZAngle()
+    {
+        var s = Scene(true);
+        s.Hold(SwingScene.Address(0.1f), out Action stop);
+        var debug = SwingScene.Label("CalibrationValue");
+        var cal = new AppCalibration { Cabration_Timer = new FsmInt { Value = 10 }, DebugText = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = new FsmGameObject { Value = debug } },
+            MoveEvent = FsmEvent.GetFsmEvent("MOVED"), CheckEvent = FsmEvent.GetFsmEvent("CHECK") };
+        var fsm = SwingScene.Fsm("Calibration", ("Calibrate", cal), ("Done", null));
+        fsm.Fsm.SetState("Calibrate");
+        bool done = SwingScene.Until(() => fsm.ActiveStateName == "Done", 5);
+        stop();
+
+        Assert.True(done, "state " + fsm.ActiveStateName);
+        float xz = Mathf.Atan2(0.1f, 0.64f) * Mathf.Rad2Deg;
+        Assert.Equal(xz * 0.6f, s.Curve.Calibration_Coe, 2);
+        Assert.Equal(xz * 0.6f, PlayerPrefs.GetFloat(SwingCurve.CALIBRATIONCOE), 2);
+        Assert.Equal(1, PlayerPrefs.GetInt(SwingCurve.CALIBRATIONFLAG));
+        Assert.Equal((xz * 0.6f).ToString("N2"), debug.GetComponent<Text>().text);
+        Assert.False(s.Curve.onAddress);
+    }
+
+    [Fact]
+    public void AppCalibrationRefusesAClubTurnedMoreThan30Degrees()
+    {
+        var s = Scene(true);
+        s.Hold(SwingScene.Address(0.5f), out Action stop);             // atan(0.5/0.64) = 38°
+        var cal = new AppCalibration { Cabration_Timer = new FsmInt { Value = 10 }, DebugText = new FsmOwnerDefault(),
+            MoveEvent = FsmEvent.GetFsmEvent("MOVED"), CheckEvent = FsmEvent.GetFsmEvent("CHECK") };
+        var fsm = SwingScene.Fsm("Calibration", ("Calibrate", cal));
+        fsm.Fsm.AddState("Check");
+        fsm.Fsm.AddTransition("Calibrate", "CHECK", "Check");
+        fsm.Fsm.SetState("Calibrate");
+        bool refused = SwingScene.Until(() => fsm.ActiveStateName == "Check", 5);
+        stop();
+        Assert.True(refused, "state " + fsm.ActiveStateName);
+        Assert.Equal(0f, PlayerPrefs.GetFloat(SwingCurve.CALIBRATIONCOE));
+    }
+
+    [Fact]
+    public void AddressChecksStoreTheAddressAngleAndCalibrateOnASteadyClub()
+    {
+        var s = Scene(true);
+        s.Hold(SwingScene.Address(0.05f), out Action stop);
+        var yz = new YzAngleCheck { FinishEvent = FsmEvent.GetFsmEvent("FINISHED"), ErrorEvent = FsmEvent.GetFsmEvent("ERROR") };
+        var address = new AddressAngleCheck
+        {
+            SwingInfoOBJ = new FsmObject { Value = s.Info }, swingcurveOBJ = new FsmObject { Value = s.Geometry },
+            AddresSliderOBJ = new FsmGameObject { Value = new GameObject("AddressSlider") }, rotateOBJ = new FsmGameObject { Value = new GameObject("Rotate") },
+            YZ_sliderOBJ = new FsmObject { Value = SwingScene.AngleSlider("YZ") }, XZ_sliderOBJ = new FsmObject { Value = SwingScene.AngleSlider("XZ") },
+            TimerImage = new FsmObject { Value = new GameObject("Timer").AddComponent<Image>() },
+            YZ_Range_Min = new FsmFloat { Value = 30f }, YZ_Range_Max = new FsmFloat { Value = 70f },
+            XZ_Range_Min = new FsmFloat { Value = -20f }, XZ_Range_Max = new FsmFloat { Value = 20f },
+            angleTolerance = new FsmFloat { Value = 3f }, AddressTrycount = new FsmInt { Value = 50 },
+            sendEvent = FsmEvent.GetFsmEvent("TIMEOUT"), fastSwingEvent = FsmEvent.GetFsmEvent("FAST"),
+        };
+        var lift = new startAngleCheck { liftTolerance = new FsmFloat { Value = 20f }, ClubLiftEvent = FsmEvent.GetFsmEvent("LIFT") };
+        s.Curve.onAddress = true;
+        var fsm = SwingScene.Fsm("Data Request", ("Request", s.DataRequest()), ("Yz", yz), ("Address", address), ("Lift", lift), ("Ready", null));
+        fsm.Fsm.SetState("Request");
+        bool ready = SwingScene.Until(() => fsm.ActiveStateName == "Ready", 6);
+        stop();
+
+        Assert.True(ready, "state " + fsm.ActiveStateName);
+        float yzAngle = Mathf.Atan2(0.77f, 0.64f) * Mathf.Rad2Deg;
+        Assert.Equal(yzAngle, s.Record.saveAddressClubX, 1);
+        Assert.Equal(yzAngle, s.Info.AddressAngle, 1);
+        Assert.Equal(Mathf.Atan2(0.05f, 0.64f) * Mathf.Rad2Deg, s.Analyser.AddressXZAngle, 1);
+        Assert.Equal(yzAngle, ((Slider)address.YZ_sliderOBJ.Value).value, 1);
+    }
+
+    [Fact]
+    public void StartAngleCheckSendsTheLiftEventForALiftedClub()
+    {
+        var s = Scene(true);
+        s.Hold(new[] { 0f, 0f, 0f, 1f, SwingScene.Dt, 0f, 0.1f, 0.99f, 0f, 0f, 0f }, out Action stop);   // YZ 6°
+        var lift = new startAngleCheck { liftTolerance = new FsmFloat { Value = 20f }, ClubLiftEvent = FsmEvent.GetFsmEvent("LIFT") };
+        s.Curve.onAddress = true;
+        var fsm = SwingScene.Fsm("Data Request", ("Request", s.DataRequest()), ("Idle", null));
+        fsm.Fsm.AddState("Lift", lift);
+        fsm.Fsm.AddState("Lifted");
+        fsm.Fsm.AddTransition("Idle", "CHECK LIFT", "Lift");
+        fsm.Fsm.AddTransition("Lift", "LIFT", "Lifted");
+        fsm.Fsm.SetState("Request");
+        Assert.True(SwingScene.Until(() => s.Curve.Accel.z > 0.9f, 2), "no samples");
+        fsm.SendEvent("CHECK LIFT");
+        bool lifted = SwingScene.Until(() => fsm.ActiveStateName == "Lifted", 3);
+        stop();
+        Assert.True(lifted, "state " + fsm.ActiveStateName);
+    }
+}
