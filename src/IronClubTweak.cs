@@ -906,7 +906,7 @@ public class IronClubTweak : MonoBehaviour
         var mp = _mapper;
         var cv = mp != null ? mp.swingCurve : null;
         if (mp == null || cv == null || mp._isAI
-            || !cv.dataEnabled || cv.correctionType != TalvaTo.SwingCurve.CorrectionType.OriginalKeepDatas)
+            || !cv.dataEnabled || cv.correctionType != TalvaTo.SwingCurve.RotateCorrectionType.none)
         { _dataWroteHas = false; return false; }
         Quaternion cur = _clubPos.localRotation;
         // Compares the quaternion exactly against the rotation this method wrote last frame; if
