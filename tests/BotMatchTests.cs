@@ -18,15 +18,19 @@ public class BotMatchTests : EngineTest
     AiPlayerManager Ai;
 
     // A saved swing as the bot's TextAssets hold it: up-swing to the top at 0.5 s, down-swing to 1 s.
-    static string SwingJson(int n)
+    static string SwingJson(int n, float total)
     {
-        var d = new SwingDataClass { TopTime = "0.5", TotalTime = "1", ArraySize = n, KFDS = new KeyFrameDataStruct[n] };
+        var d = new SwingDataClass();
+        d.createKFDS(n);
+        float top = total * 0.6f;
         for (int i = 0; i < n; i++)
         {
-            float t = i / (float)(n - 1);
-            float ang = t <= 0.5f ? -90f * (t / 0.5f) : -90f + 180f * ((t - 0.5f) / 0.5f);
-            d.KFDS[i] = new KeyFrameDataStruct { Time = t.ToString(CultureInfo.CurrentCulture), Angle = ang.ToString(CultureInfo.CurrentCulture), Quater = Quaternion.identity };
+            float t = total * i / (n - 1);
+            float ang = t <= top ? -90f * (t / top) : -90f + 170f * ((t - top) / (total - top));
+            d.KFDSinit(i, t, ang, Quaternion.Euler(0f, 0f, ang), new Vector3(0f, 0.77f, 0.64f), Vector3.zero, 0.77f);
         }
+        d.SwingDataReset("offline", 1, 0, 170f, 70f, 0, 7, "7", top, top + 0.1f, total, "2020-01-01-00-00-00",
+            0f, 0f, 80f, 0f, 0f, 1.4f, 3f, "-", 50f, 90f, 0f, 50f, 0f, 0f, 0f);
         return JsonUtility.ToJson(d);
     }
 
@@ -60,9 +64,9 @@ public class BotMatchTests : EngineTest
         var go = new GameObject("AiPlayerManager");
         go.SetActive(false);
         Ai = go.AddComponent<AiPlayerManager>();
-        Ai.LargeSwingData = new TextAsset(SwingJson(21));
-        Ai.SmallSwingData = new TextAsset(SwingJson(11));
-        Ai.PuttingData = new TextAsset(SwingJson(5));
+        Ai.LargeSwingData = new TextAsset(SwingJson(61, 1.2f));
+        Ai.SmallSwingData = new TextAsset(SwingJson(41, 0.8f));
+        Ai.PuttingData = new TextAsset(SwingJson(31, 0.6f));
         Ai.fixGlare = false;
         Ai.fixObDrop = false;
         setup?.Invoke(Ai);
@@ -114,6 +118,14 @@ public class BotMatchTests : EngineTest
         MakeMatch(new Vector3(0, 0, -200), Vector3.zero, ai => ai.farthestPlaysTurn = true);
         var userLabel = NameplateValue("Remain distance (1)");
         var botLabel = NameplateValue("Remain distance (2)");
+        // the hole yardage HUD (total and remaining distance of the ball in play)
+        var hud = new GameObject("HoleYardage");
+        foreach (var n in new[] { "Distance", "Remain distance" })
+        {
+            var panel = new GameObject(n); panel.transform.SetParent(hud.transform, false);
+            Label("Value", panel.transform);
+        }
+        hud.AddComponent<HoleYardageHud>();
         // the touch notice's FSM holds the live ball-to-hole distance
         var tn = new GameObject("TouchNotice");
         tn.AddComponent<TouchNotice>();
@@ -124,17 +136,17 @@ public class BotMatchTests : EngineTest
         Engine.Run(10);                                   // and rests 150 m out
         Assert.Equal(150f, MainDist.Value);
         Assert.Equal("150.0", userLabel.text);
+        Assert.Equal("200.0", botLabel.text);             // the bot has not played: the hole's full length
 
         Cp.Value = 1;                                     // the bot plays; its ball rests 80 m out
         Engine.Run(25);
         Ball.transform.position = new Vector3(0, 0, -80);
         dist.Value = 80f;
-        Engine.Run(20);
+        Assert.True(Engine.RunUntil(() => Cp.Value == 0, 40)); // the user is farther: the user plays next
         Assert.Equal(80f, OppoDist.Value);
-        Assert.Equal(0, Cp.Value);                        // the user is farther: the user plays next
         Ball.transform.position = new Vector3(0, 0, -150); // the game sets the user's ball back
         dist.Value = 150f;
-        Engine.Run(3);
+        Engine.Run(10);
         Assert.Equal("150.0", userLabel.text);
         Assert.Equal("80.0", botLabel.text);
         Assert.Equal(80f, Ai.BotRemainingDistance);
@@ -441,5 +453,144 @@ public class BotMatchTests : EngineTest
         Assert.Equal(new[] { "5", "6", "" }, new[] { bot[0].text, bot[1].text, bot[2].text });
         Assert.Equal("8", userTot.text);
         Assert.Equal("11", botTot.text);
+    }
+
+    // The swing system the bot shares with the player (SwingCurve, its SwingInfo/SwingAnalyser/SwingMapper, the
+    // club geometry) and the bot's shot FSM ("Add Force"), wired as the scene held them.
+    static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+
+    static Club MakeClub(ClubType type, float length) => new Club { clubType = type, length = length, weight = 0.3f, SweetSpot = 1.45f };
+
+    (SwingCurve curve, SwingMapper mapper, PlayMakerFSM addForce) BotSwingSystem(AiPlayerManager ai)
+    {
+        var g = PlayMakerGlobals.Instance.Variables;
+        g.AddVariable(new FsmBool("ReplayEnd"));
+        g.AddVariable(new FsmInt("shaft"));
+        g.AddVariable(new FsmInt("clubMode"));
+        g.AddVariable(new FsmString("messageText"));
+        g.AddVariable(new FsmBool("unitBool") { Value = true });
+        new GameObject("PlayerInfo").AddComponent<PlayerInfo>();
+        var bluetooth = new GameObject("BLEManager") { tag = "Bluetooth" };
+        bluetooth.AddComponent<AsyncServer>();
+        bluetooth.AddComponent<BLEManager>();
+        var qt = new GameObject("QtManager").AddComponent<QtManager>();
+        var imu = new GameObject("IMU") { tag = "IMU" }.AddComponent<MPU9250>();
+        new GameObject("FbManager").AddComponent<FbManager>();
+        var dist = new GameObject("DistanceCoeCurve").AddComponent<DistanceCoeCurve>();
+        dist.Iron7Curve = AnimationCurve.Constant(0f, 200f, 1.4f);
+        dist.DriverCurve = AnimationCurve.Constant(0f, 200f, 1.5f);
+        var clubPos = new GameObject("ClubPosition");
+        var pc = new GameObject("PlayerClub") { tag = "PlayerClub" };
+        pc.AddComponent<GyroCoeCurve>();
+        var playerClub = pc.AddComponent<PlayerClub>();
+        var types = new[] { ClubType.Driver, ClubType.Wood2, ClubType.Iron3, ClubType.Iron4, ClubType.Iron5, ClubType.Iron6, ClubType.Iron7, ClubType.Iron8,
+            ClubType.Iron9, ClubType.Pitch, ClubType.Gap, ClubType.Sand, ClubType.Lob, ClubType.Putter, ClubType.Hybrid3 };
+        for (int i = 0; i < types.Length; i++) playerClub.ClubList[i] = MakeClub(types[i], types[i] == ClubType.Driver ? 1.15f : 0.95f);
+        Set(playerClub, "GyroCoeCurve", pc.GetComponent<GyroCoeCurve>());
+        playerClub.SendMessage("Awake");
+
+        var sys = new GameObject("SwingCurve");
+        var club = new GameObject("ClubObj"); club.transform.SetParent(clubPos.transform, false);
+        sys.SetActive(false);
+        var info = sys.AddComponent<SwingInfo>();
+        var analyser = sys.AddComponent<SwingAnalyser>();
+        var mapper = sys.AddComponent<SwingMapper>();
+        var curve = sys.AddComponent<SwingCurve>();
+        curve.RightswingString = ai.LargeSwingData;
+        curve.LeftswingString = ai.LargeSwingData;
+        curve.clubHand = true;
+        curve.OnRecordingStarted = new UnityEngine.Events.UnityEvent();
+        curve.OnRecordingStopped = new UnityEngine.Events.UnityEvent();
+        curve.OnRecordingTimeEnd = new UnityEngine.Events.UnityEvent();
+        curve.swingInfo = info;
+        curve.swingMapper = mapper;
+        curve.swingAnalyser = analyser;
+        curve.QtManager_ = qt;
+        var geometry = new GameObject("SwingGeometry").AddComponent<ClubGeometry>();
+        geometry.ClubPosition = clubPos.transform;
+        geometry.clubObj = club.transform;
+        Set(geometry, "swingCurve", curve);
+        Set(geometry, "swingInfo", info);
+        curve.clubGeometry = geometry;
+        var record = new GameObject("SwingRecord").AddComponent<SwingRecord>();
+        record.swingCurve = curve; record.swingMapper = mapper; record.swingInfo = info; record.clubGeometry = geometry;
+        record.IMU = imu; record.swingAnalyser = analyser;
+        record.fbManager = GameObject.Find("FbManager").GetComponent<FbManager>();
+        record.onRecordingStarted = new UnityEngine.Events.UnityEvent();
+        record.onRecordingStopped = new UnityEngine.Events.UnityEvent();
+        record.onRecordingTimeEnd = new UnityEngine.Events.UnityEvent();
+        record.TimerSlider = new GameObject("TimerSlider").AddComponent<Slider>();
+        Set(analyser, "swingInfo", info);
+        Set(analyser, "swingCurve", curve);
+        Set(analyser, "IMU", imu);
+        Set(analyser, "swingRecord", record);
+        analyser.Mapper_ = mapper;
+        analyser.MagnusPhysics_ = new GameObject("FlightBall").AddComponent<MagnusPhysics>();
+        analyser.MagnusPhysics_fakeball = new GameObject("FakeBall").AddComponent<MagnusPhysics>();
+        analyser.swingSound = sys.AddComponent<AudioSource>();
+        var ballManager = new GameObject("Ball_Manager").AddComponent<PlayMakerFSM>();
+        ballManager.FsmName = "Ball Manager"; ballManager.Fsm.AddState("Idle");
+        analyser.fsm_BallManager = ballManager;
+        var recording = new GameObject("Recording").AddComponent<PlayMakerFSM>();
+        recording.Fsm.AddState("Idle");
+        analyser.fsm_Recording = recording;
+        analyser.TryAgain_AngleGapOBJ = new GameObject("TryAgain");
+        analyser.TryAgain_AngleGapOBJ.SetActive(false);
+        analyser.TryAgain_GolfClubImage = new GameObject("TryAgainClub").transform;
+        analyser.TryAgain_SwingLineImage = new GameObject("TryAgainLine").transform;
+        mapper.swingCurve = curve;
+        mapper.clubGeometry = geometry;
+        mapper.IMU = imu;
+        mapper.AiPlayerManager = ai;
+        sys.SetActive(true);
+
+        var shot = new GameObject("Add Force").AddComponent<PlayMakerFSM>();
+        shot.FsmName = "Add Force";
+        shot.Fsm.AddState("Wait"); shot.Fsm.AddState("Ai Shot");
+        shot.Fsm.AddTransition("Wait", "ONLINE / Ai SHOT", "Ai Shot");
+        ai.SwingCurve_ = curve;
+        ai.SwingMapper_ = mapper;
+        ai.Geometry_ = geometry;
+        ai.Add_Force = shot;
+        return (curve, mapper, shot);
+    }
+
+    [Fact]
+    public void BotPicksItsSwingByDistanceLoadsTheCurveReplaysItAndShoots()
+    {
+        SwingCurve curve = null; SwingMapper mapper = null; PlayMakerFSM shot = null;
+        MakeMatch(new Vector3(0, 0, -180), Vector3.zero, ai => (curve, mapper, shot) = BotSwingSystem(ai));
+        Engine.Run(3);
+        Cp.Value = 1;
+        Ai.HoleDistance = 180f;
+        Ai.GroundCheck("Fairway");
+        Assert.InRange(Ai.Speed, 65f, 84f);               // 150-200 out: a full swing's speed
+        Ai.AiAnimationPlay();
+        Assert.True(mapper.isReplaying);
+        Assert.True(mapper._isAI);
+        Assert.Equal(1.2f, curve.totalTime, 3);           // the large swing's curve
+        Assert.True(Engine.RunUntil(() => !mapper.isReplaying, 200));
+        Assert.True(PlayMakerGlobals.Instance.Variables.FindFsmBool("ReplayEnd").Value);
+        Ai.ShotBallEvent();
+        Assert.Equal("Ai Shot", shot.ActiveStateName);
+    }
+
+    [Theory]
+    [InlineData(180f, "Fairway", 1.2f)]   // beyond 60 (the green zone): the large swing
+    [InlineData(40f, "Fairway", 0.8f)]    // within it: the small swing
+    [InlineData(120f, "Bunker", 0.8f)]    // a bunker lie always takes the small swing
+    [InlineData(5f, "Green", 0.6f)]       // on the green: the putt
+    public void BotSwingIsChosenByDistanceAndLie(float distance, string ground, float curveTime)
+    {
+        SwingCurve curve = null; SwingMapper mapper = null;
+        MakeMatch(new Vector3(0, 0, -distance), Vector3.zero, ai => (curve, mapper, _) = BotSwingSystem(ai));
+        Engine.Run(3);
+        Cp.Value = 1;
+        Ai.HoleDistance = distance;
+        Ai.GroundCheck(ground);
+        Ai.AiAnimationPlay();
+        Assert.Equal(curveTime, curve.totalTime, 3);
+        Assert.True(mapper.isReplaying);
     }
 }
