@@ -360,6 +360,22 @@ public class SwingScene
         return go;
     }
 
+
+    /// <summary>Fills an action's FsmObject fields: the named ones with the given objects, the rest with labels.</summary>
+    public static T Wire<T>(T action, params (string field, UnityEngine.Object value)[] objects) where T : FsmStateAction
+    {
+        foreach (FieldInfo f in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public))
+        {
+            if (f.FieldType != typeof(FsmObject)) continue;
+            UnityEngine.Object value = null;
+            foreach (var o in objects) if (o.field == f.Name) value = o.value;
+            f.SetValue(action, new FsmObject { Value = value != null ? value : Label(f.Name) });
+        }
+        return action;
+    }
+
+    public static string TextOf(FsmObject o) => ((GameObject)o.Value).GetComponent<Text>().text;
+
     /// <summary>Runs frames in real time until the condition holds (the sampling thread runs on the wall clock).</summary>
     public static bool Until(Func<bool> condition, double seconds)
     {
@@ -458,6 +474,279 @@ public class SwingTests : EngineTest
         Assert.True(s.Info.HeadSpeed > 10f && s.Info.HeadSpeed < 130f, "head speed " + s.Info.HeadSpeed);
         Assert.Equal(s.Info.HeadSpeed * 0.95f * 1.4f, s.Info.BallSpeed, 2);
         System.Console.WriteLine($"L: head {s.Info.HeadSpeed} path {s.Info.PathAngle} face {s.Info.FaceAngle} smash {s.Info.SmashFactor} impact {s.Info.ImpactAngle}");
+    }
+
+
+    [Fact]
+    public void ResultActionsShowAndKeepTheAnalysedValues()
+    {
+        var s = Scene(true);
+        s.RecordSwing(SwingScene.SensorFile(DataRoot, true, 6f, 4f, 1f));
+        var particle = new GameObject("Particle");
+        particle.SetActive(false);
+        particle.AddComponent<particleControl>();
+        var path = SwingScene.Wire(new PathAngleSet(), ("SwingCurveOBJ", s.Curve), ("SwingRecordOBJ", s.Record), ("SwingInfoOBJ", s.Info), ("SwingAnlayserOBJ", s.Analyser));
+        ((GameObject)path.InToOutText.Value).GetComponent<Text>().text = "In to out";
+        ((GameObject)path.OutToInText.Value).GetComponent<Text>().text = "Out to in";
+        path.DubugTextOBJ = new FsmObject { Value = SwingScene.Label("PathDebug").GetComponent<Text>() };   // holds the Text itself
+        var face = SwingScene.Wire(new FaceAngleSet(), ("SwingCurveOBJ", s.Curve), ("SwingRecordOBJ", s.Record), ("SwingInfoOBJ", s.Info), ("SwingAnlayserOBJ", s.Analyser));
+        var speed = SwingScene.Wire(new SpeedSet(), ("GeometryOBJ", s.Geometry), ("CurveOBJ", s.Curve), ("RecordOBJ", s.Record), ("SwingAnalyserOBJ", s.Analyser));
+        var impact = SwingScene.Wire(new ImpactAngleSet(), ("CurveOBJ", s.Curve), ("GeometryOBJ", s.Geometry), ("RecordOBJ", s.Record), ("SwingAnalyserOBJ", s.Analyser));
+        var direction = SwingScene.Wire(new BallDirectionSet { isStraight = new FsmBool() }, ("CurveOBJ", s.Curve), ("RecordOBJ", s.Record), ("GeometryOBJ", s.Geometry), ("ParticleOBJ", particle));
+        var fsm = SwingScene.Fsm("Result", ("Path", path), ("Face", face), ("Speed", speed), ("Impact", impact), ("Direction", direction), ("Done", null));
+        fsm.Fsm.SetState("Path");
+        Assert.True(Engine.RunUntil(() => fsm.ActiveStateName == "Done", 10), "state " + fsm.ActiveStateName);
+
+        Assert.Equal(s.Info.PathAngle, s.Record.savePathAngle, 4);
+        Assert.Equal(s.Info.PathAngle.ToString("N1") + " °", SwingScene.TextOf(path.DegreeTextOBJ));
+        Assert.Equal(s.Info.PathAngle >= 0 ? "In to out" : "Out to in", SwingScene.TextOf(path.PathTextOBJ));
+        Assert.Equal(s.Info.HeadSpeed, s.Record.saveSpeed, 4);
+        Assert.Equal(s.Info.HeadSpeed.ToString("N1"), SwingScene.TextOf(speed.SpeedTextOBJ));
+        Assert.Equal(s.Info.AddressAngle - s.Info.AngleGap, s.Record.saveImpactClubX, 3);
+        Assert.Equal(s.Info.AngleGap.ToString("N1") + " °", SwingScene.TextOf(impact.GapText));
+        Assert.Contains(particle.GetComponent<particleControl>().BallDirection, new[] { "Straight", "Slice", "Hook", "Draw", "Push", "Fade", "Pull" });
+        Assert.Equal(particle.GetComponent<particleControl>().BallDirection, s.Record.saveBallFlight);
+    }
+
+    /// <summary>The analysis load panel: the list (root / Viewport / Content / rows) with its row template.</summary>
+    static SetSwingDataList MakeList(out GameObject root)
+    {
+        SwingScene.Label("ScreenRecorder").AddComponent<ScreenRecorder>();
+        var panel = new GameObject("AnalysisLoadPanel").AddComponent<PlayMakerFSM>();
+        panel.Fsm.AddState("Closed");
+        panel.Fsm.AddState("Shown");
+        panel.Fsm.AddTransition("Closed", "Set UI", "Shown");
+        panel.Fsm.SetState("Closed");
+        root = new GameObject("SwingList");
+        root.SetActive(false);
+        var content = new GameObject("Content");
+        var viewport = new GameObject("Viewport");
+        viewport.transform.SetParent(root.transform, false);
+        content.transform.SetParent(viewport.transform, false);
+        var list = root.AddComponent<SetSwingDataList>();
+        list.content = content.transform;
+        list.nameList = root.AddComponent<ClubNameList>();
+        list.nameList.list = new[] { "", "Driver", "Wood", "3I", "4I", "5I", "6I", "7I" };
+        var template = new GameObject("Row");
+        template.SetActive(false);
+        var row = template.AddComponent<SetFileText>();
+        row.FileNameText = SwingScene.Label("Name").GetComponent<Text>();
+        row.FileTimeText = SwingScene.Label("Time").GetComponent<Text>();
+        row.clubName = SwingScene.Label("Club").GetComponent<Text>();
+        row.Cam = new GameObject("Cam");
+        row.Cam.SetActive(false);
+        foreach (Component c in new Component[] { row.FileNameText, row.FileTimeText, row.clubName }) c.transform.SetParent(template.transform, false);
+        row.Cam.transform.SetParent(template.transform, false);
+        var delete = new GameObject("Delete").AddComponent<DeleteFileText>();
+        delete.transform.SetParent(template.transform, false);
+        delete.cam = row.Cam;
+        delete.fileData = row;
+        list.item = row;
+        return list;
+    }
+
+    [Fact]
+    public void SwingIsSavedListedLoadedBackAndDeleted()
+    {
+        var s = Scene(true);
+        new GameObject("DB Manager").AddComponent<DynamoDB.ddbManager>();
+        s.RecordSwing(SwingScene.SensorFile(DataRoot, true, 6f, 4f, 1f));
+        s.Record.saveSpeed = 71.25f;
+        s.Record.saveFaceAngle = 1.5f;
+        s.Record.savePathAngle = -2.25f;
+        SwingRecord.swingDataAnalysis.Clear();
+        var save = SwingScene.Fsm("Save", ("Save", new DynamoDB.SaveAnalysisSwingData { swingRecordOBJ = new FsmObject { Value = s.Record } }), ("Saved", null));
+        save.Fsm.SetState("Save");
+        Assert.Equal("Saved", save.ActiveStateName);
+
+        string[] files = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Recordings"), "Swing*.json");
+        Assert.Single(files);
+        SwingDataClass saved = JsonUtility.FromJson<SwingDataClass>(File.ReadAllText(files[0]));
+        Assert.Equal("71.25", saved.Speed);
+        Assert.Equal("-2.25", saved.PathAngle);
+        Assert.Equal("7", saved.GameClub);
+        Assert.Equal((Mathf.Round(s.Curve.topTime * 1000) * 0.001f).ToString(), saved.TopTime);
+        Assert.True(saved.ArraySize > 100 && saved.ArraySize == saved.KFDS.Length);
+        Assert.Equal("Swing" + saved.saveTime + ".json", Path.GetFileName(files[0]));
+
+        // the list shows the stored swing; a click loads it back into the curve
+        var list = MakeList(out GameObject root);
+        root.SetActive(true);
+        SetFileText row = root.GetComponentInChildren<SetFileText>();
+        Assert.NotNull(row);
+        Assert.Equal("Swing" + saved.saveTime, row.FileNameText.text);
+        Assert.Equal("7I", row.clubName.text);
+        s.Curve.ClearCurve();
+        row.LoadCurve_Click();
+        Assert.True(s.Curve.dataEnabled);
+        Assert.Equal(71.25f, s.Info.LoadedSpeed, 3);
+        Assert.Equal(-2.25f, s.Info.LoadedPathAngle, 3);
+        Assert.Equal(float.Parse(saved.TotalTime), s.Curve.totalTime, 3);
+        Assert.Equal(row.JsonData, list.selectedJson);
+        Assert.Equal("Shown", GameObject.Find("AnalysisLoadPanel").GetComponent<PlayMakerFSM>().ActiveStateName);
+
+        // delete: the file and the stored swing go, the list is rebuilt empty
+        row.GetComponentInChildren<DeleteFileText>().Click();
+        Engine.Run(3);
+        Assert.Empty(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Recordings"), "Swing*.json"));
+        Assert.Empty(SwingRecord.swingDataAnalysis);
+        Assert.Null(root.GetComponentInChildren<SetFileText>());
+    }
+
+    [Fact]
+    public void ResultLedShowsBlueOnlyWhenTheCarryReachesTheClubsMinimum()
+    {
+        Engine.Boot(typeof(ResultLedRule).Assembly);       // installs the carry rule into the BLE layer
+        var s = Scene(true);
+        s.Curve.ClassData.GameClub = "7";                   // the saved swing's club: an iron needs 80 m
+        s.Record.saveCarryDistance = 95f;
+        s.Ble.RequestJudgeLed(true);
+        Engine.Run(5);
+        Assert.Equal(1, ClubSensor.Led);                    // blue
+        s.Curve.ClassData.GameClub = "1";                   // a driver needs 120 m
+        s.Ble.RequestJudgeLed(true);
+        Engine.Run(5);
+        Assert.Equal(2, ClubSensor.Led);                    // red
+        s.Curve.ClassData.GameClub = "14";                  // a putt always passes
+        s.Record.saveCarryDistance = 0f;
+        s.Ble.RequestJudgeLed(true);
+        Engine.Run(5);
+        Assert.Equal(1, ClubSensor.Led);
+        s.Ble.RequestJudgeLed(false);                       // a missed result is red whatever the carry
+        Engine.Run(5);
+        Assert.Equal(2, ClubSensor.Led);
+    }
+
+    [Theory]
+    [InlineData(ClubType.Driver, 120f)]
+    [InlineData(ClubType.Iron7, 80f)]
+    [InlineData(ClubType.Hybrid3, 80f)]
+    [InlineData(ClubType.Pitch, 40f)]
+    [InlineData(ClubType.Lob, 40f)]
+    public void ResultLedMinimumCarryPerClub(ClubType club, float minimum)
+    {
+        Assert.Equal(minimum, ResultLedRule.MinCarryM(club));
+    }
+
+    [Fact]
+    public void TopAndImpactAreDetectedFromTheRollAngleForEitherHand()
+    {
+        foreach (bool right in new[] { true, false })
+        {
+            var s = Scene(right);
+            float sign = right ? 1f : -1f;
+            s.Record.RecordingStart();
+            s.Imu.time = 0f;
+            s.Imu.LimitUnit = 10f;
+            void Roll(float angle) { s.Imu.time += 0.01f; s.Record.RecordExcute(sign * angle, Vector3.zero, Vector3.zero, s.Imu.LimitUnit, 0f, right); }
+            // back to -90 (right-handed) in 0.2 s and straight back up by 15°: too early for a top
+            for (int i = 1; i <= 18; i++) Roll(-5f * i);
+            Roll(-75f);
+            Assert.False(s.Record.topPoint);
+            // past 0.25 s a rise of more than LimitUnit from the top, still on the backswing side, is the top
+            Roll(-90f);
+            for (int i = 0; i < 8; i++) Roll(-95f - 0.01f * i);   // the top, held until 0.29 s
+            Roll(-90f);
+            Assert.False(s.Record.topPoint);                 // 5° up: not yet
+            Roll(-84f);
+            Assert.True(s.Record.topPoint);
+            Assert.Equal(sign * -95.07f, s.Curve.topAngle, 2);
+            // down through impact to a 60° finish; falling back more than LimitUnit from it ends the record
+            for (float a = -80f; a <= 60f; a += 10f) Roll(a);
+            Assert.False(s.Record.recordEnd);
+            Roll(55f);
+            Assert.False(s.Record.recordEnd);
+            Roll(49f);
+            Assert.True(s.Record.recordEnd);
+            Assert.True(s.Record.downSwingStart);
+            s.Stop();
+            foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (t != null && t.parent == null) UnityEngine.Object.DestroyImmediate(t.gameObject);
+        }
+    }
+
+    [Fact]
+    public void PathAndFaceSignsByHand()
+    {
+        var s = Scene(true);
+        // the club head moves from behind the line (z < 0) to beyond it (z > 0) through impact
+        Vector3 before = new Vector3(0f, -1f, -0.1f), after = new Vector3(0f, -1f, 0.1f);
+        float expected = Vector3.Angle(Vector3.left, new Vector3(-0.2f, 0f, 2f * before.normalized.z * -1f));
+        Assert.Equal(expected, s.Curve.CalculatePathAngle(after, before, true), 2);          // right-handed: positive
+        Assert.Equal(-expected, s.Curve.CalculatePathAngle(after, before, false), 2);        // left-handed: mirrored
+        Assert.Equal(-expected, s.Curve.CalculatePathAngle(before, after, true), 2);         // the other way round
+        // the face turned by +5° about the vertical reads as -5°, and -5° as +5°
+        Assert.Equal(-5f, s.Analyser.CalculateClubAngle(Quaternion.Euler(0f, 5f, 0f), true), 2);
+        Assert.Equal(5f, s.Analyser.CalculateClubAngle(Quaternion.Euler(0f, -5f, 0f), true), 2);
+        // roll about the shaft: signed by the side the club's up vector leans to
+        Assert.Equal(-30f, s.Analyser.CalculateRollAngle(Quaternion.Euler(0, 0, 30f) * Vector3.up, Vector3.up, 0f, 0f), 2);
+        Assert.Equal(30f, s.Analyser.CalculateRollAngle(Quaternion.Euler(0, 0, -30f) * Vector3.up, Vector3.up, 0f, 0f), 2);
+    }
+
+    [Fact]
+    public void SpeedTablesAndSmashFactor()
+    {
+        var s = Scene(true);
+        var d = s.Distance;
+        d.WedgeCurve = AnimationCurve.Constant(0f, 200f, 1.2f);
+        Assert.Equal(50f * 1.4f, d.CoeCurve(ClubType.Iron7, 50f), 3);
+        Assert.Equal(50f * 1.5f, d.CoeCurve(ClubType.Driver, 50f), 3);
+        Assert.Equal(50f * 1.2f, d.CoeCurve(ClubType.Sand, 50f), 3);                   // wedges share one curve
+        Assert.Equal(50f * 1.2f, d.CoeCurve(ClubType.Lob, 50f), 3);
+        Assert.Equal(50f, d.CoeCurve(ClubType.Putter, 50f), 3);                        // a putt is not scaled
+        // arc speed: 90° over 0.5 s on the 0.95 m iron, 10 % more for a full swing than for a putter
+        Assert.Equal(Mathf.PI / 2f * 0.95f / 0.5f * 1.1f, s.Curve.CalcluateVelocity(90f, 0f, 0.5f), 3);
+        s.Imu.Putter = true;
+        Assert.Equal(Mathf.PI / 2f * 0.95f / 0.5f, s.Curve.CalcluateVelocity(90f, 0f, 0.5f), 3);
+        s.Imu.Putter = false;
+        // smash: within 3° of the address angle the club's sweet spot, else less by gap/36 (+0.068), at least 0.8
+        s.Record.saveAddressClubX = 50f;
+        s.Analyser.RealtimeCurveClear();
+        SwingScene.Set(s.Analyser, "AttackAngleXCurve_", AnimationCurve.Constant(-10f, 10f, 48f));
+        Assert.Equal(1.45f, s.Analyser.SmashFactorCurve, 3);
+        SwingScene.Set(s.Analyser, "AttackAngleXCurve_", AnimationCurve.Constant(-10f, 10f, 41f));
+        Assert.Equal(1.45f - 9f / 36f + 0.068f, s.Analyser.SmashFactorCurve, 3);
+        SwingScene.Set(s.Analyser, "AttackAngleXCurve_", AnimationCurve.Constant(-10f, 10f, 59f));   // a gap the other way counts less
+        Assert.Equal(1.45f - 9f / 1.2f / 36f + 0.068f, s.Analyser.SmashFactorCurve, 3);
+        SwingScene.Set(s.Analyser, "AttackAngleXCurve_", AnimationCurve.Constant(-10f, 10f, 10f));
+        Assert.Equal(0.8f, s.Analyser.SmashFactorCurve, 3);
+    }
+
+    [Fact]
+    public void ReplayClockRunsTheLoadedSwingAndPosesTheAvatar()
+    {
+        var s = Scene(true);
+        var avatar = new GameObject("Avatar");
+        var animator = avatar.AddComponent<Animator>();
+        var clip = new AnimationClip { name = "Swing" };
+        clip.SetCurve("", typeof(Transform), "x", AnimationCurve.Linear(0f, 0f, 2f, 1f));
+        animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { clip } };
+        var shot = avatar.AddComponent<SwingAnimator>();
+        shot.animator = animator;
+        shot.swingClip = clip;
+        shot.swingCurve = s.Curve;
+        s.Mapper.largeShotAnimator = shot;
+        SwingScene.Globals.FindFsmBool("ReplayEnd").Value = false;
+
+        s.Mapper.ReplayStart();
+        Assert.True(s.Mapper.isReplaying);
+        Assert.Equal(s.Curve.totalTime, s.Mapper.limitedTotalTime);
+        Engine.Run((int)(s.Curve.topTime * 60f));
+        // at the top the avatar stands at the upswing map's time of the top angle
+        Assert.Equal(s.Curve.EvaluateUpSwing(s.Mapper.rollAngle) / clip.length, shot.normalizedTime, 3);
+        Assert.Equal(shot.normalizedTime, animator.GetCurrentAnimatorStateInfo(0).normalizedTime, 3);
+        Assert.True(Engine.RunUntil(() => !s.Mapper.isReplaying, 300));
+        Assert.Equal(s.Curve.totalTime, s.Mapper.time, 4);
+        Assert.True(s.Mapper.ReplayEnd);
+        Assert.True(SwingScene.Globals.FindFsmBool("ReplayEnd").Value);
+
+        // a replay started with its end already reported (the coach's own replay) reports nothing
+        SwingScene.Globals.FindFsmBool("ReplayEnd").Value = false;
+        s.Mapper.limitedSwing = 0.5f;
+        s.Mapper.ReplayStart();
+        Assert.Equal(0.5f, s.Mapper.limitedTotalTime);
+        Assert.True(Engine.RunUntil(() => !s.Mapper.isReplaying, 100));
+        Assert.False(SwingScene.Globals.FindFsmBool("ReplayEnd").Value);
     }
 
     [Fact]
