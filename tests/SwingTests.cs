@@ -617,6 +617,71 @@ public class SwingTests : EngineTest
         Assert.Equal(2, ClubSensor.Led);
     }
 
+
+    /// <summary>The Driving Range FSM after a shot: is the ball in the trapezoid, what flight was it, and the LED.</summary>
+    static (PlayMakerFSM fsm, BallDirectionResult result) DrivingRange(SwingScene s, Vector3 landing)
+    {
+        GameObject Corner(string name, float x, float z) { var g = new GameObject(name); g.transform.position = new Vector3(x, 0f, z); return g; }
+        var tee = Corner("FieldPlay", 0f, 0f);
+        var ball = Corner("GolfBallLanding", landing.x, landing.z);
+        var particle = new GameObject("Particle");
+        particle.SetActive(false);
+        particle.AddComponent<particleControl>();
+        var inside = new FsmBool("inTrapezoid");
+        var check = new InsideTrapezoidCheck
+        {
+            leftStart = new FsmGameObject { Value = Corner("LS", -5f, 0f) }, rightStart = new FsmGameObject { Value = Corner("RS", 5f, 0f) },
+            rightEnd = new FsmGameObject { Value = Corner("RE", 15f, 200f) }, leftEnd = new FsmGameObject { Value = Corner("LE", -15f, 200f) },
+            ball = new FsmGameObject { Value = ball }, InsideZone = inside,
+        };
+        var result = SwingScene.Wire(new BallDirectionResult
+        {
+            endPosition = new FsmVector3 { Value = landing }, PushPullPath_ = new FsmFloat { Value = 3f }, HookSliceRatio_ = new FsmFloat { Value = 5f },
+            StraightHookFade = new FsmFloat { Value = 2f }, SpinHookFade = new FsmFloat { Value = 2f }, PushPullHookFade = new FsmFloat { Value = 2f },
+            FadeDrawTest1 = new FsmFloat { Value = 5f }, FadeDrawTest2 = new FsmFloat(), FadeDrawTest3 = new FsmFloat(),
+            ballLeftPos = new FsmFloat { Value = -10f }, ballRightPos = new FsmFloat { Value = 10f },
+            ballDirectionString = new FsmString(), inTrapezoid = inside, isStraight = new FsmBool(), debugMode = new FsmBool(),
+        }, ("FieldPlayOBJ", tee), ("RecordOBJ", s.Record), ("CurveOBJ", s.Curve), ("ParticleOBJ", particle));
+        var fsm = SwingScene.Fsm("Driving Range", ("Zone", check), ("Direction", result), ("Done", null));
+        return (fsm, result);
+    }
+
+    [Fact]
+    public void LandingIsClassifiedAgainstThePathAndLightsTheResultLed()
+    {
+        Engine.Boot(typeof(ResultLedRule).Assembly);
+        var s = Scene(true);
+        s.PlayerClub.ChangeDefaultClubType(ClubType.Iron7);
+        s.Record.saveCarryDistance = 140f;
+
+        // in-to-out path, landing inside the trapezoid and well left of the path line: a draw (red LED)
+        s.Record.savePathAngle = 2f;
+        var (fsm, result) = DrivingRange(s, new Vector3(-12f, 0f, 140f));
+        fsm.Fsm.SetState("Zone");
+        Engine.Run(5);
+        Assert.Equal("Done", fsm.ActiveStateName);
+        Assert.True(result.inTrapezoid.Value);
+        Assert.Equal("Draw", result.ballDirectionString.Value);
+        Assert.Equal("Draw", s.Record.saveBallFlight);
+        Assert.Equal(2, ClubSensor.Led);
+
+        // the same path landing on its line: straight, and 140 m is enough for an iron (blue LED)
+        var (fsm2, result2) = DrivingRange(s, new Vector3(140f * Mathf.Sin(2f * Mathf.Deg2Rad), 0f, 140f * Mathf.Cos(2f * Mathf.Deg2Rad)));
+        fsm2.Fsm.SetState("Zone");
+        Engine.Run(5);
+        Assert.Equal("Straight", result2.ballDirectionString.Value);
+        Assert.Equal(1, ClubSensor.Led);
+
+        // outside the trapezoid, a square path and the ball far right of it: a slice
+        s.Record.savePathAngle = 0.5f;
+        var (fsm3, result3) = DrivingRange(s, new Vector3(40f, 0f, 150f));
+        fsm3.Fsm.SetState("Zone");
+        Engine.Run(5);
+        Assert.False(result3.inTrapezoid.Value);
+        Assert.Equal("Slice", result3.ballDirectionString.Value);
+        Assert.Equal(2, ClubSensor.Led);
+    }
+
     [Theory]
     [InlineData(ClubType.Driver, 120f)]
     [InlineData(ClubType.Iron7, 80f)]
