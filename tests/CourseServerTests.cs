@@ -512,4 +512,31 @@ public class CourseServerTests : EngineTest
         Assert.True(Wait(() => link.fail || link.success));
         Assert.Equal("0xabc123", link.walletAddress);
     }
+
+    [Fact]
+    public void PricingRulesChooseHowAPurchaseIsPaid()
+    {
+        MapPurchasePricing.OnWindowOpened(null);
+        MapPurchasePricing.SignedIn = true;
+        Assert.Equal(1, MapPurchasePricing.CostOf("p_1_18", MapPurchasePricing.PAY_PERM));     // premium: always one
+        Assert.Equal(2, MapPurchasePricing.CostOf("k_1_18", MapPurchasePricing.PAY_PERM));     // standard for a year: two
+        Assert.Equal(1, MapPurchasePricing.CostOf("k_1_18", MapPurchasePricing.PAY_SUB));
+
+        Assert.Equal(MapPurchasePricing.PAY_SUB, MapPurchasePricing.ChoosePay("p_1_18", 0, 1));
+        Assert.Equal(MapPurchasePricing.PAY_PERM, MapPurchasePricing.ChoosePay("p_1_18", 1, 0)); // premium without sub credit: one credit
+        Assert.Null(MapPurchasePricing.ChoosePay("p_1_18", 0, 0));
+        Assert.Equal(MapPurchasePricing.PAY_SUB, MapPurchasePricing.ChoosePay("k_1_18", 0, 1));  // a sub credit held: sub
+        Assert.Equal(MapPurchasePricing.PAY_PERM, MapPurchasePricing.ChoosePay("k_1_18", 2, 0));
+        Assert.Null(MapPurchasePricing.ChoosePay("k_1_18", 1, 0));                                // one credit is not enough for a year
+        MapPurchasePricing.SignedIn = false;                                                       // not signed in: a year, two credits
+        Assert.Null(MapPurchasePricing.ChoosePay("k_1_18", 1, 5));
+        Assert.Equal(MapPurchasePricing.PAY_PERM, MapPurchasePricing.ChoosePay("k_1_18", 2, 5));
+
+        Assert.Equal("30일간 사용 가능", MapPurchasePricing.LicenseText("p_1_18", false, 1));
+        Assert.Equal("30日間利用可能", MapPurchasePricing.LicenseText("k_1_18", true, 7));     // the language index is clamped
+        Assert.Equal("30 day license", MapPurchasePricing.LicenseText("k_1_18", true, -1));
+        Assert.True(PremiumGate.IsPremiumCode(" P12"));
+        Assert.False(PremiumGate.IsPremiumCode("k_p_1"));
+        Assert.False(PremiumGate.IsPremiumCode(""));
+    }
 }

@@ -180,4 +180,81 @@ public class CourseStoreTests : EngineTest
         Assert.Equal("secret", PlayerPrefs.GetString("kim@example.orgpassword"));
         Assert.Equal(7, PlayerPrefs.GetInt("kim@example.orglevel"));
     }
+
+    [Fact]
+    public void RoomMapPickerMakesAButtonPerDownloadedCourseWithItsPictureFromTheServer()
+    {
+        Directory.CreateDirectory(MapCache.Dir);
+        File.WriteAllBytes(MapCache.PathOf("k_1_18"), new byte[8]);
+        File.WriteAllBytes(MapCache.PathOf("k_3_18"), new byte[8]);
+        var pic = new Texture2D(8, 4);
+        GameServer.PutFileForTest("img.example", "k1.png", pic.EncodeToPNG());
+        var courses = new GameObject("Content", typeof(RectTransform));
+        fieldInfo a = Card(courses.transform, "k_1_18", "Korea", ""); a.viewURL = "https://img.example/k1.png";
+        Card(courses.transform, "k_2_18", "Korea", "");
+        fieldInfo c = Card(courses.transform, "k_3_18", "Korea", ""); c.viewURL = "https://img.example/missing.png";
+
+        var prefab = new GameObject("MapButton");
+        new GameObject("Picture").AddComponent<RawImage>().transform.SetParent(prefab.transform);
+        new GameObject("Choice").AddComponent<SelectMapBtn>().transform.SetParent(prefab.transform);
+        new GameObject("Title").AddComponent<Text>().transform.SetParent(prefab.transform);
+        var pickerGo = new GameObject("SelectMap");
+        pickerGo.SetActive(false);
+        var picker = pickerGo.AddComponent<SelectMap>();
+        picker.prefabs = prefab; picker.content2 = courses;
+        picker.no = new List<string>(); picker.prefab_Title = new List<Text>(); picker.prefab_Code = new List<string>();
+        picker.prefab_Url = new List<string>(); picker.url = new List<string>(); picker.img = new List<RawImage>();
+        pickerGo.SetActive(true);                            // Awake reads the maps folder
+
+        picker.Instantiate();
+        picker.FieldInfoToPrefab();
+        picker.LoadImg();
+        Assert.Equal(2, picker.downNum);
+        Assert.Equal(2, pickerGo.transform.childCount);
+        Assert.Equal("k_3_18", pickerGo.transform.GetChild(1).GetChild(1).GetComponent<SelectMapBtn>().code);
+        Assert.Equal("Course k_1_18", pickerGo.transform.GetChild(0).GetChild(2).GetComponent<Text>().text);
+        Engine.RunUntil(() => picker.img.Count == 2 && pickerGo.transform.GetChild(0).GetChild(0).GetComponent<RawImage>().texture != null, 600);
+        Texture got = pickerGo.transform.GetChild(0).GetChild(0).GetComponent<RawImage>().texture;
+        Assert.NotNull(got);
+        Assert.Equal(8, got.width);
+        Engine.Run(30);
+        Assert.Null(pickerGo.transform.GetChild(1).GetChild(0).GetComponent<RawImage>().texture);   // no picture on the server
+    }
+
+    [Fact]
+    public void PremiumCourseIsKnownByItsCodeAndTerrainWidthAndItsObZonesNameTheHole()
+    {
+        string res = Path.Combine(Application.dataPath, "Resources");
+        Directory.CreateDirectory(res);
+        File.WriteAllText(Path.Combine(res, "PremiumCourses.json"),
+            "{\"courses\":[{\"mapCode\":\"p_1_18\",\"terrainSizeX\":2110,\"sizeTol\":10,\"genRel\":\"g\",\"obHolesFile\":\"ob_holes.txt\"}]}");
+        typeof(PremiumCourseRegistry).GetField("_courses", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        Assert.True(PremiumCourseRegistry.HasPremiumMap("P_1_18"));
+        Assert.False(PremiumCourseRegistry.HasPremiumMap("k_1_18"));
+
+        var map = new GameObject("MapPrefab");
+        var terrainGo = new GameObject("Terrain");
+        terrainGo.transform.SetParent(map.transform);
+        var terrain = terrainGo.AddComponent<Terrain>();
+        terrain.terrainData = new TerrainData { heightmapResolution = 33, size = new Vector3(2110f, 100f, 2110f) };
+        var pack = new GameObject("Pack").AddComponent<PremiumCourseAssets>();
+        pack.obHoles = new TextAsset("0.1,0.1 0.4,0.1 0.4,0.4 0.1,0.4\n0.5,0.5 0.9,0.5 0.9,0.9 0.5,0.9\n0.1,0.1 0.2,0.2");
+
+        PremiumCourseRegistry.SetLoadedCourse("k_9_18");            // unknown code, but a 2110 m terrain: the premium course
+        PremiumCourseRegistry.ConfirmLoadedMap(map);
+        Assert.Equal("p_1_18", PremiumCourseRegistry.Current.mapCode);
+        Assert.Same(terrain, PremiumCourseRegistry.CurrentTerrain());
+        Assert.True(GraceHoleOB.Loaded);
+        Assert.Equal(0, GraceHoleOB.HoleOf(new Vector3(500f, 0f, 500f)));
+        Assert.Equal(1, GraceHoleOB.HoleOf(new Vector3(1500f, 0f, 1500f)));
+        Assert.Equal(-1, GraceHoleOB.HoleOf(new Vector3(1000f, 0f, 300f)));
+        Assert.True(GraceHoleOB.IsCrossHole(new Vector3(1500f, 0f, 1500f), new Vector3(500f, 0f, 500f)));
+        Assert.False(GraceHoleOB.IsCrossHole(new Vector3(1000f, 0f, 300f), new Vector3(500f, 0f, 500f)));
+
+        terrain.terrainData = new TerrainData { heightmapResolution = 33, size = new Vector3(1500f, 100f, 1500f) };
+        PremiumCourseRegistry.SetLoadedCourse("p_1_18");            // the code says premium, the map is another size
+        PremiumCourseRegistry.ConfirmLoadedMap(map);
+        Assert.Null(PremiumCourseRegistry.Current);
+        Assert.Equal(-2, GraceHoleOB.HoleOf(new Vector3(500f, 0f, 500f)));
+    }
 }
