@@ -539,4 +539,35 @@ public class CourseServerTests : EngineTest
         Assert.False(PremiumGate.IsPremiumCode("k_p_1"));
         Assert.False(PremiumGate.IsPremiumCode(""));
     }
+
+    [Fact]
+    public void PhoneSignInRegistersATotpAndAChecksCodeSignsInTheAccount()
+    {
+        FbManager fb = SignedIn(Uid);
+        ddbManager db = Db();
+        db.setEmail = "kim@example.org"; db.setName = "Kim"; db.setPN = "+821012345678";
+        db.sendSuccess = false;
+        db.NewUserAdd();
+        Assert.True(Wait(() => db.sendSuccess));
+
+        fb.CheckPhoneRegisteredOtp("+821012345678");
+        Assert.True(Wait(() => fb.process));
+        Assert.False(fb.otpPhoneRegistered);
+        fb.SetupOtpForCurrentUser();
+        Assert.True(Wait(() => fb.process));
+        Assert.StartsWith("otpauth://totp/", fb.otpSetupUri);
+        string secret = fb.otpSetupUri.Split("secret=")[1].Split('&')[0];
+        fb.CheckPhoneRegisteredOtp("+821012345678");
+        Assert.True(Wait(() => fb.process));
+        Assert.True(fb.otpPhoneRegistered);
+
+        fb.VerifyOtpLogin("+821012345678", "000000" == GameServer.TotpCode(secret, DateTimeOffset.UtcNow) ? "111111" : "000000");
+        Assert.True(Wait(() => fb.process));
+        Assert.Equal("invalid_code", fb.otpError);
+        fb.uid = "";
+        fb.VerifyOtpLogin("+821012345678", GameServer.TotpCode(secret, DateTimeOffset.UtcNow));
+        Assert.True(Wait(() => fb.process));
+        Assert.True(fb.otpLoginSuccess);
+        Assert.Equal(Uid, fb.uid);
+    }
 }

@@ -24,6 +24,7 @@ public static partial class GameServer
         public readonly List<string> Students = new List<string>();
         public readonly List<Swing> Swings = new List<Swing>();
         public string Wallet = "";
+        public string OtpSecret = "";
         public float BestDistance;
     }
 

@@ -59,7 +59,7 @@ public static partial class GameServer
         {
             if (!Running)
             {
-                if (s_Routes.Count == 0) { AddRoutes(); AddSyncRoutes(); }
+                if (s_Routes.Count == 0) { AddRoutes(); AddSyncRoutes(); AddOtpRoutes(); }
                 for (int attempt = 0; ; attempt++)
                 {
                     var probe = new TcpListener(IPAddress.Loopback, 0);
