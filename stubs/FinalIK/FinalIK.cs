@@ -86,8 +86,7 @@ namespace RootMotion.FinalIK
     {
         public delegate void UpdateDelegate();
 
-        public UpdateDelegate OnPreInitiate, OnPostInitiate, OnPreUpdate, OnPostUpdate;
-        public float IKPositionWeight = 1f;
+        public UpdateDelegate OnPreUpdate, OnPostUpdate;
 
         protected virtual void OnUpdate() { }
 
@@ -107,7 +106,6 @@ namespace RootMotion.FinalIK
         public Quaternion rotation = Quaternion.identity;
         public float positionWeight;
         public float rotationWeight;
-        public Vector3 positionOffset;
     }
 
     [Serializable]
@@ -121,7 +119,6 @@ namespace RootMotion.FinalIK
     public class FBIKChain
     {
         public float pull = 1f;
-        public float reach = 0.1f;
         public IKConstraintBend bendConstraint = new IKConstraintBend();
     }
 
@@ -208,7 +205,6 @@ namespace RootMotion.FinalIK
         {
             public Transform transform;
             public Vector3 IKPosition;
-            public bool isGrounded;
 
             public void Reset()
             {
@@ -231,7 +227,6 @@ namespace RootMotion.FinalIK
     public class GrounderFBBIK : MonoBehaviour
     {
         public float weight = 1f;
-        public FullBodyBipedIK ik;
         public Grounding solver = new Grounding();
     }
 }

@@ -64,8 +64,6 @@ namespace UMA.CharacterSystem
         readonly List<string> appliedCollections = new List<string>();
         UMADnaBase dnaValues;
 
-        public int BuildCount { get; private set; }
-
         // The avatar's shared colours by name (Eyes, Skin, Hair …).
         public Dictionary<string, Color> ActiveColors = new Dictionary<string, Color>();
 
@@ -128,7 +126,6 @@ namespace UMA.CharacterSystem
         public void BuildCharacter(bool restoreDNA = true, bool skipBundleCheck = false, bool useBundleParameter = false)
         {
             if (umaData == null) umaData = GetComponent<UMAData>() ?? gameObject.AddComponent<UMAData>();
-            BuildCount++;
             umaData.isMeshDirty = umaData.isShapeDirty = umaData.isTextureDirty = false;
             CharacterCreated.Invoke(umaData);
         }
@@ -149,16 +146,6 @@ namespace UMA.CharacterSystem
             public string race;
             public List<RecipeSlot> wardrobeSet = new List<RecipeSlot>();
             public List<RecipeDna> dna = new List<RecipeDna>();
-        }
-
-        // The avatar as a recipe string: race, worn recipes by slot and DNA values (JSON).
-        public string GetCurrentRecipe()
-        {
-            var rs = new RecipeString { race = activeRace.name };
-            foreach (var kv in WardrobeRecipes) rs.wardrobeSet.Add(new RecipeSlot { slot = kv.Key, recipe = kv.Value.name });
-            string[] names = Dna.Names;
-            for (int i = 0; i < names.Length; i++) rs.dna.Add(new RecipeDna { name = names[i], value = Dna.GetValue(i) });
-            return JsonUtility.ToJson(rs);
         }
 
         // Loads a recipe string: race, DNA values, and the worn recipes found in the recipe library.

@@ -39,7 +39,6 @@ namespace UMA
         readonly List<float> values = new List<float>();
 
         public string[] Names => names.ToArray();
-        public int Count => names.Count;
 
         public UMADnaBase(params string[] dnaNames)
         {
@@ -62,11 +61,8 @@ namespace UMA
             Name = name; OwnerIndex = index; Owner = owner;
         }
 
-        public float Value => Owner.GetValue(OwnerIndex);
-
         public float Get() => Owner.GetValue(OwnerIndex);
         public void Set(float value) => Owner.SetValue(OwnerIndex, Mathf.Clamp01(value));
-        public void Set() { }
     }
 
     // Thumbnails of a race's wardrobe slots.
@@ -129,6 +125,5 @@ namespace UMA
     // A set of recipes applied together.
     public class UMAWardrobeCollection : UMATextRecipe
     {
-        public List<string> recipeNames = new List<string>();
     }
 }
