@@ -65,14 +65,11 @@ public class WMG_Axis_Graph : MonoBehaviour
     }
 }
 
+// Path-finding graph parts: only named by IWMG_Path_Finding.
 public class WMG_Node : MonoBehaviour
 {
-    public List<WMG_Link> links = new List<WMG_Link>();
 }
 
 public class WMG_Link : MonoBehaviour
 {
-    public WMG_Node fromNode;
-    public WMG_Node toNode;
-    public float weight;
 }
