@@ -305,7 +305,7 @@ namespace TalvaTo
         // ---- 코칭 말풍선 표시 ----
         void OnSaid(CoachBubble.Kind kind, string text)
         {
-            if (kind != CoachBubble.Kind.Coach) return;
+            if (kind != CoachBubble.Kind.Coaching) return;
             if (!Enabled || _mode == null || _mode.Value != MODE_RANGE) return;
             float now = Time.unscaledTime;
             // Needs a shot in the last SHOT_WINDOW seconds that has not been replayed, with the
