@@ -155,8 +155,10 @@ public class BotMatchTests : EngineTest
     [Fact]
     public void BotTurnForcesRightHandAndStanceAndTheUsersTurnRestoresThem()
     {
-        MakeMatch(new Vector3(0, 0, -100), Vector3.zero);
+        SwingCurve curve = null;
+        MakeMatch(new Vector3(0, 0, -100), Vector3.zero, ai => (curve, _, _) = BotSwingSystem(ai));
         Hand.Value = false;                               // a left-handed player
+        curve.clubHand = false;
         var uma = new GameObject("UMA");
         var gm = new GameObject("GolfManager");
         var pc = new GameObject("PlayerClub"); pc.transform.SetParent(gm.transform, false);
@@ -182,12 +184,14 @@ public class BotMatchTests : EngineTest
         Assert.True(Hand2.Value);
         Assert.Same(rightAvatar, avatarVar.Value);
         Assert.Same(rightClub, clubVar.Value);
+        Assert.True(curve.clubHand);
 
         Cp.Value = 0;
         Engine.Run(3);
         Assert.False(Hand.Value);
         Assert.Same(leftAvatar, avatarVar.Value);
         Assert.Same(leftClub, clubVar.Value);
+        Assert.False(curve.clubHand);
     }
 
     [Fact]
