@@ -212,10 +212,10 @@ namespace TalvaTo.Coaching
             var sheet = CoachUi.Sheet(root.transform, BODY_H, BAND_H, out body, out band);
             var pad = 24f;
             CoachUi.Header(sheet, Close);
-            title = CoachUi.Label(sheet, "Title", 124f, pad + 20f, 1200f, 56f, 36, CoachUi.Body, FontStyle.Bold, TextAnchor.MiddleLeft);
+            title = CoachUi.Label(sheet, "ProblemTitle", 124f, pad + 20f, 1200f, 56f, 36, CoachUi.Body, FontStyle.Bold, TextAnchor.MiddleLeft);
 
             // left column: problem, symptom, fix, this swing, lessons
-            var left = CoachUi.Panel(body, "Text", CONTENT_X, 0f, LEFT_W, BODY_H, CoachUi.Card).transform;
+            var left = CoachUi.Panel(body, "Coaching", CONTENT_X, 0f, LEFT_W, BODY_H, CoachUi.Card).transform;
             float y = 16f;
             Heading(left, "ProblemHead", ref y, "problem");
             problem = Para(left, "Problem", ref y, 64f, 26, CoachUi.Body);
