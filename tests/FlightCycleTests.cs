@@ -94,4 +94,129 @@ public class FlightCycleTests : EngineTest
         Assert.True(faceO.z < low.z, "a curving ball carries less far forward");
         Assert.True(high.z < low.z - 10f, $"loft 40: {high}, loft 12: {low}");
     }
+
+    // A ball with the scene's drag table (extra damping by ground tag), rolling at 8 m/s over one ground.
+    Rigidbody Rolling(string groundTag, out DragTable table)
+    {
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmInt("mode") { Value = 0 });
+        Clubs(ClubType.Iron7);
+        Box("Ground", new Vector3(0, -0.5f, 100), new Vector3(50, 1, 400), groundTag);
+        var ball = new GameObject("GolfBall");
+        ball.transform.position = new Vector3(0, 0.0214f, 0);
+        ball.AddComponent<SphereCollider>().radius = 0.0214f;
+        var rb = ball.AddComponent<Rigidbody>();
+        ball.SetActive(false);
+        table = ball.AddComponent<DragTable>();
+        table.dragList = new List<DragProperty>
+        {
+            new DragProperty { tag = "Fairway", drag = 0.3f },
+            new DragProperty { tag = "Rough", drag = 3f },
+        };
+        ball.SetActive(true);
+        Engine.Frame();
+        rb.linearVelocity = new Vector3(0, 0, 8f);
+        return rb;
+    }
+
+    [Fact]
+    public void DragTable_damps_the_roll_by_surface()
+    {
+        Rigidbody fair = Rolling("Fairway", out _);
+        Engine.Run(60 * 4);
+        float fairRoll = fair.position.z;
+        float fairDamping = fair.linearDamping;
+        Engine.Reset();
+        Rigidbody rough = Rolling("Rough", out _);
+        Engine.Run(60 * 4);
+        Assert.True(rough.linearDamping > fairDamping, $"rough {rough.linearDamping}, fairway {fairDamping}");
+        Assert.True(rough.position.z < fairRoll - 1f, $"rough {rough.position.z}, fairway {fairRoll}");
+        Engine.Reset();
+        // ground the table does not list adds nothing
+        Rigidbody plain = Rolling("Cart", out _);
+        Engine.Run(30);
+        Assert.Equal(0f, plain.linearDamping);
+    }
+
+    [Fact]
+    public void DragTable_stops_the_ball_after_a_third_of_a_second_on_OB_or_hazard()
+    {
+        foreach (string tag in new[] { "O.B", "Hazard" })
+        {
+            Engine.Reset();
+            Rigidbody rb = Rolling(tag, out _);
+            Engine.Run(12);   // 0.2 s on it: still rolling
+            Assert.False(rb.IsSleeping(), tag);
+            Assert.True(rb.linearVelocity.magnitude > 1f, tag);
+            Engine.Run(15);   // past 0.35 s of contact
+            Assert.True(rb.IsSleeping(), tag);
+            Assert.Equal(Vector3.zero, rb.linearVelocity);
+        }
+    }
+
+    static Text Label(string name, string text = "")
+    {
+        var t = new GameObject(name, typeof(RectTransform)).AddComponent<Text>();
+        t.text = text;
+        return t;
+    }
+
+    // The tee's live readout, as the range scene holds it: tracking the ball from the tee, four labels.
+    static TrackingDistance Readout(MagnusPhysics ball)
+    {
+        var tee = new GameObject("Tee");
+        tee.SetActive(false);
+        var td = tee.AddComponent<TrackingDistance>();
+        td.target = ball.transform;
+        td.FbManager = ball.fbManager_;
+        td.distanceText = Label("Distance");
+        td.distanceText_2 = Label("Distance2");
+        td.CarrydistanceText = Label("Carry");
+        tee.SetActive(true);
+        return td;
+    }
+
+    [Fact]
+    public void TrackingDistance_reads_the_live_and_carry_distance_of_the_shot()
+    {
+        PlayerPrefs.SetString("Metric", "Meter");
+        MagnusPhysics mp = Range(90f);
+        TrackingDistance td = Readout(mp);
+        Assert.Equal(1f, td.unit);
+        td.Shooting = true;
+        mp.clubHeadSpeed = 90f; mp.loftAngle = 12f;
+        mp.MakeVariableFromGolfVariable();
+        Assert.True(mp.StartShot());
+        Engine.Run(60);
+        float inFlight = float.Parse(td.distanceText.text, System.Globalization.CultureInfo.InvariantCulture);
+        Assert.True(inFlight > 10f, td.distanceText.text);
+        Assert.Equal(td.distanceText.text, td.CarrydistanceText.text);
+        Assert.True(Engine.RunUntil(() => mp.fbManager_.Landing_Ball, 60 * 30));
+        Engine.Frame();
+        string carry = td.CarrydistanceText.text;
+        // the last reading before the landing (the ball moves about 1 m a frame)
+        Assert.InRange(float.Parse(carry, System.Globalization.CultureInfo.InvariantCulture), mp.transform.position.z - 2f, mp.transform.position.z + 0.1f);
+        // the ball rolls on: the live readout grows, the carry stays
+        Engine.Run(60);
+        Assert.Equal(carry, td.CarrydistanceText.text);
+        Assert.True(float.Parse(td.distanceText.text, System.Globalization.CultureInfo.InvariantCulture) >= td.savedCarryDistance);
+    }
+
+    [Fact]
+    public void TrackingDistance_unit_setting_scales_the_readout_and_relabels_units()
+    {
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmString("unit_text") { Value = "m" });
+        Text placeholder = Label("Unit");
+        Text worded = Label("Anything", "unit");
+        MagnusPhysics mp = Range(90f);     // no Metric setting: yards
+        mp.transform.position = new Vector3(30f, 0.03f, 40f);
+        TrackingDistance td = Readout(mp);
+        td.Shooting = true;
+        Engine.Frame();
+        Assert.Equal(1.093613f, td.unit);
+        Assert.Equal("54.7", td.distanceText.text);      // 50 m
+        Assert.Equal("55", td.distanceText_2.text);
+        Assert.Equal("yds", placeholder.text);
+        Assert.Equal("yds", worded.text);
+        Assert.Equal("yds", PlayMakerGlobals.Instance.Variables.FindFsmString("unit_text").Value);
+    }
 }
