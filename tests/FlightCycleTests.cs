@@ -23,10 +23,11 @@ public class FlightCycleTests : EngineTest
     // The player's club set as the scene's PlayerClub object holds it (15 templates, Driver first).
     static PlayerClub Clubs(ClubType current)
     {
-        var go = new GameObject("PlayerClub");
+        var go = new GameObject("PlayerClub") { tag = "PlayerClub" };
         go.SetActive(false);
         var pc = go.AddComponent<PlayerClub>();
-        for (int i = 0; i < 15; i++) pc.ClubList[i] = new Club { clubType = (ClubType)(i + 1), attack = 10f + 3f * i };
+        for (int i = 0; i < 15; i++)
+            pc.ClubList[i] = new Club { clubType = (ClubType)(i + 1), attack = 10f + 3f * i, length = 1.15f - 0.03f * i, weight = 0.2f + 0.01f * i, UIname = "Club" + i };
         go.SetActive(true);
         pc.defaultClub.clubType = current;
         return pc;
@@ -218,5 +219,183 @@ public class FlightCycleTests : EngineTest
         Assert.Equal("yds", placeholder.text);
         Assert.Equal("yds", worded.text);
         Assert.Equal("yds", PlayMakerGlobals.Instance.Variables.FindFsmString("unit_text").Value);
+    }
+
+    // The ball's trail child as the range scene holds it: the fly and trajectory particles, the line template.
+    static particleControl Trail(MagnusPhysics ball, out Material orange, out Material empty)
+    {
+        var go = new GameObject("Trail");
+        go.transform.SetParent(ball.transform, false);
+        go.SetActive(false);
+        var pc = go.AddComponent<particleControl>();
+        var imuGo = new GameObject("IMU");
+        pc.imu = imuGo.AddComponent<MPU9250>();
+        pc.magnus = ball;
+        var fly = new GameObject("Fly"); fly.transform.SetParent(go.transform, false);
+        pc.particle_fly = fly.AddComponent<ParticleSystem>();
+        var traj = new GameObject("Trajectory"); traj.transform.SetParent(go.transform, false);
+        pc.particle_trajectory = traj.AddComponent<ParticleSystem>();
+        traj.AddComponent<ParticleSystemRenderer>();
+        var line = new GameObject("Line");
+        pc.lineRenderer = line.AddComponent<LineRenderer>();
+        pc.orange_mat = orange = new Material(Shader.Find("Standard")) { name = "orange" };
+        pc.Empty_mat = empty = new Material(Shader.Find("Standard")) { name = "empty" };
+        go.SetActive(true);
+        return pc;
+    }
+
+    [Fact]
+    public void ParticleControl_draws_the_ball_trail_of_a_long_shot_and_drops_a_short_one()
+    {
+        MagnusPhysics mp = Range(90f);
+        PlayMakerGlobals.Instance.Variables.FindFsmInt("mode").Value = 1;
+        particleControl trail = Trail(mp, out Material orange, out Material empty);
+        trail.particle_start();
+        mp.clubHeadSpeed = 90f; mp.loftAngle = 12f;
+        mp.MakeVariableFromGolfVariable();
+        Assert.True(mp.StartShot());
+        Assert.True(trail.particle_trajectory.isPlaying);
+        Assert.True(Engine.RunUntil(() => mp.fbManager_.Landing_Ball, 60 * 30));
+        trail.particle_stop();
+        Engine.Run(10);
+        Assert.True(trail.EndFlag);
+        LineRenderer line = Assert.Single(trail.lineRenderers);
+        // one point each 0.1 s of flight, the last at the ball
+        Assert.True(line.positionCount > 20, line.positionCount.ToString());
+        Assert.Equal(0f, line.GetPosition(0).z, 0);
+        Assert.True(line.GetPosition(line.positionCount / 2).y > 5f, "the middle of the trail is up in the air");
+        trail.particle_DrivingRange();
+        Assert.Equal(orange, trail.particle_trajectory.GetComponent<ParticleSystemRenderer>().material);
+
+        // a topped ball that stays inside 10 m keeps no trail
+        mp.ResetShot();
+        trail.particle_start();
+        Assert.Equal(empty, trail.particle_trajectory.GetComponent<ParticleSystemRenderer>().material);
+        Engine.Run(3);
+        mp.transform.position += new Vector3(0, 0, 4f);
+        Engine.Run(10);
+        trail.particle_stop();
+        Engine.Run(10);
+        Assert.Single(trail.lineRenderers);
+        trail.particle_DrivingRange();
+        Assert.Equal(empty, trail.particle_trajectory.GetComponent<ParticleSystemRenderer>().material);
+    }
+
+    // The swing objects PlayerClub binds to at its start.
+    static (SwingCurve curve, SwingRecord record) SwingObjects()
+    {
+        var geo = new GameObject("SwingGeometry"); geo.SetActive(false); geo.AddComponent<ClubGeometry>();
+        var rec = new GameObject("SwingRecord"); rec.SetActive(false); var record = rec.AddComponent<SwingRecord>();
+        var cur = new GameObject("SwingCurve"); cur.SetActive(false); var curve = cur.AddComponent<SwingCurve>();
+        geo.SetActive(true); rec.SetActive(true); cur.SetActive(true);
+        return (curve, record);
+    }
+
+    [Fact]
+    public void PlayerClub_takes_the_club_presets_and_switches_the_default_club()
+    {
+        var (curve, record) = SwingObjects();
+        PlayerClub pc = Clubs(ClubType.Driver);
+        pc.GyroCoeCurve = new GameObject("Gyro").AddComponent<GyroCoeCurve>();
+        Engine.Frame();
+        Assert.Same(pc, PlayerClub.instance);
+        Assert.Same(pc.ClubList[6], Club.Iron7);
+
+        pc.ChangeDefaultClubType(ClubType.Iron7);
+        Assert.Equal(ClubType.Iron7, pc.defaultClub.clubType);
+        Assert.Equal(Club.Iron7.attack, pc.defaultClub.attack);
+        Assert.Equal(Club.Iron7.length, pc.defaultClub.length);
+        Assert.Same(pc.GyroCoeCurve.Iron7Curve, curve.GyroCorrectionMap);
+        Assert.Equal(((int)ClubType.Iron7).ToString(), record.gameClub);
+        // the wedges share one gyro map; the putter keeps the one it had
+        pc.ChangeDefaultClubType(ClubType.Sand);
+        Assert.Same(pc.GyroCoeCurve.WedgeCurve, curve.GyroCorrectionMap);
+        pc.ChangeDefaultClubType(ClubType.Putter);
+        Assert.Same(pc.GyroCoeCurve.WedgeCurve, curve.GyroCorrectionMap);
+        Assert.Equal(Club.Putter.attack, pc.defaultClub.attack);
+        // the preset itself is copied, not shared
+        pc.defaultClub.attack = 99f;
+        Assert.NotEqual(99f, Club.Putter.attack);
+    }
+
+    [Fact]
+    public void PlayerClub_defaults_come_from_the_saved_settings()
+    {
+        var hand = new FsmBool("Hand") { Value = true };
+        var unitText = new FsmString("unit_text") { Value = "m" };
+        PlayMakerGlobals.Instance.Variables.AddVariable(hand);
+        PlayMakerGlobals.Instance.Variables.AddVariable(unitText);
+        PlayerPrefs.SetInt("DefaultClub_HandType", (int)HandType.Left);
+        PlayerPrefs.SetString("Metric", "Yard");
+        PlayerPrefs.SetString("gender", "True");
+        SwingObjects();
+        PlayerClub pc = Clubs(ClubType.Driver);
+        Assert.Equal(HandType.Left, pc.defaultClub.handType);
+        Assert.False(hand.Value);
+        Assert.Equal("yds", unitText.Value);
+        Assert.Equal(Gender.Female, pc.gender);
+        // the hand switched in play is saved when the player object goes
+        hand.Value = true;
+        pc.gameObject.SetActive(false);
+        Assert.Equal((int)HandType.Right, PlayerPrefs.GetInt("DefaultClub_HandType"));
+    }
+
+    [Fact]
+    public void ClubChange_button_sets_the_sensor_club_the_mesh_and_the_pose()
+    {
+        var (curve, _) = SwingObjects();
+        PlayerClub pc = Clubs(ClubType.Driver);
+        var imu = new GameObject("IMU") { tag = "IMU" }.AddComponent<MPU9250>();
+        var main = new GameObject("ClubImage", typeof(RectTransform)).AddComponent<Image>();
+        var caption = new GameObject("Name", typeof(RectTransform)).AddComponent<Text>();
+        caption.transform.SetParent(main.transform, false);
+        var system = new GameObject("TalvaToSystem");
+        var sysCurve = system.AddComponent<SwingCurve>();
+        // the club in the hand: a parent (pose rotation), the tagged club, its model child
+        var holder = new GameObject("ClubHolder");
+        var club = new GameObject("Club") { tag = "Club" };
+        club.transform.SetParent(holder.transform, false);
+        var model = new GameObject("Model");
+        model.transform.SetParent(club.transform, false);
+        var handMesh = model.AddComponent<MeshFilter>();
+        model.AddComponent<MeshRenderer>();
+
+        ClubChange Button(ClubType type, string name)
+        {
+            var b = new GameObject(name, typeof(RectTransform));
+            var img = b.AddComponent<Image>();
+            img.sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+            var cc = b.AddComponent<ClubChange>();
+            cc.clubType = type; cc.uiName = name;
+            var right = new GameObject(name + "R"); cc.ClubMesh = right.AddComponent<MeshFilter>(); cc.ClubMesh.sharedMesh = new Mesh { name = name + " right" };
+            var leftM = new GameObject(name + "L"); cc.ClubLeftMesh = leftM.AddComponent<MeshFilter>(); cc.ClubLeftMesh.sharedMesh = new Mesh { name = name + " left" };
+            cc.rightLargePosition = new GameObject("RL"); cc.rightLargePosition.transform.localPosition = new Vector3(0, 0.1f, 0); cc.rightLargePosition.transform.localEulerAngles = new Vector3(0, 0, 10);
+            cc.leftLargePosition = new GameObject("LL"); cc.leftLargePosition.transform.localPosition = new Vector3(0, 0.2f, 0); cc.leftLargePosition.transform.localEulerAngles = new Vector3(0, 0, 350);
+            b.AddComponent<Button>().onClick.AddListener(cc.ChangeClub);
+            return cc;
+        }
+        ClubChange iron7 = Button(ClubType.Iron7, "7 Iron");
+        ClubChange iron9 = Button(ClubType.Iron9, "9 Iron");
+        Engine.Frame();
+
+        iron7.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(Club.Iron7.length, imu.clubLength);
+        Assert.Equal(Club.Iron7.weight, imu.clubWeight);
+        Assert.Equal(Club.Iron7.attack, imu.clubAttackAngle);
+        Assert.Equal(ClubType.Iron7, pc.defaultClub.clubType);
+        Assert.Same(iron7.GetComponent<Image>().sprite, main.sprite);
+        Assert.Equal("7 Iron", caption.text);
+        Assert.Equal("7 Iron right", handMesh.sharedMesh.name);
+        Assert.Equal(0.1f, model.transform.localPosition.y, 4);
+        Assert.Equal(10f, holder.transform.localEulerAngles.z, 2);
+
+        // a club without its own preset takes the hybrid's; a left-handed swing takes the left mesh and pose
+        sysCurve.clubHand = false;
+        iron9.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(Club.Hybrid3.attack, imu.clubAttackAngle);
+        Assert.Equal(ClubType.Hybrid3, pc.defaultClub.clubType);
+        Assert.Equal("9 Iron left", handMesh.sharedMesh.name);
+        Assert.Equal(0.2f, model.transform.localPosition.y, 4);
+        Assert.Equal(350f, holder.transform.localEulerAngles.z, 2);
     }
 }
