@@ -398,4 +398,84 @@ public class FlightCycleTests : EngineTest
         Assert.Equal(0.2f, model.transform.localPosition.y, 4);
         Assert.Equal(350f, holder.transform.localEulerAngles.z, 2);
     }
+
+    [Fact]
+    public void MakeGraph_plots_the_club_speed_of_the_swing()
+    {
+        var curve = new GameObject("SwingCurve").AddComponent<SwingCurve>();
+        curve.clubVelocities = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.5f, 20f), new Keyframe(1.0f, 42f), new Keyframe(1.2f, 30f));
+        curve.totalTime = 1.2f;
+        var template = new GameObject("EmptyGraph");
+        template.AddComponent<WMG_Axis_Graph>();
+        var panel = new GameObject("GraphPanel");
+        var old = new GameObject("OldGraph");
+        old.transform.SetParent(panel.transform, false);
+        var mg = panel.AddComponent<MakeGraph>();
+        mg.emptyGraph = template;
+        mg.series1Data = new List<Vector2>();
+        mg.series2Data = new List<Vector2>();
+        Engine.Frame();
+
+        mg.MakePointValues();
+        Engine.Run(5);
+        Assert.True(old == null);
+        Assert.Equal(1, panel.transform.childCount);
+        WMG_Axis_Graph graph = panel.transform.GetChild(0).GetComponent<WMG_Axis_Graph>();
+        Assert.Same(graph, mg.graph);
+        WMG_Series series = Assert.Single(graph.lineSeries);
+        Assert.Equal("Club Velocity", series.seriesName);
+        Assert.Equal(new[] { new Vector2(0, 0), new Vector2(0.5f, 20), new Vector2(1, 42), new Vector2(1.2f, 30) }, series.pointValues.ToArray());
+        Assert.Equal(1.2f, graph.xAxis.AxisMaxValue);
+        Assert.Equal(52f, graph.yAxis.AxisMaxValue);
+        Assert.False(graph.xAxis.AxisLine.activeSelf);
+        Assert.True(graph.yAxis.hideLabels);
+
+        // a new swing replaces the graph
+        curve.clubVelocities = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.8f, 35f));
+        mg.MakePointValues();
+        Engine.Run(5);
+        Assert.Equal(1, panel.transform.childCount);
+        Assert.Equal(45f, mg.graph.yAxis.AxisMaxValue);
+        Assert.Equal(2, mg.series1.pointValues.Count);
+    }
+
+    [Fact]
+    public void ShowGauge_fills_with_the_swing_to_the_top_and_drains_to_impact()
+    {
+        var curve = new GameObject("SwingCurve").AddComponent<SwingCurve>();
+        curve.headSpeed = 30f;
+        var avatar = new GameObject("Avatar");
+        var clock = avatar.AddComponent<GetAnimatorTime>();
+        var gaugeGo = new GameObject("Gauge", typeof(RectTransform));
+        var gauge = gaugeGo.AddComponent<ShowGauge>();
+        gauge.curve = curve;
+        gauge.getanimatortime = clock;
+        gauge.image = new GameObject("Fill", typeof(RectTransform)).AddComponent<Image>();
+        gauge.power = new GameObject("Power", typeof(RectTransform)).AddComponent<Image>();
+        gauge.maxSpeed = 40f;
+        gauge.topTime = 1f; gauge.attacktime = 1.3f; gauge.totalTime = 2f;
+        Engine.Frame();
+        Assert.Equal(0f, gauge.image.fillAmount);
+
+        gauge.go = true;
+        clock.playbackTime = 0.5f; Engine.Frame();
+        Assert.Equal(0.375f, gauge.image.fillAmount, 3);      // half way up at 30/40 of full speed
+        clock.playbackTime = 1f; Engine.Frame();
+        Assert.Equal(0.75f, gauge.image.fillAmount, 3);
+        clock.playbackTime = 1.15f; Engine.Frame();
+        Assert.Equal(0.375f, gauge.image.fillAmount, 3);      // draining toward impact
+        clock.playbackTime = 1.3f; Engine.Frame();
+        Assert.Equal(0f, gauge.image.fillAmount, 3);
+
+        // a faster swing raises the full mark
+        curve.headSpeed = 50f; Engine.Frame();
+        Assert.Equal(50f, gauge.maxSpeed);
+
+        // the power gauge: rises to half the speed rate, falls back, ends the cycle
+        gauge.Again = true;
+        Assert.True(Engine.RunUntil(() => !gauge.go, 600));
+        Assert.Equal(0f, gauge.power.fillAmount);
+        gauge.go = false; Engine.Frame();
+        Assert.Equal(0f, gauge.image.fillAmount);
+    }
 }
