@@ -1,0 +1,141 @@
+// The shot and the replay after a recorded swing (needs the swing cycle in the build; tests/Tests.csproj leaves it
+// out until then, with SwingTests.cs whose SwingScene it builds on): SwingAnalyser launches the ball, MagnusPhysics
+// flies it; SwingMapper replays the swing and the replay fixes (self-booted) act on it.
+using System;
+using System.Linq;
+using System.Threading;
+using HutongGames.PlayMaker;
+using TalvaTo;
+using UnityEngine;
+using Xunit;
+
+public class ShotReplayTests : EngineTest
+{
+    SwingScene scene;
+
+    public override void Dispose()
+    {
+        scene?.Stop();
+        foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (t != null && t.parent == null) UnityEngine.Object.DestroyImmediate(t.gameObject);
+        Thread.Sleep(10);
+        base.Dispose();
+    }
+
+    // What the scene's Ball Manager FSM does on "Ball Move": the ball takes the club's loft and launches.
+    class LaunchBall : FsmStateAction
+    {
+        public MagnusPhysics ball;
+        public override void OnEnter()
+        {
+            ball.loftAngle = PlayerClub.instance.defaultClub.attack;
+            ball.MakeVariableFromGolfVariable();
+            ball.StartShot();
+            Finish();
+        }
+    }
+
+    MagnusPhysics Ball()
+    {
+        var ballGo = GameObject.Find("GolfBall");
+        var mp = ballGo.GetComponent<MagnusPhysics>();
+        mp.fbManager_ = GameObject.Find("FbManager").GetComponent<FbManager>();
+        ballGo.transform.position = new Vector3(0, 0.03f, 0);
+        var col = ballGo.GetComponent<SphereCollider>() ?? ballGo.AddComponent<SphereCollider>();
+        col.radius = 0.02135f;
+        mp.balldirection_x_Parameter = mp.balldirection_y_Parameter = mp.balldirection_z_Parameter = 1f;
+        var ground = new GameObject("Fairway") { tag = "Fairway" };
+        ground.transform.position = new Vector3(0, -0.5f, 300);
+        ground.AddComponent<BoxCollider>().size = new Vector3(600, 1, 1000);
+        return mp;
+    }
+
+    [Fact]
+    public void SwingAnalyser_turns_the_recorded_swing_into_a_shot_that_lands()
+    {
+        scene = new SwingScene(true);
+        MagnusPhysics mp = Ball();
+        scene.BallManager.Fsm.AddState("Ball Move", new LaunchBall { ball = mp });
+        scene.BallManager.Fsm.AddGlobalTransition("Ball Move", "Ball Move");
+        // The sensor stand-in's synthetic swing comes back to impact about 30° off its address lie; the difficulty
+        // table (a scene value) is widened so that its shot passes the impact-angle gate.
+        PlayerInfo.instance.Casual.impactAngleGapParameter = 40f;
+        scene.Analyser.ballspeedParameter = 7.5f;   // the range's speed tuning: this swing reads about 90 mph
+        scene.PlayerClub.defaultClub.attack = 30f;   // the 7-iron's loft from the club table
+        scene.RecordSwing(SwingScene.SensorFile(DataRoot, true, 0f, 0f, 1f));
+        Assert.Equal("Ball Move", scene.BallManager.ActiveStateName);
+        Assert.True(mp.clubHeadSpeed > 0f);
+        Assert.True(Engine.RunUntil(() => mp.fbManager_.Landing_Ball, 60 * 30), $"the ball never landed: {mp.transform.position} v {mp.rb.linearVelocity} speed {mp.clubHeadSpeed} started {mp.StartedShoot}");
+        Assert.True(mp.transform.position.z > 20f, "carry " + mp.transform.position);
+    }
+
+    static GameObject Path(string path, bool active = true)
+    {
+        Transform parent = null;
+        GameObject go = null;
+        foreach (string name in path.Split('/'))
+        {
+            Transform found = parent != null ? parent.Find(name) : GameObject.Find(name)?.transform;
+            go = found != null ? found.gameObject : new GameObject(name);
+            if (parent != null) go.transform.SetParent(parent, false);
+            parent = go.transform;
+        }
+        go.SetActive(active);
+        return go;
+    }
+
+    [Fact]
+    public void SwingMapper_replays_the_swing_and_the_replay_fixes_act_on_it()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);   // the fixes make their own hidden holders
+        Assert.NotNull(GameObject.Find("ReplayImpactContact"));
+        Assert.NotNull(GameObject.Find("ImpactSpark"));
+        Assert.NotNull(GameObject.Find("RecordReplayTrail"));
+        Assert.NotNull(GameObject.Find("ClubTopLimit"));
+        Assert.NotNull(GameObject.Find("ReplayTrailLateTick"));
+
+        scene = new SwingScene(true);
+        var head = new GameObject("Head");
+        head.transform.SetParent(scene.ClubObj.transform, false);
+        head.transform.localPosition = new Vector3(0f, -1f, 0.05f);
+        GameObject spark = Path("Environment/FieldPlay/Spark", false);
+        Path("UIManager/AnalysisUI/CamPanel/AnalysisLoadPanel");
+        var ball = GameObject.Find("GolfBall");
+        ball.transform.position = new Vector3(0.1f, 0.02f, 0.9f);
+        ball.GetComponent<Rigidbody>().isKinematic = true;   // on the tee
+        scene.RecordSwing(SwingScene.SensorFile(DataRoot, true, 0f, 0f, 1f));
+        SwingCurve sc = scene.Curve;
+        Assert.True(sc.dataEnabled);
+
+        int snapped = ReplayImpactContact.SnappedFrames, fired = ImpactSpark.Fired;
+        var poseTimes = new System.Collections.Generic.List<float>();
+        scene.Mapper.ReplayShot = true;
+        scene.Mapper.ReplayEnd = false;
+        scene.Mapper.ReplayStart();
+        Assert.True(scene.Mapper.isReplaying);
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (ReplayImpactContact.PoseTimeFrame == Time.frameCount) poseTimes.Add(ReplayImpactContact.PoseTime);
+            return !scene.Mapper.isReplaying;
+        }, 60 * 10));
+        Assert.True(PlayMakerGlobals.Instance.Variables.FindFsmBool("ReplayEnd").Value);
+
+        // the contact: back at the address roll after the top, posed on its own frame
+        Assert.InRange(ReplayImpactContact.ContactT, sc.topTime, sc.totalTime);
+        Assert.Equal(sc.impactT, ReplayImpactContact.ContactT, 1);
+        Assert.Equal(snapped + 1, ReplayImpactContact.SnappedFrames);
+        Assert.Contains(ReplayImpactContact.ContactT, poseTimes);
+        Assert.True(ReplayImpactContact.HasAddressBall);
+        Assert.Equal(ball.transform.position, ReplayImpactContact.AddressBall);
+        // the spark at impact, once
+        Assert.Equal(fired + 1, ImpactSpark.Fired);
+        Assert.True(spark.activeSelf);
+        Assert.Equal("replay", ImpactSpark.LastFireBy);
+        // the trail: green up to the top, red after it
+        var trail = GameObject.Find("RecordReplayTrail_Up")?.GetComponent<LineRenderer>();
+        var red = GameObject.Find("RecordReplayTrail_Down")?.GetComponent<LineRenderer>();
+        Assert.NotNull(trail);
+        Assert.True(trail.positionCount > 5, "green " + trail.positionCount);
+        Assert.True(red.positionCount > 2, "red " + red.positionCount);
+    }
+}
