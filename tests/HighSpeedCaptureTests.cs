@@ -25,7 +25,7 @@ public class HighSpeedCaptureTests : EngineTest
     }
 
     // A frame: grey background, a dark slanted bar (the "club") that turns with i.
-    static void WriteFrame(string path, int i)
+    internal static void WriteFrame(string path, int i)
     {
         using var m = new Mat(48, 64, CvType.CV_8UC3, new Scalar(180, 180, 180));
         Imgproc.line(m, new OpenCVForUnity.CoreModule.Point(32, 10), new OpenCVForUnity.CoreModule.Point(10 + 4 * i, 44), new Scalar(20, 20, 20), 2);
@@ -74,7 +74,7 @@ public class HighSpeedCaptureTests : EngineTest
     }
 
     // A pose.json as the analyzer writes it, with landmarks on frames 0..7 and body keyframes 0,2,3,4,5,7.
-    static string PoseJson(int rotateDeg)
+    internal static string PoseJson(int rotateDeg)
     {
         var inv = CultureInfo.InvariantCulture;
         var sb = new StringBuilder();

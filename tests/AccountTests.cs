@@ -1,0 +1,271 @@
+// Accounts through FbManager and the login screens: email sign-up, login, password reset and sign-out; the OTP phone
+// login over the api.example routes with the QR code drawn from the otpauth URI; the Windows version gate; the
+// nickname read from the Realtime Database's REST route; profile image and swing JSON uploads to storage.
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Firebase.Auth;
+using Firebase.Database;
+using Firebase.Storage;
+using TalvaTo;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using Xunit;
+
+public class AccountTests : EngineTest
+{
+    public AccountTests()
+    {
+        GameServer.Start();
+        GameServer.Reset();
+    }
+
+    // The FbManager object as a scene holds it: the panels its Awake shows.
+    static FbManager MakeFb()
+    {
+        var go = new GameObject("FbManager");
+        go.SetActive(false);
+        var fb = go.AddComponent<FbManager>();
+        fb.NicknamePanel = new GameObject("NicknamePanel");
+        fb.Profile = new GameObject("Profile");
+        fb.settingManager = new GameObject("SettingManager");
+        fb.blockVeriosn = new GameObject("BlockVersion");
+        fb.blockVeriosn.SetActive(false);
+        fb.myFace = new GameObject("MyFace");
+        fb.myFace.SetActive(false);
+        fb.ProfileImage = new GameObject("ProfileImage");
+        fb.ProfileImage.AddComponent<Image>();
+        fb.profileImage = new GameObject("ProfileRaw").AddComponent<RawImage>();
+        go.SetActive(true);
+        return fb;
+    }
+
+    // Frames with a little real time between them: Firebase's tasks and the HTTP server run on other threads.
+    static bool Until(Func<bool> cond, int frames = 600)
+    {
+        for (int i = 0; i < frames && !cond(); i++) { Engine.Frame(); Thread.Sleep(2); }
+        return cond();
+    }
+
+    static FirebaseDatabase Rtdb => FirebaseDatabase.GetInstance("https://golf-db.example/");
+
+    [Fact]
+    public void EmailSignUpLoginResetAndSignOut_AWrongPasswordIsRefused()
+    {
+        FbManager fb = MakeFb();
+        Engine.Frame();
+        Assert.True(fb.settingManager.activeSelf);                    // nobody signed in: the account screen
+
+        fb.SignInBtnOnClick("kim@golf.example", "birdie123");
+        Assert.True(Until(() => fb.created));
+        fb.LogoutNew();
+        Assert.Null(fb.auth.CurrentUser);
+
+        fb.LoginWithClub("kim@golf.example", "bogey");
+        Assert.True(Until(() => fb.process));
+        Assert.False(fb.login);
+
+        fb.LoginWithClub("kim@golf.example", "birdie123");
+        Assert.True(Until(() => fb.login));
+        Assert.Equal("kim@golf.example", fb.auth.CurrentUser.Email);
+
+        fb.ResetPassword("kim@golf.example");
+        Assert.True(Until(() => fb.resetFlag != 0));
+        Assert.Equal(2, fb.resetFlag);
+        fb.ResetPassword("nobody@golf.example");
+        Assert.True(Until(() => fb.resetFlag != 0));
+        Assert.Equal(1, fb.resetFlag);
+
+        fb.created = false; fb.process = false;
+        fb.SignInBtnOnClick("kim@golf.example", "other456");          // the address is taken
+        Assert.True(Until(() => fb.process));
+        Assert.False(fb.created);
+
+        fb.LogoutNew();
+        Assert.False(fb.login);
+        Assert.Null(fb.auth.CurrentUser);
+    }
+
+    // RFC 6238 code of a base32 secret, as an authenticator app shows it.
+    static string Totp(string base32, long step)
+    {
+        const string abc = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+        var bytes = new System.Collections.Generic.List<byte>();
+        int buf = 0, bits = 0;
+        foreach (char c in base32) { buf = (buf << 5) | abc.IndexOf(c); bits += 5; if (bits >= 8) { bytes.Add((byte)(buf >> (bits - 8))); bits -= 8; } }
+        byte[] msg = BitConverter.GetBytes(step);
+        Array.Reverse(msg);
+        byte[] h = HMACSHA1.HashData(bytes.ToArray(), msg);
+        int o = h[^1] & 0x0f;
+        int bin = ((h[o] & 0x7f) << 24) | (h[o + 1] << 16) | (h[o + 2] << 8) | h[o + 3];
+        return (bin % 1000000).ToString("D6");
+    }
+
+    static string QrText(Texture2D tex, string dir)
+    {
+        string png = Path.Combine(dir, "qr.png");
+        File.WriteAllBytes(png, tex.EncodeToPNG());
+        using var img = OpenCvSharp.Cv2.ImRead(png);
+        using var det = new OpenCvSharp.QRCodeDetector();
+        return det.DetectAndDecode(img, out _);
+    }
+
+    [Fact]
+    public void OtpPhoneLogin_ShowsTheOtpauthQr_RefusesAWrongCode_ThenSignsIn()
+    {
+        GameServer.Account acc = GameServer.AccountOf("uid-phone-7");
+        acc.Phone = "+821055501234";
+        acc.Email = "lee@golf.example";
+        FbManager fb = MakeFb();
+
+        var flowGo = new GameObject("PhoneAuth");
+        flowGo.SetActive(false);
+        var flow = flowGo.AddComponent<PhoneAuthWindowsFlow>();
+        flow.phoneInput = new GameObject("Phone").AddComponent<InputField>();
+        flow.requestButton = new GameObject("Request").AddComponent<Button>();
+        flow.otpInput = new GameObject("Otp").AddComponent<InputField>();
+        flow.confirmButton = new GameObject("Confirm").AddComponent<Button>();
+        var qrPanel = new GameObject("QRCode");
+        qrPanel.SetActive(false);
+        var qrUi = qrPanel.AddComponent<OtpSetupUiController>();
+        qrUi.qrImage = new GameObject("QrImage").AddComponent<RawImage>();
+        qrUi.qrScale = 4;
+        flow.page2OnlyObjects = new[] { qrPanel };
+        flowGo.SetActive(true);
+        Assert.False(flow.otpInput.gameObject.activeSelf);
+
+        flow.phoneInput.text = "+821055501234";
+        flow.requestButton.onClick.Invoke();
+        Assert.True(Until(() => qrPanel.activeSelf && qrUi.qrImage.texture != null));
+        Assert.True(flow.otpInput.gameObject.activeSelf);
+        Assert.True(fb.pnCode);
+        string uri = fb.otpSetupUri;
+        Assert.StartsWith("otpauth://totp/TalvaTo:", uri);
+        Directory.CreateDirectory(DataRoot);
+        Assert.Equal(uri, QrText((Texture2D)qrUi.qrImage.texture, DataRoot));   // the QR carries the URI
+        string secret = uri.Split("secret=")[1].Split('&')[0];
+
+        long step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+        string[] near = Enumerable.Range(-1, 3).Select(d => Totp(secret, step + d)).ToArray();
+        string wrong = Enumerable.Range(0, 10).Select(i => ((int.Parse(near[1]) + 7 + i) % 1000000).ToString("D6")).First(c => !near.Contains(c));
+        flow.otpInput.text = wrong;
+        flow.confirmButton.onClick.Invoke();
+        Assert.True(Until(() => fb.process));
+        Assert.False(fb.otpLoginSuccess);
+        Assert.Equal("invalid_code", fb.otpError);
+        Assert.False(fb.login);
+
+        flow.otpInput.text = Totp(secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+        flow.confirmButton.onClick.Invoke();
+        Assert.True(Until(() => fb.otpLoginSuccess));
+        Assert.True(fb.login);
+        Assert.Equal("uid-phone-7", fb.uid);
+        Assert.Equal("uid-phone-7", FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+    }
+
+    [Fact]
+    public void OtpStates_AnUnknownPhoneShowsNoQrAndTheConfirmScreenSaysSo()
+    {
+        FbManager fb = MakeFb();
+        fb.checkPhoneNumberTest("+820000000000");
+        Assert.True(Until(() => fb.process));
+        Assert.Equal("phone_not_registered", fb.otpError);
+        Assert.False(fb.pnCode);
+        Assert.Equal("", fb.otpSetupUri);
+
+        var go = new GameObject("OtpConfirm");
+        go.SetActive(false);
+        var h = go.AddComponent<OtpConfirmHandler>();
+        h.messageText = new GameObject("Message").AddComponent<Text>();
+        h.authCodeField = new GameObject("AuthCodeField").AddComponent<InputField>();
+        h.autoCallCheckPhone = false;
+        go.SetActive(true);
+        Assert.True(Until(() => h.messageText.text == h.phoneNotRegisteredMessage, 30));
+
+        h.authCodeField.text = "";
+        h.VerifyCode();
+        Assert.True(Until(() => h.messageText.text == h.emptyCodeMessage, 30));
+    }
+
+    [Fact]
+    public void WindowsVersionGate_BlocksOnlyWhenTheServerVersionIsNewer()
+    {
+        FbManager fb = MakeFb();
+        Rtdb.GetReference("version/windows").SetValueAsync("1.0.0").Wait();
+        fb.GetVersion();
+        Assert.True(Until(() => fb.versionFlag != 0));
+        Assert.Equal(1, fb.versionFlag);                              // same as Application.version
+        Engine.Run(3);
+        Assert.False(fb.blockVeriosn.activeSelf);
+
+        Rtdb.GetReference("version/windows").SetValueAsync("1.0.20").Wait();
+        fb.GetVersion();
+        Assert.True(Until(() => fb.versionFlag != 0));
+        Assert.Equal(-1, fb.versionFlag);
+        Assert.True(Until(() => fb.blockVeriosn.activeSelf, 10));
+        Assert.Equal("1.0.20", fb.latestVersion);
+
+        Rtdb.GetReference("version/windows").RemoveValueAsync().Wait();
+        fb.GetVersion();
+        Assert.True(Until(() => fb.versionFlag != 0));
+        Assert.Equal(1, fb.versionFlag);                              // nothing published: never blocks
+    }
+
+    [Fact]
+    public void Nickname_IsReadFromTheDatabaseForTheStoredUid_AndCachedForThatUidOnly()
+    {
+        Rtdb.GetReference("users/uid-nick-1/name").SetValueAsync("Birdie Kim").Wait();
+        PlayerPrefs.SetString("nickname", "Old Name");
+        PlayerPrefs.SetString("nickname_uid", "someone-else");
+        PlayerPrefs.SetString("uid", "uid-nick-1");
+
+        FbManager fb = MakeFb();
+        Assert.Equal("TalvaTo", fb.nickname);                         // another uid's cache is not used
+        Assert.True(fb.NicknamePanel.activeSelf);
+        Assert.True(Until(() => fb.nickname == "Birdie Kim"));
+        Assert.Equal("uid-nick-1", PlayerPrefs.GetString("nickname_uid"));
+
+        Rtdb.GetReference("users/uid-nick-1/name").SetValueAsync("Eagle Kim").Wait();
+        fb.FBProfileLoad();
+        Assert.Equal("Birdie Kim", fb.nickname);                      // the cached one at once
+        Assert.True(Until(() => fb.nickname == "Eagle Kim"));
+    }
+
+    [Fact]
+    public void ProfileImageAndSwingJson_AreUploadedToStorage_AndTheImageReadsBack()
+    {
+        FbManager fb = MakeFb();
+        fb.SignInBtnOnClick("park@golf.example", "eagle789");
+        Assert.True(Until(() => fb.created));
+        fb.uid = fb.auth.CurrentUser.UserId;
+        Until(() => false, 5);                                        // the storage references are set
+
+        Directory.CreateDirectory(DataRoot);
+        var tex = new Texture2D(4, 3);
+        tex.SetPixel(0, 0, Color.red);
+        tex.Apply();
+        string src = Path.Combine(DataRoot, "face.png");
+        File.WriteAllBytes(src, tex.EncodeToPNG());
+        fb.UploadProfileImage(src);
+        var faceRef = FirebaseStorage.GetInstance("gs://golf-storage.example").RootReference.Child("Profile/faceImage/" + fb.uid + ".png");
+        Assert.True(Until(() => { try { return faceRef.GetBytesAsync(1 << 20).Result.Length > 0; } catch { return false; } }, 200));
+
+        fb.LoadSavedProfileImage();                                   // no local copy: downloaded from storage
+        Assert.True(Until(() => fb.profileImage.texture != null));
+        Assert.Equal(4, fb.profileImage.texture.width);
+        Assert.Equal(3, fb.profileImage.texture.height);
+        Assert.True(fb.myFace.activeSelf);
+        Assert.True(Until(() => File.Exists(Path.Combine(Application.persistentDataPath, fb.uid + "_profile.png")), 100));
+
+        string json = "{\"club\":\"1\",\"speed\":92.5}";
+        fb.UploadSwingDataToCloud(json, "2025-03-04-05-06-07");
+        long unix = new DateTimeOffset(new DateTime(2025, 3, 4, 5, 6, 7)).ToUnixTimeSeconds();
+        var swingRef = FirebaseStorage.GetInstance("gs://swing-data.example").RootReference.Child(fb.uid + "_" + unix + ".json");
+        byte[] got = null;
+        Assert.True(Until(() => { try { got = swingRef.GetBytesAsync(1 << 20).Result; return true; } catch { return false; } }, 200));
+        Assert.Equal(json, System.Text.Encoding.UTF8.GetString(got));
+    }
+}
