@@ -1,5 +1,9 @@
+<<<<<<< HEAD
 // Stand-in for Unity's SystemInfo: the device's unique identifier only, a stable hex hash of this machine's name and
 // user (Unity hashes hardware ids on desktop; there is no hardware to read here).
+=======
+// Stand-in for Unity's SystemInfo: the device identifier is a stable hash of this machine's name.
+>>>>>>> main
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -8,6 +12,7 @@ namespace UnityEngine
 {
     public static class SystemInfo
     {
+<<<<<<< HEAD
         public static string deviceUniqueIdentifier
         {
             get
@@ -16,5 +21,9 @@ namespace UnityEngine
                 return Convert.ToHexString(h).ToLowerInvariant();
             }
         }
+=======
+        public static string deviceUniqueIdentifier =>
+            Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName))).ToLowerInvariant();
+>>>>>>> main
     }
 }
