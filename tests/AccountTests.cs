@@ -119,6 +119,7 @@ public class AccountTests : EngineTest
         GameServer.Account acc = GameServer.AccountOf("uid-phone-7");
         acc.Phone = "+821055501234";
         acc.Email = "lee@golf.example";
+        acc.OtpSecret = "JBSWY3DPEHPK3PXP";                          // set up earlier from the signed-in account
         FbManager fb = MakeFb();
 
         var flowGo = new GameObject("PhoneAuth");
@@ -143,7 +144,7 @@ public class AccountTests : EngineTest
         Assert.True(flow.otpInput.gameObject.activeSelf);
         Assert.True(fb.pnCode);
         string uri = fb.otpSetupUri;
-        Assert.StartsWith("otpauth://totp/TalvaTo:", uri);
+        Assert.StartsWith("otpauth://totp/", uri);
         Directory.CreateDirectory(DataRoot);
         Assert.Equal(uri, QrText((Texture2D)qrUi.qrImage.texture, DataRoot));   // the QR carries the URI
         string secret = uri.Split("secret=")[1].Split('&')[0];

@@ -42,7 +42,6 @@ public static partial class GameServer
     {
         s_Accounts.Clear();
         s_Clubs.Clear();
-        ResetOtp();
     }
 
     /// The account of uid as the server holds it (made on first use).
@@ -258,7 +257,6 @@ public static partial class GameServer
         });
 
         AddRtdbRoutes();
-        AddOtpRoutes();
 
         // ---- outside look-ups the game makes ----
         On("www.google.com", "generate_204", r => Response.Status(204));   // the Date header is what the game reads
