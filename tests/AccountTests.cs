@@ -269,4 +269,87 @@ public class AccountTests : EngineTest
         Assert.True(Until(() => { try { got = swingRef.GetBytesAsync(1 << 20).Result; return true; } catch { return false; } }, 200));
         Assert.Equal(json, System.Text.Encoding.UTF8.GetString(got));
     }
+    static SwingStatistics MakeStats(FbManager fb)
+    {
+        var go = new GameObject("SwingStatistics");
+        go.SetActive(false);
+        var st = go.AddComponent<SwingStatistics>();
+        st.fbManager_ = fb;
+        go.SetActive(true);
+        return st;
+    }
+
+    static void Swing(string uid, int daysAgo, string club, float speed, float dist, float face, float path)
+    {
+        GameServer.AccountOf(uid).Swings.Add(new GameServer.Swing
+        {
+            SaveTime = DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd") + "-10-00-00", Club = club,
+            Speed = speed, Distance = dist, Face = face, Path = path, AddressX = 2f, ImpactX = 1f,
+        });
+    }
+
+    [Fact]
+    public void SwingStatistics_DayAndWeekAveragesDeviationAndDirection_FromTheCalendarRoute()
+    {
+        FbManager fb = MakeFb();
+        fb.uid = "uid-stats-1";
+        Swing(fb.uid, 0, "1", 90, 200, 0, 0);
+        Swing(fb.uid, 0, "1", 100, 220, 1, 1);
+        Swing(fb.uid, 0, "1", 80, 180, 5, 2);                         // not straight: face 5
+        Swing(fb.uid, 0, "3", 60, 120, 0, 0);                         // another club
+        Swing(fb.uid, 1, "1", 95, 210, 3, 0);
+        Swing(fb.uid, 2, "1", 100, 240, -2, -5);
+        Swing(fb.uid, 20, "1", 70, 150, 0, 0);                        // in the 27 days, not in the week
+        SwingStatistics st = MakeStats(fb);
+        st.club = "1";
+
+        st.GetCalenderFromServer2("my");
+        Assert.True(Until(() => st.doesGet || st.calenderFailed));
+        Assert.True(st.calenderSuccess);
+        Assert.Equal(4, st.index);
+
+        st.GetStatisticsAvgDay(DateTime.Now.ToString("yy-MM-dd"));
+        Assert.Equal(90f, st.avgDaySpeed, 3);
+        Assert.Equal(200f, st.avgDayDistance, 3);
+        Assert.Equal(200f / 3f, st.avgDayAccuracy, 3);                // two of three straight
+
+        Assert.Equal(5, st.totalWeekSwing);
+        Assert.Equal(93f, st.avgWeekSpeed, 3);                        // 465 over 5 swings
+        Assert.Equal(210f, st.avgWeekDistance, 3);
+        Assert.Equal(40f, st.avgWeekAccuracy, 3);                     // 200 straight-points over 5 swings
+        Assert.Equal(240f, st.highstWeekDistance, 3);
+        Assert.Equal((float)Math.Sqrt((100 + 0 + 900) / 5.0), st.weekDistanceStandardDeviation, 3);
+        Assert.Equal(4, st.direction);                                // day totals: face right of a square path, twice
+        Assert.Equal("200", st.weekdistanceAvg[6]);                   // today's slot
+
+        st.GetStatisticsAvgDay("00-01-01");
+        Assert.Equal(0f, st.avgDaySpeed);
+    }
+
+    [Fact]
+    public void SwingStatistics_FromTheDatabaseRecords_OfTheLast28Days()
+    {
+        FbManager fb = MakeFb();
+        fb.uid = "uid-stats-2";
+        SwingStatistics st = MakeStats(fb);
+        var db = FirebaseDatabase.GetInstance("https://stats-db.example/").GetReference("users/uid-stats-2/statistics");
+        void Day(int ago, int dist, int speed, int straight, int driver, int swings) =>
+            db.Child(DateTime.Now.AddDays(-ago).ToString("yyyy-MM-dd")).SetRawJsonValueAsync(
+                $"{{\"distanceTotal\":{dist},\"speedTotal\":{speed},\"straightNum\":{straight},\"swingDriverNum\":{driver},\"swingNum\":{swings}}}").Wait();
+        Day(0, 2000, 900, 6, 10, 12);
+        Day(3, 1100, 450, 1, 5, 4);
+        Day(10, 500, 200, 2, 2, 2);                                   // out of the week
+        Day(40, 999, 999, 9, 9, 9);                                   // out of the 28 days
+
+        st.GetStatisticsFromServer();
+        Assert.True(Until(() => st.doesGet));
+        Assert.Equal(3, st.index);
+        st.GetStatisticsAvgDay(DateTime.Now.ToString("yy-MM-dd"));
+        Assert.Equal(0.5f, st.avgDayAccuracy, 3);                     // straight per swing
+        Assert.Equal(90f, st.avgDaySpeed, 3);                         // speed per driver swing
+        Assert.Equal(200f, st.avgDayDistance, 3);
+        Assert.Equal(1350f / 16f, st.avgWeekSpeed, 3);                // the week's totals over its swings
+        Assert.Equal(3100f / 16f, st.avgWeekDistance, 3);
+        Assert.Equal((12 * 0.5f + 4 * 0.25f) * 0.01f / 16f, st.avgWeekAccuracy, 5);
+    }
 }

@@ -164,4 +164,29 @@ public class HighSpeedLaneTests : EngineTest
         v.kd.SetSwing(swing);                                         // chosen explicitly: its own result
         Assert.Equal(v.kd.dotOkColor, v.dots[3].color);
     }
+    [Fact]
+    public void WebCamSelfTest_CapturesAnalysesAndEmitsIntoItsOwnFolder()
+    {
+        Environment.SetEnvironmentVariable("UNITY_WEBCAM_FOLDER", Camera(4));
+        try
+        {
+            var go = new GameObject("WebCamSelfTest");
+            go.SetActive(false);
+            var st = go.AddComponent<WebCamLiveSelfTest>();
+            st.captureSeconds = 0.5f;
+            st.useProductPath = false;
+            go.SetActive(true);
+            Assert.True(Until(() => GameObject.Find("WCAP_SelfTest_Helper") != null, 10));
+            Assert.True(Until(() => GameObject.Find("WCAP_SelfTest_Helper") == null, 600));   // done and cleaned up
+
+            string root = Path.Combine(Application.persistentDataPath, "WebCamSelfTest");
+            string hs = Directory.GetDirectories(root, "Swing*").Single();
+            hs = Path.Combine(hs, "hispeed");
+            Assert.NotEmpty(Directory.GetFiles(hs, "frame_*.jpg"));
+            Assert.True(File.Exists(Path.Combine(hs, "timestamps.csv")));
+            Assert.Contains("\"bodyKf\"", File.ReadAllText(Path.Combine(hs, "pose.json")));   // analysed
+            Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, "SavedMotion")));
+        }
+        finally { Environment.SetEnvironmentVariable("UNITY_WEBCAM_FOLDER", null); }
+    }
 }

@@ -257,6 +257,7 @@ public static partial class GameServer
         });
 
         AddRtdbRoutes();
+        AddCalendarRoutes();
 
         // ---- outside look-ups the game makes ----
         On("www.google.com", "generate_204", r => Response.Status(204));   // the Date header is what the game reads
