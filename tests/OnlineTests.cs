@@ -1,5 +1,9 @@
 // Accounts and online play: the Photon lobby, rooms and helpers, through the game's own components.
+using System.IO;
 using System.Linq;
+using HutongGames.PlayMaker;
+using TalvaTo;
+using UMA.CharacterSystem;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
@@ -150,5 +154,132 @@ public class OnlineTests : EngineTest
         close.onClick.Invoke();
         Engine.Run(30);
         Assert.False(PhotonNetwork.IsConnected, PhotonLobbyExitDisconnect.LastNote);   // connected with no room: disconnected
+    }
+    static PlayMakerFSM Fsm(string name, params string[] events)
+    {
+        var fsm = new GameObject(name).AddComponent<PlayMakerFSM>();
+        fsm.Fsm.AddState("Idle");
+        foreach (string e in events) { fsm.Fsm.AddState(e); fsm.Fsm.AddTransition("Idle", e, e); }
+        return fsm;
+    }
+
+    // The online play objects as the scene holds them, over the swing scene (curve, club geometry, replay animator).
+    static OnlineManager MakeOnline(SwingScene s)
+    {
+        var go = new GameObject("OnlineManager");
+        go.SetActive(false);
+        var om = go.AddComponent<OnlineManager>();
+        om.avatar = new GameObject("OppoUMA").AddComponent<DynamicCharacterAvatar>();
+        om.Club_Changer = Fsm("Club Changer", "Driver");
+        om.Add_Force = Fsm("Add Force", "ONLINE / OPPOSITE SHOT");
+        om.photon_Manager = Fsm("Photon Manager", "ONLINE / ACCEPT", "ONLINE / REJECT");
+        om.swingCurve = s.Curve;
+        om.swingMapper = s.Mapper;
+        om.clubGeometry = s.Geometry;
+        var avatarGo = new GameObject("OppoAvatar");
+        var animator = avatarGo.AddComponent<Animator>();
+        var clip = new AnimationClip { name = "Swing" };
+        clip.SetCurve("", typeof(Transform), "x", AnimationCurve.Linear(0f, 0f, 2f, 1f));
+        animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { clip } };
+        om.largeShotAnimator = avatarGo.AddComponent<SwingAnimator>();
+        om.largeShotAnimator.animator = animator;
+        om.largeShotAnimator.swingClip = clip;
+        om.largeShotAnimator.swingCurve = s.Curve;
+        om.oppoAvatar = avatarGo;
+        om.mainAvatar = new GameObject("MainAvatar");
+        om.golfball = new GameObject("GolfBall2");
+        om.leftMessage = new GameObject("LeftMessage");
+        om.leftMessage.SetActive(false);
+        om.chattingMessagePanel = new GameObject("ChatPanel");
+        om.chattingMessagePanel.SetActive(false);
+        om.nicknameText = new GameObject("Nick1").AddComponent<Text>();
+        om.nicknameText2 = new GameObject("Nick2").AddComponent<Text>();
+        om.nicknameText3 = new GameObject("Nick3").AddComponent<Text>();
+        go.SetActive(true);
+        return om;
+    }
+
+    static void InRoom(string name)
+    {
+        PhotonNetwork.ConnectUsingSettings();
+        Assert.True(Engine.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMaster, 120));
+        PhotonNetwork.CreateRoom(name, new RoomOptions { MaxPlayers = 2 });
+        Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 60));
+    }
+
+    [Fact]
+    public void EachOnlineEventIsSentAndHandled()
+    {
+        var s = new SwingScene(true);
+        OnlineManager om = MakeOnline(s);
+        InRoom("Duel");
+        SwingScene.Globals.AddVariable(new FsmBool("Hand2"));
+
+        Directory.CreateDirectory(Application.persistentDataPath);
+        File.WriteAllText(Path.Combine(Application.persistentDataPath, "avatar.txt"),
+            "{\"race\":\"HumanFemaleDCS\",\"wardrobeSet\":[],\"dna\":[]}");
+        om.SendAvatarEvent();
+        Engine.Run(2);
+        Assert.Equal("HumanFemaleDCS", om.avatar.activeRace.name);
+
+        om.SendBallPostionEvent();
+        om.ballPosition = Vector3.one;                                // what arrives is what was sent
+        Engine.Run(2);
+        Assert.Equal(Vector3.zero, om.ballPosition);
+
+        om.SendChattingEvent("nice shot");
+        Engine.Run(2);
+        Assert.Equal("nice shot", om.chattingMessage);
+        Assert.True(om.chattingMessagePanel.activeSelf);
+
+        om.SendNicknameEvent("Birdie Kim", false);
+        Engine.Run(2);
+        Assert.Equal("Birdie Kim", om.nicknameText3.text);
+        Assert.False(SwingScene.Globals.FindFsmBool("Hand2").Value);
+
+        om.SendInterruptEvent();
+        Engine.Run(2);
+        Assert.True(om.leftMessage.activeSelf);
+
+        om.SendConfirmEvent();
+        Engine.Run(2);
+        Assert.True(om.confirm);
+        om.AcceptEvent();
+        Engine.Run(2);
+        Assert.Equal("ONLINE / ACCEPT", om.photon_Manager.ActiveStateName);
+        om.photon_Manager.Fsm.SetState("Idle");
+        om.RejectEvent();
+        Engine.Run(2);
+        Assert.Equal("ONLINE / REJECT", om.photon_Manager.ActiveStateName);
+
+        // The swing replay: the opponent's swing arrives, the club changes and the mapped replay reaches the shot.
+        Assert.True(s.Curve.totalTime > 0f && s.Curve.AngleList.Count > 0);
+        om.speed = 41f; om.path = -2f; om.face = 1.5f; om.club = "Driver";
+        om.mainAvatar.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+        om.SendSwingEvent();
+        om.speed = 0f;
+        Engine.Run(2);
+        Assert.Equal(41f, om.speed);
+        Assert.Equal("Driver", om.Club_Changer.ActiveStateName);
+        Assert.True(om.oppositeMapping);
+        Assert.Equal(90f, om.oppoAvatar.transform.rotation.eulerAngles.y, 2);
+        Assert.True(Engine.RunUntil(() => !om.oppositeMapping, 2000));
+        Assert.Equal("ONLINE / OPPOSITE SHOT", om.Add_Force.ActiveStateName);
+    }
+
+    [Fact]
+    public void AMalformedSwingEventIsIgnored()
+    {
+        var s = new SwingScene(true);
+        OnlineManager om = MakeOnline(s);
+        InRoom("Duel2");
+        om.speed = 7f;
+        PhotonNetwork.RaiseEvent(1, new object[] { 41f, 1f }, new RaiseEventOptions(), new SendOptions());
+        PhotonNetwork.RaiseEvent(1, new object[] { 41f, 1f, 2f, 0f, 1.5f, 0f, 12, 0.5f, 1f, new float[0], new Quaternion[0], Quaternion.identity, Quaternion.identity, 8 },
+            new RaiseEventOptions(), new SendOptions());                 // the club as a number
+        Engine.Run(3);
+        Assert.Equal(7f, om.speed);
+        Assert.False(om.oppositeMapping);
+        Assert.Equal("Idle", om.Club_Changer.ActiveStateName);
     }
 }
