@@ -748,4 +748,177 @@ public class CoursePlayTests : EngineTest
         Engine.Frame();
         Assert.Equal(near.transform.position, main.transform.position);
     }
+
+    // ---- OB check, hazard check, terrain point ----
+
+    // A flat 160 x 160 Ground-layer terrain whose 16 x 16 alphamap is painted in 10-unit bands along z, one letter a band:
+    // F fairway, B bunker, G green, O O.B, R rough, H hazard, M O.B 0.6 over fairway 0.4 (the terrain layer order).
+    static Terrain PaintedTerrain(string bands)
+    {
+        var go = new GameObject("Terrain") { layer = LayerMask.NameToLayer("Ground") };
+        var data = new TerrainData { size = new Vector3(160f, 50f, 160f) };
+        var alpha = new float[16, 16, 6];
+        for (int z = 0; z < 16; z++)
+            for (int x = 0; x < 16; x++)
+            {
+                char c = bands[z];
+                if (c == 'M') { alpha[z, x, 3] = 0.6f; alpha[z, x, 0] = 0.4f; }
+                else alpha[z, x, "FBGORH".IndexOf(c)] = 1f;
+            }
+        data.SetAlphamaps(0, 0, alpha);
+        Terrain t = go.AddComponent<Terrain>();
+        t.terrainData = data;
+        go.AddComponent<TerrainCollider>().terrainData = data;
+        return t;
+    }
+
+    // OBCheck in a "Check" state: OB → "OB", FINISH → "Finish". The check point stands at z 5, the ball at z 155; the scan steps 5.
+    static (PlayMakerFSM fsm, OBCheck action) RunOBCheck(bool gis)
+    {
+        var checkPoint = new GameObject("CheckPoint"); checkPoint.transform.position = new Vector3(80f, 0f, 5f);
+        var ball = new GameObject("GolfBall"); ball.transform.position = new Vector3(80f, 0f, 155f);
+        var action = new OBCheck { Ball = ball, CheckPoint = checkPoint, LastPoint = new FsmVector3(), IsGIS = gis, checkInterval = 5f,
+            groundInterval = new Vector3(0f, 0.5f, 0f), DetectedOBEvent = FsmEvent.GetFsmEvent("OB"), FinishEvent = FsmEvent.GetFsmEvent("FINISH") };
+        var fsm = new GameObject("Field").AddComponent<PlayMakerFSM>();
+        fsm.Fsm.AddState("Check", action);
+        fsm.Fsm.AddState("OB");
+        fsm.Fsm.AddState("Finish");
+        fsm.Fsm.AddTransition("Check", "OB", "OB");
+        fsm.Fsm.AddTransition("Check", "FINISH", "Finish");
+        Engine.Frame();
+        return (fsm, action);
+    }
+
+    [Theory]
+    [InlineData("FFFFFFFFRRRRBBBB", "Finish", 75f)]   // the last fairway point before the rough and bunker
+    [InlineData("FFFFFFFFFFOOFFFF", "OB", 95f)]       // O.B wins over the finish sent after it; the drop is the fairway before it
+    [InlineData("FFFFFFFFFFMMFFFF", "Finish", 155f)]  // thin O.B (under 0.75) mixed into fairway counts as fairway
+    [InlineData("RRRRRRRRHHHHHHHH", "Finish", 75f)]   // no fairway: the last rough before the hazard
+    [InlineData("FFFFFFGGGGRRRHHH", "Finish", 125f)]  // ground past the green overrides the earlier fairway
+    public void OBCheckOnAGisCourseSendsOBOrFinishAndSetsTheDropPoint(string bands, string state, float dropZ)
+    {
+        PaintedTerrain(bands);
+        var (fsm, action) = RunOBCheck(true);
+        Assert.Equal(state, fsm.ActiveStateName);
+        Assert.Equal(new Vector3(80f, 0.5f, dropZ), action.LastPoint.Value);
+    }
+
+    [Fact]
+    public void OBCheckOnAModelledCourseCallsTheTreeLineOBAndOtherwiseDropsAtTheCheckPoint()
+    {
+        Box("Fairway", new Vector3(80f, -0.5f, 50f), new Vector3(160f, 1f, 100f), "Fairway", "Ground");
+        Box("Bunker", new Vector3(80f, -0.5f, 130f), new Vector3(160f, 1f, 60f), "Bunker", "Ground");
+        var (clear, clearAction) = RunOBCheck(false);
+        Assert.Equal("Finish", clear.ActiveStateName);
+        Assert.Equal(new Vector3(80f, 0.5f, 5f), clearAction.LastPoint.Value);     // no GIS texture scan: back to the check point
+
+        Box("Trees", new Vector3(80f, 10f, 120f), new Vector3(160f, 20f, 4f), "Untagged", "TreeLine");
+        var (ob, _) = RunOBCheck(false);
+        Assert.Equal("OB", ob.ActiveStateName);
+    }
+
+    [Fact]
+    public void HazardCheckScansAheadForTheNearestBunkerAndHazard()
+    {
+        PaintedTerrain("FFFFFFBFFFFFHFFF");
+        var checker = new GameObject("Checker"); checker.transform.position = new Vector3(80f, 40f, 10f);
+        var left = Child(checker, "Left", new Vector3(70f, 40f, 10f));
+        var right = Child(checker, "Right", new Vector3(90f, 40f, 10f));
+        var field = new GameObject("FieldPoint"); field.transform.position = new Vector3(80f, 0f, 0f);
+        var action = new HazardCheck { Checker = checker, FiledPoint = field, Left = left, Right = right, bunkerDistance = new FsmFloat(),
+            hazardDistance = new FsmFloat(), DetectedOBEvent = FsmEvent.GetFsmEvent("OB"), FinishEvent = FsmEvent.Finished };
+        PlayMakerFSM fsm = RunFsm(action);
+
+        Assert.Equal("Done", fsm.ActiveStateName);
+        Assert.Equal(60f, action.bunkerDistance.Value, 3);      // the band's near edge straight ahead
+        Assert.Equal(120f, action.hazardDistance.Value, 3);
+    }
+
+    [Fact]
+    public void TerrainPointNamesTheTerrainLayerUnderThePoint()
+    {
+        PaintedTerrain("FFFFBBBBGGGGRRRR");
+        var green = new TerrainPoint { terrainPoint = new Vector3(30f, 0f, 95f), terrainLayer = new FsmString() };
+        var rough = new TerrainPoint { terrainPoint = new Vector3(150f, 0f, 125f), terrainLayer = new FsmString() };
+        var outside = new TerrainPoint { terrainPoint = new Vector3(30f, 0f, 400f), terrainLayer = new FsmString { Value = "Green" } };
+        RunFsm(green, rough, outside);
+        Assert.Equal("Green", green.terrainLayer.Value);
+        Assert.Equal("Rough", rough.terrainLayer.Value);
+        Assert.Equal("not GIS", outside.terrainLayer.Value);
+    }
+
+    // ---- the caddie's next shot (NextHitReplay) ----
+
+    [Fact]
+    public void NextHitReplayAimsAPuttAtTheHoleAndSpreadsTheHeading()
+    {
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmInt("mainScore") { Value = 1 });
+        var hole = new GameObject("Hole"); hole.transform.position = new Vector3(10f, 0f, 10f);
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmGameObject("holepoint") { Value = hole });
+        new GameObject("BirdsEyeViewManager").AddComponent<BirdsEyeViewManager>();
+        var fieldPlay = new GameObject("FieldPlay");
+        var ballObject = new GameObject("Ball");
+        MagnusPhysics magnus = ballObject.AddComponent<MagnusPhysics>();
+        magnus.enabled = false;
+
+        var putt = new NextHitReplay { Input_Distance = 12f, GreenCheck = true, Output_ClubName = new FsmString(), Output_ClubVelocity = new FsmFloat() };
+        RunFsm(putt);
+
+        Assert.Equal("PUTTER", putt.Output_ClubName.Value);
+        Assert.Equal(7f, putt.Output_ClubVelocity.Value);
+        Assert.Equal(45f, fieldPlay.transform.eulerAngles.y, 2);
+        Assert.Equal(45f, magnus.shootDirection, 2);
+    }
+
+    [Fact]
+    public void NextHitReplayKeepsAClubChosenByHandOnceAndOtherwiseTheCaddiesPick()
+    {
+        PlayMakerGlobals.Instance.Variables.AddVariable(new FsmInt("mainScore") { Value = 1 });
+        new GameObject("BirdsEyeViewManager").AddComponent<BirdsEyeViewManager>();
+        NextHitReplay Next(float distance)
+        {
+            var a = new NextHitReplay { Input_Distance = distance, GreenCheck = false, Output_ClubName = new FsmString(), Output_ClubVelocity = new FsmFloat() };
+            RunFsm(a);
+            return a;
+        }
+        try
+        {
+            NextHitReplay auto = Next(100f);
+            Assert.Equal("IRON9", auto.Output_ClubName.Value);
+            Assert.Equal(53.2f, auto.Output_ClubVelocity.Value, 3);
+
+            var bag = new GameObject("Bag");
+            PlayerClub player = bag.AddComponent<PlayerClub>();
+            player.enabled = false;
+            PlayerClub.instance = player;
+            player.defaultClub = new Club { clubType = ClubType.Iron5 };
+            NextHitReplay kept = Next(100f);
+            Assert.Equal("IRON5", kept.Output_ClubName.Value);
+            Assert.Equal(67.2f, kept.Output_ClubVelocity.Value, 3);   // the swing for the 5 iron's 150
+            Assert.Equal("IRON9", Next(100f).Output_ClubName.Value);  // the same club again is no longer a hand choice
+        }
+        finally { PlayerClub.instance = null; }
+    }
+
+    [Fact]
+    public void InitializeParticleResetsTheTrailAndStopsTheFlight()
+    {
+        var range = new GameObject("Particles");
+        particleControl control = range.AddComponent<particleControl>();
+        ParticleSystem P(string name) { var g = new GameObject(name); g.transform.SetParent(range.transform); return g.AddComponent<ParticleSystem>(); }
+        control.particle_fly = P("fly");
+        control.particle_trajectory = P("trajectory");
+        control.particle_trajectory.gameObject.AddComponent<ParticleSystemRenderer>();
+        control.Empty_mat = new Material(Shader.Find("Standard")) { name = "Empty" };
+        LineRenderer line = new GameObject("Preview").AddComponent<LineRenderer>();
+        control.lineRenderers.Add(line);
+        control.particle_fly.Play();
+
+        RunFsm(new InitializeParticle { particleControl = new FsmObject { Value = control } });
+
+        Assert.Same(control.Empty_mat, control.particle_trajectory.GetComponent<ParticleSystemRenderer>().material);
+        Assert.False(line.enabled);
+        Assert.True(control.particle_fly.isPaused);
+        Assert.True(control.particle_trajectory.isPaused);
+    }
 }
