@@ -147,4 +147,38 @@ public class SensorScanTests : SensorTestBase
         Assert.Equal("Check", fsm.ActiveStateName);
         Assert.True(ble.Connected);
     }
+
+    // ---- the settings check list at start ----
+
+    [Fact]
+    public void TheSettingsCheckListStartsTheClubScan()
+    {
+        BLEManager ble = MakeBluetooth();
+        BLEScanner scanner = MakeScanner();
+        var settings = new GameObject("SettingCheckList").AddComponent<SettingCheckList>();
+        Engine.Run(1);
+
+        Assert.True(settings.FirstRun);
+        Assert.True(scanner.IsWindowsScanning);
+        Assert.True(ble.IsWinScanRunning);
+        Assert.True(Engine.RunUntil(() => scanner.Universal_Contents.childCount == 1, 30));
+        Assert.Equal("TalvaTo-WE2-" + ClubAddress, scanner.Universal_Contents.GetChild(0).GetComponent<ScannedBLE>().TextName.text);
+    }
+
+    [Fact]
+    public void TheSettingsCheckListStartsNoScanWhileAClubIsConnecting()
+    {
+        BLEManager ble = MakeBluetooth();
+        BLEScanner scanner = MakeScanner();
+        scanner.ConnectBlock.SetActive(true);                      // waiting on a connect the user chose
+        var settings = new GameObject("SettingCheckList").AddComponent<SettingCheckList>();
+        Engine.Run(1);
+        Assert.False(ble.IsWinScanRunning);
+
+        scanner.ConnectBlock.SetActive(false);
+        ble.StartConnect(null, "TalvaTo-WE2", ClubAddress);        // a connect under way
+        settings.CheckList();
+        Assert.False(ble.IsWinScanRunning);
+        Assert.True(Engine.RunUntil(() => ble.Connected, 120));
+    }
 }
