@@ -881,6 +881,7 @@ public class CoursePlayTests : EngineTest
             RunFsm(a);
             return a;
         }
+        PlayerClub.instance = null;
         try
         {
             NextHitReplay auto = Next(100f);
