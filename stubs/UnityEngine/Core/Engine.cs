@@ -119,8 +119,13 @@ namespace UnityEngine
             }
         }
 
-        static IEnumerable<MonoBehaviour> Ordered() =>
-            s_Behaviours.ToArray().OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
+        static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
+        static int OrderOf(Type t)
+        {
+            if (!s_Order.TryGetValue(t, out int o)) s_Order[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+        static IEnumerable<MonoBehaviour> Ordered() => s_Behaviours.ToArray().OrderBy(b => OrderOf(b.GetType()));
 
         static void Each(string message)
         {
