@@ -181,4 +181,34 @@ public class HighSpeedJobsTests : EngineTest
         }
         finally { Environment.SetEnvironmentVariable("UNITY_WEBCAM_FOLDER", null); }
     }
+    [Fact]
+    public void PhoneLanes_AreUnsupportedHere_ButParseTheirNativeEvents()
+    {
+        foreach (IProCapture cap in new IProCapture[] { new AndroidProCapture("SGHighSpeedCapture"), new IOSProCapture("SGHighSpeedCapture") })
+        {
+            Assert.False(cap.IsSupported);
+            string failed = null; int opened = 0, closed = -1, saved = -1;
+            cap.OnFailed += e => failed = e;
+            cap.OnOpened += () => opened++;
+            cap.OnClosed += n => closed = n;
+            cap.OnStoppedAndSaved += n => saved = n;
+            cap.StartAnalysisCapture(new CaptureConfig(), "x");
+            Assert.Equal("unsupported-platform", failed);
+
+            cap.HandleNativeEvent("opened:1920x1080@240");
+            Assert.Equal(1, opened);
+            Assert.Equal(240, cap.ActualFps);
+            cap.HandleNativeEvent("opened:640x480@fast");                // a bad rate keeps the last one
+            Assert.Equal(2, opened);
+            Assert.Equal(240, cap.ActualFps);
+            cap.HandleNativeEvent("closed:480");
+            Assert.Equal(480, closed);
+            cap.HandleNativeEvent("saved:n/a");                          // an unreadable count is 0
+            Assert.Equal(0, saved);
+            cap.HandleNativeEvent("full");                               // not a failure
+            Assert.Equal("unsupported-platform", failed);
+            cap.HandleNativeEvent("error:camera-busy");
+            Assert.Equal("camera-busy", failed);
+        }
+    }
 }
