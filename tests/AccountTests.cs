@@ -1,6 +1,7 @@
 // Accounts through FbManager and the login screens: email sign-up, login, password reset and sign-out; the OTP phone
 // login over the api.example routes with the QR code drawn from the otpauth URI; the Windows version gate; the
-// nickname read from the Realtime Database's REST route; profile image and swing JSON uploads to storage.
+// nickname read from the Realtime Database's REST route; profile image and swing JSON uploads to storage; swing statistics
+// over the calendar routes and the database records; the unit defaults by region.
 using System;
 using System.IO;
 using System.Linq;
@@ -351,5 +352,13 @@ public class AccountTests : EngineTest
         Assert.Equal(1350f / 16f, st.avgWeekSpeed, 3);                // the week's totals over its swings
         Assert.Equal(3100f / 16f, st.avgWeekDistance, 3);
         Assert.Equal((12 * 0.5f + 4 * 0.25f) * 0.01f / 16f, st.avgWeekAccuracy, 5);
+    }
+    [Fact]
+    public void UnitDefaults_AreSetAtBootFromTheRegion_KeepingAChosenUnit()
+    {
+        PlayerPrefs.SetString("Metric2", "Hour");                     // the player chose mph before
+        Engine.Boot(typeof(FbManager).Assembly);
+        Assert.Equal("Meter", PlayerPrefs.GetString("Metric"));       // no readable region here: metric
+        Assert.Equal("Hour", PlayerPrefs.GetString("Metric2"));
     }
 }
