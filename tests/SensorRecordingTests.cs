@@ -12,6 +12,8 @@ public class SensorRecordingTests : SensorTestBase
     public override void Dispose()
     {
         scene?.Stop();
+        foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (t != null && t.parent == null) Object.DestroyImmediate(t.gameObject);
         base.Dispose();
     }
 
