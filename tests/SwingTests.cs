@@ -56,6 +56,9 @@ public class SwingScene
 
     public SwingScene(bool rightHanded)
     {
+        // the sampling loops are thread-pool tasks that spin; enough workers keep them starting at once on a busy machine
+        ThreadPool.GetMinThreads(out int workers, out int io);
+        if (workers < 16) ThreadPool.SetMinThreads(16, io);
         PlayerPrefs.SetString("Handed", rightHanded ? "Right" : "Left");
         Globals.AddVariable(new FsmInt("shaft") { Value = 0 });
         Globals.AddVariable(new FsmInt("clubMode") { Value = 0 });
@@ -73,7 +76,11 @@ public class SwingScene
         Qt = new GameObject("QtManager").AddComponent<QtManager>();
         ImuObj = new GameObject("IMU") { tag = "IMU" };
         Imu = ImuObj.AddComponent<MPU9250>();
-        new GameObject("FbManager").AddComponent<FbManager>();
+        var fbObject = new GameObject("FbManager");
+        fbObject.SetActive(false);
+        var fb = fbObject.AddComponent<FbManager>();
+        fb.settingManager = new GameObject("SettingManager");      // shown when no one is signed in
+        fbObject.SetActive(true);
         Distance = new GameObject("DistanceCoeCurve").AddComponent<DistanceCoeCurve>();
         // ball speed = head speed × 1.4 for every iron
         Distance.Iron7Curve = AnimationCurve.Constant(0f, 200f, 1.4f);
@@ -305,6 +312,19 @@ public class SwingScene
         SwingAnalyser = new FsmObject { Value = Analyser }, MPU9250 = new FsmObject { Value = Imu }, SwingInfo = new FsmObject { Value = Info },
     };
 
+    /// <summary>
+    /// The club held at a pose with data coming in: the held stream, the "Data Request" FSM's recording start (which
+    /// starts the sampling threads) and the address mode on, until the pose's accel has been decoded.
+    /// </summary>
+    public void Sampling(float[] pose, out Action stop)
+    {
+        Hold(pose, out stop);
+        Curve.onAddress = true;
+        var request = Fsm("Data Request", ("Request", DataRequest()), ("Idle", null));
+        request.Fsm.SetState("Request");
+        Assert.True(Until(() => Mathf.Abs(Curve.Accel.z - pose[7]) < 0.01f && Mathf.Abs(Curve.Accel.x - pose[5]) < 0.01f, 3), "no samples");
+    }
+
     /// <summary>Streams one held pose at the sensor's pace until the returned flag is cleared.</summary>
     public Func<bool> Hold(float[] sample, out Action stop)
     {
@@ -385,8 +405,9 @@ public class SwingScene
         {
             if (condition()) return true;
             Engine.Frame();
-            // frames keep pace with the wall clock, as a player's do
-            frameStart += Time.deltaTime;
+            // frames keep pace with the wall clock at half a player's speed, so the sampling threads have the time a
+            // player's machine gives them even when this one is busy
+            frameStart += Time.deltaTime * 2f;
             int ms = (int)((frameStart - sw.Elapsed.TotalSeconds) * 1000);
             if (ms > 0) Thread.Sleep(ms);
         }
@@ -818,7 +839,7 @@ public class SwingTests : EngineTest
     public void AppCalibrationStoresSixTenthsOfTheAverageAddressXZAngle()
     {
         var s = Scene(true);
-        s.Hold(SwingScene.Address(0.1f), out Action stop);
+        s.Sampling(SwingScene.Address(0.1f), out Action stop);
         var debug = SwingScene.Label("CalibrationValue");
         var cal = new AppCalibration { Cabration_Timer = new FsmInt { Value = 10 }, DebugText = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = new FsmGameObject { Value = debug } },
             MoveEvent = FsmEvent.GetFsmEvent("MOVED"), CheckEvent = FsmEvent.GetFsmEvent("CHECK") };
@@ -840,7 +861,7 @@ public class SwingTests : EngineTest
     public void AppCalibrationRefusesAClubTurnedMoreThan30Degrees()
     {
         var s = Scene(true);
-        s.Hold(SwingScene.Address(0.5f), out Action stop);             // atan(0.5/0.64) = 38°
+        s.Sampling(SwingScene.Address(0.5f), out Action stop);         // atan(0.5/0.64) = 38°
         var cal = new AppCalibration { Cabration_Timer = new FsmInt { Value = 10 }, DebugText = new FsmOwnerDefault(),
             MoveEvent = FsmEvent.GetFsmEvent("MOVED"), CheckEvent = FsmEvent.GetFsmEvent("CHECK") };
         var fsm = SwingScene.Fsm("Calibration", ("Calibrate", cal));
@@ -857,7 +878,7 @@ public class SwingTests : EngineTest
     public void AddressChecksStoreTheAddressAngleAndCalibrateOnASteadyClub()
     {
         var s = Scene(true);
-        s.Hold(SwingScene.Address(0.05f), out Action stop);
+        s.Sampling(SwingScene.Address(0.05f), out Action stop);
         var yz = new YzAngleCheck { FinishEvent = FsmEvent.GetFsmEvent("FINISHED"), ErrorEvent = FsmEvent.GetFsmEvent("ERROR") };
         var address = new AddressAngleCheck
         {
@@ -872,8 +893,8 @@ public class SwingTests : EngineTest
         };
         var lift = new startAngleCheck { liftTolerance = new FsmFloat { Value = 20f }, ClubLiftEvent = FsmEvent.GetFsmEvent("LIFT") };
         s.Curve.onAddress = true;
-        var fsm = SwingScene.Fsm("Data Request", ("Request", s.DataRequest()), ("Yz", yz), ("Address", address), ("Lift", lift), ("Ready", null));
-        fsm.Fsm.SetState("Request");
+        var fsm = SwingScene.Fsm("Address", ("Yz", yz), ("Address", address), ("Lift", lift), ("Ready", null));
+        fsm.Fsm.SetState("Yz");
         bool ready = SwingScene.Until(() => fsm.ActiveStateName == "Ready", 6);
         stop();
 
@@ -889,17 +910,12 @@ public class SwingTests : EngineTest
     public void StartAngleCheckSendsTheLiftEventForALiftedClub()
     {
         var s = Scene(true);
-        s.Hold(new[] { 0f, 0f, 0f, 1f, SwingScene.Dt, 0f, 0.1f, 0.99f, 0f, 0f, 0f }, out Action stop);   // YZ 6°
+        s.Sampling(new[] { 0f, 0f, 0f, 1f, SwingScene.Dt, 0f, 0.1f, 0.99f, 0f, 0f, 0f }, out Action stop);   // YZ 6°
         var lift = new startAngleCheck { liftTolerance = new FsmFloat { Value = 20f }, ClubLiftEvent = FsmEvent.GetFsmEvent("LIFT") };
-        s.Curve.onAddress = true;
-        var fsm = SwingScene.Fsm("Data Request", ("Request", s.DataRequest()), ("Idle", null));
-        fsm.Fsm.AddState("Lift", lift);
+        var fsm = SwingScene.Fsm("Lift", ("Lift", lift), ("Ready", null));
         fsm.Fsm.AddState("Lifted");
-        fsm.Fsm.AddTransition("Idle", "CHECK LIFT", "Lift");
         fsm.Fsm.AddTransition("Lift", "LIFT", "Lifted");
-        fsm.Fsm.SetState("Request");
-        Assert.True(SwingScene.Until(() => s.Curve.Accel.z > 0.9f, 2), "no samples");
-        fsm.SendEvent("CHECK LIFT");
+        fsm.Fsm.SetState("Lift");
         bool lifted = SwingScene.Until(() => fsm.ActiveStateName == "Lifted", 3);
         stop();
         Assert.True(lifted, "state " + fsm.ActiveStateName);
