@@ -145,4 +145,68 @@ public class TvRemoteTests : EngineTest
         Assert.Same(tv.defaultButton, es.currentSelectedGameObject);
         Assert.True(tv.Calibration.activeSelf);           // no panel closes without focus
     }
+
+    static Button At(Transform root, string path)
+    {
+        Transform t = root;
+        foreach (string part in path.Split('/'))
+        {
+            Transform c = t.Find(part);
+            if (c == null) { c = new GameObject(part, typeof(RectTransform)).transform; c.SetParent(t, false); }
+            t = c;
+        }
+        var b = t.gameObject.AddComponent<Button>();
+        b.navigation = new Navigation { mode = Navigation.Mode.Explicit };
+        return b;
+    }
+
+    [Fact]
+    public void TvNavPatchesLinkTheMainMenuSoTheRemoteMovesBetweenItsButtons()
+    {
+        SettingCheckList.isTv = true;
+        Engine.Boot(typeof(TvNavPatches).Assembly);
+        var esGo = new GameObject("EventSystem");
+        var es = esGo.AddComponent<EventSystem>();
+        esGo.AddComponent<StandaloneInputModule>();
+        var ui = new GameObject("UIManager", typeof(RectTransform));
+        var menu = new GameObject("MainMenuUI", typeof(RectTransform));
+        var game = new GameObject("Game", typeof(RectTransform));
+        game.transform.SetParent(ui.transform, false);
+        menu.transform.SetParent(game.transform, false);
+        var login = At(menu.transform, "Top Panel/NicknamePanel/Login/InfoL/Nickname/MyInfo");
+        var club = At(menu.transform, "Top Panel/SettingPanel/ClubConnectionBG/Club Connection");
+        var ball = At(menu.transform, "Main Menu/Ball Flight");
+        var set = At(menu.transform, "Main Menu/Setting");
+        Engine.Run(40);                                   // patched on the half-second tick
+
+        es.SetSelectedGameObject(login.gameObject);
+        Input.PressKey(KeyCode.DownArrow);
+        Engine.Run(2);
+        Assert.Same(ball.gameObject, es.currentSelectedGameObject);
+
+        es.SetSelectedGameObject(login.gameObject);
+        Input.PressKey(KeyCode.RightArrow);
+        Engine.Run(2);
+        Assert.Same(club.gameObject, es.currentSelectedGameObject);
+        Input.PressKey(KeyCode.DownArrow);
+        Engine.Run(2);
+        Assert.Same(set.gameObject, es.currentSelectedGameObject);
+        Input.PressKey(KeyCode.LeftArrow);
+        Engine.Run(2);
+        Assert.Same(set.gameObject, es.currentSelectedGameObject);   // Setting has no left link
+    }
+
+    [Fact]
+    public void TvNavPatchesLeaveNavigationAloneOffTv()
+    {
+        SettingCheckList.isTv = false;
+        Engine.Boot(typeof(TvNavPatches).Assembly);
+        var ui = new GameObject("UIManager", typeof(RectTransform));
+        var game = new GameObject("Game", typeof(RectTransform)); game.transform.SetParent(ui.transform, false);
+        var menu = new GameObject("MainMenuUI", typeof(RectTransform)); menu.transform.SetParent(game.transform, false);
+        var login = At(menu.transform, "Top Panel/NicknamePanel/Login/InfoL/Nickname/MyInfo");
+        At(menu.transform, "Main Menu/Ball Flight");
+        Engine.Run(40);
+        Assert.Null(login.navigation.selectOnDown);
+    }
 }
