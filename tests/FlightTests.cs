@@ -11,6 +11,17 @@ using Xunit;
 
 public class FlightTests : EngineTest
 {
+    // The HUD publishes the remaining distance in statics stamped with the frame count; the engine's frame count
+    // starts again at each test, so the stamp is put back (a player's frame count never runs backwards).
+    public override void Dispose()
+    {
+        var flags = BindingFlags.Static | BindingFlags.NonPublic;
+        typeof(HoleYardageHud).GetField("_remainingFrame", flags).SetValue(null, -100);
+        typeof(HoleYardageHud).GetField("_remainingMeters", flags).SetValue(null, -1f);
+        typeof(HoleYardageHud).GetField("_teeTotalMeters", flags).SetValue(null, -1f);
+        base.Dispose();
+    }
+
     static void Set(object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
