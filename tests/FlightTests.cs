@@ -249,4 +249,37 @@ public class FlightTests : EngineTest
         Vector3 d = (lines[0].End - lines[0].Point).normalized;
         Assert.Equal(1f, Mathf.Abs(Vector3.Dot(d, new Vector3(1, 0, 1).normalized)), 2);
     }
+
+    [Fact]
+    public void RangeTopViewCenter_centres_the_top_view_on_the_tee_in_range_mode_and_puts_it_back()
+    {
+        var mode = new FsmInt("mode") { Value = 2 };
+        PlayMakerGlobals.Instance.Variables.AddVariable(mode);
+        Engine.Boot(typeof(TalvaTo.RangeTopViewCenter).Assembly);
+        var pos = new GameObject("Camera Control");
+        var camPos = new GameObject("CamPos"); camPos.transform.SetParent(pos.transform, false);
+        var top = new GameObject("TopviewPos(Ortho)"); top.transform.SetParent(camPos.transform, false);
+        top.transform.localPosition = new Vector3(5f, 50f, 3f);
+        top.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+        var env = new GameObject("Environment");
+        var tee = new GameObject("FieldPlay"); tee.transform.SetParent(env.transform, false);
+        tee.transform.position = new Vector3(-2f, 0f, 10f);
+        var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
+        var cam = camGo.AddComponent<Camera>();
+        cam.orthographic = true;
+        camGo.transform.position = top.transform.position;
+        camGo.AddComponent<FixedResolution>().maincamera = cam;
+
+        Engine.Run(70);   // found within a second
+        // shifted along its screen-right only: the tee is on the screen centre line, height and depth kept
+        Assert.Equal(-2f, top.transform.position.x, 3);
+        Assert.Equal(50f, top.transform.position.y, 3);
+        Assert.Equal(3f, top.transform.position.z, 3);
+        Assert.Equal(top.transform.position, camGo.transform.position);   // the ortho camera on it moves with it
+        Assert.Equal(CameraClearFlags.SolidColor, cam.clearFlags);       // flat backdrop
+
+        mode.Value = 1;
+        Engine.Frame();
+        Assert.Equal(new Vector3(5f, 50f, 3f), top.transform.localPosition);
+    }
 }

@@ -138,4 +138,56 @@ public class ShotReplayTests : EngineTest
         Assert.True(trail.positionCount > 5, "green " + trail.positionCount);
         Assert.True(red.positionCount > 2, "red " + red.positionCount);
     }
+
+    // A hand-made swing loaded into the curve: the club turns in its plane (about z; the head hangs 1 m below the
+    // grip at address), up past the vertical, dips 20° below the horizontal just after the top (an overswing),
+    // comes back down through the address at 1.0 s and finishes.
+    static void LoadOverswing(SwingCurve sc)
+    {
+        (float t, float a)[] keys = { (0f, 0f), (0.6f, -200f), (0.8f, -270f), (0.85f, -290f), (0.9f, -200f), (1.0f, 0f), (1.2f, 60f) };
+        sc.AngleList.Clear();
+        sc.rollAngles = new AnimationCurve();
+        sc.ReplayAngles = new AnimationCurve();
+        for (int i = 1; i <= 120; i++)
+        {
+            float t = i * 0.01f;
+            int k = 1;
+            while (keys[k].t < t - 1e-5f) k++;
+            float a = Mathf.Lerp(keys[k - 1].a, keys[k].a, (t - keys[k - 1].t) / (keys[k].t - keys[k - 1].t));
+            sc.AngleList[t] = Quaternion.Euler(0f, 0f, a);
+            sc.rollAngles.AddKey(new Keyframe(t, a));
+        }
+        sc.rollAngles.AddKey(new Keyframe(0f, 0f));
+        sc.topTime = 0.8f;
+        sc.impactTime = 1.0f;
+        sc.totalTime = 1.2f;
+        sc.dataEnabled = true;
+    }
+
+    [Fact]
+    public void ClubTopLimit_holds_up_the_club_dipping_below_the_horizontal_at_the_top_of_the_replay()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);
+        scene = new SwingScene(true);
+        var head = new GameObject("Head");
+        head.transform.SetParent(scene.ClubObj.transform, false);
+        head.transform.localPosition = new Vector3(0f, -1f, 0f);
+        LoadOverswing(scene.Curve);
+        Engine.Run(70);   // the fixes find the mapper (they look once a second)
+
+        int before = ClubTopLimit.LimitedFrames, seen = before;
+        float maxRaw = 0f, minRatio = 1f, maxRatio = 0f;
+        scene.Mapper.ReplayStart();
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (ClubTopLimit.LimitedFrames > seen) { seen = ClubTopLimit.LimitedFrames; maxRaw = Mathf.Max(maxRaw, ClubTopLimit.LastRawBelow);
+                float r = ClubTopLimit.LastShownBelow / ClubTopLimit.LastRawBelow; minRatio = Mathf.Min(minRatio, r); maxRatio = Mathf.Max(maxRatio, r); }
+            return !scene.Mapper.isReplaying;
+        }, 60 * 5));
+        Assert.True(ClubTopLimit.LimitedFrames > before, "never limited");
+        Assert.InRange(maxRaw, 10f, 21f);              // the recorded dip below the horizontal
+        // shown held up (at least a fifth kept, the whole of it near impact), never lower than recorded
+        Assert.InRange(minRatio, ClubTopLimit.SOFT - 0.001f, 0.9f);
+        Assert.True(maxRatio <= 1.0001f);
+    }
 }
