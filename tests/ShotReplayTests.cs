@@ -190,4 +190,39 @@ public class ShotReplayTests : EngineTest
         Assert.InRange(minRatio, ClubTopLimit.SOFT - 0.001f, 0.9f);
         Assert.True(maxRatio <= 1.0001f);
     }
+
+    [Fact]
+    public void DownswingFaceTurn_turns_the_club_face_on_the_way_down_in_the_replay()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);
+        scene = new SwingScene(true);
+        var head = new GameObject("Head");
+        head.transform.SetParent(scene.ClubObj.transform, false);
+        head.transform.localPosition = new Vector3(0f, -1f, 0f);
+        // the swing's animators: the avatar and the club model (ClubObj) it turns
+        var avatar = new GameObject("Avatar");
+        var sa = avatar.AddComponent<SwingAnimator>();
+        sa.animator = avatar.AddComponent<Animator>();
+        sa.ClubAni = scene.ClubObj.AddComponent<Animator>();
+        sa.swingCurve = scene.Curve;
+        scene.Mapper.largeShotAnimator = sa;
+        LoadOverswing(scene.Curve);
+        Engine.Run(70);
+
+        int before = DownswingFaceTurn.AppliedFrames;
+        float maxDeg = 0f, upDeg = 0f;
+        scene.Mapper.ReplayStart();
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (scene.Mapper._time < scene.Curve.topTime) upDeg = Mathf.Max(upDeg, Mathf.Abs(DownswingFaceTurn.LastDeg));
+            maxDeg = Mathf.Max(maxDeg, DownswingFaceTurn.LastDeg);
+            return !scene.Mapper.isReplaying;
+        }, 60 * 5));
+        Assert.True(DownswingFaceTurn.AppliedFrames > before, "never turned");
+        Assert.Equal(0f, upDeg);                                  // nothing on the way back
+        Assert.InRange(maxDeg, 30f, DownswingFaceTurn.TURN_DEG);   // a right-hander's face turns up to 60°
+        // after the replay the model is handed back untouched
+        Engine.Run(2);
+        Assert.Equal(Quaternion.identity, scene.ClubObj.transform.localRotation);
+    }
 }
