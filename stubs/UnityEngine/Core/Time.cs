@@ -24,7 +24,8 @@ namespace UnityEngine
         internal static void Reset()
         {
             time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = fixedTime = 0f;
-            timeScale = 1f;   // frameCount keeps counting, so a value stamped with a frame number before a reset is never fresh after it fixedDeltaTime = 0.02f; s_LevelLoad = 0f;
+            timeScale = 1f; fixedDeltaTime = 0.02f; s_LevelLoad = 0f;
+            // frameCount keeps counting, so a value stamped with a frame number before a reset is never fresh after it
         }
         internal static void LevelLoaded() => s_LevelLoad = time;
         internal static void BeginFrame(float step)
