@@ -160,6 +160,7 @@ public class ShotReplayTests : EngineTest
         sc.rollAngles.AddKey(new Keyframe(0f, 0f));
         sc.topTime = 0.8f;
         sc.impactTime = 1.0f;
+        SwingScene.Set(sc, "_impactT", 1.0f);   // the analysis's impact time
         sc.totalTime = 1.2f;
         sc.dataEnabled = true;
     }
@@ -224,5 +225,59 @@ public class ShotReplayTests : EngineTest
         // after the replay the model is handed back untouched
         Engine.Run(2);
         Assert.Equal(Quaternion.identity, scene.ClubObj.transform.localRotation);
+    }
+
+    // A humanoid avatar (hips, spine, chest, neck, head) for the swing animator, its face looking along +z.
+    static SwingAnimator Avatar(SwingScene scene, Vector3 at)
+    {
+        var avatar = new GameObject("Avatar");
+        avatar.transform.position = at;
+        Transform parent = avatar.transform;
+        var bones = new System.Collections.Generic.List<HumanBone>();
+        foreach (var (bone, y) in new[] { ("Hips", 1.0f), ("Spine", 0.15f), ("Chest", 0.15f), ("Neck", 0.2f), ("Head", 0.1f) })
+        {
+            var b = new GameObject(bone);
+            b.transform.SetParent(parent, false);
+            b.transform.localPosition = new Vector3(0f, y, 0f);
+            parent = b.transform;
+            bones.Add(new HumanBone { humanName = bone, boneName = bone });
+        }
+        var anim = avatar.AddComponent<Animator>();
+        anim.avatar = AvatarBuilder.BuildHumanAvatar(avatar, new HumanDescription { human = bones.ToArray() });
+        var sa = avatar.AddComponent<SwingAnimator>();
+        sa.animator = anim;
+        sa.ClubAni = scene.ClubObj.AddComponent<Animator>();
+        sa.swingCurve = scene.Curve;
+        scene.Mapper.largeShotAnimator = sa;
+        return sa;
+    }
+
+    [Fact]
+    public void ReplayHeadFollow_turns_the_head_after_impact_to_follow_the_ball_down_the_line()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);
+        scene = new SwingScene(true);
+        var ball = GameObject.Find("GolfBall");
+        ball.GetComponent<Rigidbody>().isKinematic = true;
+        ball.transform.position = new Vector3(0f, 0.02f, 0.6f);          // in front of the golfer's feet
+        SwingAnimator sa = Avatar(scene, Vector3.zero);
+        Transform head = sa.animator.GetBoneTransform(HumanBodyBones.Head);
+        LoadOverswing(scene.Curve);
+        Engine.Run(70);
+
+        float maxW = 0f, wBeforeImpact = 0f;
+        scene.Mapper.ReplayStart();
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (scene.Mapper._time < scene.Curve.impactT) wBeforeImpact = Mathf.Max(wBeforeImpact, ReplayHeadFollow.LastWeight);
+            maxW = Mathf.Max(maxW, ReplayHeadFollow.LastWeight);
+            return !scene.Mapper.isReplaying;
+        }, 60 * 5));
+        Assert.Equal(0f, wBeforeImpact);
+        Assert.True(maxW > 0.3f, "weight " + maxW);
+        // the face turned away from the ball toward the target line
+        Vector3 face = head.rotation * Vector3.forward;
+        face.y = 0f;
+        Assert.True(Vector3.Angle(face, new Vector3(0f, 0f, 1f)) > 20f, "face " + face);
     }
 }
