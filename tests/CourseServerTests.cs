@@ -52,7 +52,13 @@ public class CourseServerTests : EngineTest
         return db;
     }
 
-    static bool Wait(Func<bool> done, int frames = 900) { Engine.RunUntil(done, frames); return done(); }
+    // Frames until done; the game also works on background tasks, so the budget is wall-clock time, not frames.
+    static bool Wait(Func<bool> done, double seconds = 30)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds) { Engine.Frame(); System.Threading.Thread.Sleep(1); }
+        return done();
+    }
 
     static string Get(string url)
     {
@@ -280,7 +286,7 @@ public class CourseServerTests : EngineTest
         Assert.Equal(1, action.MiniMap.Values.Length);
         Assert.Equal(64, ((Sprite)action.GreenMap.Values[0]).texture.width);   // art the bundle doesn't carry is a blank placeholder
         Assert.True(File.Exists(Path.Combine(Application.temporaryCachePath, "maps_lz4", "k_5_18")));
-        Assert.True(Wait(() => skin.enabled, 700));                      // shown again (no placed map in this test)
+        Assert.True(Wait(() => skin.enabled));                      // shown again (no placed map in this test)
     }
 
     [Fact]
@@ -293,7 +299,7 @@ public class CourseServerTests : EngineTest
         new GameObject("Downloader").AddComponent<LoadAssetBundlesGoogle>();
         var (fsm, action) = CourseLoadState("k_6_18");
 
-        Assert.True(Wait(() => fsm.ActiveStateName == "Course ready", 120));
+        Assert.True(Wait(() => fsm.ActiveStateName == "Course ready"));
         Assert.Null(action.MapObject.Value);
         Assert.False(File.Exists(Path.Combine(SgPaths.PersistentDataPath, "maps", "k_6_18")));
     }
