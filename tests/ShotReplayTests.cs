@@ -6,7 +6,9 @@ using System.Linq;
 using System.Threading;
 using HutongGames.PlayMaker;
 using TalvaTo;
+using TalvaTo.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class ShotReplayTests : EngineTest
@@ -280,4 +282,62 @@ public class ShotReplayTests : EngineTest
         face.y = 0f;
         Assert.True(Vector3.Angle(face, new Vector3(0f, 0f, 1f)) > 20f, "face " + face);
     }
+
+    [Fact]
+    public void CoachReplayView_replays_the_shot_behind_the_golfer_when_the_coach_answers_and_holds_its_last_pose()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);   // CoachReplayView makes its own hidden holder
+        scene = new SwingScene(true);
+        SwingScene.Globals.FindFsmInt("mode").Value = 2;   // the range
+        LoadOverswing(scene.Curve);
+        // the scene's places it looks up: the avatar, the ball, the back view spot and the app camera
+        GameObject avatar = Path("GolfManager/PlayerClub/UMA/UMA_avatar");
+        GameObject ball = GameObject.Find("GolfBall");
+        ball.transform.SetParent(Path("Environment").transform, false);
+        ball.GetComponent<Rigidbody>().isKinematic = true;
+        ball.transform.position = new Vector3(0.1f, 0.02f, 0.6f);   // on the tee
+        Path("Environment/FieldPlay/OptionView/BackviewPos(Right)").transform.position = new Vector3(0f, 1.5f, -4f);
+        var main = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        main.transform.position = new Vector3(0f, 1.6f, -3f);
+        // the coaching bubble (Canvas/CoachBubble with its message text), as the UI holds it
+        var bubbleGo = Path("Canvas/CoachBubble", false);
+        var rt = bubbleGo.AddComponent<RectTransform>();
+        var message = new GameObject("Message").AddComponent<Text>();
+        message.transform.SetParent(bubbleGo.transform, false);
+        var bubble = bubbleGo.AddComponent<CoachBubble>();
+        SwingScene.Set(bubble, "bubble", rt);
+        SwingScene.Set(bubble, "message", message);
+        SwingScene.Set(bubble, "group", bubbleGo.AddComponent<CanvasGroup>());
+        bubbleGo.SetActive(true);
+        Engine.Run(70);   // it finds the scene (it looks once a second), snapshots the address camera
+
+        // the shot: the ball leaves the tee, the app camera follows it away, then turns to the top view
+        ball.transform.position = new Vector3(0f, 0.02f, 60f);
+        Engine.Frame();
+        main.transform.position = new Vector3(0f, 30f, 40f);
+        Engine.Run(2);
+        Assert.False(CoachReplayView.Active);
+        main.orthographic = true;
+        bubble.SayCoaching("Keep your head down through impact.");
+        Engine.Frame();
+        Assert.True(CoachReplayView.Active, CoachReplayView.LogText);
+        Assert.True(scene.Mapper.isReplaying);
+        Camera view = UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == "CoachReplayView Camera");
+        Assert.True(view.enabled);
+        Assert.False(view.orthographic);
+        Assert.True(view.depth > main.depth);
+
+        // past the swing's end it holds the last pose while the coach still speaks
+        Engine.Run((int)(scene.Curve.totalTime * 60f) + 10);
+        Assert.True(scene.Mapper.isReplaying);
+        Assert.Equal(scene.Mapper.limitedTotalTime - 0.001f, scene.Mapper._time, 4);
+        Assert.True(bubble.Speaking);
+        // then lets the replay end and hands the view back
+        Assert.True(Engine.RunUntil(() => !CoachReplayView.Active, 60 * 10), CoachReplayView.LogText);
+        Engine.Frame();
+        Assert.False(scene.Mapper.isReplaying);
+        Assert.False(view.enabled);
+        Assert.False(SwingScene.Globals.FindFsmBool("ReplayEnd").Value);   // the coach's replay is not the shot's
+    }
+
 }

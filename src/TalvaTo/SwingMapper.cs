@@ -78,17 +78,15 @@ namespace TalvaTo
         {
             if (isReplaying)
             {
-                _time += Time.deltaTime * replaySpeed;
+                // The last pose stays on screen for a frame: the replay ends on the frame after the
+                // clock has reached the end (CoachReplayView holds the clock just short of it).
                 if (_time >= limitedTotalTime)
                 {
-                    _time = limitedTotalTime;
-                    StaticUpdate();
                     Finish();
+                    return;
                 }
-                else
-                {
-                    StaticUpdate();
-                }
+                _time = Mathf.Min(_time + Time.deltaTime * replaySpeed, limitedTotalTime);
+                StaticUpdate();
             }
             else if (realtimeMapping)
             {
