@@ -340,4 +340,54 @@ public class ShotReplayTests : EngineTest
         Assert.False(SwingScene.Globals.FindFsmBool("ReplayEnd").Value);   // the coach's replay is not the shot's
     }
 
+    [Fact]
+    public void SwingTopBlend_blends_the_avatar_through_the_top_of_the_replay()
+    {
+        Engine.Boot(typeof(SwingMapper).Assembly);
+        scene = new SwingScene(true);
+        SwingAnimator sa = Avatar(scene, Vector3.zero);
+        // the avatar's hands (on the chest) and the club mover that holds the club in them
+        Transform chest = sa.animator.GetBoneTransform(HumanBodyBones.Chest);
+        var bones = new System.Collections.Generic.List<HumanBone>(sa.animator.avatar.humanDescription.human);
+        foreach (var (hand, x) in new[] { ("LeftHand", 0.2f), ("RightHand", 0.25f) })
+        {
+            var h = new GameObject(hand);
+            h.transform.SetParent(chest, false);
+            h.transform.localPosition = new Vector3(x, -0.3f, 0.3f);
+            bones.Add(new HumanBone { humanName = hand, boneName = hand });
+        }
+        sa.animator.avatar = AvatarBuilder.BuildHumanAvatar(sa.gameObject, new HumanDescription { human = bones.ToArray() });
+        var mover = sa.gameObject.AddComponent<ClubMover>();
+        mover.mapper = scene.Mapper;
+        mover.club = scene.ClubObj.transform;
+        mover.leftHand = sa.animator.GetBoneTransform(HumanBodyBones.LeftHand);
+        mover.rightHand = sa.animator.GetBoneTransform(HumanBodyBones.RightHand);
+        // the swing clip the animators hold ("Swing", 2 s)
+        sa.swingClip = new AnimationClip { name = "Swing" };
+        sa.swingClip.SetCurve("", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0f, 0f, 2f, 0f));
+        LoadOverswing(scene.Curve);
+        Engine.Run(70);
+
+        int before = SwingTopBlend.MixedFrames, clamped = SwingTopBlend.ClampedFrames;
+        float first = -1f, last = -1f, maxMix = 0f;
+        scene.Mapper.ReplayStart();
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (SwingTopBlend.LastMix >= 0f)
+            {
+                if (first < 0f) first = scene.Mapper._time;
+                last = scene.Mapper._time;
+                maxMix = Mathf.Max(maxMix, SwingTopBlend.LastMix);
+            }
+            return !scene.Mapper.isReplaying;
+        }, 60 * 5));
+        Assert.True(SwingTopBlend.MixedFrames > before, "never blended");
+        Assert.True(SwingTopBlend.ClampedFrames > clamped, "the upswing was never held under the cap");
+        float top = scene.Curve.topTime;
+        // on the upswing (held under the cap) and through the top, never past its window after the top
+        // (the animator stand-in computes no pose, so what shows is that it acted, not the blended bones)
+        Assert.True(first < top, "first " + first);
+        Assert.InRange(last, top - SwingTopBlend.PRE, top + SwingTopBlend.POST);
+        Assert.InRange(maxMix, 0.0001f, 1f);
+    }
 }
