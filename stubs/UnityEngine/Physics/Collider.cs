@@ -184,15 +184,12 @@ namespace UnityEngine
         internal override Bounds WorldBounds()
         {
             Segment(out Vector3 a, out Vector3 b, out float r);
-            return PhysicsGeometry.FromMinMax(PhysicsGeometry.Min(a, b) - Vector3.one * r, PhysicsGeometry.Max(a, b) + Vector3.one * r);
+            return PhysicsGeometry.CapsuleBounds(a, b, r);
         }
         internal override float Distance(Vector3 p, out Vector3 closest, out Vector3 normal)
         {
             Segment(out Vector3 a, out Vector3 b, out float r);
-            Vector3 s = PhysicsGeometry.ClosestOnSegment(p, a, b), d = p - s; float m = d.magnitude;
-            normal = m > 1e-7f ? d / m : Vector3.up;
-            closest = s + normal * r;
-            return m - r;
+            return PhysicsGeometry.CapsuleDistance(p, a, b, r, out closest, out normal);
         }
     }
 

@@ -17,6 +17,15 @@ namespace UnityEngine
         internal static bool Overlaps(Bounds a, Vector3 min, Vector3 max) =>
             a.min.x <= max.x && a.max.x >= min.x && a.min.y <= max.y && a.max.y >= min.y && a.min.z <= max.z && a.max.z >= min.z;
 
+        // A capsule as its core segment a-b and radius r: world bounds, and signed distance from p with the closest surface point.
+        internal static Bounds CapsuleBounds(Vector3 a, Vector3 b, float r) => FromMinMax(Min(a, b) - Vector3.one * r, Max(a, b) + Vector3.one * r);
+        internal static float CapsuleDistance(Vector3 p, Vector3 a, Vector3 b, float r, out Vector3 closest, out Vector3 normal)
+        {
+            Vector3 s = ClosestOnSegment(p, a, b), d = p - s; float m = d.magnitude;
+            normal = m > 1e-7f ? d / m : Vector3.up;
+            closest = s + normal * r;
+            return m - r;
+        }
         internal static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)
         {
             Vector3 ab = b - a;
