@@ -60,6 +60,7 @@ public class BotMatchTests : EngineTest
         Ball.AddComponent<SphereCollider>().radius = 0.0213f;
         var rb = Ball.AddComponent<Rigidbody>();
         rb.isKinematic = true;
+        new GameObject("OnlineManager").AddComponent<OnlineManager>();   // the bot's lie goes through its ballPosition
 
         var go = new GameObject("AiPlayerManager");
         go.SetActive(false);
@@ -340,8 +341,8 @@ public class BotMatchTests : EngineTest
         return sm;
     }
 
-    // The ball rests at from, flies to to (fast, a few metres a frame) and rests there.
-    void Shot(Vector3 from, Vector3 to)
+    // The ball rests at from, flies to to (fast, a few metres a frame) and rests there for rest frames.
+    void Shot(Vector3 from, Vector3 to, int rest = 12)
     {
         var rb = Ball.GetComponent<Rigidbody>();
         rb.linearVelocity = Vector3.zero;
@@ -355,7 +356,7 @@ public class BotMatchTests : EngineTest
             Engine.Frame();
         }
         rb.linearVelocity = Vector3.zero;
-        Engine.Run(12);
+        Engine.Run(rest);
     }
 
     [Fact]
@@ -596,5 +597,76 @@ public class BotMatchTests : EngineTest
         Ai.AiAnimationPlay();
         Assert.Equal(curveTime, curve.totalTime, 3);
         Assert.True(mapper.isReplaying);
+    }
+
+    [Fact]
+    public void TwoHoleBotMatchEndsEachBotReplayDropsTheBotsOBBallAloneAndTakesTheLaterConcede()
+    {
+        // hole 1 runs up x = 200 with O.B beyond x = 260; hole 2 runs up x = 100 past a tree
+        Course((x, z) => x > 260f ? 3 : 0);
+        var tree = new GameObject("Tree_Oak");
+        tree.AddComponent<BoxCollider>().size = new Vector3(1, 4, 1);
+        tree.transform.position = new Vector3(100, 2, 150);
+        MakeMatch(new Vector3(200, 0.1f, 50), new Vector3(200, 0, 350), ai => { ai.fixObDrop = true; ai.farthestPlaysTurn = true; BotSwingSystem(ai); });
+        MakeScoreboard(out var user, out var bot, out _, out _, out _);
+        var concede = new GameObject("WaitingConcede");
+        concede.SetActive(false);
+        var fieldPlay = new GameObject("GameFlow").AddComponent<PlayMakerFSM>();
+        fieldPlay.FsmName = "fieldPlay";
+        fieldPlay.Fsm.AddState("Play"); fieldPlay.Fsm.AddState("Hole Out");
+        fieldPlay.Fsm.AddTransition("Play", "ok", "Hole Out");
+        // the native's "ok": the bot's conceded putt is counted and the prompt closes
+        fieldPlay.Fsm.StateChanged += s => { if (s.Name == "Hole Out") { OppoScore.Value++; concede.SetActive(false); } };
+        var g = PlayMakerGlobals.Instance.Variables;
+        FsmBool replayEnd = g.FindFsmBool("ReplayEnd");
+        FsmVector3 mainPos = g.FindFsmVector3("mainPos"), ballCurrPos = g.FindFsmVector3("ballCurrPos");
+        Engine.Run(5);
+
+        // the native's turn: the user's stroke is counted and its lie kept in mainPos/ballCurrPos
+        void UserPlays(Vector3 from, Vector3 to) { Cp.Value = 0; MainScore.Value++; Shot(from, to); mainPos.Value = ballCurrPos.Value = to; }
+        // the bot's turn: its swing replays, the FSM waiting for ReplayEnd takes it and shoots
+        void BotPlays(Vector3 from, Vector3 to, int rest = 12)
+        {
+            Ball.transform.position = from;
+            Ai.HoleDistance = Vector3.Distance(from, Hole.transform.position);
+            Ai.GroundCheck("Fairway");
+            Ai.AiAnimationPlay();
+            Assert.True(Engine.RunUntil(() => replayEnd.Value, 200));
+            replayEnd.Value = false;
+            Ai.ShotBallEvent();
+            OppoScore.Value++;
+            Shot(from, to, rest);
+        }
+
+        // hole 1: the bot's tee shot flies out of bounds and is dropped on the fairway
+        UserPlays(new Vector3(200, 0.1f, 50), new Vector3(200, 0.1f, 150));
+        Cp.Value = 1;
+        BotPlays(new Vector3(200, 0.1f, 50), new Vector3(300, 0.1f, 150));
+        Vector3 drop = Ball.transform.position;
+        Assert.Equal("Fairway", DragTable.GetMainTexture(drop));
+        Assert.Equal(new Vector3(200, 0.1f, 150), mainPos.Value);      // the user's lie is left alone
+        Assert.Equal(new Vector3(200, 0.1f, 150), ballCurrPos.Value);
+        Assert.Equal(drop, UnityEngine.Object.FindObjectOfType<OnlineManager>(true).ballPosition);
+        Assert.Equal(1, Cp.Value);                                      // the bot is farther: it plays again
+        BotPlays(drop, new Vector3(200, 0.1f, 348), 2);                 // and rests 2 m out: conceded
+        concede.SetActive(true);
+        Assert.True(Engine.RunUntil(() => fieldPlay.ActiveStateName == "Hole Out", 10));
+
+        // hole 2: the bot's tee shot rests on the tree, is relieved, and the bot's next shot is conceded
+        HoleNum.Value = 1; MainScore.Value = 0; OppoScore.Value = 0; Cp.Value = 0;
+        Hole.transform.position = new Vector3(100, 0, 350);
+        Ball.transform.position = new Vector3(100, 0.1f, 50);
+        fieldPlay.Fsm.SetState("Play");
+        Engine.Run(40);
+        UserPlays(new Vector3(100, 0.1f, 50), new Vector3(100, 0.1f, 200));
+        Cp.Value = 1;
+        BotPlays(new Vector3(100, 0.1f, 50), new Vector3(100, 4.02f, 150));
+        Assert.True(Engine.RunUntil(() => Ball.transform.position.y < 1f, 60));
+        BotPlays(Ball.transform.position, new Vector3(100, 0.1f, 348), 2);
+        concede.SetActive(true);
+        Engine.Run(30);
+        Assert.Equal("Hole Out", fieldPlay.ActiveStateName);            // answered "ok" before the turn passed
+        Assert.Equal("3", bot[1].text);                                 // tee shot, approach, conceded putt
+        Assert.Equal("1", user[1].text);
     }
 }

@@ -298,7 +298,7 @@ public partial class AiPlayerManager : MonoBehaviour {
             foreach (UnityEngine.Transform t in UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>(true)) {
                 if (t != null && t.name == "WaitingConcede") { _concedePrompt = t.gameObject; break; } }
             if (_concedePrompt == null) return; }                   // 60프레임마다 재탐색
-        if (!_concedePrompt.activeInHierarchy) return;
+        if (!_concedePrompt.activeInHierarchy) { _botConcedeCd = 0; return; }   // 프롬프트가 닫히면 쿨다운 해제
         int cp = _currentPlayerVar != null ? _currentPlayerVar.Value : -1;
         if (cp == 0) {   // 플레이어 차례의 컨시드 프롬프트: 해당 홀을 gimme로 표시
             int hn = _holeNumVar != null ? _holeNumVar.Value : -1;
@@ -310,9 +310,9 @@ public partial class AiPlayerManager : MonoBehaviour {
         if (_fieldPlayFsm == null) foreach (PlayMakerFSM f in UnityEngine.Object.FindObjectsOfType<PlayMakerFSM>(true)) { if (f != null && f.FsmName == "fieldPlay") { _fieldPlayFsm = f; break; } }
         if (_fieldPlayFsm == null) return;
         // Sending ok is what accepts the concede; the cooldown below keeps it from firing every
-        // frame while the prompt is still up.
+        // frame while the same prompt is still up, and is cleared once that prompt is gone.
         _fieldPlayFsm.SendEvent("ok");                             // 컨시드 수락 = 봇 샷 스킵하고 홀아웃
-        _botConcedeCd = 150;                                       // ~2.5s: 중복 전송 방지
+        _botConcedeCd = 150;                                       // ~2.5s: 같은 프롬프트에 중복 전송 방지
         TurnLog("[GIMME-AUTO] bot gimme prompt up (cp=" + cp + ") -> sent 'ok' to fieldPlay (hole out)");
     }
 

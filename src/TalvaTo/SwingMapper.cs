@@ -38,7 +38,7 @@ namespace TalvaTo
         public float limitedTotalTime = 0f;
         // 이 리플레이가 임팩트에서 샷으로 이어지는지
         public bool ReplayShot = true;
-        // 리플레이 끝을 이미 알렸는지 (시작 전에 true 로 두면 끝을 알리지 않는다)
+        // 리플레이 끝을 이미 알렸는지 (ReplayStart 전에 true 로 두면 끝을 알리지 않는다; 봇의 AIReplayStart 는 매번 지운다)
         public bool ReplayEnd = false;
 
         public const string REPLAY_END_GLOBAL = "ReplayEnd";
@@ -153,6 +153,7 @@ namespace TalvaTo
         public void AIReplayStart()
         {
             _isAI = true;
+            ReplayEnd = false;
             Begin();
         }
 
