@@ -33,7 +33,8 @@ public static class PremiumGate
 
     /// <summary>
     /// 미구매 맵: a premium course without an active subscription, or a course whose card says it is not
-    /// bought or its licence has run out. A code with no card is judged by the premium rule only.
+    /// bought or its licence has run out. A code with no card is locked unless ddbManager's licence list holds a
+    /// licence for it that has not run out.
     /// </summary>
     public static bool IsLocked(string code)
     {
@@ -44,7 +45,10 @@ public static class PremiumGate
             if (card == null || string.IsNullOrEmpty(card.No) || !string.Equals(card.No.Trim(), code.Trim(), System.StringComparison.OrdinalIgnoreCase)) continue;
             return !card.bought || card.expired;
         }
-        return false;
+        ddbManager ddb = ddbManager.Instance;
+        string limit;
+        return ddb == null || !ddb.PremiumLicense(code.Trim(), out limit)
+            || ddbManager.IsLicenseExpired(string.IsNullOrEmpty(ddb.nowTime) ? System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss") : ddb.nowTime, limit);
     }
 
     /// <summary>A locked course was asked for: premium courses get the subscribe prompt, others a log line.</summary>

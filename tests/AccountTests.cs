@@ -169,6 +169,29 @@ public class AccountTests : EngineTest
     }
 
     [Fact]
+    public void OtpPhoneLogin_AcceptsTheAuthenticatorSetUpEarlier_AndRefusesAWrongCode()
+    {
+        GameServer.AccountOf("uid-phone-8").Phone = "+821055505678";
+        FbManager fb = MakeFb();
+        fb.uid = "uid-phone-8";                                       // signed in: the authenticator is set up
+        fb.SetupOtpForCurrentUser();
+        Assert.True(Until(() => fb.process));
+        string secret = fb.otpSetupUri.Split("secret=")[1].Split('&')[0];
+
+        fb.uid = "";
+        fb.checkPhoneNumberTest("+821055505678");                     // a later phone login
+        Assert.True(Until(() => fb.process));
+        Assert.True(fb.pnCode);
+        string code = Totp(secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+        fb.phoneCredential(code == "000000" ? "111111" : "000000");
+        Assert.True(Until(() => fb.process));
+        Assert.Equal("invalid_code", fb.otpError);
+        fb.phoneCredential(code);
+        Assert.True(Until(() => fb.otpLoginSuccess));
+        Assert.Equal("uid-phone-8", fb.uid);
+    }
+
+    [Fact]
     public void OtpStates_AnUnknownPhoneShowsNoQrAndTheConfirmScreenSaysSo()
     {
         FbManager fb = MakeFb();
@@ -234,6 +257,20 @@ public class AccountTests : EngineTest
         fb.FBProfileLoad();
         Assert.Equal("Birdie Kim", fb.nickname);                      // the cached one at once
         Assert.True(Until(() => fb.nickname == "Eagle Kim"));
+    }
+
+    [Fact]
+    public void Nickname_SetAtSignUpIsWhatTheProfileLoadShows()
+    {
+        FbManager fb = MakeFb();
+        fb.uid = "uid-nick-2";
+        var db = new GameObject("DB Manager").AddComponent<DynamoDB.ddbManager>();
+        db.setEmail = "kim@golf.example"; db.setName = "Birdie Kim";
+        db.NewUserAdd();
+        Assert.True(Until(() => db.sendSuccess));
+
+        fb.FBProfileLoad();
+        Assert.True(Until(() => fb.nickname == "Birdie Kim"));
     }
 
     [Fact]

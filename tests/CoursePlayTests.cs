@@ -483,6 +483,20 @@ public class CoursePlayTests : EngineTest
         finally { Environment.SetEnvironmentVariable("UNITY_HOST_MAP", before); }
     }
 
+    [Fact]
+    public void GetCountryCodeFromIPCarriesTheCountryTheServerStandInIsSetTo()
+    {
+        GameServer.Start();
+        Environment.SetEnvironmentVariable("GAME_SERVER_COUNTRY", "KR");
+        try
+        {
+            PlayMakerFSM fsm = Lookup(out var found);
+            Assert.Equal("Success", fsm.ActiveStateName);
+            Assert.Equal("KR", found.countryCode.Value);
+        }
+        finally { Environment.SetEnvironmentVariable("GAME_SERVER_COUNTRY", null); }
+    }
+
     static PlayMakerFSM Lookup(out GetCountryCodeFromIP action)
     {
         action = new GetCountryCodeFromIP { countryCode = new FsmString(), successEvent = FsmEvent.GetFsmEvent("SUCCESS"), failedEvent = FsmEvent.GetFsmEvent("FAILED") };

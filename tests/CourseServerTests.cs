@@ -244,6 +244,25 @@ public class CourseServerTests : EngineTest
         Assert.False(prompt.activeSelf);
     }
 
+    [Fact]
+    public void MapNoCardNamesDownloadsOnlyWithARunningLicence()
+    {
+        GameServer.GrantForTest(Uid, "k_3_18");                          // a licence for one map (a test's own grant)
+        SignedIn(Uid);
+        Db();
+        PutBundle("k_2_18");
+        PutBundle("k_3_18");
+        var dl = new GameObject("Downloader").AddComponent<LoadAssetBundlesGoogle>();
+        Engine.Run(1);
+
+        dl.GetBucketObject("k_2_18");                                    // no card, no licence
+        Assert.True(dl.fileError);
+        dl.GetBucketObject("k_3_18");                                    // no card, a running licence
+        Assert.True(Wait(() => dl.fileExists || dl.fileError));
+        Assert.True(dl.fileExists);
+        Assert.False(File.Exists(Path.Combine(SgPaths.PersistentDataPath, "maps", "k_2_18")));
+    }
+
     static (PlayMakerFSM fsm, LoadCourseData action) CourseLoadState(string code)
     {
         var go = new GameObject("GameManager");

@@ -857,7 +857,7 @@ namespace DynamoDB
             return limit < LegacyLimitCutoff ? limit.AddDays(365) : limit;
         }
 
-        private static bool IsLicenseExpired(string now, string licenseLimit)
+        internal static bool IsLicenseExpired(string now, string licenseLimit)
         {
             System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
             System.DateTime nowT;
@@ -1416,7 +1416,7 @@ namespace DynamoDB
 			}
 		}
 
-		private bool PremiumLicense(string code, out string limit)
+		internal bool PremiumLicense(string code, out string limit)
 		{
 			limit = null;
 			if (Maps.MapLimitList == null || string.IsNullOrEmpty(code))

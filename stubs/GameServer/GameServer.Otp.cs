@@ -67,7 +67,7 @@ public static partial class GameServer
             if (a == null) return Response.Json(J(new { error = "unknown_user" }));
             byte[] key = new byte[20];
             RandomNumberGenerator.Fill(key);
-            a.OtpSecret = ToBase32(key);
+            if (a.OtpSecret.Length == 0) a.OtpSecret = ToBase32(key);   // a phone keeps the secret it was set up with
             string account = a.Phone.Length > 0 ? a.Phone : a.Email;
             string uri = "otpauth://totp/" + Uri.EscapeDataString("Golf:" + account) + "?secret=" + a.OtpSecret + "&issuer=Golf&digits=6&period=30";
             return Response.Json(J(new { secret = a.OtpSecret, uri = uri, uid = a.Uid, account = account }));

@@ -1,11 +1,12 @@
 // Stand-in for the game's own servers: the routes the game calls and the in-memory state they keep (see GameServer.cs).
-// Accounts are made by NewUserAdd (or on first use of a uid); points move by the game-point routes; credits, map
-// licences and premium start empty and the billing routes refuse (402); GrantForTest / GrantPremiumForTest are the only
-// ways to a paid state.
+// Accounts are made by NewUserAdd (or on first use of a uid; NewUserAdd also puts the name at the Realtime Database's
+// users/<uid>/name); points move by the game-point routes; credits, map licences and premium start empty and the
+// billing routes refuse (402); GrantForTest / GrantPremiumForTest are the only ways to a paid state.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Firebase.Database;
 using Newtonsoft.Json;
 
 public static partial class GameServer
@@ -95,6 +96,7 @@ public static partial class GameServer
             a.Email = r.Seg(2); a.Sex = r.Seg(3); a.Name = r.Seg(4); a.Level = r.Seg(5);
             a.ClubId = r.Seg(6); a.DeviceId = r.Seg(7); a.Phone = r.Seg(8);
             if (a.ClubId.Length > 0) s_Clubs[a.ClubId] = a.Uid;
+            FirebaseDatabase.GetInstance("https://" + Rtdb + "/").GetReference("users/" + a.Uid + "/name").SetValueAsync(a.Name).Wait();   // where the game reads the nickname
             return Response.Text(a.Uid);
         });
         On(Golf, "NameCheck", r => Response.Text(s_Accounts.Values.Where(a => a.Name == r.Seg(1) && a.Name.Length > 0).Select(a => a.Name).FirstOrDefault() ?? ""));
@@ -261,7 +263,14 @@ public static partial class GameServer
 
         // ---- outside look-ups the game makes ----
         On("www.google.com", "generate_204", r => Response.Status(204));   // the Date header is what the game reads
-        // ip-api answers a loopback caller that the address is in a reserved range (no country).
-        On("ip-api.com", "json", r => Response.Json(J(new { status = "fail", message = "reserved range", query = "127.0.0.1" })));
+        // ip-api answers a loopback caller that the address is in a reserved range (no country); with GAME_SERVER_COUNTRY
+        // (a two-letter code) the caller stands for an address in that country, and the answer carries it.
+        On("ip-api.com", "json", r =>
+        {
+            string cc = Environment.GetEnvironmentVariable("GAME_SERVER_COUNTRY");
+            if (string.IsNullOrEmpty(cc)) return Response.Json(J(new { status = "fail", message = "reserved range", query = "127.0.0.1" }));
+            var region = new RegionInfo(cc.Trim());
+            return Response.Json(J(new { status = "success", country = region.EnglishName, countryCode = region.TwoLetterISORegionName, query = "127.0.0.1" }));
+        });
     }
 }
