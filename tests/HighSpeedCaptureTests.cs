@@ -131,6 +131,25 @@ public class HighSpeedCaptureTests : EngineTest
     }
 
     [Fact]
+    public void ReplayFrames_PlayBackInSourceOrderPastTheTenth()
+    {
+        string f = Folder("Swing2025-01-01-11-30-00");
+        for (int i = 0; i < 12; i++)
+            using (var m = new Mat(48, 64, CvType.CV_8UC3, new Scalar(20 * i, 20 * i, 20 * i))) Imgcodecs.imwrite(Path.Combine(f, $"frame_{i:0000}.jpg"), m);
+        File.WriteAllText(Path.Combine(f, "meta.json"), "{\n  \"stride\": 1\n}\n");
+        Assert.Equal(12, HighSpeedReplayFrameEmitter.Emit(f));          // frame_0..11.png
+
+        var rec = new GameObject("ScreenRecorder").AddComponent<ScreenRecorder>();
+        rec.screen = new GameObject("Screen").AddComponent<UnityEngine.UI.RawImage>();
+        rec.LoadTextures("Swing2025-01-01-11-30-00");
+        for (int i = 0; i < 12; i++)
+        {
+            rec.ShowTime((i + 0.5f) / 12f * rec.totalTime);
+            Assert.InRange(((Color32)((Texture2D)rec.screen.texture).GetPixel(1, 1)).r, 20 * i - 3, 20 * i + 3);
+        }
+    }
+
+    [Fact]
     public void AddressReference_ReadsEarsAndPresence()
     {
         string pose = PoseJson(0);
