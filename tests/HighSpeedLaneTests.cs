@@ -148,6 +148,27 @@ public class HighSpeedLaneTests : EngineTest
     }
 
     [Fact]
+    public void KeyframeViewer_ShowsTheReasonsOfAMissingAndAnUnreadableFrameInEnglish()
+    {
+        string swing = "Swing2025-02-02-09-30-00";
+        string hs = Path.Combine(Application.persistentDataPath, "SavedMotion", swing, "hispeed");
+        Directory.CreateDirectory(hs);
+        for (int i = 0; i < 8; i++) HighSpeedCaptureTests.WriteFrame(Path.Combine(hs, $"frame_{i:0000}.jpg"), i);
+        File.Delete(Path.Combine(hs, "frame_0002.jpg"));                              // top: no frame image
+        File.WriteAllText(Path.Combine(hs, "frame_0003.jpg"), "not a picture");      // down: no still made
+        File.WriteAllText(Path.Combine(hs, "pose.json"), HighSpeedCaptureTests.PoseJson(0));
+        Assert.Equal(3, HighSpeedKeypointEmitter.Emit(hs));
+
+        var v = MakeViewer();
+        Lean.Localization.LeanLocalization.CurrentLanguage = "English";
+        v.kd.SetSwing(swing);
+        v.kd.ShowReason("2_top");
+        Assert.Equal("There is no frame image for this phase.", v.reason.text);
+        v.kd.ShowReason("3_downswing");
+        Assert.Equal("This keyframe image could not be made.", v.reason.text);
+    }
+
+    [Fact]
     public void KeyframeViewer_WithoutAChosenSwing_ShowsPendingDotsUntilAResultIsPaired()
     {
         string swing = "Swing2025-02-02-10-00-00";

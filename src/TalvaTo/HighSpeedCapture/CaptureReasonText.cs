@@ -83,6 +83,8 @@ namespace TalvaTo.HighSpeedCapture
             new string[]{"클럽도 이 구간에서는 보이지 않았습니다\\.", "The club was not visible in this phase either.", "クラブもこの区間では見えませんでした。"},
             new string[]{"몸을 제대로 못 잡아 클럽 위치도 신뢰할 수 없습니다\\.", "Your body was not detected properly, so the club position is not reliable either.", "体を正しく検出できなかったため、クラブ位置も信頼できません。"},
             new string[]{"이 구간은 안 나왔습니다\\.", "This phase was not captured.", "この区間は映っていませんでした。"},
+            new string[]{"이 구간의 프레임 이미지가 없습니다\\.", "There is no frame image for this phase.", "この区間のフレーム画像がありません。"},
+            new string[]{"이 키프레임 이미지를 만들지 못했습니다\\.", "This keyframe image could not be made.", "このキーフレーム画像を作成できませんでした。"},
             new string[]{"검산 실패: ", "Verification failed: ", "検証失敗："},
             new string[]{"다운→임팩트 (\\S+)ms", "Down→impact $1ms", "ダウン→インパクト $1ms"},
             new string[]{"임팩트 지연각 (\\S+)도", "Impact lag angle $1°", "インパクト遅延角 $1度"},
