@@ -35,6 +35,7 @@ public class SwingScene
     public PlayerClub PlayerClub;
     public DistanceCoeCurve Distance;
     public PlayMakerFSM BallManager, Recording;
+    public ScreenRecorder Recorder;
 
     public static void Set(object target, string field, object value)
     {
@@ -143,6 +144,11 @@ public class SwingScene
         Record.onRecordingTimeEnd = new UnityEvent();
         Record.TimerSlider = new GameObject("TimerSlider").AddComponent<Slider>();
         Record.TimerSlider.maxValue = 10000;
+        // the swing view's recorder runs from the record's start to the swing's end (or an error stop)
+        Recorder = Label("ScreenRecorder").AddComponent<ScreenRecorder>();
+        Record.onRecordingStarted.AddListener(Recorder.StartRecording);
+        Curve.OnRecordingStopped.AddListener(Recorder.StopRecording);
+        Record.onRecordingStopped.AddListener(Recorder.StopRecording);
 
         Set(Analyser, "swingInfo", Info);
         Set(Analyser, "swingCurve", Curve);
@@ -532,7 +538,6 @@ public class SwingTests : EngineTest
     /// <summary>The analysis load panel: the list (root / Viewport / Content / rows) with its row template.</summary>
     static SetSwingDataList MakeList(out GameObject root)
     {
-        SwingScene.Label("ScreenRecorder").AddComponent<ScreenRecorder>();
         var panel = new GameObject("AnalysisLoadPanel").AddComponent<PlayMakerFSM>();
         panel.Fsm.AddState("Closed");
         panel.Fsm.AddState("Shown");
@@ -570,7 +575,7 @@ public class SwingTests : EngineTest
     public void SwingIsSavedListedLoadedBackAndDeleted()
     {
         var s = Scene(true);
-        new GameObject("DB Manager").AddComponent<DynamoDB.ddbManager>();
+        new GameObject("DB Manager").AddComponent<DynamoDB.ddbManager>().recorder = s.Recorder;
         s.RecordSwing(SwingScene.SensorFile(DataRoot, true, 6f, 4f, 1f));
         s.Record.saveSpeed = 71.25f;
         s.Record.saveFaceAngle = 1.5f;
@@ -612,6 +617,25 @@ public class SwingTests : EngineTest
         Assert.Empty(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Recordings"), "Swing*.json"));
         Assert.Empty(SwingRecord.swingDataAnalysis);
         Assert.Null(root.GetComponentInChildren<SetFileText>());
+    }
+
+    [Fact]
+    public void TwoSavedSwingsKeepTheirMotionFrames()
+    {
+        var s = Scene(true);
+        new GameObject("DB Manager").AddComponent<DynamoDB.ddbManager>().recorder = s.Recorder;
+        // no high-speed capture paired in this run (an earlier test's may be left in the static): the recorder's frames are saved
+        typeof(TalvaTo.HighSpeedCapture.HighSpeedCaptureController).GetProperty("LastStamp").SetValue(null, null);
+        var save = SwingScene.Fsm("Save", ("Save", new DynamoDB.SaveAnalysisSwingData { swingRecordOBJ = new FsmObject { Value = s.Record } }), ("Saved", null));
+        for (int i = 0; i < 2; i++)
+        {
+            s.RecordSwing(SwingScene.SensorFile(DataRoot, true, 6f - 4f * i, 4f, 1f));
+            save.Fsm.SetState("Save");
+        }
+
+        string[] swings = Directory.GetDirectories(Path.Combine(Application.persistentDataPath, "SavedMotion"), "Swing*");
+        Assert.Equal(2, swings.Length);
+        Assert.All(swings, d => Assert.NotEmpty(Directory.GetFiles(d, "*.png")));
     }
 
     [Fact]

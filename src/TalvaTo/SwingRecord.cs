@@ -549,6 +549,7 @@ namespace TalvaTo
             RecordTimeStart();
 
             recording = true;
+            onRecordingStarted.Invoke();
         }
 
         IEnumerator RecordingStopThread()
