@@ -101,4 +101,28 @@ public class WardrobeTests : EngineTest
         w.SetSelectedSlot(-1);
         Assert.False(w.Avatar.WardrobeRecipes.ContainsKey("Hat"));
     }
+
+    [Fact]
+    public void EachSlotDropdownWearsTheHatPickedAndNoneClearsIt()
+    {
+        var w = MakeWardrobe(new string[0], new int[0], new string[0],
+            Recipe("Cowboy", "Hat"), Recipe("Beanie", "Hat"), Recipe("Long", "Hair"), Recipe("Short", "Hair"));
+        // the dropdown holder prefab: a dropdown with its caption image, the slot changer and the children it finds
+        var holder = new GameObject("DropdownHolder", typeof(RectTransform));
+        foreach (string n in new[] { "Caption", "SlotLabel", "Template", "ActiveWSlot" })
+            new GameObject(n, typeof(RectTransform)).transform.SetParent(holder.transform, false);
+        holder.transform.Find("SlotLabel").gameObject.AddComponent<Text>();
+        holder.AddComponent<Dropdown>().captionImage = holder.transform.Find("Caption").gameObject.AddComponent<Image>();
+        holder.AddComponent<CSWardrobeSlotChangerDD>();
+        w.wardrobeDropdownPrefab = holder;
+        w.wardrobeSortOptions = new List<string> { "Hat", "Hair" };
+        w.ShowHideWardrobeDropdowns();
+
+        var hat = w.wardrobeDropdownPanel.transform.Find("HatDropdownHolder").GetComponent<Dropdown>();
+        Assert.Equal("Cowboy", hat.options[2].text);      // None, Beanie, Cowboy
+        hat.value = 2;
+        Assert.Equal("Cowboy", w.Avatar.WardrobeRecipes["Hat"].name);
+        hat.value = 0;
+        Assert.False(w.Avatar.WardrobeRecipes.ContainsKey("Hat"));
+    }
 }

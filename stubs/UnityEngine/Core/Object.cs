@@ -186,12 +186,17 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(Fields))
                 {
                     if (f.IsInitOnly || f.IsLiteral) continue;
-                    if (f.IsDefined(typeof(EngineStateAttribute), false)) continue;
+                    if (f.IsDefined(typeof(EngineStateAttribute), false) || Unserialized(f.FieldType)) continue;
                     f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
             }
             if (src is Transform st && dst is Transform dt) st.CopyLayoutTo(dt);
         }
+
+        // As Unity: a field of a .NET class it doesn't serialize (Dictionary, HashSet, delegates, …) isn't copied;
+        // the copy keeps what its own initializer gave.
+        static bool Unserialized(Type t) => !t.IsValueType && !t.IsArray && t != typeof(string) && t.Namespace?.StartsWith("System") == true
+            && !(t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>));
 
         static object CopyValue(object v, Dictionary<Object, Object> map)
         {
