@@ -31,6 +31,7 @@ public class PlayMakerKeyEventProxy : MonoBehaviour
 
         _fsmEventTarget = new FsmEventTarget {
             target = FsmEventTarget.EventTarget.FSMComponent,
+            fsmComponent = _fsm,
             excludeSelf = new FsmBool() { Value = false }
         };
 

@@ -1,6 +1,7 @@
 // Avatar, TV navigation and the small UI/helper components (issue 11): each job through the game's own components.
 using System;
 using System.IO;
+using System.Reflection;
 using TalvaTo;
 using UMA.CharacterSystem;
 using UnityEngine;
@@ -215,6 +216,23 @@ public class AvatarTvTests : EngineTest
         Engine.Frame();
         Assert.Equal("Waiting", fsm.ActiveStateName);
         Assert.Equal("Idle", other.ActiveStateName);
+    }
+
+    [Fact]
+    public void KeyEventProxySendsItsEventToTheFsmWhenItsKeyIsPressed()
+    {
+        var fsm = new GameObject("Game Flow").AddComponent<PlayMakerFSM>();
+        fsm.Fsm.AddState("Title");
+        fsm.Fsm.AddState("Menu");
+        fsm.Fsm.AddTransition("Title", "START", "Menu");
+        var proxy = new GameObject("KeyProxy").AddComponent<PlayMakerKeyEventProxy>();
+        proxy.eventName = "START";
+        typeof(PlayMakerKeyEventProxy).GetField("key", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(proxy, KeyCode.Space);
+        Engine.Frame();
+        Assert.Equal("Title", fsm.ActiveStateName);
+        Input.PressKey(KeyCode.Space);
+        Engine.Run(2);
+        Assert.Equal("Menu", fsm.ActiveStateName);
     }
 
     [Fact]
