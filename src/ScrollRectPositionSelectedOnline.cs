@@ -48,9 +48,9 @@ public class ScrollRectPositionSelectedOnline : MonoBehaviour
 
 		if (selected.transform.parent.GetComponent<RectTransform> ().anchoredPosition.x >= 1315) {
 			if (Input.GetKey (KeyCode.RightArrow)) {
-				contentPanel.anchoredPosition += new Vector2 (adjustValue1, contentPanel.anchoredPosition.y);
+				contentPanel.anchoredPosition += new Vector2 (adjustValue1, 0);
 			} else if (Input.GetKey (KeyCode.LeftArrow)) {
-				contentPanel.anchoredPosition += new Vector2 (adjustValue2, contentPanel.anchoredPosition.y);
+				contentPanel.anchoredPosition += new Vector2 (adjustValue2, 0);
 			}
 
 		}

@@ -106,6 +106,27 @@ public class OnlineTests : EngineTest
     }
 
     [Fact]
+    public void TheListScrolledSidewaysWithTheArrowKeysKeepsItsHeight()
+    {
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        var content = new GameObject("Content", typeof(RectTransform));
+        var card = new GameObject("Card", typeof(RectTransform));
+        card.transform.SetParent(content.transform, false);
+        ((RectTransform)card.transform).anchoredPosition = new Vector2(1400f, 0f);   // past the right edge
+        var select = new GameObject("SelectBtn", typeof(RectTransform));
+        select.transform.SetParent(card.transform, false);
+        var scroll = new GameObject("OnlineList").AddComponent<ScrollRectPositionSelectedOnline>();
+        scroll.contentPanel = (RectTransform)content.transform;
+        scroll.contentPanel.anchoredPosition = new Vector2(0f, -30f);
+        scroll.adjustValue1 = -300f;
+
+        Input.PressKey(KeyCode.RightArrow);
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(select);
+        Engine.Run(2);
+        Assert.Equal(new Vector2(-300f, -30f), scroll.contentPanel.anchoredPosition);
+    }
+
+    [Fact]
     public void KeepAliveRaisesThePeerTimeoutAndResendAllowance()
     {
         Engine.Boot(typeof(PhotonKeepAlive).Assembly);
