@@ -168,9 +168,9 @@ public class AsyncServer : MonoBehaviour
         debugLog.Append("Ping(Encoding.Default)  : ");
         debugLog.Append(s);
 
-        // Reads data[2] when length is 2, which is past the shown bounds check; status is the
+        // Reads data[2] only when length exceeds 2; status is the
         // first byte of the payload that follows two header bytes.
-        if (1 < length)
+        if (2 < length)
         {
             status = data[2];
         }

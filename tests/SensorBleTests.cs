@@ -79,6 +79,14 @@ public class SensorBleTests : SensorTestBase
     }
 
     [Fact]
+    public void APingOfTwoBytesIsReadWithoutAClubInfo()
+    {
+        var server = new GameObject("Bluetooth").AddComponent<AsyncServer>();
+        server.NewPing(new byte[] { BLEDataParser.CMD_PING, 0 }, 2);
+        Assert.False(server.pingCheck);
+    }
+
+    [Fact]
     public void ConnectingToNoSensorFailsAfterTheTimeout()
     {
         Environment.SetEnvironmentVariable("CLUB_SENSOR_OFF", "1");
