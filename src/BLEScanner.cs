@@ -126,12 +126,12 @@ public class BLEScanner : MonoBehaviour
      */
     public void OnBack()
     {
-        // Clears the lists, and stops a scan that is still running through OnScan's toggle.
+        // Clears the lists, and stops a scan that is still running.
         RemovePeripherals();
 
         if (_scanning)
         {
-            OnScan();
+            StopWindowsScan();
         }
     }
 
@@ -505,6 +505,14 @@ public class BLEScanner : MonoBehaviour
         }
         // The list is cleared before the scan starts, so every entry comes from this scan.
         RemovePeripherals();
+        for (int i = 0; i < Universal_Contents.childCount; i++)
+        {
+            Destroy(Universal_Contents.GetChild(i).gameObject);
+        }
+        for (int i = 0; i < Putter_Contents.childCount; i++)
+        {
+            Destroy(Putter_Contents.GetChild(i).gameObject);
+        }
 
         // Removing before adding keeps exactly one subscription across repeated calls. Without it
         // each call would add another handler, and every device would be handled several times.
@@ -1287,7 +1295,7 @@ public class BLEScanner : MonoBehaviour
             item.scanner = this; //scan Controller로 data 전환하기
 
             //saved 항목 처리 
-            if (name.Contains("TalvaTo-Putter"))
+            if (name.Contains("TalvaTo-Putter") || BLEManager.instance.UUID_Putter.Equals(address))
             {
                 if (BLEManager.instance.UUID_Putter.Equals(address))
                 {
@@ -1402,6 +1410,14 @@ public class BLEScanner : MonoBehaviour
     public void Reset_ScanPanel()
     {
         // 1) 스캔 패널 잔상 제거 (목록은 스캔/연결 결과로만 채운다)
+        for (int i = 0; i < Sub_PanelScrollContents.childCount; i++)
+        {
+            Destroy(Sub_PanelScrollContents.GetChild(i).gameObject);
+        }
+        for (int i = 0; i < Sub_PanelScrollContents_putter.childCount; i++)
+        {
+            Destroy(Sub_PanelScrollContents_putter.GetChild(i).gameObject);
+        }
         for (int i = 0; i < Universal_Contents.childCount; i++)
         {
             Destroy(Universal_Contents.GetChild(i).gameObject);

@@ -106,6 +106,34 @@ public class SensorScanTests : SensorTestBase
         Assert.True(ble.IsWinScanRunning);
     }
 
+    [Fact]
+    public void BackStopsTheScanAndANewScanListsTheClubOnce()
+    {
+        BLEManager ble = MakeBluetooth();
+        BLEScanner scanner = MakeScanner();
+        Engine.Run(1);
+        scanner.OnScan_Registered();
+        Assert.True(Engine.RunUntil(() => scanner.Universal_Contents.childCount == 1, 30));
+        scanner.OnBack();
+        Assert.False(ble.IsWinScanRunning);
+        scanner.OnScan_Registered();
+        Engine.Run(30);
+        Assert.Equal(1, scanner.Universal_Contents.childCount);
+    }
+
+    [Fact]
+    public void ReopeningTheConnectPanelListsASavedPutterOnce()
+    {
+        PlayerPrefs.SetString("UUID_Putter", "AA:BB:CC:DD:EE:01");
+        PlayerPrefs.SetString("Name_Putter", "TalvaTo");                // saved under its advertised name
+        MakeBluetooth();
+        BLEScanner scanner = MakeScanner();
+        Engine.Run(1);
+        for (int i = 0; i < 2; i++) { scanner.Reset_ScanPanel(); Engine.Run(1); }
+        Assert.Equal(1, scanner.Sub_PanelScrollContents_putter.childCount);
+        Assert.Equal(1, scanner.Sub_PanelScrollContents.childCount);   // its state row
+    }
+
     static (PlayMakerFSM fsm, FsmInt level) FrameCheckFsm(BLEManager ble, MPU9250 imu)
     {
         var level = new FsmInt("SignalLevel");
