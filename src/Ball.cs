@@ -293,10 +293,17 @@ public class Ball
         {
             motionStatus = MOTION_STATUS.ROLLING;
             // Rescales both spin rates so the surface speed from spin matches the launch speed. If
-            // both RPMs are zero this divides by zero and the RPMs become NaN.
-            float sc = initVelocity / currentRotateVelocity;
-            setZRPM(zRPM * sc);
-            setYRPM(yRPM * sc);
+            // both RPMs are zero, forward spin is set so its surface speed matches the launch speed.
+            if (currentRotateVelocity == 0)
+            {
+                setZRPM(initVelocity / (Mathf.PI * diameter) * 60);
+            }
+            else
+            {
+                float sc = initVelocity / currentRotateVelocity;
+                setZRPM(zRPM * sc);
+                setYRPM(yRPM * sc);
+            }
         }
         else
         {
@@ -315,14 +322,14 @@ public class Ball
 
         var newVelocity = Vector3.Reflect(inVelocity, normalNew);
         newVelocity = newVelocity.normalized;
-        yAngle = rad2Deg(Mathf.Sin(newVelocity.y));
+        yAngle = rad2Deg(Mathf.Asin(newVelocity.y));
 
         // Step length divided by deltaTime turns the last position change into a speed, which is
         // then scaled by the restitution cor.
         var mag = (currVector3[preIndex] - currVector3[preIndex - 1]).magnitude * cor / deltaTime;
         var dd = newVelocity.normalized;
 
-        zAngle = rad2Deg(Mathf.Sin(dd.z));
+        zAngle = rad2Deg(Mathf.Asin(dd.z));
         xAxisVelocity = (mag * Mathf.Cos(deg2Rad(zAngle)));
         zAxisVelocity = (mag * Mathf.Sin(deg2Rad(zAngle)));
         zRPM *= cor;
@@ -510,14 +517,22 @@ public class Ball
     }
     private float calcDragCoefficient(float spinRatio)
     {
-        // Log of a zero spin ratio is negative infinity, so zero spin or zero speed gives a NaN or
-        // infinite coefficient.
+        // Log of a zero spin ratio is negative infinity, so zero spin uses the formula's limit;
+        // zero speed still gives a NaN coefficient.
+        if (spinRatio == 0)
+        {
+            return 0.1403f;
+        }
         return 0.1403f - 0.3406f * spinRatio * Mathf.Log(spinRatio) + 0.3747f * Mathf.Pow(spinRatio, 1.5f);
     }
     private float calcLiftCoefficient(float diameter, float omega, float velocity)
     {
         float spinRatio = 0;
         spinRatio = calcSpinRatio(diameter, omega, velocity);
+        if (spinRatio == 0)
+        {
+            return 0;
+        }
         return 0.3996f + 0.1583f * Mathf.Log(spinRatio) + 0.0379f * Mathf.Pow(spinRatio, -0.5f);
     }
     private Vector3 calcMagnusAndDrag(float density, float diameter, float rpm)
@@ -532,7 +547,7 @@ public class Ball
         // components are accelerations.
         float C = density * getCrossSectionalArea(getRadius()) * vel / (2 * getMass());
 
-        float raw1 = C * (Cd1 * xAxisVelocity - Cl1 * zAxisVelocity);
+        float raw1 = C * (Cd1 * xAxisVelocity + Cl1 * zAxisVelocity);
         float raw3 = C * (Cd1 * xAxisVelocity - Cl1 * xAxisVelocity);
         // The sideways component is always returned as zero; only forward and vertical drag and
         // lift are used.

@@ -102,6 +102,13 @@ public class FlightTests : EngineTest
         Assert.True(pathRight > 1f, $"path +6: {pathRight}");
     }
 
+    [Fact]
+    public void ScriptedFlight_rolls_a_putt_without_spin()
+    {
+        Vector3 stop = Fly(ScriptedBall(), 3f, 0f, 0f, 0f);
+        Assert.True(stop.z > 0.5f && stop.z < 50f, $"stopped at {stop}");
+    }
+
     static Text UiText(GameObject parent, string name)
     {
         var go = new GameObject(name, typeof(RectTransform));
