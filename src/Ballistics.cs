@@ -429,7 +429,7 @@ public class Ballistics : MonoBehaviour
 
             // A positive PathAngle with a positive face angle offsets the side angle; the launch
             // direction is half of this difference.
-            yAngle = PathAngle - faceAngle - club.faceAngle;
+            yAngle = (PathAngle - faceAngle - club.faceAngle) / 2.0f;
             leftMax = PathAngle + faceAngle - club.faceAngle;
             result = ((PathAngle - faceAngle - club.faceAngle) / 2.0f);
             // A half-angle outside ±90° leaves the ball with SetSpeed's velocity and skips the

@@ -94,10 +94,11 @@ public class FlightTests : EngineTest
         float fast = Again(b, 45f, 0f, 0f).z;
         Assert.True(fast > slow + 20f, $"45 m/s {fast} vs 30 m/s {slow}");
 
-        // path minus face sets the start line: the two sides go opposite ways, square goes straight
-        float right = Again(b, 40f, -6f, 0f).x;
-        float left = Again(b, 40f, 6f, 0f).x;
-        Assert.True(right > 1f && left < -1f, $"face -6: {right}, face +6: {left}");
+        // half of path minus face sets the start line, path plus face the side spin, whose drift outruns a start
+        // line set by the face alone: the two sides go opposite ways, square goes straight
+        float faceMinus = Again(b, 40f, -6f, 0f).x;
+        float facePlus = Again(b, 40f, 6f, 0f).x;
+        Assert.True(faceMinus < -1f && facePlus > 1f, $"face -6: {faceMinus}, face +6: {facePlus}");
         float pathRight = Again(b, 40f, 0f, 6f).x;
         Assert.True(pathRight > 1f, $"path +6: {pathRight}");
     }
