@@ -139,8 +139,11 @@ public class BallisticsCollision : MonoBehaviour
         dir.x = temporaryFloat2;
 
         pos.y = 1000.0f;
-        Physics.Raycast(pos, Vector3.down, out hitInfo);
+        bool ground = Physics.Raycast(pos, Vector3.down, out hitInfo);
         normal = hitInfo.normal;
+        // With no ground below, the roll ends where the ball has got to.
+        if (!ground)
+            return false;
         result = hitInfo.point;
         result -= offset;
 
@@ -156,7 +159,7 @@ public class BallisticsCollision : MonoBehaviour
             func(drag, slopeX, slopeY, deltaTime);
 
             // Rolling ends when the ball is over the cup-tagged object.
-            return hitInfo.transform.tag != cupTag;
+            return hitInfo.transform != null && hitInfo.transform.tag != cupTag;
         }
         else
         {

@@ -110,6 +110,14 @@ public class FlightTests : EngineTest
         Assert.True(stop.z > 0.5f && stop.z < 50f, $"stopped at {stop}");
     }
 
+    [Fact]
+    public void ScriptedFlight_ends_a_roll_off_the_ground_at_its_edge()
+    {
+        Ballistics b = ScriptedBall();
+        b.transform.position = new Vector3(0, 0.03f, 1099f);
+        Assert.InRange(Fly(b, 3f, 0f, 0f, 0f).z, 1099.5f, 1101f);
+    }
+
     static Text UiText(GameObject parent, string name)
     {
         var go = new GameObject(name, typeof(RectTransform));
