@@ -108,11 +108,11 @@ public class BirdsEyeViewManager : MonoBehaviour
     /// </summary>
     public int GetHitCount(int hallNumber)
     {
-        if (ReplayInfoList[hallNumber].Hit4_Club == "")
+        if (string.IsNullOrEmpty(ReplayInfoList[hallNumber].Hit4_Club))
         {
             return 3;
         }
-        else if (ReplayInfoList[hallNumber].Hit5_Club == "")
+        else if (string.IsNullOrEmpty(ReplayInfoList[hallNumber].Hit5_Club))
         {
             return 4;
         }

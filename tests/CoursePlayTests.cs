@@ -382,6 +382,15 @@ public class CoursePlayTests : EngineTest
         Assert.Equal(60f, hole.Speed.Value);
     }
 
+    [Fact]
+    public void GetHitCountCountsTheShotsThatHaveAClub()
+    {
+        var manager = new GameObject("BirdsEyeViewManager").AddComponent<BirdsEyeViewManager>();
+        manager.ReadJson_ReplayData(ReplayCsv);
+        Assert.Equal(3, manager.GetHitCount(0));
+        Assert.Equal(4, manager.GetHitCount(1));
+    }
+
     [Theory]
     [InlineData(0, 220f, false, "DRIVER", "Driver")]       // first shot of the hole: the driver
     [InlineData(1, 220f, false, "WOOD2", "Wood 2")]        // later shots over 180: the wood
