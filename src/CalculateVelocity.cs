@@ -94,9 +94,9 @@ public class CalculateVelocity : MonoBehaviour
             // Debugger text out
             debugtext6.text = Velocity.ToString("N5");
 
-            // Scales the squared speed, not the speed. For example, a velocity magnitude of 10
-            // gives sqrMagnitude 100, which shows as 0.35.
-            float mps = (Velocity.sqrMagnitude * 0.0035f);
+            // Scales the speed. For example, a velocity magnitude of 10
+            // shows as 0.04.
+            float mps = (Velocity.magnitude * 0.0035f);
 
             debugtext7.text = mps.ToString("N2");
 
