@@ -171,6 +171,11 @@ public class Club
         this.length = target.length;
         this.weight = target.weight;
         this.attack = target.attack;
+        this.lieAngle = target.lieAngle;
+        this.faceAngle = target.faceAngle;
+        this.headMass = target.headMass;
+        this.shaftMass = target.shaftMass;
+        this.greepMass = target.greepMass;
         this.certification = target.certification;
         this.SweetSpot = target.SweetSpot;
         this.distanceParameter = target.distanceParameter;
