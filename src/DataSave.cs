@@ -114,7 +114,7 @@ public class DataSave : MonoBehaviour
 
         for (int i = 0; i < stringprefs.Length; i++)
         {
-            if (i < stringprefValues.Length)
+            if (i < stringprefValues.Length && string.Compare(stringprefs[i], "password") != 0)
             {
                 stringbuilder.Remove(0, stringbuilder.Length);
                 stringbuilder.Append(id.text);

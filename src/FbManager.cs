@@ -600,7 +600,6 @@ public class FbManager : MonoBehaviour
     public void Login()
     {
         PlayerPrefs.SetString("email ", ipEmail.text);
-        PlayerPrefs.SetString("pw ", ipPassword.text);
 
     }
 

@@ -177,7 +177,7 @@ public class CourseStoreTests : EngineTest
         Assert.Equal("kim@example.org", PlayerPrefs.GetString("id"));
         Assert.Equal("True", PlayerPrefs.GetString("kim@example.orggender"));
         Assert.Equal("kim", PlayerPrefs.GetString("kim@example.orgnickname"));
-        Assert.Equal("secret", PlayerPrefs.GetString("kim@example.orgpassword"));
+        Assert.Equal("", PlayerPrefs.GetString("kim@example.orgpassword"));       // the password is not kept in plain text
         Assert.Equal(7, PlayerPrefs.GetInt("kim@example.orglevel"));
     }
 
