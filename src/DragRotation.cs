@@ -114,7 +114,7 @@ public class DragRotation : MonoBehaviour
         {
             delta = mousePos - preMousePos;
             rotateDisplacemnet = delta.x;
-            resetEular.y = (resetRot + delta.x) * 0.5f;
+            resetEular.y = resetRot + delta.x * 0.5f;
             if (target != null)
             {
                 target.transform.eulerAngles = resetEular;
