@@ -147,6 +147,7 @@ public class DrawBoard : MonoBehaviour {
 				//Create a row each time a vertical line is drawn
 				//The stopping condition to draw a vertical line
 				for (int z = 0; z < height - 1; z++) {
+					endPoint = startPoint + widthControlForward;
 					//Draw a row
 					startPoint = SetObject(startPoint, endPoint, rotation, widthChilds, x + width / 2, z, true, false);
 				}
@@ -239,7 +240,7 @@ public class DrawBoard : MonoBehaviour {
 
 	void MoveToDrag(float dis) {
 		// MoveBoard reads the child arrays, which exist only after OnEnable has run.
-		if (!gameObject.activeSelf) { return; }
+		if (!enabled || !gameObject.activeInHierarchy || standard == null) { return; }
 
 		Vector3 line = Vector3.forward;
 
@@ -438,7 +439,7 @@ public class DrawBoard : MonoBehaviour {
 					endPoint = startPoint + displacement;
 
 					//Rotate here
-					startPoint = MoveObject(heightChilds[z2, x2 + width / 2], startPoint, endPoint, rotation, (0 < x2), false);
+					startPoint = MoveObject(heightChilds[z2, x2 + width / 2], startPoint, endPoint, rotation, (0 < x2), true);
 				}
 			}
 		}

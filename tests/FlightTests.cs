@@ -264,6 +264,11 @@ public class FlightTests : EngineTest
         // the grid faces the cup: its lines run along or across the ball-to-cup direction
         Vector3 d = (lines[0].End - lines[0].Point).normalized;
         Assert.Equal(1f, Mathf.Abs(Vector3.Dot(d, new Vector3(1, 0, 1).normalized)), 2);
+
+        // a reset while the board is off (its lines destroyed) moves nothing
+        board.enabled = false;
+        Engine.Run(1);
+        board.Reset();
     }
 
     [Fact]
