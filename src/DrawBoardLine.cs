@@ -72,9 +72,9 @@ public class DrawBoardLine : MonoBehaviour {
 				//A ray is projected downward from above each division point
 				Physics.Raycast(verticesPoint, Vector3.down, out hitInfo);
 
-				// drawboard is null when the parent has no DrawBoard, and the comparison would
-				// then throw.
-				if (hitInfo.transform == drawboard.standard || hitInfo.transform == drawboard.avatar) {
+				// drawboard is null when the parent has no DrawBoard, and the comparison is
+				// then skipped.
+				if (drawboard != null && (hitInfo.transform == drawboard.standard || hitInfo.transform == drawboard.avatar)) {
 					//When the ball or the avatar is hit, cast again from slightly below the hit point
 					verticesPoint.y = hitInfo.point.y - 0.001f;
 
