@@ -507,16 +507,17 @@ public class CourseServerTests : EngineTest
         db.CheckClubInformation("CLUB-0042");
         Assert.True(Wait(() => db.sendSuccess));
         Assert.True(db.clubRegistered);
+        Assert.False(db.notRegistered);                                  // the first look-up's flag is cleared
         Assert.Equal(Uid, db.clubUid);
         Assert.Equal("Kim", db.clubName);
         Assert.Equal("kim@example.org", db.clubEmail);
 
         db.CheckClubOwner();
-        Assert.Equal(0, db.clubOwner);                                   // signed in: the game's first branch
+        Assert.Equal(1, db.clubOwner);                                   // signed in as the owner
         fb.uid = "";
         db.clubUid = "";
         db.CheckClubOwner();
-        Assert.Equal(1, db.clubOwner);
+        Assert.Equal(0, db.clubOwner);                                   // not signed in
     }
 
     [Fact]

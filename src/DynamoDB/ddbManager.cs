@@ -987,6 +987,7 @@ namespace DynamoDB
 		public void checkPhoneNumberExist(string PN)
 		{
 			tempAddress = "https://golfserver.example/PhoneCheck/" + PN;
+			userExist = false;
 			sendFailed = false;
 			sendSuccess = false;
      		StartCoroutine(DownloadInformation(tempAddress, (response) => {
@@ -1005,6 +1006,7 @@ namespace DynamoDB
 
 		public void makeBtnJpn(string hole, MapList2 jpnField)
 		{
+			tempObj = Instantiate(fieldBtn);
 			tempInfo = tempObj.GetComponent<fieldInfo>();
             
 			tempInfo.country = "Japan";
@@ -1124,6 +1126,8 @@ namespace DynamoDB
 			}
 			sendFailed = false;
 			sendSuccess = false;
+			clubRegistered = false;
+			notRegistered = false;
 			tempAddress = "https://golfserver.example/Login/"+ clubId;	
 			StartCoroutine(DownloadInformation(tempAddress, (response) => {
 			if (response.isNetworkError || response.isHttpError) {
@@ -1752,7 +1756,7 @@ namespace DynamoDB
 
 		public void CheckClubOwner() 
 		{
-			if (GameObject.Find("FbManager").GetComponent<FbManager>().uid.Length > 2) {
+			if (GameObject.Find("FbManager").GetComponent<FbManager>().uid.Length <= 2) {
 				clubOwner = 0;
 			} else if (GameObject.Find("FbManager").GetComponent<FbManager>().uid == clubUid) {
 				clubOwner = 1;
