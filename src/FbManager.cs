@@ -1581,7 +1581,7 @@ public class FbManager : MonoBehaviour
     // 로그인 화면 4: TOTP 코드 검증(서버) → 커스텀 토큰으로 Firebase 로그인 → 닉네임 패널
     public void VerifyOtpLogin(string phone, string code)
     {
-        otpLoginSuccess = false; otpError = ""; process = false;
+        otpLoginSuccess = false; otpError = ""; process = false; pnCode = false;
         StartCoroutine(CoVerifyOtpAndLogin(phone, code));
     }
 
