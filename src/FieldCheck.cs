@@ -36,9 +36,9 @@ public class FieldCheck : MonoBehaviour
                 heights.Add(hit.point.y);
             }
 
-            // Each step covers 1/interval of the distance still left, so steps shrink toward the
-            // hole; with interval 10 each covers 10%.
-            scanPoint = Vector3.Lerp(scanPoint, HolePoint.position, 1 / interval);
+            // Each step covers 1/interval of the whole distance from tee to hole, so steps are
+            // even; with interval 10 each covers 10%.
+            scanPoint = Vector3.Lerp(TeePoint.position, HolePoint.position, (scan + Graph.rect.width / 2) / Graph.rect.width + 1 / interval);
         }
 
         // Heights are plotted relative to their mean.
