@@ -98,11 +98,12 @@ public class FieldPlayGround : MonoBehaviour
         return _stickyMode > 0 ? _stickyMode : m;
     }
 
-    // 필드(10)는 손별 필드 오프셋, 그 밖의 모드는 연습장 오프셋.
+    // 필드(10)는 손별 필드 오프셋, 매치(1)는 손별 매치 오프셋, 그 밖의 모드는 연습장 오프셋.
     float GroundOffset(bool leftHand)
     {
         int m = StickyMode();
         if (m == 10) return leftHand ? offsetFieldLeft : offsetField;
+        if (m == 1) return leftHand ? offsetMatchLeft : offsetMatch;
         return offsetPractice;
     }
 
