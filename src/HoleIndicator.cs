@@ -32,8 +32,9 @@ public class HoleIndicator : MonoBehaviour
             // and the right edge; otherwise the last position stays.
             if (screenpos.z > 0 && screenpos.x < Screen.width && screenpos.x > 360)
             {
-                // Only x is scaled to canvas units; y is passed in pixels.
+                // Both x and y are scaled to canvas units.
                 screenpos.x = screenpos.x * widthMag;
+                screenpos.y = screenpos.y * heightMag;
                 IndicatorUI.anchoredPosition = screenpos;
             }
         }
