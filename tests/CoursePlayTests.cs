@@ -540,6 +540,20 @@ public class CoursePlayTests : EngineTest
     }
 
     [Fact]
+    public void AddToDateTimeReadsTheStartDateInItsFormatOnADayFirstCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
+        try
+        {
+            var date = Reset(new AddToDateTime()); date.startDate = "01/31/2024 23:59:30"; date.add = 45; date.storeString = new FsmString();
+            RunFsm(date);
+            Assert.Equal("02/01/2024 00:00:15", date.storeString.Value);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void CreateNewGameObjectPlacesItAtTheSpawnPointUnderTheParent()
     {
         var parent = new GameObject("Markers"); parent.transform.position = new Vector3(50f, 0f, 0f);

@@ -36,13 +36,15 @@ namespace HutongGames.PlayMaker.Actions
 		
 		public override void OnEnter()
 		{
-			// Parsing uses DateTime.Parse with the current culture; dateFormat and provider are
-			// not used here. An unparseable string throws FormatException.
-			var uploadStart = DateTime.Parse(startDate.Value);
+			// Parsing uses DateTime.ParseExact with dateFormat and the invariant provider, or without
+			// a dateFormat DateTime.Parse with the current culture. An unparseable string throws FormatException.
+			var uploadStart = string.IsNullOrEmpty(dateFormat.Value)
+				? DateTime.Parse(startDate.Value)
+				: DateTime.ParseExact(startDate.Value, dateFormat.Value, provider);
 			// A negative add moves the time back. For example, 23:59:30 plus 45 gives 00:00:15 on
 			// the next day.
 			var uploadEnd = uploadStart.Add(TimeSpan.FromSeconds(add.Value));
-			// dateFormat shapes only the output, formatted in the current culture; an invalid
+			// dateFormat also shapes the output, formatted in the current culture; an invalid
 			// format string throws FormatException.
 			storeString.Value = uploadEnd.ToString(dateFormat.Value);
 			Finish();
