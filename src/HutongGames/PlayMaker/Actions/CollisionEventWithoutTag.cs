@@ -44,6 +44,9 @@ namespace HutongGames.PlayMaker.Actions
                 case CollisionType.CollisionExit:
                     Fsm.HandleCollisionExit = true;
                     break;
+                case CollisionType.ControllerColliderHit:
+                    Fsm.HandleControllerColliderHit = true;
+                    break;
             }
         }
 
