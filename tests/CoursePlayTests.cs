@@ -586,6 +586,20 @@ public class CoursePlayTests : EngineTest
     }
 
     [Fact]
+    public void DeleteAllChildrenAndDeleteGameObjectTakeTheOwnerByDefault()
+    {
+        var list = new GameObject("List");
+        Child(list, "Row", Vector3.zero);
+        var popup = new GameObject("Popup");
+        Fsm(list, new NamedVariable[0], Reset(new DeleteAllChildren()));
+        Fsm(popup, new NamedVariable[0], Reset(new DeleteGameObject()));
+        Engine.Frame();
+
+        Assert.Equal(0, list.transform.childCount);
+        Assert.True(popup == null);
+    }
+
+    [Fact]
     public void FsmInstantiateClonesUnderTheOwnerAndInstantiateToResourceLoadSkipsAMissingPrefab()
     {
         var original = new GameObject("Flag"); original.transform.position = new Vector3(9f, 9f, 9f);

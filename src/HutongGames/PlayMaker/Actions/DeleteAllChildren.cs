@@ -23,9 +23,10 @@ namespace HutongGames.PlayMaker.Actions
         /// </summary>
         private void DoDeleteAllChildren()
         {
-            if (target.GameObject != null)
+            GameObject go = Fsm.GetOwnerDefaultTarget(target);
+            if (go != null)
             {
-                Transform parent = target.GameObject.Value.transform;
+                Transform parent = go.transform;
                 for (int i = 0; i < parent.childCount; i++)
                 {
                     Object.Destroy(parent.GetChild(i).gameObject);
