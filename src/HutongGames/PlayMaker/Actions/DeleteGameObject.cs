@@ -23,9 +23,10 @@ namespace HutongGames.PlayMaker.Actions
         /// </summary>
         private void DoDelete()
         {
-            if (target.GameObject.Value != null)
+            GameObject go = Fsm.GetOwnerDefaultTarget(target);
+            if (go != null)
             {
-                Object.Destroy(target.GameObject.Value);
+                Object.Destroy(go);
             }
         }
     }
