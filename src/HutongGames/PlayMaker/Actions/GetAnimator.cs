@@ -23,7 +23,7 @@ namespace HutongGames.PlayMaker.Actions
         }
         public override void OnUpdate()
         {
-            Finish();
+            Get();
         }
 
         /// <summary>
