@@ -886,6 +886,23 @@ public class CoursePlayTests : EngineTest
     }
 
     [Fact]
+    public void HazardCheckFinishesOnceWhenBothAreFound()
+    {
+        PaintedTerrain("FFFFFFBFFFFFHFFF");
+        var checker = new GameObject("Checker"); checker.transform.position = new Vector3(80f, 40f, 10f);
+        var action = new HazardCheck { Checker = checker, FiledPoint = new GameObject("FieldPoint"), Left = Child(checker, "Left", new Vector3(70f, 40f, 10f)),
+            Right = Child(checker, "Right", new Vector3(90f, 40f, 10f)), bunkerDistance = new FsmFloat(), hazardDistance = new FsmFloat(), FinishEvent = FsmEvent.GetFsmEvent("FOUND") };
+        PlayMakerFSM fsm = Fsm(new GameObject("FSM"), new NamedVariable[0], action);
+        fsm.Fsm.AddState("Found");
+        fsm.Fsm.AddState("Next");
+        fsm.Fsm.AddTransition("Run", "FOUND", "Found");
+        fsm.Fsm.AddTransition("Found", "FOUND", "Next");
+        Engine.Frame();
+
+        Assert.Equal("Found", fsm.ActiveStateName);
+    }
+
+    [Fact]
     public void TerrainPointNamesTheTerrainLayerUnderThePoint()
     {
         PaintedTerrain("FFFFBBBBGGGGRRRR");

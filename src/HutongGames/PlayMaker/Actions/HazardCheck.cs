@@ -91,6 +91,7 @@ namespace HutongGames.PlayMaker.Actions
 				{
 					Fsm.Event(FinishEvent);
 					Finish();
+					return;
 				}
 
 
