@@ -17,12 +17,12 @@ public class SensorRecordingTests : SensorTestBase
         base.Dispose();
     }
 
-    PlayMakerFSM Start(string fsmName)
+    PlayMakerFSM Start(string fsmName, InitialRecordingStart action = null)
     {
         var fsm = new GameObject(fsmName).AddComponent<PlayMakerFSM>();
         fsm.FsmName = fsmName;
         fsm.Fsm.Name = fsmName;
-        fsm.Fsm.AddState("Start", scene.DataRequest());
+        fsm.Fsm.AddState("Start", action ?? scene.DataRequest());
         fsm.Fsm.AddState("Recording");
         fsm.Fsm.AddTransition("Start", "FINISHED", "Recording");
         Engine.Frame();
@@ -67,5 +67,17 @@ public class SensorRecordingTests : SensorTestBase
         Assert.Same(scene.Imu, SwingScene.Globals.FindFsmObject("geometry").Value);   // a set global is kept
         Assert.False(waiting.enabled);                                                   // the idle recording start is off
         Assert.False(scene.Ble.processing);                                              // only "Data Request" starts the sampling
+    }
+
+    [Fact]
+    public void TheRecordingStartGoesOnWithNoSensorManagerSet()
+    {
+        scene = new SwingScene(true);
+        LastSwing();
+        InitialRecordingStart start = scene.DataRequest();
+        start.BLEManager = new FsmObject();
+
+        Assert.Equal("Recording", Start("Recording Start", start).ActiveStateName);
+        Assert.False(scene.Curve.checkTop);
     }
 }

@@ -75,7 +75,7 @@ namespace HutongGames.PlayMaker.Actions
             catch (Exception) { }
 
             // These casts are outside any try. A wrong type throws here, and on the reset path a
-            // null blemanager_, curve_ or analyser_ throws before Finish is reached.
+            // null analyser_ throws before Finish is reached.
             blemanager_ = (BLEManager)BLEManager.Value;
             geometry_ = (TalvaTo.ClubGeometry)Geometry.Value;
             qtmanager_ = (QtManager)QtManager.Value;
@@ -88,9 +88,12 @@ namespace HutongGames.PlayMaker.Actions
             // Skip ResetData + DataInit when the FSM is a Try Again one.
             if (Fsm.Name != "TryAgain" && Fsm.Name != "Try Again")
             {
-                blemanager_.ResetData();
-                curve_.DataInit();
-                curve_.RawDataQueueClear();
+                if (blemanager_ != null) blemanager_.ResetData();
+                if (curve_ != null)
+                {
+                    curve_.DataInit();
+                    curve_.RawDataQueueClear();
+                }
                 analyser_.RealtimeCurveClear();
             }
             else
@@ -107,7 +110,7 @@ namespace HutongGames.PlayMaker.Actions
             // ball-flight and top checks off.
             analyser_.soundCheck = false;
             analyser_.checkBallFlight = false;
-            curve_.checkTop = false;
+            if (curve_ != null) curve_.checkTop = false;
 
             // Clear the global "ReplayEnd" flag at swing start.
             try
