@@ -32,7 +32,7 @@ namespace HutongGames.PlayMaker.Actions
 
 				if (tempObj != null)
 				{
-					if (parrent != null && parrent.IsNone == false)
+					if (parrent != null && parrent.IsNone == false && parrent.Value != null)
 					{
 						// SetParent keeps the world pose here, so the reset flags are what place
 						// the clone at the parent's origin.
