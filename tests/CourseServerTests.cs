@@ -309,6 +309,22 @@ public class CourseServerTests : EngineTest
     }
 
     [Fact]
+    public void CourseLoadOfABundleWithoutAMapPrefabEndsTheStateAndShowsTheAvatar()
+    {
+        Directory.CreateDirectory(MapCache.Dir);
+        File.WriteAllText(MapCache.PathOf("k_4_18"), "{\"assets\":[{\"name\":\"Green1\",\"type\":\"Sprite\"}]}");
+        var avatar = new GameObject("GolfManager");
+        var uma = new GameObject("PlayerClub"); uma.transform.SetParent(avatar.transform);
+        var body = new GameObject("UMA"); body.transform.SetParent(uma.transform);
+        var skin = body.AddComponent<MeshRenderer>();
+        var (fsm, action) = CourseLoadState("k_4_18");
+
+        Assert.True(Wait(() => fsm.ActiveStateName == "Course ready"));
+        Assert.Null(action.MapObject.Value);
+        Assert.True(skin.enabled);
+    }
+
+    [Fact]
     public void CourseLoadOfAMapNotBoughtIsStoppedByThePremiumGate()
     {
         var card = new GameObject("k_6_18").AddComponent<fieldInfo>();

@@ -174,10 +174,16 @@ namespace HutongGames.PlayMaker.Actions
             }
 
             Chain("bundle loaded: " + CourseIndex.Value);
-            // MapObject.Value is not checked after this line. A bundle that has no "MapPrefab"
-            // asset will throw at the rotation below.
+            // A bundle that has no "MapPrefab" asset ends the load as a failure here.
             MapObject.Value = bundle.LoadAsset<GameObject>("MapPrefab");
             Chain("MapPrefab: " + (MapObject.Value != null ? "OK" : "NULL"));
+            if (MapObject.Value == null)
+            {
+                Debug.LogError("[LoadCourseData] MapPrefab not found in bundle. code=" + CourseIndex.Value);
+                EndDeferred(false);
+                Finish();
+                return;
+            }
             PremiumCourseRegistry.ConfirmLoadedMap(MapObject.Value);
             // The tree LOD groups and the bundle's SpeedTree shaders are repaired before the
             // general shader fallback. That way the fallback sees the shaders already swapped in
@@ -940,7 +946,7 @@ namespace HutongGames.PlayMaker.Actions
                     {
                         continue;
                     }
-                    string lower = mat.name.ToLower();
+                    string lower = mat.name.EndsWith("_Fixed") ? mat.name.Substring(0, mat.name.Length - 6).ToLower() : mat.name.ToLower();
                     if (lower == "c02_tree" || lower == "c02_tree_01")
                     {
                         c02Cycle.Add(mat);
