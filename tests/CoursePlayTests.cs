@@ -306,6 +306,25 @@ public class CoursePlayTests : EngineTest
         for (int i = 1; i < line.points.Count; i++) Assert.True(line.points[i].y > line.points[i - 1].y);
     }
 
+    [Fact]
+    public void MakeHeightGraphTestWalksEveryLegThroughTwoCheckpoints()
+    {
+        var env = new GameObject("Environment");
+        SlopeTerrain(env);
+        GameObject P(string name, float x) { var g = new GameObject(name); g.transform.position = new Vector3(x, 0f, 100f); return g; }
+        var canvas = new GameObject("Canvas", typeof(RectTransform));
+        var graph = UiChild(canvas, "Graph", Vector2.zero);
+        ((RectTransform)graph.transform).sizeDelta = new Vector2(200f, 60f);
+        UiLineRenderer line = UiChild(graph, "Line", Vector2.zero).AddComponent<UiLineRenderer>();
+
+        PlayMakerFSM fsm = RunFsm(new MakeHeightGraphTest { TeePoint = P("Tee", 20f), HolePoint = P("Hole", 180f), LineRenderer = line, GraphOBJ = graph,
+            PointOBJ = UiChild(graph, "Point", Vector2.zero), PointCount = 2, CheckPoint1 = P("CP1", 60f), CheckPoint2 = P("CP2", 120f), height = 1f, interval = 50f });
+
+        Assert.Equal("Done", fsm.ActiveStateName);
+        Assert.Equal(48, line.points.Count);
+        for (int i = 1; i < line.points.Count; i++) Assert.True(line.points[i].y > line.points[i - 1].y);
+    }
+
     // ---- notice point, terrain check, look-at ----
 
     [Fact]

@@ -62,7 +62,7 @@ namespace HutongGames.PlayMaker.Actions
             //각각 지점마다 체크포인트 엉성하게 사용되는 점을 체크해줌
             heights = new List<float>();
 
-            // Only the 0 and 1 checkpoint cases are handled here. A larger PointCount leaves
+            // The 0, 1 and 2 or more checkpoint cases are handled here. A negative PointCount leaves
             // heights empty, and Average then throws.
             if (PointCount.Value == 0) //체크 안했을경우
             {
@@ -89,9 +89,9 @@ namespace HutongGames.PlayMaker.Actions
                 RaycastHit temp;
                 Vector3 tempUnit;
 
-                // Each step is 1% of this leg, while the loop count is the leg's share of the
-                // total length, so the walk ends where those two meet.
-                tempUnit = ((checkpoint1 - originHeight) * 0.01f);
+                // Each step is this leg divided by the loop count, which is the leg's share of the
+                // total length, so the walk ends at the end of the leg.
+                tempUnit = ((checkpoint1 - originHeight) / Mathf.RoundToInt(dist1 / ((distT) * 0.01f)));
 
                 for (int i = 0; i < Mathf.RoundToInt(dist1 / ((distT) * 0.01f)); i++)
                 {
@@ -101,7 +101,7 @@ namespace HutongGames.PlayMaker.Actions
                     }
                     originHeight += tempUnit;
                 }
-                tempUnit = ((rayorigin - checkpoint1) * 0.01f);
+                tempUnit = ((rayorigin - checkpoint1) / Mathf.RoundToInt(dist2 / ((distT) * 0.01f)));
                 for (int i = 0; i < Mathf.RoundToInt(dist2 / ((distT) * 0.01f)); i++)
                 {
                     if (Physics.Raycast(originHeight, Vector3.down, out temp, 1000, layerMask))
@@ -109,6 +109,31 @@ namespace HutongGames.PlayMaker.Actions
                         heights.Add(temp.point.y);
                     }
                     originHeight += tempUnit;
+                }
+            }
+            else if (PointCount.Value > 1)
+            {
+                Vector3[] legPoints = PointCount.Value == 2
+                    ? new Vector3[] { originHeight, checkpoint1, checkpoint2, rayorigin }
+                    : new Vector3[] { originHeight, checkpoint1, checkpoint2, checkpoint3, rayorigin };
+                float distT = 0f;
+                for (int k = 0; k < legPoints.Length - 1; k++)
+                    distT += (legPoints[k + 1] - legPoints[k]).magnitude;
+                RaycastHit temp;
+
+                for (int k = 0; k < legPoints.Length - 1; k++)
+                {
+                    int steps = Mathf.RoundToInt((legPoints[k + 1] - legPoints[k]).magnitude / (distT * 0.01f));
+                    Vector3 tempUnit = (legPoints[k + 1] - legPoints[k]) / steps;
+                    Vector3 samplePos = legPoints[k];
+                    for (int i = 0; i < steps; i++)
+                    {
+                        if (Physics.Raycast(samplePos, Vector3.down, out temp, 1000, layerMask))
+                        {
+                            heights.Add(temp.point.y);
+                        }
+                        samplePos += tempUnit;
+                    }
                 }
             }
             
