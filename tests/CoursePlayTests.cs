@@ -958,7 +958,7 @@ public class CoursePlayTests : EngineTest
     }
 
     [Fact]
-    public void NextHitReplayKeepsAClubChosenByHandOnceAndOtherwiseTheCaddiesPick()
+    public void NextHitReplayKeepsAClubChosenByHandAndOtherwiseTheCaddiesPick()
     {
         PlayMakerGlobals.Instance.Variables.AddVariable(new FsmInt("mainScore") { Value = 1 });
         new GameObject("BirdsEyeViewManager").AddComponent<BirdsEyeViewManager>();
@@ -983,7 +983,7 @@ public class CoursePlayTests : EngineTest
             NextHitReplay kept = Next(100f);
             Assert.Equal("IRON5", kept.Output_ClubName.Value);
             Assert.Equal(67.2f, kept.Output_ClubVelocity.Value, 3);   // the swing for the 5 iron's 150
-            Assert.Equal("IRON9", Next(100f).Output_ClubName.Value);  // the same club again is no longer a hand choice
+            Assert.Equal("IRON5", Next(100f).Output_ClubName.Value);  // the same club again is still the hand choice
         }
         finally { PlayerClub.instance = null; }
     }

@@ -88,6 +88,7 @@ namespace HutongGames.PlayMaker.Actions
 
             float clubVelocity = manager.computeSwingvalue(Input_Distance.Value, isGreen);
             string clubName = manager.computeSwingClub(Input_Distance.Value, isGreen);
+            string autoClub = clubName;
 
             if (!isGreen)
             {
@@ -112,7 +113,7 @@ namespace HutongGames.PlayMaker.Actions
             Output_ClubName.Value = clubName;
             // This is stored statically so the next call can tell an auto-selected club from a
             // manual one, and it persists across every instance of this action.
-            _lastAutoClub = clubName;
+            _lastAutoClub = autoClub;
             Finish();
         }
 
