@@ -861,7 +861,7 @@ public class CoursePlayTests : EngineTest
 
     [Theory]
     [InlineData("FFFFFFFFRRRRBBBB", "Finish", 75f)]   // the last fairway point before the rough and bunker
-    [InlineData("FFFFFFFFFFOOFFFF", "OB", 95f)]       // O.B wins over the finish sent after it; the drop is the fairway before it
+    [InlineData("FFFFFFFFFFOOFFFF", "OB", 95f)]       // O.B ends the scan; the drop is the fairway before it
     [InlineData("FFFFFFFFFFMMFFFF", "Finish", 155f)]  // thin O.B (under 0.75) mixed into fairway counts as fairway
     [InlineData("RRRRRRRRHHHHHHHH", "Finish", 75f)]   // no fairway: the last rough before the hazard
     [InlineData("FFFFFFGGGGRRRHHH", "Finish", 125f)]  // ground past the green overrides the earlier fairway

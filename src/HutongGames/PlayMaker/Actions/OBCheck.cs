@@ -72,12 +72,12 @@ namespace HutongGames.PlayMaker.Actions
 						temp = DragTable.GetMainTexture(hit.point);
 						if (temp == "O.B")
 						{
-							// After OB is found, flag suppresses further drop-point updates, but
-							// the loop still runs to the ball and FinishEvent is sent afterwards
-							// too.
+							// After OB is found, the scan stops there and FinishEvent is not
+							// sent.
 							flag = true;
 							Fsm.Event(DetectedOBEvent);
 							Finish();
+							break;
 						}
 
 						if (!flag)
@@ -119,6 +119,7 @@ namespace HutongGames.PlayMaker.Actions
 						flag = true;
 						Fsm.Event(DetectedOBEvent);
 						Finish();
+						break;
 					}
 
 					if (!flag)
@@ -148,7 +149,8 @@ namespace HutongGames.PlayMaker.Actions
                     LastPoint.Value = ignoreHeight;
             }
 
-            Fsm.Event(FinishEvent);
+            if (!flag)
+                Fsm.Event(FinishEvent);
 
             Finish();
         }
