@@ -764,10 +764,11 @@ public class CoursePlayTests : EngineTest
     [Theory]
     [InlineData(0f, 100f, -180f)]     // hole due north: the bearing to south is 180
     [InlineData(100f, 0f, -90f)]      // hole due east
-    public void SetNorthDirectionGivesTheBearingFromTheTeeToHoleLine(float holeX, float holeZ, float expected)
+    [InlineData(0f, 100f, -180f, 500f)]  // the same far from the world origin
+    public void SetNorthDirectionGivesTheBearingFromTheTeeToHoleLine(float holeX, float holeZ, float expected, float teeX = 0f)
     {
-        var tee = new GameObject("Tee");
-        var hole = new GameObject("Hole"); hole.transform.position = new Vector3(holeX, 0f, holeZ);
+        var tee = new GameObject("Tee"); tee.transform.position = new Vector3(teeX, 0f, 0f);
+        var hole = new GameObject("Hole"); hole.transform.position = new Vector3(teeX + holeX, 0f, holeZ);
         var north = new SetNorthDirection { Tee = tee, Hole = hole, Direction = new FsmFloat() };
         RunFsm(north);
         Assert.Equal(expected, north.Direction.Value, 2);

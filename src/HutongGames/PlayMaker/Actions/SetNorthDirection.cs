@@ -28,7 +28,7 @@ namespace HutongGames.PlayMaker.Actions
             player_.transform.LookAt(Hole.Value.transform);
             // The child looks at a point far along world -Z, so its local yaw is that direction
             // relative to the tee-to-hole line.
-            direction_.transform.LookAt(new Vector3(0, 0, -1000));
+            direction_.transform.LookAt(direction_.transform.position + new Vector3(0, 0, -1000));
 
             // Negated so the bearing can be applied as a counter-rotation. Euler angles fall in 0
             // to 360, so the result lies between -360 and 0.
