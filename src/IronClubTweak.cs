@@ -716,7 +716,7 @@ public class IronClubTweak : MonoBehaviour
             for (int i = 0; i < _swing.Length; i++)
                 if (_swing[i] != null && _swing[i].enabled && _swing[i].normalizedTime > t) t = _swing[i].normalizedTime;
         }
-        if (_avatarAnim == null) _avatarAnim = root.GetComponent<Animator>();
+        if (_avatarAnim == null || _avatarAnim.transform != root) _avatarAnim = root.GetComponent<Animator>();
         if (_avatarAnim != null && _avatarAnim.isActiveAndEnabled && _avatarAnim.runtimeAnimatorController != null)
         {
             var clips = _avatarAnim.GetCurrentAnimatorClipInfo(0);
