@@ -110,11 +110,11 @@ public class MagnusPhysics : MonoBehaviour {
             fbManager_.Landing_Ball = true;
             if (PlayerClub.defaultClub.clubType != ClubType.Putter) {
                 // Slower swings get more damping so the ball stops sooner. Example: clubHeadSpeed
-                // 60 gives 40 * Down. Above 100 the value is negative and only scaled by 0.2, so
-                // damping goes below zero.
+                // 60 gives 40 * Down. Above 100 the value is negative, so its sign is flipped and
+                // it is scaled by 0.2, keeping damping at or above zero.
                 float speed = 100f - clubHeadSpeed;
                 if (speed < 0) {
-                    speed *= .2f;
+                    speed *= -.2f;
                 }
                 rb.linearDamping = (speed) * Down;
                 rb.angularDamping = (speed) * Down;
@@ -250,10 +250,10 @@ public class MagnusPhysics : MonoBehaviour {
         else if (this.PlayerClub.defaultClub.clubType == ClubType.Driver) {
             ball_velocity *= 1.025f;
 
-            // Driver speeds above 56 are scaled down by their own size. Example: 60 becomes 60 *
-            // 0.94 = 56.4.
+            // The part of driver speeds above 56 is scaled down by the speed's size. Example: 60
+            // becomes 56 + 4 * 0.94 = 59.76.
             if (ball_velocity > 56f)
-                ball_velocity *= 1f - ball_velocity / 1000f;
+                ball_velocity = 56f + (ball_velocity - 56f) * (1f - ball_velocity / 1000f);
         }
         else if (this.PlayerClub.defaultClub.clubType == ClubType.Wood2) {
             ball_velocity *= 0.9f;

@@ -96,6 +96,23 @@ public class FlightCycleTests : EngineTest
         Assert.True(high.z < low.z - 10f, $"loft 40: {high}, loft 12: {low}");
     }
 
+    [Fact]
+    public void MagnusPhysics_slows_a_fast_shot_after_landing()
+    {
+        Engine.Reset();
+        MagnusPhysics mp = Range(120f);
+        mp.Down = 0.1f;
+        mp.clubHeadSpeed = 120f;
+        mp.loftAngle = 12f;
+        mp.MakeVariableFromGolfVariable();
+        Assert.True(mp.StartShot());
+        Assert.True(Engine.RunUntil(() => mp.fbManager_.Landing_Ball, 60 * 30), "the ball never landed");
+        var rb = mp.GetComponent<Rigidbody>();
+        float landed = rb.linearVelocity.magnitude;
+        Engine.Run(120);
+        Assert.True(rb.linearVelocity.magnitude < landed, $"{landed} at landing, {rb.linearVelocity.magnitude} 2 s later, damping {rb.linearDamping}");
+    }
+
     // A ball with the scene's drag table (extra damping by ground tag), rolling at 8 m/s over one ground.
     Rigidbody Rolling(string groundTag, out DragTable table)
     {
