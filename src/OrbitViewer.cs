@@ -23,8 +23,11 @@ public class OrbitViewer : MonoBehaviour
     {
         if(!OrbitEnabled)
             return;
-        if ( TargetPos == Vector3.zero)
-            SetTransform(Target);
+        if ( TargetPos == Vector3.zero && Target != null)
+        {
+            TargetPos = Target.position + Offset;
+            this.gameObject.transform.position = TargetPos - new Vector3(0, 0, -distance);
+        }
         this.gameObject.transform.RotateAround(TargetPos, Vector3.up, Speed * Time.deltaTime);
         this.gameObject.transform.LookAt(TargetPos);
     }
