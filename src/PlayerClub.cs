@@ -286,7 +286,8 @@ public class PlayerClub : MonoBehaviour
         }
 
         defaultClub.clubType = club.clubType;
-        defaultClub.handType = club.handType;
+        if (clubs.Count == 0)
+            defaultClub.handType = club.handType;
         defaultClub.sharftType = club.sharftType;
         defaultClub.attack = club.attack;
         defaultClub.length = club.length;
