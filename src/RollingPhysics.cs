@@ -551,7 +551,7 @@ public class RollingPhysics : Singleton<RollingPhysics>
             else v3CurWind = new Vector3(m_sNature.fv3WindX, m_sNature.fv3WindY, m_sNature.fv3WindZ);
 
             float fGraph;
-            float fVal = (xv3Velocity + v3CurWind).magnitude;
+            float fVal = (xv3Velocity - v3CurWind).magnitude;
             v3Force = v3CurWind - xv3Velocity;
             // Drag is proportional to the square of the relative air speed and points against the
             // ball's motion through the air.
@@ -765,8 +765,9 @@ public class RollingPhysics : Singleton<RollingPhysics>
 				}
 			}
 
-			// Hits on leaves do not count toward the collision limit. Once leaves have been hit in
-			// a step, later hits in that step do not count either.
+			// Hits on leaves do not count toward the collision limit unless the ball has to be
+			// snapped back off the surface. Once leaves have been hit in a step, later hits in that
+			// step count only in that case too.
 			if (hitTagName == "LEAVES")
 			{
 				bTree = true;
@@ -787,6 +788,11 @@ public class RollingPhysics : Singleton<RollingPhysics>
 				(m_v3Position.z < (v3Pos.z + fPrintTerm)) && 
 				(m_v3Position.z > (v3Pos.z - fPrintTerm)))
 			{
+				if (bTree)
+				{
+					m_iBallCollide++;
+				}
+
 				m_v3Position = v3Hitpoint + v3Normal * m_fRadius * fCooper;
 			}
 			else
@@ -2615,7 +2621,7 @@ public class RollingPhysics : Singleton<RollingPhysics>
             {
                 // Club item ids are offset by 1000 from the index. Hybrid and iron-FW types are
                 // replaced by fixed item ids.
-                OnClubChanged(1000 + i - 1);
+                OnClubChanged(1000 + i);
                 if (m_sClubPhys.iClubType == (int)DataHeader.eClubKind.CBTYPE_HYBRID)
                 {
                     OnClubChanged(1003);
@@ -2865,7 +2871,7 @@ public class RollingPhysics : Singleton<RollingPhysics>
 						Vector3 v3AroundDir =
 							Quaternion.AngleAxis(45f * i, Vector3.up) * v3Pair;
 
-						if (Physics.Raycast(v3New, v3AroundDir, out rayHit, 1000f))
+						if (Physics.Raycast(v3New, v3AroundDir, out rayHit, 40f))
 						{
 							if (rayHit.collider.tag == "Wall" ||
                                 rayHit.collider.tag == "TREE" ||
