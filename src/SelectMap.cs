@@ -80,7 +80,7 @@ public class SelectMap : MonoBehaviour
         // title and image from entry i of these lists.
         if(this.gameObject.transform.childCount < downNum)                                                              // 현재 프리팹 개수가 다운로드 된 맵보다 적은 경우
         {
-            for(int i = 0; i < downNum; i++)                                                                            // 다운로드 된 맵 만큼 인스턴스화
+            for(int i = this.gameObject.transform.childCount; i < downNum; i++)                                         // 부족한 개수만큼 인스턴스화
             {
                 btn = Instantiate(prefabs, gameObject.transform);                                                       // prefab 인스턴스화
                 // Child 1 of the prefab holds the SelectMapBtn that receives the course code.
