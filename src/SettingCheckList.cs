@@ -100,12 +100,6 @@ public class SettingCheckList : MonoBehaviour
     }
     public void Start()
     {
-        // Forces the TV flag on before CheckList copies it into isTv, so every isTv.Value guard
-        // below returns early.
-        if (!debugTVBool)
-        {
-            debugTVBool = true;
-        }
         NowDateTime = DateTime.Now;
         string temp = PlayerPrefs.GetString(DateTimeKEY, "");
         if (temp.Equals("") == false)

@@ -194,6 +194,14 @@ public class SensorScanTests : SensorTestBase
     }
 
     [Fact]
+    public void TheSettingsCheckListLeavesTheTvFlagOff()
+    {
+        new GameObject("SettingCheckList").AddComponent<SettingCheckList>();
+        Engine.Run(1);
+        Assert.False(SettingCheckList.isTv.Value);
+    }
+
+    [Fact]
     public void TheSettingsCheckListStartsNoScanWhileAClubIsConnecting()
     {
         BLEManager ble = MakeBluetooth();
