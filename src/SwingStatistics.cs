@@ -754,9 +754,8 @@ public class SwingStatistics : MonoBehaviour
                 cwDstTotal += float.Parse(distance[i]);
                 cwFaceTotal += float.Parse(face[i]);
                 cwpathTotal += float.Parse(path[i]);
-                // Face and path are passed as day totals, which are averages times swing counts,
-                // not per-swing angles.
-                checkDirection(float.Parse(face[i]), float.Parse(path[i]));
+                // Face and path are passed as day averages, which are per-swing angles.
+                checkDirection(faceAvg[i], pathAvg[i]);
                 cwaddressTotal += float.Parse(address[i]);
                 cwinpactTotal += float.Parse(impact[i]);
                 cwsmashFactorTotal += float.Parse(smashFactor[i]);
@@ -771,11 +770,11 @@ public class SwingStatistics : MonoBehaviour
         distanceTotalPower = 0;
         foreach (var value in distanceAvgList)
         {
-            // Deviations are measured between day averages, but the sum is divided by the swing
-            // total rather than by the number of days.
+            // Deviations are measured between day averages, and the sum is divided by the number
+            // of days.
             distanceTotalPower += Mathf.Pow(value - avgWeekDistance, 2);
         }
-        distanceTotalPower /= cwTempSwing;
+        distanceTotalPower /= distanceAvgList.Count;
         weekDistanceStandardDeviation = (float)Math.Sqrt(distanceTotalPower);
         // The face total is divided by cwSwing and the other totals by cwTempSwing. Both hold the
         // same swing sum.
@@ -917,12 +916,12 @@ public class SwingStatistics : MonoBehaviour
                         {
                             highstWeekSwing = swingTemp;
                         }
-                        cwAccuracy += (float.Parse(swing[i]) * 0.01f * accuracyAvg[i]);
+                        cwAccuracy += (float.Parse(swing[i]) * accuracyAvg[i]);
                         cwSpdTotal += float.Parse(speed[i]);
                         cwDstTotal += float.Parse(distance[i]);
                         cwFaceTotal += float.Parse(face[i]);
                         cwpathTotal += float.Parse(path[i]);
-                        checkDirection(float.Parse(face[i]), float.Parse(path[i]));
+                        checkDirection(faceAvg[i], pathAvg[i]);
                         cwaddressTotal += float.Parse(address[i]);
                         cwinpactTotal += float.Parse(impact[i]);
                         cwsmashFactorTotal += float.Parse(smashFactor[i]);
@@ -942,7 +941,7 @@ public class SwingStatistics : MonoBehaviour
         {
             distanceTotalPower += Mathf.Pow(value - avgWeekDistance, 2);
         }
-        distanceTotalPower /= cwTempSwing;
+        distanceTotalPower /= distanceAvgList.Count;
         weekDistanceStandardDeviation = (float)Math.Sqrt(distanceTotalPower);
         avgWeekFace = cwFaceTotal / cwSwing;
         avgWeekPath = cwpathTotal / cwTempSwing;

@@ -356,8 +356,8 @@ public class AccountTests : EngineTest
         Assert.Equal(210f, st.avgWeekDistance, 3);
         Assert.Equal(40f, st.avgWeekAccuracy, 3);                     // 200 straight-points over 5 swings
         Assert.Equal(240f, st.highstWeekDistance, 3);
-        Assert.Equal((float)Math.Sqrt((100 + 0 + 900) / 5.0), st.weekDistanceStandardDeviation, 3);
-        Assert.Equal(4, st.direction);                                // day totals: face right of a square path, twice
+        Assert.Equal((float)Math.Sqrt((100 + 0 + 900) / 3.0), st.weekDistanceStandardDeviation, 3);   // over the 3 days
+        Assert.Equal(4, st.direction);                                // day averages: face right of a square path, twice
         Assert.Equal("200", st.weekdistanceAvg[6]);                   // today's slot
 
         st.GetStatisticsAvgDay("00-01-01");
