@@ -106,7 +106,7 @@ namespace TalvaTo
         {
             get
             {
-                random random = new random();
+                random random = _aimRandom;
                 if(SwingType_ == AiPlayerManager.SwingType.Putting)
                 {
                     return random.Next(-1, 1);
@@ -124,7 +124,7 @@ namespace TalvaTo
         {
             get
             {
-                random random = new random();
+                random random = _aimRandom;
                 if (SwingType_ == AiPlayerManager.SwingType.Putting)
                 {
                     return random.Next(-1, 1);
@@ -160,6 +160,7 @@ namespace TalvaTo
         private Vector3 _obHoldTarget = Vector3.zero;
         private int _obHoldCp = -1;
         private static readonly string[] _numStr = new string[201];
+        private static readonly random _aimRandom = new random();
         private Vector3 _obRelocLastTarget = Vector3.zero;
         private int _obRelocLastCp = -2;
         public bool fixGlare = true;
