@@ -882,6 +882,21 @@ public class SwingTests : EngineTest
     }
 
     [Fact]
+    public void AppCalibrationWithoutADebugTextStillFinishesAndStopsTheData()
+    {
+        var s = Scene(true);
+        s.Sampling(SwingScene.Address(0.1f), out Action stop);
+        var cal = new AppCalibration { Cabration_Timer = new FsmInt { Value = 10 }, DebugText = new FsmOwnerDefault(),
+            MoveEvent = FsmEvent.GetFsmEvent("MOVED"), CheckEvent = FsmEvent.GetFsmEvent("CHECK") };
+        var fsm = SwingScene.Fsm("Calibration", ("Calibrate", cal), ("Done", null));
+        fsm.Fsm.SetState("Calibrate");
+        bool done = SwingScene.Until(() => fsm.ActiveStateName == "Done", 5);
+        stop();
+        Assert.True(done, "state " + fsm.ActiveStateName);
+        Assert.False(s.Curve.onAddress);
+    }
+
+    [Fact]
     public void AppCalibrationRefusesAClubTurnedMoreThan30Degrees()
     {
         var s = Scene(true);

@@ -27,6 +27,15 @@ namespace TalvaTo
         float xzAngle = 0;
         float temp = 0;
         float totalAngle = 0;
+        bool sampling = false;
+
+        public override void OnExit()
+        {
+            if (sampling)
+            {
+                DataEndProcess();
+            }
+        }
 
         public override void OnEnter()
         {
@@ -40,6 +49,7 @@ namespace TalvaTo
                 _text = go.GetComponent<Text>();
             }
 
+            sampling = true;
             DataStartProcess();
             StartCoroutine(AngleCheck());
         }
@@ -84,7 +94,10 @@ namespace TalvaTo
             PlayerPrefs.SetInt(SwingCurve.CALIBRATIONFLAG, 1);
             SwingCurve.instance.Calibration_Coe = xzAngle * 0.6f;
             SwingCurve.instance.Calibration_flag = true;
-            _text.text = SwingCurve.instance.Calibration_Coe.ToString("N2");
+            if (_text != null)
+            {
+                _text.text = SwingCurve.instance.Calibration_Coe.ToString("N2");
+            }
 
             DataEndProcess();
             Finish();
@@ -105,6 +118,7 @@ namespace TalvaTo
 
         void DataEndProcess()
         {
+            sampling = false;
             SwingCurve.instance.onMapping = false;
             BLEManager.instance.RequestDataOff();
             BLEManager.instance.processing = false;
