@@ -727,6 +727,19 @@ public class SwingTests : EngineTest
         Assert.Equal(2, ClubSensor.Led);
     }
 
+    [Fact]
+    public void APuttKeepsItsDashAsTheBallFlight()
+    {
+        var s = Scene(true);
+        s.Imu.Putter = true;
+        s.Record.savePathAngle = 2f;
+        var (fsm, result) = DrivingRange(s, new Vector3(-12f, 0f, 140f));
+        fsm.Fsm.SetState("Zone");
+        Engine.Run(5);
+        Assert.Equal("Done", fsm.ActiveStateName);
+        Assert.Equal("-", s.Record.saveBallFlight);
+    }
+
     [Theory]
     [InlineData(ClubType.Driver, 120f)]
     [InlineData(ClubType.Iron7, 80f)]

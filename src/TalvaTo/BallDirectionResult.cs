@@ -83,12 +83,13 @@ namespace TalvaTo
                 pathangle_ = debugPath.Value;
             }
 
-            // Finish() does not return, so a putter shot still runs the whole classification below
-            // and its "-" is overwritten by the label.
+            // Finish() does not return, so a putter shot leaves here explicitly and keeps its "-"
+            // instead of running the classification below.
             if (record_.IMU.Putter)
             {
                 record_.saveBallFlight = "-";
                 Finish();
+                return;
             }
 
             Vector3 rotatedallstart = endVector - startVector;
