@@ -52,6 +52,7 @@ namespace TalvaTo
             // Starting from the raw pose each frame keeps the cap from compounding onto its own
             // output.
             if (_wrote && Quaternion.Angle(before, _lastOut) < 0.01f) before = _lastRaw;
+            else if (_wrote && Quaternion.Angle(before, IronClubTweak.SwingDataLieRot * _lastOut) < 0.01f) before = IronClubTweak.SwingDataLieRot * _lastRaw;
             _cp.localRotation = before;
             _wrote = false;
             // The pose time of this frame, if the replay has published one.
