@@ -575,7 +575,7 @@ namespace TalvaTo.Coaching {
                 if (j != null && B(j["ok"])) {
                     // The pause runs to 00:01 UTC the next day. The batch is left queued and sent
                     // again after that.
-                    if (L(j["over"]) > 0) { // daily event log full → hold until just after UTC midnight
+                    if (B(j["over"]) || L(j["over"]) > 0) { // daily event log full → hold until just after UTC midnight
                         q.PauseUntil = DateTime.UtcNow.Date.AddDays(1).AddMinutes(1);
                         q.LaterCount = 0;
                         return false;
