@@ -11,7 +11,7 @@ namespace TalvaTo.Coaching
     //  - 레슨 화면을 가리지 않고 아래에 시트로 올림
     public static class QuizPanel
     {
-        const float BODY_H = 620f;              // 제목~보기+결과 영역
+        const float BODY_H = CHOICE_TOP + MAX_CHOICES * (CHOICE_H + CHOICE_GAP) + 8f + 52f;   // 제목~보기+결과 영역
         const float BAND_H = 110f;              // 진행 점+버튼 영역
         const float CHOICE_X = 260f;
         const float CHOICE_W = 1400f;
@@ -108,8 +108,8 @@ namespace TalvaTo.Coaching
             // 결과 표시는 보기 수에 맞춰 항상 보기 아래에 둔다
             float resultY = CHOICE_TOP + n * (CHOICE_H + CHOICE_GAP) + 6f;
             CoachUi.SetTop(feedbackChip.rectTransform, resultY, 52f);
-            // The explanation fills whatever height is left in the body. With resultY 568 that is
-            // 620 - 570 = 50, while 4 choices leave even less room.
+            // The explanation fills whatever height is left in the body. With 4 choices resultY is
+            // 692, leaving 746 - 694 = 52, and fewer choices leave more room.
             CoachUi.SetTop(explain.rectTransform, resultY + 2f, BODY_H - (resultY + 2f));
             feedbackChip.gameObject.SetActive(false);
             explain.text = "";
