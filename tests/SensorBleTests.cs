@@ -161,6 +161,23 @@ public class SensorBleTests : SensorTestBase
     }
 
     [Fact]
+    public void AButtonDataRequestEnteredAgainWaitsItsOwnThreeTries()
+    {
+        BLEManager ble = MakeBluetooth();                 // nothing connected: requests go nowhere
+        var on = new DataOnRequestButton { bleManagerOBJ = new FsmObject { Value = ble }, sendEvent = FsmEvent.GetFsmEvent("NO REPLY") };
+        PlayMakerFSM fsm = Fsm("Data Request", ("On", new FsmStateAction[] { on }), ("Idle", new FsmStateAction[0]), ("No Reply", new FsmStateAction[0]));
+        fsm.Fsm.AddTransition("On", "NO REPLY", "No Reply");
+        fsm.Fsm.AddTransition("On", "CANCEL", "Idle");
+        fsm.Fsm.AddTransition("Idle", "RETRY", "On");
+        Engine.Run(3 * 60);
+        fsm.Fsm.Event("CANCEL");
+        fsm.Fsm.Event("RETRY");
+        Engine.Run(4 * 60);                               // the first entry's 6 s are over
+        Assert.Equal("On", fsm.ActiveStateName);
+        Assert.True(Engine.RunUntil(() => fsm.ActiveStateName == "No Reply", 3 * 60));
+    }
+
+    [Fact]
     public void TheResultLedHoldDelaysTheNextDataRequest()
     {
         BLEManager ble = Connected();

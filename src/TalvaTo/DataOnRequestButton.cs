@@ -6,8 +6,8 @@ using HutongGames.PlayMaker.Actions;
 namespace TalvaTo
 {
     /// <summary>
-    /// Button-mode data request with three tries of 2 s each. This action has no entry counter, so
-    /// a coroutine started on an earlier entry can still call Finish.
+    /// Button-mode data request with three tries of 2 s each. An entry counter makes a coroutine
+    /// started on an earlier entry stop without calling Finish.
     /// </summary>
     [ActionCategory("BLEActions")]
     public class DataOnRequestButton : FsmStateAction
@@ -18,14 +18,22 @@ namespace TalvaTo
         public FsmObject bleManagerOBJ;
         BLEManager blemanager_;
         int trtcount_ = 0;
+        int entryId_ = 0;
 
         public override void OnEnter()
         {
+            entryId_++;
             StartCoroutine(DataRequestON());
+        }
+
+        public override void OnExit()
+        {
+            entryId_++;
         }
 
         IEnumerator DataRequestON()
         {
+            int myEntry = entryId_;
             blemanager_ = (BLEManager)bleManagerOBJ.Value;
 
             for (int TryCount = 0; TryCount < 3; TryCount++)
@@ -35,6 +43,10 @@ namespace TalvaTo
                 for (int DataRequestTime = 0; DataRequestTime < 10; DataRequestTime++)
                 {
                     yield return new WaitForSeconds(0.2f);
+                    if (myEntry != entryId_)
+                    {
+                        yield break;
+                    }
                     if (blemanager_.responsed)
                     {
                         Finish();

@@ -28,6 +28,11 @@ namespace TalvaTo
             StartCoroutine(DataRequestON());
         }
 
+        public override void OnExit()
+        {
+            entry_++;
+        }
+
         IEnumerator DataRequestON()
         {
             int my = entry_;
