@@ -118,7 +118,7 @@ namespace TalvaTo
                     float en   = Vector3.Dot(e, pn);
                     // Signs the offset so positive always means the club points above the takeaway
                     // plane, whichever way the normal faces.
-                    float enUp = pn.y < 0f ? en : -en;
+                    float enUp = pn.y < 0f ? -en : en;
                     LastPlaneOffDeg = Mathf.Asin(Mathf.Clamp(enUp, -1f, 1f)) * Mathf.Rad2Deg;
                     // Only a club above the plane is pulled down onto it; below-plane poses are
                     // untouched.
