@@ -162,7 +162,7 @@ public class SensorScanTests : SensorTestBase
     }
 
     [Fact]
-    public void ALossyLinkReconnectsTwiceAndStaysInTheCheck()
+    public void ALossyLinkReconnectsTwiceThenLeavesTheCheckAsLost()
     {
         Environment.SetEnvironmentVariable("CLUB_SENSOR_DROP", "2");   // half the packets lost
         BLEManager ble = Connected();
@@ -172,7 +172,7 @@ public class SensorScanTests : SensorTestBase
         var (fsm, level) = FrameCheckFsm(ble, imu);
         Engine.Run(12 * 60);
         Assert.Equal(2, connects);                        // two reconnects, then no more tries
-        Assert.Equal("Check", fsm.ActiveStateName);
+        Assert.Equal("Lost", fsm.ActiveStateName);
         Assert.True(ble.Connected);
     }
 

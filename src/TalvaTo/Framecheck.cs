@@ -96,8 +96,8 @@ namespace TalvaTo
             if (ble_.preframe == 24589)
             {
                 if (ble_.FrameCount >= 90) { FrameCheck_Success(false); yield break; }
-                // After two reconnects, failing either check falls through with no event and no
-                // Finish, so the state stays here.
+                // After two reconnects, failing either check falls through and leaves through
+                // sendEvent.
                 if (ReconnectCount < 2) { ble_.RequestDataOff(); ReconnectCount++; StartCoroutine(Reconnect()); yield break; }
             }
             else
@@ -105,6 +105,7 @@ namespace TalvaTo
                 if (ble_.IntervalCount <= 15) { FrameCheck_Success(true); yield break; }
                 if (ReconnectCount < 2) { ble_.RequestDataOff(); ReconnectCount++; StartCoroutine(Reconnect()); yield break; }
             }
+            Fsm.Event(eventTarget, sendEvent);
         }
 
         void FrameCheck_Success(bool firmwareType)
