@@ -48,5 +48,11 @@ public class SwingDataTests : EngineTest
         Assert.Equal(70f, grouping.GroupDataSpeedOut(yesterday.Substring(2)), 3);
         Assert.False(File.Exists(old));
         Assert.Equal(0, grouping.GroupDataCountOut("00-01-01"));
+
+        // an unreadable recording of a day already grouped is skipped, and the grouping still ends
+        File.WriteAllText(Path.Combine(dir, "Swing" + today + "-10-10-00.json"), "not json");
+        grouping.GroupingEnd = false;
+        grouping.StartGroupdata();
+        Assert.True(Engine.RunUntil(() => grouping.GroupingEnd, 60));
     }
 }

@@ -101,14 +101,20 @@ public class GroupingData : MonoBehaviour
                     // first swing.
                     if (GroupDataList[key] != null)
                     {
-                        GroupDataList[key].SwingCount++;
                         _One = JsonUtility.FromJson<SwingDataClass>(File.ReadAllText(path + "/" + groupingFiles[i].Name));
-                        GroupDataList[key].mSpeedTotal += float.Parse(_One.Speed);
-                        GroupDataList[key].mAccuraryTotal += AccuracyOperator(_One);
+                        float speed = float.Parse(_One.Speed);
+                        float accuracy = AccuracyOperator(_One);
+                        GroupDataList[key].SwingCount++;
+                        GroupDataList[key].mSpeedTotal += speed;
+                        GroupDataList[key].mAccuraryTotal += accuracy;
                     }
                 }
                 catch
                 {
+                    if (GroupDataList.ContainsKey(key))
+                    {
+                        continue;
+                    }
                     GroupDataList.Add(key, new DataGroup(key));
                     _One = JsonUtility.FromJson<SwingDataClass>(File.ReadAllText(path + "/" + groupingFiles[i].Name));
                     GroupDataList[key].mSpeedTotal += float.Parse(_One.Speed);
@@ -208,12 +214,12 @@ public class GroupingData : MonoBehaviour
             {
                 val += GroupDataList[tempDate].SpeedAVG;
                 countDate-=1;
-                date.Replace(tempDate, countDate.ToString());
+                tempDate = date.Substring(0, 6) + countDate.ToString("00");
             }
             catch
             {
                 countDate-=1;
-                date.Replace(tempDate, countDate.ToString());
+                tempDate = date.Substring(0, 6) + countDate.ToString("00");
             }
         }
         return val / 7f;
@@ -234,12 +240,12 @@ public class GroupingData : MonoBehaviour
             {
                 val += GroupDataList[tempDate].AccuraryAVG;
                 countDate-=1;
-                date.Replace(tempDate, countDate.ToString());
+                tempDate = date.Substring(0, 6) + countDate.ToString("00");
             }
             catch
             {
                 countDate-=1;
-                date.Replace(tempDate, countDate.ToString());
+                tempDate = date.Substring(0, 6) + countDate.ToString("00");
             }
         }
         return val / 7f;
