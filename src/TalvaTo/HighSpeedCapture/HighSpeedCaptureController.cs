@@ -82,6 +82,7 @@ namespace TalvaTo.HighSpeedCapture
         // ---------- 구성 ----------
         void Awake()
         {
+            Instance = this;
             if (cfg == null) cfg = HighSpeedCaptureConfigIO.LoadOrCreate();
             capture = new AndroidProCapture(GoName);
             capture.OnOpened += () => { openedFlag = true; offset0Imu = mpu != null ? mpu.time : -1f; }; // 프레임 카운팅 시작점(프레임0)
@@ -130,10 +131,10 @@ namespace TalvaTo.HighSpeedCapture
                     {
                         markIdx = ac.MarkStart();
                         tStartEdgeLocal = Time.realtimeSinceStartup;
-                        float nowMark = mpu != null ? mpu.time : 0f;
-                        // Only a sensor time within [0, 1] is kept as the mark time; anything else
-                        // is stored as 0 so the anchor formula still has a value to subtract.
-                        tMarkImu = (nowMark >= 0f && nowMark <= 1f) ? nowMark : 0f;
+                        float nowMark = mpu != null ? mpu.time : -1f;
+                        // A non-negative sensor time is kept as the mark time; anything else
+                        // is stored as -1 so the offset0 fallback path is used instead.
+                        tMarkImu = nowMark >= 0f ? nowMark : -1f;
                     }
                 }
                 else if (State == LaneState.Idle && webcamHelper.IsPlaying() && capture.IsSupported)
