@@ -32,6 +32,7 @@ namespace TalvaTo.HighSpeedCapture
         int initFired, disposedFired, errorFired;
         string lastError;
         bool running;
+        bool resumeRun;
 
         void Start()
         {
@@ -154,8 +155,11 @@ namespace TalvaTo.HighSpeedCapture
         }
 
         /// <summary>
-        /// Releases the camera and UI even when the object is disabled in the middle of a run.
+        /// Releases the camera and UI even when the object is disabled in the middle of a run;
+        /// the run starts again when it is enabled.
         /// </summary>
-        void OnDisable() { Cleanup(); }
+        void OnDisable() { resumeRun = running; StopAllCoroutines(); Cleanup(); running = false; }
+
+        void OnEnable() { if (resumeRun) { resumeRun = false; RunNow(); } }
     }
 }
