@@ -210,6 +210,10 @@ public class AccountTests : EngineTest
         go.SetActive(true);
         Assert.True(Until(() => h.messageText.text == h.phoneNotRegisteredMessage, 30));
 
+        h.authCodeField.text = "123456";
+        h.VerifyCode();
+        go.SetActive(false);                                          // hidden while the check is in flight
+        go.SetActive(true);
         h.authCodeField.text = "";
         h.VerifyCode();
         Assert.True(Until(() => h.messageText.text == h.emptyCodeMessage, 30));

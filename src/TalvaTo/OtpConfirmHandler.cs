@@ -111,6 +111,8 @@ namespace TalvaTo
             // Reset so that the same URI is redrawn on the next enable, since ClearQr has already
             // destroyed its texture.
             currentDisplayedUri = "";
+            // Disabling stops any running CoVerify, so the in-flight flag is cleared here.
+            verifying = false;
         }
 
         private void OnDestroy()
