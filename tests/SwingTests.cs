@@ -533,6 +533,13 @@ public class SwingTests : EngineTest
         Assert.Equal(s.Info.AngleGap.ToString("N1") + " °", SwingScene.TextOf(impact.GapText));
         Assert.Contains(particle.GetComponent<particleControl>().BallDirection, new[] { "Straight", "Slice", "Hook", "Draw", "Push", "Fade", "Pull" });
         Assert.Equal(particle.GetComponent<particleControl>().BallDirection, s.Record.saveBallFlight);
+
+        // a debug text left unassigned (a wrapper with no value, as PlayMaker leaves it) is skipped
+        s.Record.savePathAngle = 0f;
+        path.DubugTextOBJ = new FsmObject();
+        fsm.Fsm.SetState("Path");
+        Assert.NotEqual("Path", fsm.ActiveStateName);
+        Assert.Equal(s.Info.PathAngle, s.Record.savePathAngle, 4);
     }
 
     /// <summary>The analysis load panel: the list (root / Viewport / Content / rows) with its row template.</summary>

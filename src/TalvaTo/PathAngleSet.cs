@@ -70,11 +70,14 @@ namespace TalvaTo
 			degreedetailui_.text = pathangletext_;
 
 
-			// Checks the FsmObject wrapper, not its Value, and casts Value straight to Text,
-			// unlike the other fields, which hold GameObjects.
-			if (DubugTextOBJ != null)
+			// Accepts either a Text or a GameObject carrying a Text; skipped when unassigned.
+			if (DubugTextOBJ != null && DubugTextOBJ.Value != null)
 			{
-				((Text)DubugTextOBJ.Value).text = pathangle_.ToString("N3");
+				Text debugText = DubugTextOBJ.Value as Text;
+				if (debugText == null && DubugTextOBJ.Value is GameObject)
+					debugText = ((GameObject)DubugTextOBJ.Value).GetComponent<Text>();
+				if (debugText != null)
+					debugText.text = pathangle_.ToString("N3");
 			}
 
 			// A displayed path of 0 counts as in-to-out.
