@@ -617,6 +617,11 @@ public class SwingTests : EngineTest
         Assert.Equal(float.Parse(saved.TotalTime), s.Curve.totalTime, 3);
         Assert.Equal(row.JsonData, list.selectedJson);
         Assert.Equal("Shown", GameObject.Find("AnalysisLoadPanel").GetComponent<PlayMakerFSM>().ActiveStateName);
+        bool tapped = false;
+        row.onClick.AddListener(() => tapped = true);
+        row.OnPointerDown(null);
+        row.OnPointerUp(null);
+        Assert.True(tapped);                                          // a short tap is a click
 
         // delete: the file and the stored swing go, the list is rebuilt empty
         row.GetComponentInChildren<DeleteFileText>().Click();

@@ -119,7 +119,7 @@ public class SetFileText : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
 
     public void OnPointerDown(PointerEventData eventData)
     {
-        touched = true;
+        touched = false;
 
         // Held for touchtime seconds, LongTouch fires; releasing or leaving earlier cancels it.
         Invoke("LongTouch", touchtime);
