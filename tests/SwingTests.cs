@@ -542,6 +542,31 @@ public class SwingTests : EngineTest
         Assert.Equal(s.Info.PathAngle, s.Record.savePathAngle, 4);
     }
 
+    [Fact]
+    public void ARecordingOfOneSampleKeepsThePreviousSwing()
+    {
+        var s = Scene(true);
+        float total = s.Curve.totalTime;
+        s.Curve.RecordInitialize();
+        s.Curve.AngleQueue.Enqueue(new KeyValuePair<float, Quaternion>(SwingScene.Dt, Quaternion.identity));
+        s.Curve.AccelQueue.Enqueue(new KeyValuePair<float, Vector3>(SwingScene.Dt, Vector3.zero));
+        s.Curve.GyroQueue.Enqueue(new KeyValuePair<float, Vector3>(SwingScene.Dt, Vector3.zero));
+        s.Curve.dpQueue.Enqueue(new KeyValuePair<float, float>(SwingScene.Dt, 0f));
+        s.Curve.CompleteCurve(true);
+        Assert.Equal(total, s.Curve.totalTime);
+    }
+
+    [Fact]
+    public void ASavedSwingWithoutAddressAnglesLoadsWithTheirDefaults()
+    {
+        var s = Scene(true);
+        string json = System.Text.RegularExpressions.Regex.Replace(s.Curve.RightswingString.text, "\"AddressClub[XYZ]\":\"[^\"]*\",", "");
+        s.Curve.LoadJson(json);
+        Assert.Equal(-322f, s.Info.LoadedAddressClubX);
+        Assert.Equal(0f, s.Info.LoadedAddressClubZ);
+        Assert.Equal(80f, s.Info.LoadedSpeed, 3);
+    }
+
     /// <summary>The analysis load panel: the list (root / Viewport / Content / rows) with its row template.</summary>
     static SetSwingDataList MakeList(out GameObject root)
     {

@@ -656,13 +656,16 @@ namespace TalvaTo
                 QtManager.instance.quat1 = ClubPosition.localRotation;
 
             }
-            if (AngleQueue.Count > 0)
+            lock (mutex)
             {
-                AngleQueue.Clear();
-                AccelQueue.Clear();
-                GyroQueue.Clear();
-                dpQueue.Clear();
-                swingRecord.RecordInitialize();
+                if (AngleQueue.Count > 0)
+                {
+                    AngleQueue.Clear();
+                    AccelQueue.Clear();
+                    GyroQueue.Clear();
+                    dpQueue.Clear();
+                    swingRecord.RecordInitialize();
+                }
             }
             DataInit();
 
@@ -1677,7 +1680,7 @@ namespace TalvaTo
 
             t_upswingMap.AddKey(new Keyframe(0, 0));
 
-            if (AngleQueue.Count == 0)
+            if (AngleQueue.Count <= 1)
             {
                 RollBackRecord();
                 return;
@@ -1701,6 +1704,8 @@ namespace TalvaTo
             // The last queued sample is left behind, since the loop stops at one entry. All four
             // queues are dequeued together and must be the same length, or Dequeue throws on the
             // shorter one.
+            lock (mutex)
+            {
             while (AngleQueue.Count > 1)
 			{
                 KeyValuePair<float, float> dp = dpQueue.Dequeue();
@@ -1748,6 +1753,7 @@ namespace TalvaTo
 
                 pre_angle_vector = angle_vector;
                 time += intervalTime;
+            }
             }
 
             Dictionary<float, Quaternion> cutAngleList = new Dictionary<float, Quaternion>();
@@ -2582,8 +2588,8 @@ namespace TalvaTo
 		/// Loads a saved swing. Scalar results are parsed into swingInfo, the per-sample records
 		/// are replayed into curves and lists, and then the derived curves and analysis are
 		/// rebuilt. Numbers are stored as strings and parsed with the current culture. A missing
-		/// required field throws. A missing AddressClubX/Y/Z gets a default here, but
-		/// LoadedAddressClubX/Z below still parse the raw field. The gyro z saturation count lives
+		/// required field throws. A missing AddressClubX/Y/Z gets a default here, which
+		/// LoadedAddressClubX/Z below take too. The gyro z saturation count lives
 		/// only for this analysis and is zeroed at the end.
 		/// </summary>
 		public void LoadJson(string Json)
@@ -2624,8 +2630,8 @@ namespace TalvaTo
 			swingInfo.LoadedFaceAngle = float.Parse(swingData.FaceAngle);
 			swingInfo.LoadedPathAngle = float.Parse(swingData.PathAngle);
 			swingInfo.LoadedBallFlight = swingData.Ball;
-			swingInfo.LoadedAddressClubX = float.Parse(swingData.AddressClubX);
-			swingInfo.LoadedAddressClubZ = float.Parse(swingData.AddressClubZ);
+			swingInfo.LoadedAddressClubX = ClubXAngle;
+			swingInfo.LoadedAddressClubZ = ClubZAngle;
 			swingInfo.LoadedImpactClubX = float.Parse(swingData.ImpactClubX);
 			swingInfo.LoadedImpactClubZ = float.Parse(swingData.ImpactClubZ);
 			if (swingData.TotalDistance == null)
