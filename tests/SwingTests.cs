@@ -612,6 +612,8 @@ public class SwingTests : EngineTest
         s.Record.saveSpeed = 71.25f;
         s.Record.saveFaceAngle = 1.5f;
         s.Record.savePathAngle = -2.25f;
+        s.Record.saveAddressClubX = 50f;
+        s.Record.saveAddressClubZ = 3.5f;
         SwingRecord.swingDataAnalysis.Clear();
         var save = SwingScene.Fsm("Save", ("Save", new DynamoDB.SaveAnalysisSwingData { swingRecordOBJ = new FsmObject { Value = s.Record } }), ("Saved", null));
         save.Fsm.SetState("Save");
@@ -622,6 +624,8 @@ public class SwingTests : EngineTest
         SwingDataClass saved = JsonUtility.FromJson<SwingDataClass>(File.ReadAllText(files[0]));
         Assert.Equal("71.25", saved.Speed);
         Assert.Equal("-2.25", saved.PathAngle);
+        Assert.Equal(50f, float.Parse(saved.AddressClubX), 3);
+        Assert.Equal(3.5f, float.Parse(saved.AddressClubZ), 3);   // each address angle in its own field
         Assert.Equal("7", saved.GameClub);
         Assert.Equal((Mathf.Round(s.Curve.topTime * 1000) * 0.001f).ToString(), saved.TopTime);
         Assert.True(saved.ArraySize > 100 && saved.ArraySize == saved.KFDS.Length);

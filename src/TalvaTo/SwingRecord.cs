@@ -804,8 +804,6 @@ namespace TalvaTo
                 // positive tempo was already saved.
                 if (!isPutter && (currentMode != 2 && currentMode != 0 || saveTempo <= 0f)) placeTempo = TempoFromCurve();
                 string placeBallFlight = (currentMode == 2) ? saveBallFlight : "-";   // BallFlight 는 mode 2 일 때만, 그 외 "-"
-                // For a putter the address Z angle is stored in the address Z slot in place of X.
-                float fieldAddressClubX = isPutter ? saveAddressClubZ : saveAddressClubX;
                 float fieldTotalDistance = saveTotalDistance;
                 float fieldCarryDistance = saveCarryDistance;
                 swingCurve.ClassData.SwingDataReset
@@ -831,7 +829,7 @@ namespace TalvaTo
                     placeBallFlight,
                     Mathf.Round(saveAddressClubX * 100) * 0.01f,
                     Mathf.Round(clubYAngle * 100) * 0.01f,
-                    Mathf.Round(fieldAddressClubX * 100) * 0.01f,    // addressClubZ (클럽헤드 방향, 도)
+                    Mathf.Round(saveAddressClubZ * 100) * 0.01f,    // addressClubZ (클럽헤드 방향, 도)
                     Mathf.Round(saveImpactClubX * 100) * 0.01f,  // impactClubX (클럽 진행방향, 도)
                     Mathf.Round(saveImpactClubZ * 100) * 0.01f,  // impactClubZ (수평 방향, 도)
                     Mathf.Round(fieldTotalDistance * 100) * 0.01f, // totalDistance (미터)
