@@ -213,6 +213,21 @@ public class CoachingUiTests : EngineTest
     }
 
     [Fact]
+    public void TheBubbleSpeaksAgainAfterItWasSwitchedOffMidMessage()
+    {
+        var bubbleGo = new GameObject("CoachBubble", typeof(RectTransform));
+        bubbleGo.transform.SetParent(Canvas().transform, false);
+        Text message = Label(bubbleGo.transform, "Message");
+        CoachBubble bubble = Placed<CoachBubble>(bubbleGo, b => { Set(b, "bubble", (RectTransform)bubbleGo.transform); Set(b, "message", message); });
+        bubble.SayInfo("The face was open.");
+        Assert.True(Engine.RunUntil(() => message.text == "The face was open.", 600));
+        bubbleGo.SetActive(false);                           // the HUD is closed while the message shows
+        bubbleGo.SetActive(true);
+        bubble.SayInfo("Close the face at impact.");
+        Assert.True(Engine.RunUntil(() => message.text == "Close the face at impact.", 600));
+    }
+
+    [Fact]
     public void TheDialogBridgeShowsTheLegacyWindowAsADialogAndAsksTwice()
     {
         GameObject canvas = Canvas();

@@ -70,6 +70,27 @@ namespace TalvaTo.UI
             Hide();
         }
 
+        void OnEnable()
+        {
+            if (running == null && queue.Count > 0)
+            {
+                running = StartCoroutine(Pump());
+            }
+        }
+
+        void OnDisable()
+        {
+            // Pump is stopped without reaching its end (deactivation stops it anyway), so its
+            // cleanup runs here and OnEnable resumes the remaining queue.
+            if (running != null)
+            {
+                StopCoroutine(running);
+                running = null;
+            }
+            IconRestore();
+            Hide();
+        }
+
         // ---- 공개 API ----
 
         /// <summary>말풍선 최대 크기에 들어가는 덩이로 나눠 큐잉한다. 덩이가 넘치면 줄(\n)과 문장 경계에서 끊는다.</summary>
