@@ -420,7 +420,7 @@ namespace TalvaTo.UI
             out RobotGestureSpec b1, out RobotGestureSpec b2, out RobotGestureSpec b3)
         {
             float amp  = grade == CoachGrade.Alarm ? 1.30f : 1.0f;
-            bool  mirr = !rightHanded;
+            bool  mirr = !rightHanded && item != CoachItem.Zone;
             // Zone left/right is relative to the player, so for left-handers the side is swapped
             // before choosing; the other moves are flipped by Mirror instead.
             if (item == CoachItem.Zone && !rightHanded)
