@@ -299,5 +299,14 @@ public class CoachingUiTests : EngineTest
         Engine.Run(20);
         Assert.False(dialog.IsOpen);
         Assert.Equal(1f, legacy.GetComponent<CanvasGroup>().alpha);
+
+        legacy.SetActive(true);
+        Engine.Run(20);
+        host.SetActive(false);         // the bridge switched off closes its dialog
+        Engine.Run(20);
+        Assert.False(dialog.IsOpen);
+        host.SetActive(true);          // and shows it again while the window is still open
+        Engine.Run(20);
+        Assert.True(dialog.IsOpen);
     }
 }

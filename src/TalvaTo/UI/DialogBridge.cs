@@ -108,7 +108,7 @@ namespace TalvaTo.UI
         {
             // Makes the legacy window visible again if this component is disabled while the dialog
             // is up, so it is not left transparent and unclickable.
-            if (shown) { shown = false; SetLegacyVisible(true); }
+            if (shown) { shown = false; SetLegacyVisible(true); if (dialog != null) dialog.Close(); }
         }
 
         void Open()
