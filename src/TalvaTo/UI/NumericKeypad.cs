@@ -163,16 +163,16 @@ namespace TalvaTo.UI
             panel.anchoredPosition = new Vector2(0f, bottomMargin);
             panel.localScale = Vector3.one;
 
-            AddImage(panel, FILL, PANEL_CORNER);
+            AddImage(panel, STROKE, PANEL_CORNER);
             // 같은 부모 안에서 맨 앞에 그린다.
             panel.SetAsLastSibling();
 
             var border = NewRect(panel, "KeypadBorder", Vector2.zero);
             border.anchorMin = Vector2.zero; border.anchorMax = Vector2.one;
-            // The border extends 3 units on each side and is moved behind the fill, so only a
-            // 3-unit rim shows.
-            border.offsetMin = new Vector2(-3, -3); border.offsetMax = new Vector2(3, 3);
-            AddImage(border, STROKE, PANEL_CORNER);
+            // The fill is inset 3 units on each side over the panel's stroke colour and drawn
+            // behind the keys, so only a 3-unit rim shows.
+            border.offsetMin = new Vector2(3, 3); border.offsetMax = new Vector2(-3, -3);
+            AddImage(border, FILL, PANEL_CORNER);
             border.SetAsFirstSibling();
 
             // Twelve labels laid out row-major in 6 columns; the sixth column of each row is the
