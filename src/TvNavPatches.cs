@@ -19,7 +19,6 @@ public class TvNavPatches : MonoBehaviour
     Transform _menu;
     Transform _connect;
     CourseCatalogLoader _cards;
-    bool _cardsSearched;
 
     void Update()
     {
@@ -137,9 +136,9 @@ public class TvNavPatches : MonoBehaviour
 
     void PatchCourseList()
     {
-        // The course loader is searched for only once, inactive objects included. If it is not
-        // found on that first pass, the list is never patched.
-        if (_cards == null && !_cardsSearched) { _cardsSearched = true; var all = FindObjectsByType<CourseCatalogLoader>(FindObjectsInactive.Include, FindObjectsSortMode.None); if (all.Length > 0) _cards = all[0]; }
+        // The course loader is searched for, inactive objects included, whenever no live
+        // reference is held. If it is not found, the search is repeated on a later tick.
+        if (_cards == null) { var all = FindObjectsByType<CourseCatalogLoader>(FindObjectsInactive.Include, FindObjectsSortMode.None); if (all.Length > 0) _cards = all[0]; }
         if (_cards == null || !_cards.gameObject.activeInHierarchy) return;
 
         // The loader's grandparent is the panel holding the filter pulldowns.
