@@ -107,7 +107,29 @@ public class WardrobeTests : EngineTest
     {
         var w = MakeWardrobe(new string[0], new int[0], new string[0],
             Recipe("Cowboy", "Hat"), Recipe("Beanie", "Hat"), Recipe("Long", "Hair"), Recipe("Short", "Hair"));
-        // the dropdown holder prefab: a dropdown with its caption image, the slot changer and the children it finds
+        var hat = HatDropdown(w);
+        Assert.Equal("Cowboy", hat.options[2].text);      // None, Beanie, Cowboy
+        hat.value = 2;
+        Assert.Equal("Cowboy", w.Avatar.WardrobeRecipes["Hat"].name);
+        hat.value = 0;
+        Assert.False(w.Avatar.WardrobeRecipes.ContainsKey("Hat"));
+    }
+
+    [Fact]
+    public void AnUnsortedSlotDropdownShowsTheHatWorn()
+    {
+        var w = MakeWardrobe(new string[0], new int[0], new string[0], Recipe("Cowboy", "Hat"), Recipe("Beanie", "Hat"));
+        w.itemSortOn = false;
+        var hat = HatDropdown(w);
+        hat.value = 2;                                    // None, Cowboy, Beanie
+        Assert.Equal("Beanie", w.Avatar.WardrobeRecipes["Hat"].name);
+        Assert.Equal(2, hat.value);                       // rebuilt after the change: still the hat worn
+    }
+
+    // The dropdown holder prefab (a dropdown with its caption image, the slot changer and the children it finds),
+    // then the panel of slot dropdowns built from it; returns the Hat dropdown.
+    static Dropdown HatDropdown(AvatarWardrobe w)
+    {
         var holder = new GameObject("DropdownHolder", typeof(RectTransform));
         foreach (string n in new[] { "Caption", "SlotLabel", "Template", "ActiveWSlot" })
             new GameObject(n, typeof(RectTransform)).transform.SetParent(holder.transform, false);
@@ -117,12 +139,6 @@ public class WardrobeTests : EngineTest
         w.wardrobeDropdownPrefab = holder;
         w.wardrobeSortOptions = new List<string> { "Hat", "Hair" };
         w.ShowHideWardrobeDropdowns();
-
-        var hat = w.wardrobeDropdownPanel.transform.Find("HatDropdownHolder").GetComponent<Dropdown>();
-        Assert.Equal("Cowboy", hat.options[2].text);      // None, Beanie, Cowboy
-        hat.value = 2;
-        Assert.Equal("Cowboy", w.Avatar.WardrobeRecipes["Hat"].name);
-        hat.value = 0;
-        Assert.False(w.Avatar.WardrobeRecipes.ContainsKey("Hat"));
+        return w.wardrobeDropdownPanel.transform.Find("HatDropdownHolder").GetComponent<Dropdown>();
     }
 }

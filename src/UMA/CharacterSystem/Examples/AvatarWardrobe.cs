@@ -550,6 +550,10 @@ namespace UMA.CharacterSystem.Examples
                         }
                         else
                         {
+                            var none = new Dropdown.OptionData();
+                            none.text = "None";
+                            none.image = sprite;
+                            thisDD.options.Add(none);
                             for (int i = 0; i < recipeList.Count; i++)
                             {
                                 Dropdown.OptionData data = new Dropdown.OptionData();
