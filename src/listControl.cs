@@ -242,6 +242,8 @@ public class listControl : MonoBehaviour
                 {
                     if (tempInfo.country != country)
                     {
+                        child.gameObject.SetActive(false);
+                        tempInfo.listed = false;
                         continue;
                     }
                     else
@@ -332,6 +334,8 @@ public class listControl : MonoBehaviour
                 {
                     if (tempInfo.country != country)
                     {
+                        child.gameObject.SetActive(false);
+                        tempInfo.listed = false;
                         continue;
                     }
                     else
@@ -421,6 +425,8 @@ public class listControl : MonoBehaviour
                 {
                     if (tempInfo.country != country)
                     {
+                        child.gameObject.SetActive(false);
+                        tempInfo.listed = false;
                         continue;
                     }
                     else

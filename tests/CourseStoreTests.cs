@@ -98,6 +98,24 @@ public class CourseStoreTests : EngineTest
     }
 
     [Fact]
+    public void SortingAfterACountryChangeHidesTheOtherCountrysCourses()
+    {
+        var content = new GameObject("Content", typeof(RectTransform));
+        var list = content.AddComponent<listControl>();
+        list.country = "Japan";
+        fieldInfo tokyo = Card(content.transform, "j_1_18", "Japan", "Tokyo");
+        tokyo.favorite = true;
+        Card(content.transform, "k_1_18", "Korea", "Seoul").favorite = true;
+        Engine.Run(2);
+        Assert.True(tokyo.gameObject.activeSelf);
+
+        list.country = "Korea";
+        list.SortingUpdateFavorite();
+        Assert.False(tokyo.gameObject.activeSelf);
+        Assert.False(tokyo.listed);
+    }
+
+    [Fact]
     public void MapManifestAcceptsOnlyTheRecordedLengthAndMarksStaleAndRefreshedMaps()
     {
         string code = "K_" + Guid.NewGuid().ToString("N").Substring(0, 6);
