@@ -61,8 +61,8 @@ namespace TalvaTo.HighSpeedCapture
                     r.snapped = false;
                     r.method = "addrVert";
                     r.cf = Mathf.Max(r.cf, 0.8f);
-                    // v9 marks the frame as finalised, so DownHeadByMotion skips it later.
-                    r.v9 = true;
+                    // anchored marks the frame as finalised, so DownHeadByMotion skips it later.
+                    r.anchored = true;
                 }
                 else
                 {
@@ -211,7 +211,7 @@ namespace TalvaTo.HighSpeedCapture
                     r.dirY = Mathf.Sin(rad);
                     r.method = "topSharp";
                     r.cf = Mathf.Max(r.cf, 0.85f);
-                    r.v9 = true;
+                    r.anchored = true;
                 }
                 else if (r.dirY < 0f && r.dirX * swingSign < -0.15f)
                 {
@@ -449,7 +449,7 @@ namespace TalvaTo.HighSpeedCapture
             if (impactIdx < 0 || L < 1f || actualFps >= 60) return;
             foreach (FrameRec r in recs)
             {
-                if (r.screenLm == null || !r.clubFound || r.v9 || r.idx >= impactIdx - 1 || r.idx < impactIdx - 6) continue;
+                if (r.screenLm == null || !r.clubFound || r.anchored || r.idx >= impactIdx - 1 || r.idx < impactIdx - 6) continue;
                 int w, h, sw, sh;
                 byte[] cur = LoadGrayRot(r.file, rotateDeg, out w, out h);
                 if (cur == null) continue;

@@ -127,7 +127,7 @@ namespace TalvaTo.HighSpeedCapture
             public string method;
             public string file;
             public MediaPipePoseEstimator.ScreenLandmark[] screenLm; // [v3.4] PhaseEngine용 원본 좌표 보관
-            public bool v9;
+            public bool anchored;
         }
 
         // [v3.6 PoC] 마스크 상단 잘라내기 비율.

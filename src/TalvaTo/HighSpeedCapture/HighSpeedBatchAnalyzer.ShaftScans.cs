@@ -388,7 +388,7 @@ namespace TalvaTo.HighSpeedCapture
                     // length is 8% past the shoulder.
                     Vector2 dir = (keep + lag * 1.08f) - keep;
                     float mag = dir.magnitude; if (mag < 1f) continue;
-                    r.clubFound = true; r.v9 = true;
+                    r.clubFound = true; r.anchored = true;
                     r.gx = keep.x; r.gy = keep.y; r.dirX = dir.x / mag; r.dirY = dir.y / mag;
                     r.lenMeasured = mag; r.lenFinal = mag; r.snapped = false;
                     r.cf = 0.85f; r.method = "finishSh";

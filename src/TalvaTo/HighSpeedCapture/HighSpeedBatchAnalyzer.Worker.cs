@@ -530,9 +530,9 @@ namespace TalvaTo.HighSpeedCapture
                             if (slen > 1f)
                             {
                                 rec.clubFound = true;
-                                // v9 marks an anchored frame; later smoothing and the length snap
+                                // anchored marks the frame as an anchor; later smoothing and the length snap
                                 // skip these frames.
-                                rec.v9 = true;
+                                rec.anchored = true;
                                 rec.gx = grip.x;
                                 rec.gy = grip.y;
                                 rec.dirX = sx / slen;
@@ -560,7 +560,7 @@ namespace TalvaTo.HighSpeedCapture
                     Dictionary<int, float> theta = clubRecs.ToDictionary(r => r.idx, r => Mathf.Atan2(r.dirX, r.dirY) * Mathf.Rad2Deg);
                     foreach (FrameRec cur in clubRecs)
                     {
-                        if (cur.v9 || cur.method == "sweep" || cur.method == "pin")
+                        if (cur.anchored || cur.method == "sweep" || cur.method == "pin")
                             continue;
                         float own = theta[cur.idx];
                         List<float> near = clubRecs.Where(o => Math.Abs(o.idx - cur.idx) <= 2)
@@ -580,7 +580,7 @@ namespace TalvaTo.HighSpeedCapture
                 int impactWin = info.actualFps > 0 ? Mathf.RoundToInt(0.12f * info.actualFps) : 8;
                 foreach (FrameRec rec in recs)
                 {
-                    if (!rec.clubFound || rec.v9)
+                    if (!rec.clubFound || rec.anchored)
                         continue;
                     // The && binds before ||, so pinned frames always take the snap branch
                     // wherever they are.
@@ -912,7 +912,7 @@ namespace TalvaTo.HighSpeedCapture
                         // Methods that come from keyframes or tracking are drawn anyway.
                         if (hx < -marginX || hx > rec.rotW + marginX || hy < -marginY || hy > rec.rotH + marginY)
                             inFrame = false;
-                        if (!inFrame && (rec.v9 || rec.method == "kfBlur" || rec.method == "kfMot" || rec.method == "kfHead" || rec.method == "sweep" || rec.method == "pin"))
+                        if (!inFrame && (rec.anchored || rec.method == "kfBlur" || rec.method == "kfMot" || rec.method == "kfHead" || rec.method == "sweep" || rec.method == "pin"))
                             inFrame = true;
                     }
                     if (inFrame && rec.clubFound && info.impactIndex >= 0 && lRef > 1f)
@@ -936,7 +936,7 @@ namespace TalvaTo.HighSpeedCapture
                         if ((downswing || followThrough) && Mathf.Abs(rec.dirY) > 0.5f)
                             skipVertical = true;
                     }
-                    if (cfg.saveOverlay && rec.clubFound && inFrame && !skipVertical && (rec.v9 || rec.cf >= CEG_GATE))
+                    if (cfg.saveOverlay && rec.clubFound && inFrame && !skipVertical && (rec.anchored || rec.cf >= CEG_GATE))
                     {
                         string overlayPath = Path.Combine(folder, string.Format(CultureInfo.InvariantCulture, "overlay_{0:0000}.png", rec.idx));
                         if (File.Exists(overlayPath))

@@ -125,7 +125,7 @@ namespace TalvaTo.HighSpeedCapture
         }
 
         // =============== 球杆方向序列追踪 ===============
-        // v9 已锁定的帧作为强锚；首帧无锚时用地址轴扫描 / 地面杆头 / 手-肩方向做种子，
+        // anchored 已锁定的帧作为强锚；首帧无锚时用地址轴扫描 / 地面杆头 / 手-肩方向做种子，
         // 手部基本静止期间逐帧 pin；之后双向传播、击球段拟合、孤立翻转纠正，最后回写未锁定帧。
         private static void TrackClubSequence(List<FrameRec> recs, int impactIdx, float L, int rotateDeg)
         {
@@ -134,14 +134,14 @@ namespace TalvaTo.HighSpeedCapture
             {
                 var seq = recs.Where(r => r.screenLm != null).OrderBy(r => r.idx).ToList();
                 if (seq.Count == 0) return;
-                // 1) 收锚：v9 找到杆的帧
+                // 1) 收锚：anchored 找到杆的帧
                 var anchorsTheta = new Dictionary<int, float>();
                 var anchorScore  = new Dictionary<int, float>();
-                foreach (var r in seq.Where(r => r.v9 && r.clubFound))
+                foreach (var r in seq.Where(r => r.anchored && r.clubFound))
                 {
                     // Angle in degrees, in -180..180, measured from screen +x toward +y.
                     float theta = Mathf.Atan2(r.dirY, r.dirX) * Mathf.Rad2Deg;   // 弧度→度
-                    // v9 anchors get score 9, above the 8.9 gate later passes use to leave frames
+                    // Anchored frames get score 9, above the 8.9 gate later passes use to leave frames
                     // untouched. Seeds and pins get 8, so impact fitting and flip fixing may still
                     // rewrite them.
                     anchorsTheta[r.idx] = theta; anchorScore[r.idx] = 9f;
@@ -194,8 +194,8 @@ namespace TalvaTo.HighSpeedCapture
                             for (int pi = 1; pi < seq.Count; pi++)
                             {
                                 var cur = seq[pi];
-                                if ((cur.v9 && cur.clubFound) || !HandsMean(cur.screenLm, out var hm))
-                                    break; // v9重锁或腕缺失 → 方向未知/已定
+                                if ((cur.anchored && cur.clubFound) || !HandsMean(cur.screenLm, out var hm))
+                                    break; // anchored 重锁或腕缺失 → 方向未知/已定
                                 // 手部相对起点移动 > 0.06L → 结束 pin
                                 if ((hm - hmStart).magnitude > 0.06f * L)
                                 { diag.Add($"pinend,{cur.idx},0,-,-,-,-,-"); break; }
@@ -234,9 +234,9 @@ namespace TalvaTo.HighSpeedCapture
                 // 2) 把每一帧（缺杆或杆方向弱）用追踪后的 θ 重写 dirX/dirY + 头屏 + 长度
                 foreach (var r in seq)
                 {
-                    // v9 frames keep their own direction and length. Only tracked frames are
+                    // Anchored frames keep their own direction and length. Only tracked frames are
                     // overwritten with L and the hand centre.
-                    if (r.v9 && r.clubFound) continue;   // v9 已经给出高质量方向，不动
+                    if (r.anchored && r.clubFound) continue;   // anchored 已经给出高质量方向，不动
                     if (!anchorsTheta.TryGetValue(r.idx, out float theta)) continue;
                     if (!HandsMean(r.screenLm, out var hm)) continue;
                     float score = anchorScore.TryGetValue(r.idx, out float s) ? s : 0f;
@@ -310,14 +310,14 @@ namespace TalvaTo.HighSpeedCapture
             return best;
         }
 
-        /// <summary>击球段拟合（仅当击球帧为 v9 强锚时）：先由击球前后手部水平位移、
+        /// <summary>击球段拟合（仅当击球帧为 anchored 强锚时）：先由击球前后手部水平位移、
         /// 否则由下杆段角度变化的多数方向确定挥杆方向；取击球 ±6 帧内同向锚间角速度中位数
         /// （不足两个时按 20°/帧），并用上杆顶点到击球的扫角给出下限；±6 帧内非强锚按
         /// θ(impact)+ω·Δ 线性外推，再在 ±25° 内用射线证据 × 杆头暗度微调。</summary>
         private static void ImpactSweepFit(List<FrameRec> seq, Dictionary<int, float> theta, Dictionary<int, float> score, int impactIdx, float L, int rotateDeg, List<string> diag)
         {
             if (impactIdx < 0 || !theta.ContainsKey(impactIdx)) return;
-            // Fitting is only done when the impact angle is a v9 anchor (score 9). Seeds at 8 are
+            // Fitting is only done when the impact angle comes from an anchored frame (score 9). Seeds at 8 are
             // not trusted as the pivot.
             if (!score.TryGetValue(impactIdx, out var sc0) || sc0 < 8.9f) return;
             var idxs = seq.Select(r => r.idx).Where(i => theta.ContainsKey(i)).OrderBy(i => i).ToList();
