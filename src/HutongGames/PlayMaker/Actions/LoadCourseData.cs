@@ -905,9 +905,9 @@ namespace HutongGames.PlayMaker.Actions
             Shader urpUnlit = Shader.Find("Universal Render Pipeline/Unlit");
 
             Material[] treeFallbacks = Resources.LoadAll<Material>("TreeFallback");
-            List<Material> c02Cycle = new List<Material>();
+            List<Material> treeCycle = new List<Material>();
             List<Material> bgCycle = new List<Material>();
-            List<Material> c03Cycle = new List<Material>();
+            List<Material> autumnCycle = new List<Material>();
 
             if (treeFallbacks != null)
             {
@@ -949,7 +949,7 @@ namespace HutongGames.PlayMaker.Actions
                     string lower = mat.name.EndsWith("_Fixed") ? mat.name.Substring(0, mat.name.Length - 6).ToLower() : mat.name.ToLower();
                     if (lower == "c02_tree" || lower == "c02_tree_01")
                     {
-                        c02Cycle.Add(mat);
+                        treeCycle.Add(mat);
                     }
                     else if (lower.StartsWith("tree_bg"))
                     {
@@ -957,7 +957,7 @@ namespace HutongGames.PlayMaker.Actions
                     }
                     else if (lower == "c03_tree_01" || lower == "c03_tree_02")
                     {
-                        c03Cycle.Add(mat);
+                        autumnCycle.Add(mat);
                     }
                 }
             }
@@ -1077,11 +1077,11 @@ namespace HutongGames.PlayMaker.Actions
                     Material mat = mats[i];
                     if (mat == null)
                     {
-                        if (isTree && c02Cycle.Count > 0)
+                        if (isTree && treeCycle.Count > 0)
                         {
-                            // Empty slots on trees are filled from the c02 fallbacks in turn. For
+                            // Empty slots on trees are filled from the c02_tree fallbacks in turn. For
                             // example, with 2 fallbacks, slot 3 gets index 3 % 2 = 1.
-                            mats[i] = c02Cycle[i % c02Cycle.Count];
+                            mats[i] = treeCycle[i % treeCycle.Count];
                         }
                         else if (urpLit != null)
                         {
@@ -1126,9 +1126,9 @@ namespace HutongGames.PlayMaker.Actions
                     if (isTree)
                     {
                         Texture tex = GetMainTex(mat);
-                        if (tex == null && c02Cycle.Count > 0)
+                        if (tex == null && treeCycle.Count > 0)
                         {
-                            mats[i] = c02Cycle[i % c02Cycle.Count];
+                            mats[i] = treeCycle[i % treeCycle.Count];
                             changed = true;
                             continue;
                         }
@@ -1351,10 +1351,10 @@ namespace HutongGames.PlayMaker.Actions
                     }
                 }
             }
-            FixTerrains(urpLit, c02Cycle, c03Cycle, bgCycle);
+            FixTerrains(urpLit, treeCycle, autumnCycle, bgCycle);
         }
 
-        private void FixTerrains(Shader urpLit, List<Material> c02Cycle, List<Material> c03Cycle, List<Material> bgCycle)
+        private void FixTerrains(Shader urpLit, List<Material> treeCycle, List<Material> autumnCycle, List<Material> bgCycle)
         {
             foreach (Terrain terrain in MapObject.Value.GetComponentsInChildren<Terrain>(true))
             {
@@ -1416,8 +1416,8 @@ namespace HutongGames.PlayMaker.Actions
                 if (data.treePrototypes != null)
                 {
                     int bgIndex = 0;
-                    int c02Index = 0;
-                    int c03Index = 0;
+                    int treeIndex = 0;
+                    int autumnIndex = 0;
                     foreach (TreePrototype prototype in data.treePrototypes)
                     {
                         if (prototype == null || prototype.prefab == null)
@@ -1434,13 +1434,13 @@ namespace HutongGames.PlayMaker.Actions
                             // prototypes each cycle through their own fallbacks separately.
                             replacement = bgCycle[bgIndex++ % bgCycle.Count];
                         }
-                        else if (isAutumn && c03Cycle.Count > 0)
+                        else if (isAutumn && autumnCycle.Count > 0)
                         {
-                            replacement = c03Cycle[c03Index++ % c03Cycle.Count];
+                            replacement = autumnCycle[autumnIndex++ % autumnCycle.Count];
                         }
-                        else if (c02Cycle.Count > 0)
+                        else if (treeCycle.Count > 0)
                         {
-                            replacement = c02Cycle[c02Index++ % c02Cycle.Count];
+                            replacement = treeCycle[treeIndex++ % treeCycle.Count];
                         }
 
                         foreach (Renderer renderer in prototype.prefab.GetComponentsInChildren<Renderer>(true))
