@@ -173,21 +173,21 @@ namespace TalvaTo.HighSpeedCapture {
                             foreach (var cMat in contours) {
                                 var pts = cMat.toArray();
                                 if (pts.Length < 8) { cMat.Dispose(); continue; }
-                                // Despite its name, maxD2G holds the nearest distance from any
-                                // contour point to the wrist. maxD2W is the farthest, and that
-                                // point becomes the head.
-                                float maxD2G = float.MaxValue;
+                                // minD2W holds the nearest distance from any contour point to
+                                // the wrist. maxD2W is the farthest, and that point becomes the
+                                // head.
+                                float minD2W = float.MaxValue;
                                 float maxD2W = 0f;
                                 Point farthest = pts[0];
                                 foreach (var p in pts) {
                                     float dx = (float)p.x - wristLocal.x, dy = (float)p.y - wristLocal.y;
                                     float d2w = Mathf.Sqrt(dx * dx + dy * dy);
-                                    if (d2w < maxD2G) maxD2G = d2w;
+                                    if (d2w < minD2W) minD2W = d2w;
                                     if (d2w > maxD2W) { maxD2W = d2w; farthest = p; }
                                 }
                                 // A blob must start within maxNear of the hands and reach at least
                                 // minLen from them.
-                                if (maxD2G > maxNear || maxD2W < minLen) { cMat.Dispose(); continue; }
+                                if (minD2W > maxNear || maxD2W < minLen) { cMat.Dispose(); continue; }
                                 float elong;
                                 using (var m2f = new MatOfPoint2f(pts)) {
                                     var rr = Geometry.minAreaRect(m2f);
@@ -203,7 +203,7 @@ namespace TalvaTo.HighSpeedCapture {
                                 // Stored confidence maps 0..1 onto 0.4..1.
                                 float conf = Mathf.Clamp01(maxD2W / roiHalf)
                                            * Mathf.Clamp01(elong / 10f)
-                                           * (1f - Mathf.Clamp01(maxD2G / maxNear));
+                                           * (1f - Mathf.Clamp01(minD2W / maxNear));
                                 if (conf > best) {
                                     best = conf;
                                     r.found = true; r.scaleS = S; r.method = "contour";
@@ -463,18 +463,18 @@ namespace TalvaTo.HighSpeedCapture {
                             foreach (var cMat in mContours) {
                                 var pts = cMat.toArray();
                                 if (pts.Length < 8) { cMat.Dispose(); continue; }
-                                float maxD2G = float.MaxValue, maxD2W = 0f;
+                                float minD2W = float.MaxValue, maxD2W = 0f;
                                 Point farthest = null; bool found = false;
                                 foreach (var p in pts) {
                                     float dx = (float)p.x - wristLocal.x, dy = (float)p.y - wristLocal.y;
                                     float d2w = Mathf.Sqrt(dx * dx + dy * dy);
-                                    if (d2w < maxD2G) maxD2G = d2w;
+                                    if (d2w < minD2W) minD2W = d2w;
                                     // Only points on the wrist's far side of the hip-to-wrist axis
                                     // may become the head. This stops the body's own motion from
                                     // being chosen.
                                     if (d2w > maxD2W && (dx * axis.x + dy * axis.y) > 0f) { maxD2W = d2w; farthest = p; found = true; }
                                 }
-                                if (!found || maxD2G > maxNear || maxD2W < minLen) { cMat.Dispose(); continue; }
+                                if (!found || minD2W > maxNear || maxD2W < minLen) { cMat.Dispose(); continue; }
                                 float elong;
                                 using (var m2f = new MatOfPoint2f(pts)) {
                                     var rr = Geometry.minAreaRect(m2f);
@@ -485,7 +485,7 @@ namespace TalvaTo.HighSpeedCapture {
                                 if (elong < cfg.clubMotionMinElong) { cMat.Dispose(); continue; }
                                 // Same scoring as Estimate, but elongation is full at 8:1 and the
                                 // stored confidence maps onto 0.5..1.
-                                float conf = Mathf.Clamp01(maxD2W / roiHalf) * Mathf.Clamp01(elong / 8f) * (1f - Mathf.Clamp01(maxD2G / maxNear));
+                                float conf = Mathf.Clamp01(maxD2W / roiHalf) * Mathf.Clamp01(elong / 8f) * (1f - Mathf.Clamp01(minD2W / maxNear));
                                 if (conf > bestConf) {
                                     bestConf = conf;
                                     r.found = true; r.scaleS = S; r.method = "motion";
