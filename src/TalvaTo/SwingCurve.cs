@@ -2386,7 +2386,7 @@ namespace TalvaTo
                 return;
             AnimationCurve temp = new AnimationCurve();
 
-            float time, result, qt91, qt92, qt93, qt94;
+            float time, result, mid1, mid2, mid3, mid4;
             float qt1, qt2, qt3, qt4, qt5, qt6, qt7, qt8;
 
             for (int i = 3; i < curve.length; i++)
@@ -2424,41 +2424,41 @@ namespace TalvaTo
             curve = temp;
             temp = new AnimationCurve();
 
-            qt91 = maxUpTime / 2f;
-            qt92 = maxUpTime + (_topTime - maxUpTime) / 2f;
-            qt93 = _topTime + (maxDownTime - _topTime) / 2f;
-            qt94 = maxDownTime + (_totalTime - maxDownTime) / 2f;
+            mid1 = maxUpTime / 2f;
+            mid2 = maxUpTime + (_topTime - maxUpTime) / 2f;
+            mid3 = _topTime + (maxDownTime - _topTime) / 2f;
+            mid4 = maxDownTime + (_totalTime - maxDownTime) / 2f;
 
             // Each coefficient is set so that neighbouring parabolas meet at the midpoint with
-            // half the peak. For example, with a peak of 10 at 0.4 s, qt91 is 0.2, and qt1·0.2² =
+            // half the peak. For example, with a peak of 10 at 0.4 s, mid1 is 0.2, and qt1·0.2² =
             // 10/(2·0.04)·0.04 = 5. A peak time of zero, or a peak at the top or end, divides by
             // zero.
-            qt1 = maxUpVelocity / (2 * qt91 * qt91);
-            qt2 = -maxUpVelocity / (2 * (qt91 - maxUpTime) * (qt91 - maxUpTime));
-            qt3 = -maxUpVelocity / (2 * (qt92 - maxUpTime) * (qt92 - maxUpTime));
-            qt4 = maxUpVelocity / (2 * (qt92 - _topTime) * (qt92 - _topTime));
-            qt5 = maxDownVelocity / (2 * (qt93 - _topTime) * (qt93 - _topTime));
-            qt6 = -maxDownVelocity / (2 * (qt93 - maxDownTime) * (qt93 - maxDownTime));
-            qt7 = -maxDownVelocity / (2 * (qt94 - maxDownTime) * (qt94 - maxDownTime));
-            qt8 = maxDownVelocity / 2f / ((qt94 - _totalTime) * (qt94 - _totalTime));
+            qt1 = maxUpVelocity / (2 * mid1 * mid1);
+            qt2 = -maxUpVelocity / (2 * (mid1 - maxUpTime) * (mid1 - maxUpTime));
+            qt3 = -maxUpVelocity / (2 * (mid2 - maxUpTime) * (mid2 - maxUpTime));
+            qt4 = maxUpVelocity / (2 * (mid2 - _topTime) * (mid2 - _topTime));
+            qt5 = maxDownVelocity / (2 * (mid3 - _topTime) * (mid3 - _topTime));
+            qt6 = -maxDownVelocity / (2 * (mid3 - maxDownTime) * (mid3 - maxDownTime));
+            qt7 = -maxDownVelocity / (2 * (mid4 - maxDownTime) * (mid4 - maxDownTime));
+            qt8 = maxDownVelocity / 2f / ((mid4 - _totalTime) * (mid4 - _totalTime));
 
             for (float i = 0; i <= _totalTime; i += 0.01f)
             {
-                if (i <= qt91)
+                if (i <= mid1)
                     result = qt1 * i * i;
-                else if (qt91 < i && i <= maxUpTime)
+                else if (mid1 < i && i <= maxUpTime)
                     result = qt2 * (i - maxUpTime) * (i - maxUpTime) + maxUpVelocity;
-                else if (maxUpTime < i && i <= qt92)
+                else if (maxUpTime < i && i <= mid2)
                     result = qt3 * (i - maxUpTime) * (i - maxUpTime) + maxUpVelocity;
-                else if (qt92 < i && i <= _topTime)
+                else if (mid2 < i && i <= _topTime)
                     result = qt4 * (i - _topTime) * (i - _topTime);
-                else if (_topTime < i && i <= qt93)
+                else if (_topTime < i && i <= mid3)
                     result = qt5 * (i - _topTime) * (i - _topTime);
-                else if (qt93 < i && i <= maxDownTime)
+                else if (mid3 < i && i <= maxDownTime)
                     result = qt6 * (i - maxDownTime) * (i - maxDownTime) + maxDownVelocity;
-                else if (maxDownTime < i && i <= qt94)
+                else if (maxDownTime < i && i <= mid4)
                     result = qt7 * (i - maxDownTime) * (i - maxDownTime) + maxDownVelocity;
-                else if (qt94 <= i)
+                else if (mid4 <= i)
                     result = qt8 * (i - _totalTime) * (i - _totalTime);
                 else
                     result = 0;
