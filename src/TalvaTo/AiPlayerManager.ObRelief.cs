@@ -131,10 +131,10 @@ namespace TalvaTo
 			}
 			Rigidbody component = _activeBall.GetComponent<Rigidbody>();
 			float num = ((component != (Object)null) ? component.linearVelocity.magnitude : 0f);
-			// A jump longer than SB_WAIT_TIMEOUT while slower than 10 is taken as a teleport by
+			// A jump longer than 25 while slower than 10 is taken as a teleport by
 			// the game, not as a shot. Shot tracking restarts there and this rest is marked as
 			// checked, so the jump is not judged as a flight.
-			if (_prevBallValid && Vector3.Distance(position, _prevBallPos) > SB_WAIT_TIMEOUT && num < 10f)
+			if (_prevBallValid && Vector3.Distance(position, _prevBallPos) > 25f && num < 10f)
 			{
 				TurnLog("[OBTEX] teleport reset jump=" + Vector3.Distance(position, _prevBallPos).ToString("F0") + " vel=" + num.ToString("F1") + " stale shotStart=" + _shotStartLie.ToString("F1") + " -> shot tracking at " + position.ToString("F1"));
 				_shotStartLie = position;
