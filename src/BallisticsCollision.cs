@@ -151,8 +151,8 @@ public class BallisticsCollision : MonoBehaviour
 
         // Net deceleration on each slope axis is g × (drag × cos θ − sin θ); rolling continues
         // only while speed per step exceeds its magnitude.
-        float gAccForceXdeg = 9.80665f * ((drag * Mathf.Cos(Ball.deg2Rad(Mathf.Abs(slopeX)))) - Mathf.Sin(Ball.deg2Rad(Mathf.Abs(slopeX))));
-        float gAccForceYdeg = 9.80665f * ((drag * Mathf.Cos(Ball.deg2Rad(Mathf.Abs(slopeY)))) - Mathf.Sin(Ball.deg2Rad(Mathf.Abs(slopeY))));
+        float gAccForceXdeg = Ball.GRAVITY * ((drag * Mathf.Cos(Ball.deg2Rad(Mathf.Abs(slopeX)))) - Mathf.Sin(Ball.deg2Rad(Mathf.Abs(slopeX))));
+        float gAccForceYdeg = Ball.GRAVITY * ((drag * Mathf.Cos(Ball.deg2Rad(Mathf.Abs(slopeY)))) - Mathf.Sin(Ball.deg2Rad(Mathf.Abs(slopeY))));
 
         if (Mathf.Sqrt((gAccForceXdeg * gAccForceXdeg) + (gAccForceYdeg * gAccForceYdeg)) < velocity / deltaTime)
         {
