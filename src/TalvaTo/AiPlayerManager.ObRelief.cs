@@ -19,7 +19,7 @@ namespace TalvaTo
 			}
 			if (_oppoPosVar == null)
 			{
-				FsmVariables fsmVariables = ((Object)PlayMakerGlobals.Instance != (Object)null) ? PlayMakerGlobals.Instance.Variables : null;
+				FsmVariables fsmVariables = (PlayMakerGlobals.Instance != null) ? PlayMakerGlobals.Instance.Variables : null;
 				if (fsmVariables != null)
 				{
 					_oppoPosVar = fsmVariables.FindFsmVector3("oppoPos");
@@ -31,7 +31,7 @@ namespace TalvaTo
 			}
 			// OnlineManager is searched for at most once every 31 calls, because FindObjectOfType
 			// scans the whole scene.
-			if ((Object)(object)_onlineMgr == (Object)null)
+			if (_onlineMgr == null)
 			{
 				if (_onlineMgrCd-- > 0)
 				{
@@ -39,7 +39,7 @@ namespace TalvaTo
 				}
 				_onlineMgrCd = 30;
 				_onlineMgr = Object.FindObjectOfType<OnlineManager>(true);
-				if ((Object)(object)_onlineMgr == (Object)null)
+				if (_onlineMgr == null)
 				{
 					return;
 				}
@@ -57,7 +57,7 @@ namespace TalvaTo
 			{
 				return;
 			}
-			if ((Object)(object)_obFsm != (Object)null)
+			if (_obFsm != null)
 			{
 				string activeStateName = _obFsm.ActiveStateName;
 				if (activeStateName != _lastObState)
@@ -85,33 +85,33 @@ namespace TalvaTo
 					PlayMakerFSM[] array = Object.FindObjectsOfType<PlayMakerFSM>(true);
 					foreach (PlayMakerFSM val2 in array)
 					{
-						if (!((Object)(object)val2 == (Object)null) && !(val2.FsmName != "O.B"))
+						if (!(val2 == null) && !(val2.FsmName != "O.B"))
 						{
 							// An O.B FSM on a ModeCheck object is preferred. The first O.B FSM
 							// found is used only if none is on ModeCheck.
-							if (((Object)((Component)val2).gameObject).name.Contains("ModeCheck"))
+							if (val2.gameObject.name.Contains("ModeCheck"))
 							{
 								_obFsm = val2;
 								break;
 							}
-							if ((Object)(object)val == (Object)null)
+							if (val == null)
 							{
 								val = val2;
 							}
 						}
 					}
-					if ((Object)(object)_obFsm == (Object)null)
+					if (_obFsm == null)
 					{
 						_obFsm = val;
 					}
-					if ((Object)(object)_obFsm != (Object)null)
+					if (_obFsm != null)
 					{
-						TurnLog("[OBFSM] found O.B on '" + ((Object)((Component)_obFsm).gameObject).name + "'");
+						TurnLog("[OBFSM] found O.B on '" + _obFsm.gameObject.name + "'");
 					}
 				}
 			}
 			EnsureActiveBall();
-			if ((Object)(object)_activeBall == (Object)null)
+			if (_activeBall == null)
 			{
 				return;
 			}
@@ -130,7 +130,7 @@ namespace TalvaTo
 				_shotFlew = false;
 			}
 			Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-			float num = ((component != (Object)null) ? component.linearVelocity.magnitude : 0f);
+			float num = ((component != null) ? component.linearVelocity.magnitude : 0f);
 			// A jump longer than 25 while slower than 10 is taken as a teleport by
 			// the game, not as a shot. Shot tracking restarts there and this rest is marked as
 			// checked, so the jump is not judged as a flight.
@@ -165,7 +165,7 @@ namespace TalvaTo
 					_maxReachPos = position;
 				}
 				Rigidbody component2 = _activeBall.GetComponent<Rigidbody>();
-				if (component2 != (Object)null && component2.linearVelocity.magnitude > 5f)
+				if (component2 != null && component2.linearVelocity.magnitude > 5f)
 				{
 					_shotFlew = true;
 				}
@@ -199,7 +199,7 @@ namespace TalvaTo
 				if (flag)
 				{
 					int num3 = ((_currentPlayerVar != null) ? _currentPlayerVar.Value : (-1));
-					string text = ((_fieldPlayFsm != (Object)null) ? _fieldPlayFsm.ActiveStateName : null) ?? "";
+					string text = ((_fieldPlayFsm != null) ? _fieldPlayFsm.ActiveStateName : null) ?? "";
 					// Spaces are stripped so that both "O.B" and "O. B" state names match. If the
 					// game already declared OB, its own penalty is left alone so the stroke is not
 					// counted twice.
@@ -277,12 +277,12 @@ namespace TalvaTo
 							DropAtFirstFairway(val);
 							text2 = "DropAtFirstFairway";
 						}
-						if (_holepointVar != null && (Object)(object)_holepointVar.Value != (Object)null && (Object)(object)_activeBall != (Object)null)
+						if (_holepointVar != null && _holepointVar.Value != null && _activeBall != null)
 						{
 							Vector3 position2 = _holepointVar.Value.transform.position;
 							ScoreTrace.Log("[OB-DROP] " + text2 + " (OB지점 " + obB.ToString("F0") + ") ball " + position.ToString("F0") + " -> " + _activeBall.transform.position.ToString("F0") + " | 홀까지 " + Vector3.Distance(position, position2).ToString("F1") + " -> " + Vector3.Distance(_activeBall.transform.position, position2).ToString("F1") + " yd | 샷 시작점에서 " + Vector3.Distance(_activeBall.transform.position, val3).ToString("F0"));
 						}
-						_shotStartLie = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : val;
+						_shotStartLie = (_activeBall != null) ? _activeBall.transform.position : val;
 					}
 				}
 				else
@@ -309,7 +309,7 @@ namespace TalvaTo
 				{
 					_obHoldFrames--;
 					Rigidbody component3 = _activeBall.GetComponent<Rigidbody>();
-					float num5 = ((component3 != (Object)null) ? component3.linearVelocity.magnitude : 0f);
+					float num5 = ((component3 != null) ? component3.linearVelocity.magnitude : 0f);
 					float num6 = Vector3.Distance(position, _obHoldTarget);
 					if (num5 > 5f)
 					{
@@ -318,7 +318,7 @@ namespace TalvaTo
 					else if (num5 < 1f && num6 > 2f)
 					{
 						_activeBall.transform.position = _obHoldTarget;
-						if (component3 != (Object)null)
+						if (component3 != null)
 						{
 							component3.linearVelocity = Vector3.zero;
 							component3.angularVelocity = Vector3.zero;
@@ -326,7 +326,7 @@ namespace TalvaTo
 						// For bots (player 1 and up), the online ball position and the kept bot
 						// position are updated too, so KeepBotBallPosition does not push the old
 						// spot back.
-						if (_currentPlayerVar != null && _currentPlayerVar.Value >= 1 && (Object)(object)_onlineMgr != (Object)null)
+						if (_currentPlayerVar != null && _currentPlayerVar.Value >= 1 && _onlineMgr != null)
 						{
 							_onlineMgr.ballPosition = _obHoldTarget;
 							_botBallPos = _obHoldTarget;
@@ -336,11 +336,11 @@ namespace TalvaTo
 					}
 				}
 			}
-			if (_haveSafePos && !_obDroppedThisOb && (Object)(object)Terrain.activeTerrain != (Object)null)
+			if (_haveSafePos && !_obDroppedThisOb && Terrain.activeTerrain != null)
 			{
 				// A ball more than 30 units under the terrain surface has fallen through the
 				// world. It is re-dropped from the last safe position, once per OB.
-				float num7 = Terrain.activeTerrain.SampleHeight(position) + ((Component)Terrain.activeTerrain).transform.position.y;
+				float num7 = Terrain.activeTerrain.SampleHeight(position) + Terrain.activeTerrain.transform.position.y;
 				if (position.y < num7 - 30f)
 				{
 					TurnLog("[OB] floorless fall y=" + position.y.ToString("F0") + " groundY=" + num7.ToString("F0") + " -> drop from safe " + _lastSafePos.ToString("F1"));
@@ -353,7 +353,7 @@ namespace TalvaTo
 		private void DropBallTowardHole()
 		{
 			EnsureActiveBall();
-			DropBallTowardHoleFrom(((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : Vector3.zero);
+			DropBallTowardHoleFrom((_activeBall != null) ? _activeBall.transform.position : Vector3.zero);
 		}
 
 		/// <summary>
@@ -363,20 +363,20 @@ namespace TalvaTo
 		private void DropBallTowardHoleFrom(Vector3 ob)
 		{
 			EnsureActiveBall();
-			if ((Object)(object)_activeBall == (Object)null)
+			if (_activeBall == null)
 			{
 				TurnLog("[OB] drop SKIP: no GolfBall found");
 				return;
 			}
 			if (_holepointVar == null)
 			{
-				FsmVariables fsmVariables = ((Object)PlayMakerGlobals.Instance != (Object)null) ? PlayMakerGlobals.Instance.Variables : null;
+				FsmVariables fsmVariables = (PlayMakerGlobals.Instance != null) ? PlayMakerGlobals.Instance.Variables : null;
 				if (fsmVariables != null)
 				{
 					_holepointVar = fsmVariables.FindFsmGameObject("holepoint");
 				}
 			}
-			if (_holepointVar == null || (Object)(object)_holepointVar.Value == (Object)null)
+			if (_holepointVar == null || _holepointVar.Value == null)
 			{
 				TurnLog("[OB] drop SKIP: no holepoint");
 				return;
@@ -429,7 +429,7 @@ namespace TalvaTo
 				Vector3 val7 = hitInfo.point + Vector3.up * 0.1f;
 				_activeBall.transform.position = val7;
 				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-				if (component != (Object)null)
+				if (component != null)
 				{
 					component.linearVelocity = Vector3.zero;
 					component.angularVelocity = Vector3.zero;
@@ -463,7 +463,7 @@ namespace TalvaTo
 			PlayMakerFSM[] array = Object.FindObjectsOfType<PlayMakerFSM>(true);
 			foreach (PlayMakerFSM val in array)
 			{
-				if (!((Object)(object)val == (Object)null) && !(val.FsmName != "Rotation Control"))
+				if (!(val == null) && !(val.FsmName != "Rotation Control"))
 				{
 					val.SendEvent("Initialize");
 					num++;
@@ -479,12 +479,12 @@ namespace TalvaTo
 		/// </summary>
 		private void AimBotAtHoleAfterOb(bool atShot)
 		{
-			if (_holepointVar == null || (Object)(object)_holepointVar.Value == (Object)null)
+			if (_holepointVar == null || _holepointVar.Value == null)
 			{
 				_botObAimPending = false;
 				return;
 			}
-			if ((Object)(object)_botObAimHole != (Object)null && (Object)(object)_holepointVar.Value != (Object)(object)_botObAimHole)
+			if (_botObAimHole != null && _holepointVar.Value != _botObAimHole)
 			{
 				_botObAimPending = false;
 				return;
@@ -493,20 +493,20 @@ namespace TalvaTo
 			{
 				return;
 			}
-			if ((Object)(object)_fieldPlayTr == (Object)null)
+			if (_fieldPlayTr == null)
 			{
 				GameObject val = GameObject.Find("Environment/FieldPlay");
-				if ((Object)(object)val == (Object)null)
+				if (val == null)
 				{
 					return;
 				}
 				_fieldPlayTr = val.transform;
 			}
-			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
-			if (!atShot && (Object)(object)_activeBall != (Object)null)
+			Vector3 val2 = (_activeBall != null) ? _activeBall.transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
+			if (!atShot && _activeBall != null)
 			{
 				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-				if (component != (Object)null && component.linearVelocity.magnitude > 1f)
+				if (component != null && component.linearVelocity.magnitude > 1f)
 				{
 					return;
 				}
@@ -521,7 +521,7 @@ namespace TalvaTo
 				if (atShot)
 				{
 					_botObAimPending = false;
-					TurnLog("[OB] bot aim -> hole yaw=" + ((Component)_fieldPlayTr).transform.eulerAngles.y.ToString("F0"));
+					TurnLog("[OB] bot aim -> hole yaw=" + _fieldPlayTr.transform.eulerAngles.y.ToString("F0"));
 				}
 			}
 		}
@@ -553,9 +553,9 @@ namespace TalvaTo
 			{
 				Vector2 val4 = val + val3 * num3;
 				Vector3 val5 = new Vector3(val4.x, 0f, val4.y);
-				if ((Object)(object)activeTerrain != (Object)null)
+				if (activeTerrain != null)
 				{
-					val5.y = activeTerrain.SampleHeight(val5) + ((Component)activeTerrain).transform.position.y;
+					val5.y = activeTerrain.SampleHeight(val5) + activeTerrain.transform.position.y;
 				}
 				if (crossHole)
 				{
@@ -581,7 +581,7 @@ namespace TalvaTo
 		private Vector3 NearestRoughOrFairwayFromOb(Vector3 center, float maxR, int holeRing)
 		{
 			Terrain activeTerrain = Terrain.activeTerrain;
-			bool flag = _holepointVar != null && (Object)(object)_holepointVar.Value != (Object)null;
+			bool flag = _holepointVar != null && _holepointVar.Value != null;
 			Vector3 b = (flag ? _holepointVar.Value.transform.position : Vector3.zero);
 			// -1 turns the no-gain test off when there is no hole point.
 			float num = (flag ? Flat(center, b) : (-1f));
@@ -590,11 +590,11 @@ namespace TalvaTo
 				int num3 = ((num2 < 0.5f) ? 1 : 16);
 				for (int i = 0; i < num3; i++)
 				{
-					float num4 = (float)i * 0.3926991f;
+					float num4 = i * 0.3926991f;
 					Vector3 val = new Vector3(center.x + Mathf.Cos(num4) * num2, 0f, center.z + Mathf.Sin(num4) * num2);
-					if ((Object)(object)activeTerrain != (Object)null)
+					if (activeTerrain != null)
 					{
-						val.y = activeTerrain.SampleHeight(val) + ((Component)activeTerrain).transform.position.y;
+						val.y = activeTerrain.SampleHeight(val) + activeTerrain.transform.position.y;
 					}
 					else
 					{
@@ -626,7 +626,7 @@ namespace TalvaTo
 		/// </summary>
 		private Vector3 NearestOwnFairwayFromOb(Vector3 center, float maxR, int holeRing, Vector3 from)
 		{
-			if (_holepointVar == null || (Object)(object)_holepointVar.Value == (Object)null)
+			if (_holepointVar == null || _holepointVar.Value == null)
 			{
 				return Vector3.zero;
 			}
@@ -647,11 +647,11 @@ namespace TalvaTo
 				int num4 = ((num3 < 0.5f) ? 1 : 32);
 				for (int i = 0; i < num4; i++)
 				{
-					float num5 = (float)i * (6.2831855f / (float)num4);
+					float num5 = i * (6.2831855f / num4);
 					Vector3 val4 = new Vector3(center.x + Mathf.Cos(num5) * num3, 0f, center.z + Mathf.Sin(num5) * num3);
-					if ((Object)(object)activeTerrain != (Object)null)
+					if (activeTerrain != null)
 					{
-						val4.y = activeTerrain.SampleHeight(val4) + ((Component)activeTerrain).transform.position.y;
+						val4.y = activeTerrain.SampleHeight(val4) + activeTerrain.transform.position.y;
 					}
 					else
 					{
@@ -693,11 +693,11 @@ namespace TalvaTo
 
 		private void FacePlayerTowardHole()
 		{
-			if (_holepointVar == null || (Object)(object)_holepointVar.Value == (Object)null)
+			if (_holepointVar == null || _holepointVar.Value == null)
 			{
 				return;
 			}
-			if ((Object)(object)_umaAvatar == (Object)null)
+			if (_umaAvatar == null)
 			{
 				int umaFindCd = _umaFindCd;
 				_umaFindCd = umaFindCd - 1;
@@ -709,24 +709,24 @@ namespace TalvaTo
 				Transform[] array = Object.FindObjectsOfType<Transform>(true);
 				foreach (Transform val in array)
 				{
-					if ((Object)(object)val != (Object)null && ((Object)val).name == "UMA_avatar")
+					if (val != null && val.name == "UMA_avatar")
 					{
 						_umaAvatar = val;
 						break;
 					}
 				}
-				if ((Object)(object)_umaAvatar == (Object)null)
+				if (_umaAvatar == null)
 				{
 					return;
 				}
 			}
-			Vector3 val2 = ((Object)(object)_activeBall != (Object)null) ? _activeBall.transform.position : _umaAvatar.position;
+			Vector3 val2 = (_activeBall != null) ? _activeBall.transform.position : _umaAvatar.position;
 			Vector3 val3 = _holepointVar.Value.transform.position - val2;
 			val3.y = 0f;
 			if (!(val3.sqrMagnitude <= 0.25f))
 			{
 				Vector3 normalized = val3.normalized;
-				if ((Object)(object)_activeBall != (Object)null)
+				if (_activeBall != null)
 				{
 					// The avatar is placed 0.4 behind the ball, away from the hole, before it is
 					// turned to face the hole.
@@ -738,12 +738,12 @@ namespace TalvaTo
 
 		private void FixGridCup()
 		{
-			if (_holepointVar == null || (Object)(object)_holepointVar.Value == (Object)null)
+			if (_holepointVar == null || _holepointVar.Value == null)
 			{
 				return;
 			}
 			// An inactive cached board is dropped and searched for again every 31 calls.
-			if ((Object)(object)_drawBoard == (Object)null || !((Behaviour)_drawBoard).isActiveAndEnabled)
+			if (_drawBoard == null || !_drawBoard.isActiveAndEnabled)
 			{
 				int drawBoardFindCd = _drawBoardFindCd;
 				_drawBoardFindCd = drawBoardFindCd - 1;
@@ -756,13 +756,13 @@ namespace TalvaTo
 				DrawBoard[] array = Object.FindObjectsOfType<DrawBoard>(true);
 				foreach (DrawBoard val in array)
 				{
-					if ((Object)(object)val != (Object)null && ((Behaviour)val).isActiveAndEnabled)
+					if (val != null && val.isActiveAndEnabled)
 					{
 						_drawBoard = val;
 						break;
 					}
 				}
-				if ((Object)(object)_drawBoard == (Object)null)
+				if (_drawBoard == null)
 				{
 					return;
 				}
@@ -770,16 +770,16 @@ namespace TalvaTo
 				{
 					_gridStateLogged = true;
 					_gridSampleCd = 90;
-					TurnLog("[GRID] DrawBoard active: standardPos=" + (((Object)(object)_drawBoard.standard != (Object)null) ? _drawBoard.standard.position.ToString("F1") : "NULL") + " cupPos=" + (((Object)(object)_drawBoard.cup != (Object)null) ? _drawBoard.cup.position.ToString("F1") : "NULL") + " avatar=" + ((Object)(object)_drawBoard.avatar != (Object)null) + " w=" + _drawBoard.width + " h=" + _drawBoard.height + " sharedMat=" + (((Object)(object)_drawBoard.sharedMaterial != (Object)null) ? ((Object)_drawBoard.sharedMaterial).name : "NULL"));
+					TurnLog("[GRID] DrawBoard active: standardPos=" + ((_drawBoard.standard != null) ? _drawBoard.standard.position.ToString("F1") : "NULL") + " cupPos=" + ((_drawBoard.cup != null) ? _drawBoard.cup.position.ToString("F1") : "NULL") + " avatar=" + (_drawBoard.avatar != null) + " w=" + _drawBoard.width + " h=" + _drawBoard.height + " sharedMat=" + ((_drawBoard.sharedMaterial != null) ? _drawBoard.sharedMaterial.name : "NULL"));
 				}
 			}
 			// A DrawBoard without a cup is given the hole point. It is then disabled and
 			// re-enabled, so that its enable logic runs again with the cup set.
-			if ((Object)(object)_drawBoard.cup == (Object)null)
+			if (_drawBoard.cup == null)
 			{
 				_drawBoard.cup = _holepointVar.Value.transform;
-				((Behaviour)_drawBoard).enabled = false;
-				((Behaviour)_drawBoard).enabled = true;
+				_drawBoard.enabled = false;
+				_drawBoard.enabled = true;
 				TurnLog("[GRID] DrawBoard.cup was null -> set to holepoint + rebuilt");
 			}
 			// One diagnostic sample of the first grid line is logged 90 calls after the board is
@@ -792,19 +792,19 @@ namespace TalvaTo
 			_gridSampleCd = gridSampleCd;
 			if (gridSampleCd == 0)
 			{
-				int childCount = ((Component)_drawBoard).transform.childCount;
+				int childCount = _drawBoard.transform.childCount;
 				string text = "[GRIDSAMPLE] children=" + childCount;
 				if (childCount > 0)
 				{
-					LineRenderer component = ((Component)((Component)_drawBoard).transform.GetChild(0)).GetComponent<LineRenderer>();
-					if ((Object)(object)component != (Object)null)
+					LineRenderer component = _drawBoard.transform.GetChild(0).GetComponent<LineRenderer>();
+					if (component != null)
 					{
 						string text2 = text + " posCount=" + component.positionCount;
 						if (component.positionCount > 0)
 						{
 							text2 = text2 + " p0=" + component.GetPosition(0).ToString("F1") + " pN=" + component.GetPosition(component.positionCount - 1).ToString("F1");
 						}
-						text = text2 + " mat=" + (((Object)(object)((Renderer)component).sharedMaterial != (Object)null) ? ((Object)((Renderer)component).sharedMaterial).name : "NULL") + " shader=" + (((Object)(object)((Renderer)component).sharedMaterial != (Object)null && (Object)(object)((Renderer)component).sharedMaterial.shader != (Object)null) ? ((Object)((Renderer)component).sharedMaterial.shader).name : "?") + " w=" + component.startWidth.ToString("F2") + " col=" + component.startColor.ToString() + " active=" + ((Component)component).gameObject.activeInHierarchy;
+						text = text2 + " mat=" + ((component.sharedMaterial != null) ? component.sharedMaterial.name : "NULL") + " shader=" + ((component.sharedMaterial != null && component.sharedMaterial.shader != null) ? component.sharedMaterial.shader.name : "?") + " w=" + component.startWidth.ToString("F2") + " col=" + component.startColor.ToString() + " active=" + component.gameObject.activeInHierarchy;
 					}
 					else
 					{
