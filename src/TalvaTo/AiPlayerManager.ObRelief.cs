@@ -76,14 +76,11 @@ namespace TalvaTo
 			{
 				// The post-decrement gives a search on the first call, then one every 31 calls
 				// until the O.B FSM is found.
-				int obFindCd = _obFindCd;
-				_obFindCd = obFindCd - 1;
-				if (obFindCd <= 0)
+				if (_obFindCd-- <= 0)
 				{
 					_obFindCd = 30;
 					PlayMakerFSM val = null;
-					PlayMakerFSM[] array = Object.FindObjectsOfType<PlayMakerFSM>(true);
-					foreach (PlayMakerFSM val2 in array)
+					foreach (PlayMakerFSM val2 in Object.FindObjectsOfType<PlayMakerFSM>(true))
 					{
 						if (!(val2 == null) && !(val2.FsmName != "O.B"))
 						{
@@ -460,8 +457,7 @@ namespace TalvaTo
 		private void FaceAvatarsTowardHole()
 		{
 			int num = 0;
-			PlayMakerFSM[] array = Object.FindObjectsOfType<PlayMakerFSM>(true);
-			foreach (PlayMakerFSM val in array)
+			foreach (PlayMakerFSM val in Object.FindObjectsOfType<PlayMakerFSM>(true))
 			{
 				if (!(val == null) && !(val.FsmName != "Rotation Control"))
 				{
@@ -699,15 +695,12 @@ namespace TalvaTo
 			}
 			if (_umaAvatar == null)
 			{
-				int umaFindCd = _umaFindCd;
-				_umaFindCd = umaFindCd - 1;
-				if (umaFindCd > 0)
+				if (_umaFindCd-- > 0)
 				{
 					return;
 				}
 				_umaFindCd = 60;
-				Transform[] array = Object.FindObjectsOfType<Transform>(true);
-				foreach (Transform val in array)
+				foreach (Transform val in Object.FindObjectsOfType<Transform>(true))
 				{
 					if (val != null && val.name == "UMA_avatar")
 					{
@@ -745,16 +738,13 @@ namespace TalvaTo
 			// An inactive cached board is dropped and searched for again every 31 calls.
 			if (_drawBoard == null || !_drawBoard.isActiveAndEnabled)
 			{
-				int drawBoardFindCd = _drawBoardFindCd;
-				_drawBoardFindCd = drawBoardFindCd - 1;
-				if (drawBoardFindCd > 0)
+				if (_drawBoardFindCd-- > 0)
 				{
 					return;
 				}
 				_drawBoardFindCd = 30;
 				_drawBoard = null;
-				DrawBoard[] array = Object.FindObjectsOfType<DrawBoard>(true);
-				foreach (DrawBoard val in array)
+				foreach (DrawBoard val in Object.FindObjectsOfType<DrawBoard>(true))
 				{
 					if (val != null && val.isActiveAndEnabled)
 					{
@@ -788,9 +778,7 @@ namespace TalvaTo
 			{
 				return;
 			}
-			int gridSampleCd = _gridSampleCd - 1;
-			_gridSampleCd = gridSampleCd;
-			if (gridSampleCd == 0)
+			if (--_gridSampleCd == 0)
 			{
 				int childCount = _drawBoard.transform.childCount;
 				string text = "[GRIDSAMPLE] children=" + childCount;
