@@ -79,27 +79,27 @@ namespace TalvaTo
 				if (_obFindCd-- <= 0)
 				{
 					_obFindCd = 30;
-					PlayMakerFSM val = null;
-					foreach (PlayMakerFSM val2 in Object.FindObjectsOfType<PlayMakerFSM>(true))
+					PlayMakerFSM firstObFsm = null;
+					foreach (PlayMakerFSM fsm in Object.FindObjectsOfType<PlayMakerFSM>(true))
 					{
-						if (!(val2 == null) && !(val2.FsmName != "O.B"))
+						if (!(fsm == null) && !(fsm.FsmName != "O.B"))
 						{
 							// An O.B FSM on a ModeCheck object is preferred. The first O.B FSM
 							// found is used only if none is on ModeCheck.
-							if (val2.gameObject.name.Contains("ModeCheck"))
+							if (fsm.gameObject.name.Contains("ModeCheck"))
 							{
-								_obFsm = val2;
+								_obFsm = fsm;
 								break;
 							}
-							if (val == null)
+							if (firstObFsm == null)
 							{
-								val = val2;
+								firstObFsm = fsm;
 							}
 						}
 					}
 					if (_obFsm == null)
 					{
-						_obFsm = val;
+						_obFsm = firstObFsm;
 					}
 					if (_obFsm != null)
 					{
@@ -126,14 +126,14 @@ namespace TalvaTo
 				_obRelocLastCp = -2;
 				_shotFlew = false;
 			}
-			Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-			float num = ((component != null) ? component.linearVelocity.magnitude : 0f);
+			Rigidbody body = _activeBall.GetComponent<Rigidbody>();
+			float speed = ((body != null) ? body.linearVelocity.magnitude : 0f);
 			// A jump longer than 25 while slower than 10 is taken as a teleport by
 			// the game, not as a shot. Shot tracking restarts there and this rest is marked as
 			// checked, so the jump is not judged as a flight.
-			if (_prevBallValid && Vector3.Distance(position, _prevBallPos) > 25f && num < 10f)
+			if (_prevBallValid && Vector3.Distance(position, _prevBallPos) > 25f && speed < 10f)
 			{
-				TurnLog("[OBTEX] teleport reset jump=" + Vector3.Distance(position, _prevBallPos).ToString("F0") + " vel=" + num.ToString("F1") + " stale shotStart=" + _shotStartLie.ToString("F1") + " -> shot tracking at " + position.ToString("F1"));
+				TurnLog("[OBTEX] teleport reset jump=" + Vector3.Distance(position, _prevBallPos).ToString("F0") + " vel=" + speed.ToString("F1") + " stale shotStart=" + _shotStartLie.ToString("F1") + " -> shot tracking at " + position.ToString("F1"));
 				_shotStartLie = position;
 				_maxReach = 0f;
 				_maxReachPos = position;
@@ -155,14 +155,14 @@ namespace TalvaTo
 					_maxReachPos = position;
 					_shotFlew = false;
 				}
-				float num2 = Vector2.Distance(new Vector2(position.x, position.z), new Vector2(_shotStartLie.x, _shotStartLie.z));
-				if (num2 > _maxReach)
+				float reach = Vector2.Distance(new Vector2(position.x, position.z), new Vector2(_shotStartLie.x, _shotStartLie.z));
+				if (reach > _maxReach)
 				{
-					_maxReach = num2;
+					_maxReach = reach;
 					_maxReachPos = position;
 				}
-				Rigidbody component2 = _activeBall.GetComponent<Rigidbody>();
-				if (component2 != null && component2.linearVelocity.magnitude > 5f)
+				Rigidbody movingBody = _activeBall.GetComponent<Rigidbody>();
+				if (movingBody != null && movingBody.linearVelocity.magnitude > 5f)
 				{
 					_shotFlew = true;
 				}
@@ -173,56 +173,56 @@ namespace TalvaTo
 				// Settle pass. The ball has become ground-stable and this rest has not been judged
 				// yet. The shot is judged from the start lie to the farthest point reached, not to
 				// where the ball stopped.
-				Vector3 val3 = (_haveShotStart ? _shotStartLie : position);
-				Vector3 val4 = ((_maxReach > 1f) ? _maxReachPos : position);
+				Vector3 shotFrom = (_haveShotStart ? _shotStartLie : position);
+				Vector3 landed = ((_maxReach > 1f) ? _maxReachPos : position);
 				if (_currentPlayerVar != null && _currentPlayerVar.Value == 0 && _maxReach >= 1.5f)
 				{
 					_lastStrokeF = Time.frameCount;
 				}
-				Vector3 val = position;
+				Vector3 lastInBounds = position;
 				// Only real flights of more than 12 flat units are tested, so putts and small
 				// nudges never count as out of bounds.
-				bool flag = _shotFlew && _maxReach > 12f && LineCrossesOB(val3, val4, out val);
-				bool flag2 = false;
+				bool isOb = _shotFlew && _maxReach > 12f && LineCrossesOB(shotFrom, landed, out lastInBounds);
+				bool crossHole = false;
 				// A shot that stays in bounds but crosses into another hole's area is also treated
 				// as OB. Its last in-bounds point is the last point still on the starting hole.
-				if (!flag && _shotFlew && _maxReach > 12f && GraceHoleOB.IsCrossHole(val3, val4))
+				if (!isOb && _shotFlew && _maxReach > 12f && GraceHoleOB.IsCrossHole(shotFrom, landed))
 				{
-					flag2 = true;
-					flag = true;
-					val = LastInHoleOnLine(val3, val4);
+					crossHole = true;
+					isOb = true;
+					lastInBounds = LastInHoleOnLine(shotFrom, landed);
 				}
-				TurnLog("[OBTEX] settle from=" + val3.ToString("F1") + " landed=" + val4.ToString("F1") + " reach=" + _maxReach.ToString("F0") + " flew=" + _shotFlew + " lineOB=" + flag + " crossHole=" + flag2 + " lastInB=" + val.ToString("F1"));
-				if (flag)
+				TurnLog("[OBTEX] settle from=" + shotFrom.ToString("F1") + " landed=" + landed.ToString("F1") + " reach=" + _maxReach.ToString("F0") + " flew=" + _shotFlew + " lineOB=" + isOb + " crossHole=" + crossHole + " lastInB=" + lastInBounds.ToString("F1"));
+				if (isOb)
 				{
-					int num3 = ((_currentPlayerVar != null) ? _currentPlayerVar.Value : (-1));
-					string text = ((_fieldPlayFsm != null) ? _fieldPlayFsm.ActiveStateName : null) ?? "";
+					int cp = ((_currentPlayerVar != null) ? _currentPlayerVar.Value : (-1));
+					string fieldPlayState = ((_fieldPlayFsm != null) ? _fieldPlayFsm.ActiveStateName : null) ?? "";
 					// Spaces are stripped so that both "O.B" and "O. B" state names match. If the
 					// game already declared OB, its own penalty is left alone so the stroke is not
 					// counted twice.
-					bool flag3 = text.Replace(" ", "") == "O.B" || (_lastFieldPlayState ?? "").Replace(" ", "") == "O.B";
+					bool gameDeclaredOb = fieldPlayState.Replace(" ", "") == "O.B" || (_lastFieldPlayState ?? "").Replace(" ", "") == "O.B";
 					// When this class owns the native score, the penalty is only reserved here
 					// (pending, player, 1800-frame TTL, score at detection). It is applied later
 					// by other code.
 					if (nativeScoreOwner)
 					{
-						int num4 = ((_mainScoreVar != null) ? _mainScoreVar.Value : (-1));
+						int ms = ((_mainScoreVar != null) ? _mainScoreVar.Value : (-1));
 						_obPenaltyPending = 1;
-						_obPenaltyCp = num3;
+						_obPenaltyCp = cp;
 						_obPenaltyTtl = 1800;
-						_obPenaltyMsAtDetect = ((num3 == 0) ? num4 : ((_oppoScoreVar != null) ? _oppoScoreVar.Value : (-1)));
-						ScoreTrace.Log("[OB-DETECT] E-5 적용 예정(스트로크1+벌타2=3타) cp=" + num3 + " lineOB=" + (!flag2) + " crossHole=" + flag2 + " isGIS=" + PremiumCourse.IsGIS + " fieldPlay=" + ((text == "") ? "-" : text) + " tag=" + ReadGroundTag() + " ms=" + num4 + " reach=" + _maxReach.ToString("F0") + " from=" + val3.ToString("F0") + " lastInB=" + val.ToString("F0") + " -> 벌타 +1 예약(채점 사이클 종료 후 적용)");
+						_obPenaltyMsAtDetect = ((cp == 0) ? ms : ((_oppoScoreVar != null) ? _oppoScoreVar.Value : (-1)));
+						ScoreTrace.Log("[OB-DETECT] E-5 적용 예정(스트로크1+벌타2=3타) cp=" + cp + " lineOB=" + (!crossHole) + " crossHole=" + crossHole + " isGIS=" + PremiumCourse.IsGIS + " fieldPlay=" + ((fieldPlayState == "") ? "-" : fieldPlayState) + " tag=" + ReadGroundTag() + " ms=" + ms + " reach=" + _maxReach.ToString("F0") + " from=" + shotFrom.ToString("F0") + " lastInB=" + lastInBounds.ToString("F0") + " -> 벌타 +1 예약(채점 사이클 종료 후 적용)");
 					}
-					else if (flag3)
+					else if (gameDeclaredOb)
 					{
 						TurnLog("[OB] game declared O.B (fieldPlay) -> native +swing+penalty at club init, skip my +1");
 					}
-					else if (num3 == 0 && _mainScoreVar != null)
+					else if (cp == 0 && _mainScoreVar != null)
 					{
 						_mainScoreVar.Value++;
 						TurnLog("[OB] +1 penalty -> user mainScore=" + _mainScoreVar.Value);
 					}
-					else if (num3 >= 1 && _oppoScoreVar != null)
+					else if (cp >= 1 && _oppoScoreVar != null)
 					{
 						_oppoScoreVar.Value++;
 						TurnLog("[OB] +1 penalty -> bot opponentScore=" + _oppoScoreVar.Value);
@@ -231,10 +231,10 @@ namespace TalvaTo
 					// A repeated OB for the same player within 8 units of the last target counts
 					// as the same relocation. After 3 in a row, relocating stops so a drop spot
 					// that keeps going OB cannot loop forever.
-					bool flag4 = num3 == _obRelocLastCp && Vector3.Distance(val, _obRelocLastTarget) < 8f;
-					_obRelocCount = (flag4 ? (_obRelocCount + 1) : 1);
-					_obRelocLastCp = num3;
-					_obRelocLastTarget = val;
+					bool sameRelocation = cp == _obRelocLastCp && Vector3.Distance(lastInBounds, _obRelocLastTarget) < 8f;
+					_obRelocCount = (sameRelocation ? (_obRelocCount + 1) : 1);
+					_obRelocLastCp = cp;
+					_obRelocLastTarget = lastInBounds;
 					if (_obRelocCount > 3)
 					{
 						TurnLog("[OB] relocate loop cap (" + _obRelocCount + ") -> skip relocate, let game handle");
@@ -243,43 +243,43 @@ namespace TalvaTo
 					}
 					else
 					{
-						_lastSafePos = val;
+						_lastSafePos = lastInBounds;
 						_haveSafePos = true;
-						Vector3 obB = ObBoundaryPoint(val3, val4, flag2);
-						int holeOf = GraceHoleOB.HoleOf(val3);
-						Vector3 val5 = NearestOwnFairwayFromOb(obB, 150f, holeOf, val3);
+						Vector3 obB = ObBoundaryPoint(shotFrom, landed, crossHole);
+						int holeOf = GraceHoleOB.HoleOf(shotFrom);
+						Vector3 ownFairway = NearestOwnFairwayFromOb(obB, 150f, holeOf, shotFrom);
 						// Drop priority: the nearest fairway of the ball's own hole within 150
 						// units, then the nearest rough or fairway, then the last in-bounds point
 						// for a cross-hole shot, and otherwise the first fairway. Vector3.zero
 						// means "not found", so a real spot at the world origin would be skipped.
-						Vector3 val6 = ((val5 != Vector3.zero) ? Vector3.zero : NearestRoughOrFairwayFromOb(obB, OB_GREEN_ZONE, holeOf));
-						string text2;
-						if (val5 != Vector3.zero)
+						Vector3 roughOrFairway = ((ownFairway != Vector3.zero) ? Vector3.zero : NearestRoughOrFairwayFromOb(obB, OB_GREEN_ZONE, holeOf));
+						string dropKind;
+						if (ownFairway != Vector3.zero)
 						{
-							PlaceBallAt(val5);
-							text2 = "OB지점 최근접 자기 홀 페어웨이";
+							PlaceBallAt(ownFairway);
+							dropKind = "OB지점 최근접 자기 홀 페어웨이";
 						}
-						else if (val6 != Vector3.zero)
+						else if (roughOrFairway != Vector3.zero)
 						{
-							PlaceBallAt(val6);
-							text2 = "OB지점 최근접 러프/페어웨이";
+							PlaceBallAt(roughOrFairway);
+							dropKind = "OB지점 최근접 러프/페어웨이";
 						}
-						else if (flag2)
+						else if (crossHole)
 						{
-							PlaceBallAt(val);
-							text2 = "PlaceBallAt";
+							PlaceBallAt(lastInBounds);
+							dropKind = "PlaceBallAt";
 						}
 						else
 						{
-							DropAtFirstFairway(val);
-							text2 = "DropAtFirstFairway";
+							DropAtFirstFairway(lastInBounds);
+							dropKind = "DropAtFirstFairway";
 						}
 						if (_holepointVar != null && _holepointVar.Value != null && _activeBall != null)
 						{
-							Vector3 position2 = _holepointVar.Value.transform.position;
-							ScoreTrace.Log("[OB-DROP] " + text2 + " (OB지점 " + obB.ToString("F0") + ") ball " + position.ToString("F0") + " -> " + _activeBall.transform.position.ToString("F0") + " | 홀까지 " + Vector3.Distance(position, position2).ToString("F1") + " -> " + Vector3.Distance(_activeBall.transform.position, position2).ToString("F1") + " yd | 샷 시작점에서 " + Vector3.Distance(_activeBall.transform.position, val3).ToString("F0"));
+							Vector3 holePos = _holepointVar.Value.transform.position;
+							ScoreTrace.Log("[OB-DROP] " + dropKind + " (OB지점 " + obB.ToString("F0") + ") ball " + position.ToString("F0") + " -> " + _activeBall.transform.position.ToString("F0") + " | 홀까지 " + Vector3.Distance(position, holePos).ToString("F1") + " -> " + Vector3.Distance(_activeBall.transform.position, holePos).ToString("F1") + " yd | 샷 시작점에서 " + Vector3.Distance(_activeBall.transform.position, shotFrom).ToString("F0"));
 						}
-						_shotStartLie = (_activeBall != null) ? _activeBall.transform.position : val;
+						_shotStartLie = (_activeBall != null) ? _activeBall.transform.position : lastInBounds;
 					}
 				}
 				else
@@ -305,20 +305,20 @@ namespace TalvaTo
 				else
 				{
 					_obHoldFrames--;
-					Rigidbody component3 = _activeBall.GetComponent<Rigidbody>();
-					float num5 = ((component3 != null) ? component3.linearVelocity.magnitude : 0f);
-					float num6 = Vector3.Distance(position, _obHoldTarget);
-					if (num5 > 5f)
+					Rigidbody heldBody = _activeBall.GetComponent<Rigidbody>();
+					float heldSpeed = ((heldBody != null) ? heldBody.linearVelocity.magnitude : 0f);
+					float offTarget = Vector3.Distance(position, _obHoldTarget);
+					if (heldSpeed > 5f)
 					{
 						_obHoldFrames = 0;
 					}
-					else if (num5 < 1f && num6 > 2f)
+					else if (heldSpeed < 1f && offTarget > 2f)
 					{
 						_activeBall.transform.position = _obHoldTarget;
-						if (component3 != null)
+						if (heldBody != null)
 						{
-							component3.linearVelocity = Vector3.zero;
-							component3.angularVelocity = Vector3.zero;
+							heldBody.linearVelocity = Vector3.zero;
+							heldBody.angularVelocity = Vector3.zero;
 						}
 						// For bots (player 1 and up), the online ball position and the kept bot
 						// position are updated too, so KeepBotBallPosition does not push the old
@@ -329,7 +329,7 @@ namespace TalvaTo
 							_botBallPos = _obHoldTarget;
 							_haveBotBallPos = true;
 						}
-						TurnLog("[OB] re-asserted relocate (game moved ball back dist=" + num6.ToString("F0") + ") -> " + _obHoldTarget.ToString("F1"));
+						TurnLog("[OB] re-asserted relocate (game moved ball back dist=" + offTarget.ToString("F0") + ") -> " + _obHoldTarget.ToString("F1"));
 					}
 				}
 			}
@@ -337,10 +337,10 @@ namespace TalvaTo
 			{
 				// A ball more than 30 units under the terrain surface has fallen through the
 				// world. It is re-dropped from the last safe position, once per OB.
-				float num7 = Terrain.activeTerrain.SampleHeight(position) + Terrain.activeTerrain.transform.position.y;
-				if (position.y < num7 - 30f)
+				float groundY = Terrain.activeTerrain.SampleHeight(position) + Terrain.activeTerrain.transform.position.y;
+				if (position.y < groundY - 30f)
 				{
-					TurnLog("[OB] floorless fall y=" + position.y.ToString("F0") + " groundY=" + num7.ToString("F0") + " -> drop from safe " + _lastSafePos.ToString("F1"));
+					TurnLog("[OB] floorless fall y=" + position.y.ToString("F0") + " groundY=" + groundY.ToString("F0") + " -> drop from safe " + _lastSafePos.ToString("F1"));
 					_obDroppedThisOb = true;
 					DropBallTowardHoleFrom(_lastSafePos);
 				}
@@ -378,43 +378,43 @@ namespace TalvaTo
 				TurnLog("[OB] drop SKIP: no holepoint");
 				return;
 			}
-			Vector3 position = _holepointVar.Value.transform.position;
+			Vector3 holePos = _holepointVar.Value.transform.position;
 			// The corridor starts at the last safe lie when one is known. Otherwise it starts at
 			// the OB point itself.
-			Vector3 val = (_haveSafePos ? _lastSafePos : ob);
-			Vector3 val2 = position - val;
-			val2.y = 0f;
-			float magnitude = val2.magnitude;
-			Vector3 val3 = ob;
-			if (magnitude >= 1f)
+			Vector3 lie = (_haveSafePos ? _lastSafePos : ob);
+			Vector3 toHole = holePos - lie;
+			toHole.y = 0f;
+			float holeDist = toHole.magnitude;
+			Vector3 origin = ob;
+			if (holeDist >= 1f)
 			{
-				Vector3 val4 = val2 / magnitude;
-				Vector3 val5 = ob - val;
-				val5.y = 0f;
+				Vector3 toHoleDir = toHole / holeDist;
+				Vector3 toOb = ob - lie;
+				toOb.y = 0f;
 				// The drop origin is the OB point projected onto the line from the last safe lie
 				// to the hole, clamped to that segment. For example, with the lie at (0,0), the
 				// hole at (100,0) and the OB point at (40,30), the origin becomes (40,0).
-				val3 = val + val4 * Mathf.Clamp(Vector3.Dot(val5, val4), 0f, magnitude);
+				origin = lie + toHoleDir * Mathf.Clamp(Vector3.Dot(toOb, toHoleDir), 0f, holeDist);
 			}
-			Vector3 val6 = position - val3;
-			val6.y = 0f;
-			float magnitude2 = val6.magnitude;
-			TurnLog("[OB] drop corridor: ob=" + ob.ToString("F1") + " lie=" + val.ToString("F1") + " proj=" + val3.ToString("F1") + " hole=" + position.ToString("F1"));
-			if (magnitude2 >= 1f)
+			Vector3 corridorDir = holePos - origin;
+			corridorDir.y = 0f;
+			float corridorLen = corridorDir.magnitude;
+			TurnLog("[OB] drop corridor: ob=" + ob.ToString("F1") + " lie=" + lie.ToString("F1") + " proj=" + origin.ToString("F1") + " hole=" + holePos.ToString("F1"));
+			if (corridorLen >= 1f)
 			{
-				val6 /= magnitude2;
+				corridorDir /= corridorLen;
 			}
 			else
 			{
-				val6 = Vector3.zero;
-				magnitude2 = 0f;
+				corridorDir = Vector3.zero;
+				corridorLen = 0f;
 			}
 			// The search steps 3 units from the projected point toward the hole and stops at the
 			// first ground whose texture is not O.B, no-ground or not GIS. The 0.01 slack lets the
 			// last step land on the hole itself.
-			for (float num = 0f; num <= magnitude2 + 0.01f; num += 3f)
+			for (float dist = 0f; dist <= corridorLen + 0.01f; dist += 3f)
 			{
-				if (!Physics.Raycast(val3 + val6 * num + Vector3.up * 200f, Vector3.down, out var hitInfo, 600f))
+				if (!Physics.Raycast(origin + corridorDir * dist + Vector3.up * 200f, Vector3.down, out var hitInfo, 600f))
 				{
 					continue;
 				}
@@ -423,16 +423,16 @@ namespace TalvaTo
 				{
 					continue;
 				}
-				Vector3 val7 = hitInfo.point + Vector3.up * 0.1f;
-				_activeBall.transform.position = val7;
-				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-				if (component != null)
+				Vector3 dropSpot = hitInfo.point + Vector3.up * 0.1f;
+				_activeBall.transform.position = dropSpot;
+				Rigidbody body = _activeBall.GetComponent<Rigidbody>();
+				if (body != null)
 				{
-					component.linearVelocity = Vector3.zero;
-					component.angularVelocity = Vector3.zero;
+					body.linearVelocity = Vector3.zero;
+					body.angularVelocity = Vector3.zero;
 				}
 				_obDroppedThisOb = true;
-				_obHoldTarget = val7;
+				_obHoldTarget = dropSpot;
 				// The hold keeps the new lie in place for 300 frames, because HandleOB moves the
 				// ball back to _obHoldTarget if something else moves it while it is at rest.
 				_obHoldFrames = 300;
@@ -442,13 +442,13 @@ namespace TalvaTo
 				if (_currentPlayerVar != null && _currentPlayerVar.Value == 0)
 				{
 					_obFaceFrames = 90;
-					_playerObLie = val7;
+					_playerObLie = dropSpot;
 					_playerObLieActive = true;
 					_playerObLieTtl = 3600;
 					_obBallFlew = false;
-					ForcePlayerLie(val7);
+					ForcePlayerLie(dropSpot);
 				}
-				TurnLog("[OB] re-dropped IN BOUNDS at d=" + num.ToString("F0") + " pos=" + hitInfo.point.ToString("F1") + " tex=" + mainTexture);
+				TurnLog("[OB] re-dropped IN BOUNDS at d=" + dist.ToString("F0") + " pos=" + hitInfo.point.ToString("F1") + " tex=" + mainTexture);
 				return;
 			}
 			TurnLog("[OB] drop FAIL: no in-bounds ground found along OB->hole line");
@@ -456,16 +456,16 @@ namespace TalvaTo
 
 		private void FaceAvatarsTowardHole()
 		{
-			int num = 0;
-			foreach (PlayMakerFSM val in Object.FindObjectsOfType<PlayMakerFSM>(true))
+			int count = 0;
+			foreach (PlayMakerFSM fsm in Object.FindObjectsOfType<PlayMakerFSM>(true))
 			{
-				if (!(val == null) && !(val.FsmName != "Rotation Control"))
+				if (!(fsm == null) && !(fsm.FsmName != "Rotation Control"))
 				{
-					val.SendEvent("Initialize");
-					num++;
+					fsm.SendEvent("Initialize");
+					count++;
 				}
 			}
-			TurnLog("[OB] re-orient: sent 'Initialize' to Rotation Control x" + num);
+			TurnLog("[OB] re-orient: sent 'Initialize' to Rotation Control x" + count);
 		}
 
 		/// <summary>
@@ -491,29 +491,29 @@ namespace TalvaTo
 			}
 			if (_fieldPlayTr == null)
 			{
-				GameObject val = GameObject.Find("Environment/FieldPlay");
-				if (val == null)
+				GameObject fieldPlay = GameObject.Find("Environment/FieldPlay");
+				if (fieldPlay == null)
 				{
 					return;
 				}
-				_fieldPlayTr = val.transform;
+				_fieldPlayTr = fieldPlay.transform;
 			}
-			Vector3 val2 = (_activeBall != null) ? _activeBall.transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
+			Vector3 ballPos = (_activeBall != null) ? _activeBall.transform.position : (_haveBotBallPos ? _botBallPos : _fieldPlayTr.position);
 			if (!atShot && _activeBall != null)
 			{
-				Rigidbody component = _activeBall.GetComponent<Rigidbody>();
-				if (component != null && component.linearVelocity.magnitude > 1f)
+				Rigidbody body = _activeBall.GetComponent<Rigidbody>();
+				if (body != null && body.linearVelocity.magnitude > 1f)
 				{
 					return;
 				}
 			}
-			Vector3 val3 = _holepointVar.Value.transform.position - val2;
-			val3.y = 0f;
+			Vector3 toHole = _holepointVar.Value.transform.position - ballPos;
+			toHole.y = 0f;
 			// Targets under 0.5 away are skipped, because LookRotation on a near-zero vector gives
 			// an unstable heading.
-			if (!(val3.sqrMagnitude < 0.25f))
+			if (!(toHole.sqrMagnitude < 0.25f))
 			{
-				_fieldPlayTr.rotation = Quaternion.LookRotation(val3.normalized, Vector3.up);
+				_fieldPlayTr.rotation = Quaternion.LookRotation(toHole.normalized, Vector3.up);
 				if (atShot)
 				{
 					_botObAimPending = false;
@@ -531,40 +531,40 @@ namespace TalvaTo
 		private Vector3 ObBoundaryPoint(Vector3 from, Vector3 to, bool crossHole)
 		{
 			Terrain activeTerrain = Terrain.activeTerrain;
-			int num = GraceHoleOB.HoleOf(from);
-			if (crossHole && num < 0)
+			int startHole = GraceHoleOB.HoleOf(from);
+			if (crossHole && startHole < 0)
 			{
 				return from;
 			}
-			Vector2 val = new Vector2(from.x, from.z);
-			Vector2 val2 = new Vector2(to.x, to.z);
-			float num2 = Vector2.Distance(val, val2);
-			if (num2 < 1f)
+			Vector2 fromXZ = new Vector2(from.x, from.z);
+			Vector2 toXZ = new Vector2(to.x, to.z);
+			float dist = Vector2.Distance(fromXZ, toXZ);
+			if (dist < 1f)
 			{
 				return from;
 			}
-			Vector2 val3 = (val2 - val) / num2;
+			Vector2 dir = (toXZ - fromXZ) / dist;
 			Vector3 result = from;
-			for (float num3 = 0f; num3 <= num2; num3 += 2f)
+			for (float along = 0f; along <= dist; along += 2f)
 			{
-				Vector2 val4 = val + val3 * num3;
-				Vector3 val5 = new Vector3(val4.x, 0f, val4.y);
+				Vector2 pointXZ = fromXZ + dir * along;
+				Vector3 point = new Vector3(pointXZ.x, 0f, pointXZ.y);
 				if (activeTerrain != null)
 				{
-					val5.y = activeTerrain.SampleHeight(val5) + activeTerrain.transform.position.y;
+					point.y = activeTerrain.SampleHeight(point) + activeTerrain.transform.position.y;
 				}
 				if (crossHole)
 				{
-					if (GraceHoleOB.HoleOf(val5) != num)
+					if (GraceHoleOB.HoleOf(point) != startHole)
 					{
 						break;
 					}
 				}
-				else if (DragTable.GetMainTexture(val5) == "O.B")
+				else if (DragTable.GetMainTexture(point) == "O.B")
 				{
 					break;
 				}
-				result = val5;
+				result = point;
 			}
 			return result;
 		}
@@ -577,37 +577,37 @@ namespace TalvaTo
 		private Vector3 NearestRoughOrFairwayFromOb(Vector3 center, float maxR, int holeRing)
 		{
 			Terrain activeTerrain = Terrain.activeTerrain;
-			bool flag = _holepointVar != null && _holepointVar.Value != null;
-			Vector3 b = (flag ? _holepointVar.Value.transform.position : Vector3.zero);
+			bool haveHole = _holepointVar != null && _holepointVar.Value != null;
+			Vector3 b = (haveHole ? _holepointVar.Value.transform.position : Vector3.zero);
 			// -1 turns the no-gain test off when there is no hole point.
-			float num = (flag ? Flat(center, b) : (-1f));
-			for (float num2 = 0f; num2 <= maxR; num2 += 3f)
+			float centerDist = (haveHole ? Flat(center, b) : (-1f));
+			for (float radius = 0f; radius <= maxR; radius += 3f)
 			{
-				int num3 = ((num2 < 0.5f) ? 1 : 16);
-				for (int i = 0; i < num3; i++)
+				int dirCount = ((radius < 0.5f) ? 1 : 16);
+				for (int i = 0; i < dirCount; i++)
 				{
-					float num4 = i * 0.3926991f;
-					Vector3 val = new Vector3(center.x + Mathf.Cos(num4) * num2, 0f, center.z + Mathf.Sin(num4) * num2);
+					float angle = i * 0.3926991f;
+					Vector3 point = new Vector3(center.x + Mathf.Cos(angle) * radius, 0f, center.z + Mathf.Sin(angle) * radius);
 					if (activeTerrain != null)
 					{
-						val.y = activeTerrain.SampleHeight(val) + activeTerrain.transform.position.y;
+						point.y = activeTerrain.SampleHeight(point) + activeTerrain.transform.position.y;
 					}
 					else
 					{
-						if (!Physics.Raycast(new Vector3(val.x, center.y + 200f, val.z), Vector3.down, out var hitInfo, 600f))
+						if (!Physics.Raycast(new Vector3(point.x, center.y + 200f, point.z), Vector3.down, out var hitInfo, 600f))
 						{
 							continue;
 						}
-						val = hitInfo.point;
+						point = hitInfo.point;
 					}
-					if ((holeRing >= 0 && GraceHoleOB.HoleOf(val) != holeRing) || (num > 0f && Flat(val, b) < num - 0.5f))
+					if ((holeRing >= 0 && GraceHoleOB.HoleOf(point) != holeRing) || (centerDist > 0f && Flat(point, b) < centerDist - 0.5f))
 					{
 						continue;
 					}
-					string mainTexture = DragTable.GetMainTexture(val);
+					string mainTexture = DragTable.GetMainTexture(point);
 					if (mainTexture == "Rough" || mainTexture == "Fairway")
 					{
-						return val + Vector3.up * 0.1f;
+						return point + Vector3.up * 0.1f;
 					}
 				}
 			}
@@ -627,44 +627,44 @@ namespace TalvaTo
 				return Vector3.zero;
 			}
 			Terrain activeTerrain = Terrain.activeTerrain;
-			Vector3 position = _holepointVar.Value.transform.position;
-			Vector2 val = new Vector2(from.x, from.z);
-			Vector2 val2 = new Vector2(position.x, position.z);
-			float num = LateralToSegment(new Vector2(center.x, center.z), val, val2);
-			if (Flat(center, position) < OB_GREEN_ZONE)
+			Vector3 holePos = _holepointVar.Value.transform.position;
+			Vector2 fromXZ = new Vector2(from.x, from.z);
+			Vector2 holeXZ = new Vector2(holePos.x, holePos.z);
+			float obLateral = LateralToSegment(new Vector2(center.x, center.z), fromXZ, holeXZ);
+			if (Flat(center, holePos) < OB_GREEN_ZONE)
 			{
 				return Vector3.zero;
 			}
-			Vector2 val3 = val2 - val;
+			Vector2 shotLine = holeXZ - fromXZ;
 			// The clamp avoids dividing by zero when the shot start and the hole share a position.
-			float num2 = Mathf.Max(val3.sqrMagnitude, 0.0001f);
-			for (float num3 = 0f; num3 <= maxR; num3 += 3f)
+			float shotLenSq = Mathf.Max(shotLine.sqrMagnitude, 0.0001f);
+			for (float radius = 0f; radius <= maxR; radius += 3f)
 			{
-				int num4 = ((num3 < 0.5f) ? 1 : 32);
-				for (int i = 0; i < num4; i++)
+				int dirCount = ((radius < 0.5f) ? 1 : 32);
+				for (int i = 0; i < dirCount; i++)
 				{
-					float num5 = i * (6.2831855f / num4);
-					Vector3 val4 = new Vector3(center.x + Mathf.Cos(num5) * num3, 0f, center.z + Mathf.Sin(num5) * num3);
+					float angle = i * (6.2831855f / dirCount);
+					Vector3 point = new Vector3(center.x + Mathf.Cos(angle) * radius, 0f, center.z + Mathf.Sin(angle) * radius);
 					if (activeTerrain != null)
 					{
-						val4.y = activeTerrain.SampleHeight(val4) + activeTerrain.transform.position.y;
+						point.y = activeTerrain.SampleHeight(point) + activeTerrain.transform.position.y;
 					}
 					else
 					{
-						if (!Physics.Raycast(new Vector3(val4.x, center.y + 200f, val4.z), Vector3.down, out var hitInfo, 600f))
+						if (!Physics.Raycast(new Vector3(point.x, center.y + 200f, point.z), Vector3.down, out var hitInfo, 600f))
 						{
 							continue;
 						}
-						val4 = hitInfo.point;
+						point = hitInfo.point;
 					}
-					if (holeRing >= 0 && GraceHoleOB.HoleOf(val4) != holeRing)
+					if (holeRing >= 0 && GraceHoleOB.HoleOf(point) != holeRing)
 					{
 						continue;
 					}
-					Vector2 val5 = new Vector2(val4.x, val4.z);
-					if (!(Vector2.Dot(val5 - val, val3) / num2 > 1f) && !(LateralToSegment(val5, val, val2) > Mathf.Max(num + 1f, OB_FAIRWAY_CORRIDOR)) && !(Flat(val4, position) < OB_GREEN_ZONE) && DragTable.GetMainTexture(val4) == "Fairway")
+					Vector2 pointXZ = new Vector2(point.x, point.z);
+					if (!(Vector2.Dot(pointXZ - fromXZ, shotLine) / shotLenSq > 1f) && !(LateralToSegment(pointXZ, fromXZ, holeXZ) > Mathf.Max(obLateral + 1f, OB_FAIRWAY_CORRIDOR)) && !(Flat(point, holePos) < OB_GREEN_ZONE) && DragTable.GetMainTexture(point) == "Fairway")
 					{
-						return val4 + Vector3.up * 0.1f;
+						return point + Vector3.up * 0.1f;
 					}
 				}
 			}
@@ -677,14 +677,14 @@ namespace TalvaTo
 		/// </summary>
 		private static float LateralToSegment(Vector2 p, Vector2 a, Vector2 b)
 		{
-			Vector2 val = b - a;
-			float sqrMagnitude = val.sqrMagnitude;
+			Vector2 ab = b - a;
+			float sqrMagnitude = ab.sqrMagnitude;
 			if (sqrMagnitude < 0.0001f)
 			{
 				return Vector2.Distance(p, a);
 			}
-			float num = Mathf.Clamp01(Vector2.Dot(p - a, val) / sqrMagnitude);
-			return Vector2.Distance(p, a + val * num);
+			float t = Mathf.Clamp01(Vector2.Dot(p - a, ab) / sqrMagnitude);
+			return Vector2.Distance(p, a + ab * t);
 		}
 
 		private void FacePlayerTowardHole()
@@ -700,11 +700,11 @@ namespace TalvaTo
 					return;
 				}
 				_umaFindCd = 60;
-				foreach (Transform val in Object.FindObjectsOfType<Transform>(true))
+				foreach (Transform tr in Object.FindObjectsOfType<Transform>(true))
 				{
-					if (val != null && val.name == "UMA_avatar")
+					if (tr != null && tr.name == "UMA_avatar")
 					{
-						_umaAvatar = val;
+						_umaAvatar = tr;
 						break;
 					}
 				}
@@ -713,19 +713,19 @@ namespace TalvaTo
 					return;
 				}
 			}
-			Vector3 val2 = (_activeBall != null) ? _activeBall.transform.position : _umaAvatar.position;
-			Vector3 val3 = _holepointVar.Value.transform.position - val2;
-			val3.y = 0f;
-			if (!(val3.sqrMagnitude <= 0.25f))
+			Vector3 basePos = (_activeBall != null) ? _activeBall.transform.position : _umaAvatar.position;
+			Vector3 toHole = _holepointVar.Value.transform.position - basePos;
+			toHole.y = 0f;
+			if (!(toHole.sqrMagnitude <= 0.25f))
 			{
-				Vector3 normalized = val3.normalized;
+				Vector3 dir = toHole.normalized;
 				if (_activeBall != null)
 				{
 					// The avatar is placed 0.4 behind the ball, away from the hole, before it is
 					// turned to face the hole.
-					_umaAvatar.position = val2 - normalized * 0.4f;
+					_umaAvatar.position = basePos - dir * 0.4f;
 				}
-				_umaAvatar.rotation = Quaternion.LookRotation(normalized, Vector3.up);
+				_umaAvatar.rotation = Quaternion.LookRotation(dir, Vector3.up);
 			}
 		}
 
@@ -744,11 +744,11 @@ namespace TalvaTo
 				}
 				_drawBoardFindCd = 30;
 				_drawBoard = null;
-				foreach (DrawBoard val in Object.FindObjectsOfType<DrawBoard>(true))
+				foreach (DrawBoard board in Object.FindObjectsOfType<DrawBoard>(true))
 				{
-					if (val != null && val.isActiveAndEnabled)
+					if (board != null && board.isActiveAndEnabled)
 					{
-						_drawBoard = val;
+						_drawBoard = board;
 						break;
 					}
 				}
@@ -784,15 +784,15 @@ namespace TalvaTo
 				string text = "[GRIDSAMPLE] children=" + childCount;
 				if (childCount > 0)
 				{
-					LineRenderer component = _drawBoard.transform.GetChild(0).GetComponent<LineRenderer>();
-					if (component != null)
+					LineRenderer line = _drawBoard.transform.GetChild(0).GetComponent<LineRenderer>();
+					if (line != null)
 					{
-						string text2 = text + " posCount=" + component.positionCount;
-						if (component.positionCount > 0)
+						string text2 = text + " posCount=" + line.positionCount;
+						if (line.positionCount > 0)
 						{
-							text2 = text2 + " p0=" + component.GetPosition(0).ToString("F1") + " pN=" + component.GetPosition(component.positionCount - 1).ToString("F1");
+							text2 = text2 + " p0=" + line.GetPosition(0).ToString("F1") + " pN=" + line.GetPosition(line.positionCount - 1).ToString("F1");
 						}
-						text = text2 + " mat=" + ((component.sharedMaterial != null) ? component.sharedMaterial.name : "NULL") + " shader=" + ((component.sharedMaterial != null && component.sharedMaterial.shader != null) ? component.sharedMaterial.shader.name : "?") + " w=" + component.startWidth.ToString("F2") + " col=" + component.startColor.ToString() + " active=" + component.gameObject.activeInHierarchy;
+						text = text2 + " mat=" + ((line.sharedMaterial != null) ? line.sharedMaterial.name : "NULL") + " shader=" + ((line.sharedMaterial != null && line.sharedMaterial.shader != null) ? line.sharedMaterial.shader.name : "?") + " w=" + line.startWidth.ToString("F2") + " col=" + line.startColor.ToString() + " active=" + line.gameObject.activeInHierarchy;
 					}
 					else
 					{
