@@ -1,4 +1,4 @@
-// Avatar, TV navigation and the small UI/helper components (issue 11): each job through the game's own components.
+// Avatar, TV navigation and the small UI/helper components: each job through the game's own components.
 using System;
 using System.IO;
 using System.Reflection;

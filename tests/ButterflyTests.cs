@@ -1,4 +1,4 @@
-// Butterflies (issue 11): the director booted with the game spawns them over the avatar at the main menu (longer for a
+// Butterflies: the director booted with the game spawns them over the avatar at the main menu (longer for a
 // premium member) and on each new hole.
 using System;
 using System.Reflection;

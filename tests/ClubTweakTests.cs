@@ -1,4 +1,4 @@
-// Club/stance tweak (issue 11): IronClubTweak sets the lie angle of ClubPosition per club in play.
+// Club/stance tweak: IronClubTweak sets the lie angle of ClubPosition per club in play.
 using HutongGames.PlayMaker;
 using UnityEngine;
 using Xunit;

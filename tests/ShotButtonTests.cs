@@ -1,4 +1,4 @@
-// SHOT button (issue 11): the round skin booted with the game labels the button in the current language.
+// SHOT button: the round skin booted with the game labels the button in the current language.
 using Lean.Localization;
 using TalvaTo;
 using UnityEngine;

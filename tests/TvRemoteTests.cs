@@ -1,4 +1,4 @@
-// TV remote (issue 11): TVInputManager clicks the focused menu tab and Back closes panels in the manager's order.
+// TV remote: TVInputManager clicks the focused menu tab and Back closes panels in the manager's order.
 using System.Reflection;
 using HutongGames.PlayMaker;
 using UnityEngine;

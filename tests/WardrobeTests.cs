@@ -1,4 +1,4 @@
-// Wardrobe (issue 11): the item grid splits owned and buyable clothes by the store's lists.
+// Wardrobe: the item grid splits owned and buyable clothes by the store's lists.
 using System.Collections.Generic;
 using UMA;
 using UMA.CharacterSystem;
