@@ -69,7 +69,7 @@ namespace TalvaTo
             YZangle_ = swingCurve_.GetAngleYZ();
             XZangle_ = swingCurve_.GetAngleXZ();
 
-            // 진단 로그 (2026-07-02): 어드레스 판정 상태 기록
+            // 진단 로그: 어드레스 판정 상태 기록
             try
             {
                 BleScanFileLogger.Append(
@@ -100,7 +100,7 @@ namespace TalvaTo
                    checkOver = true;
                 }
 
-                // 진단 (2026-07-02): 매 프레임 연속 로깅은 로그가 지나치게 커지므로
+                // 진단: 매 프레임 연속 로깅은 로그가 지나치게 커지므로
                 // → 처음 5회 + 이후 10회마다만 기록 (성공/타임아웃 로그는 아래에서 별도 기록)
                 if (trycount_ < 5 || trycount_ % 10 == 0)
                 {
@@ -183,7 +183,7 @@ namespace TalvaTo
                 yield return new WaitForSeconds(0.1f);
             }
 
-            // 진단 (2026-07-02): 어드레스 타임아웃 도달
+            // 진단: 어드레스 타임아웃 도달
             try
             {
                 BleScanFileLogger.Append(
@@ -209,7 +209,7 @@ namespace TalvaTo
         {
             try
             {
-                // [수정 2026-07-12] FSM이 이미 꺼진 상태(코루틴 stale)에서 말풍선을 띄우면 화면에 자국이 남음
+                // FSM이 이미 꺼진 상태(코루틴 stale)에서 말풍선을 띄우면 화면에 자국이 남음
                 if (State == null || !State.Active) return;
                 var bubble = Object.FindFirstObjectByType<TalvaTo.UI.CoachBubble>();
                 if (bubble == null) return;

@@ -331,7 +331,7 @@ namespace TalvaTo
             return FindNearestFairway(center, maxR, Vector3.zero, -1f);
         }
 
-        /// <summary>refDist&gt;0이면 원지점 구제(E-5): 홀에 refDist보다 가까이 오지 않는
+        /// <summary>refDist&gt;0이면 원지점 구제: 홀에 refDist보다 가까이 오지 않는
         /// 페어웨이 포인트만. 가까운 것부터 링으로 확장해 찾음.</summary>
         
         Vector3 FindNearestFairway(Vector3 center, float maxR, Vector3 hole, float refDist) {

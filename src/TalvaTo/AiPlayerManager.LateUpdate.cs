@@ -7,7 +7,7 @@ using HutongGames.PlayMaker;
 namespace TalvaTo {
 public partial class AiPlayerManager : MonoBehaviour {
     private static bool ScoreCycleBusy(string s) { switch (s) { case "add score": case "set score": case "Request Score": case "Get Score": case "Check tag": case "get score": case "panalty": case "Request Score 2": case "Get Score 2": case "Get Score 3": return true; default: return false; } }
-    // ---- OB 벌타(E-5): 채점 사이클이 끝난 뒤 홀스코어 합계가 3타(스트로크 1 + 벌타 2)가 되도록 보정 ----
+    // ---- OB 벌타: 채점 사이클이 끝난 뒤 홀스코어 합계가 3타(스트로크 1 + 벌타 2)가 되도록 보정 ----
     private void ApplyPendingObPenalty() {
         if (_obPenaltyPending <= 0) return;
         // The countdown only runs while a penalty is pending. If no safe write window appears
@@ -252,7 +252,7 @@ public partial class AiPlayerManager : MonoBehaviour {
         _sbWasActive = act;
     }
 
-    // ---- E-3 gimme 추적: fieldPlay 상태가 Protexton2/Hole2로 바뀔 때 홀아웃/컨시드 판정 ----
+    // ---- gimme 추적: fieldPlay 상태가 Protexton2/Hole2로 바뀔 때 홀아웃/컨시드 판정 ----
     private void WatchGimme() {
         if (_fieldPlayFsm == null) foreach (PlayMakerFSM f in UnityEngine.Object.FindObjectsOfType<PlayMakerFSM>(true)) { if (f != null && f.FsmName == "fieldPlay") { _fieldPlayFsm = f; break; } }
         if (_fieldPlayFsm == null) return;
@@ -289,7 +289,7 @@ public partial class AiPlayerManager : MonoBehaviour {
         }
     }
 
-    // ---- E-2 종류 B: 봇 차례의 컨시드 프롬프트(WaitingConcede) -> fieldPlay에 'ok'를 보내 홀아웃 처리 ----
+    // ---- 봇 차례의 컨시드 프롬프트(WaitingConcede) -> fieldPlay에 'ok'를 보내 홀아웃 처리 ----
     private void WatchBotConcede() {
         if (!fixScoreboard) return;                                // fixScoreboard off에선 컨시드 자동 탭도 하지 않음(사용자가 직접 처리)
         // Searching every Transform is costly, so while the prompt is missing the search runs only

@@ -98,13 +98,13 @@ namespace TalvaTo
         string _lastObState;
         // 가장 최근 '비-OB 정상 지점'을 기억해 두었는가
         bool _haveSafePos;
-        bool _obCheckedThisRest = false; // v22: 정착당 OB 판정을 딱 1회(경계에서 Die↔Putting_Replay 떨림 차단)
+        bool _obCheckedThisRest = false; // 정착당 OB 판정을 딱 1회(경계에서 Die↔Putting_Replay 떨림 차단)
         bool _haveShotStart = false;
         float _maxReach = 0f;
         // 재작성: 현재 샷 중 공이 실제 지표에서 떨어졌는가. OB 판정/짧은 샷 보정은 이 플래그 뒤에서만.
         bool _shotFlew = false;
         bool _prevBallValid = false;
-        bool _obDroppedThisOb = false; // 검증 v4: OB 드롭(Drop)은 '한 번'만. 떨림 방지.
+        bool _obDroppedThisOb = false; // OB 드롭(Drop)은 '한 번'만. 떨림 방지.
         int _obHoldFrames = 0;
         int _obRelocCount = 0;
         PlayMakerFSM _setPosFsm;
@@ -125,7 +125,7 @@ namespace TalvaTo
         FsmVector3 _oppoPosVar;
         FsmVector3 _startShotBallPoint;
         int _startShotFindCd;
-        // v21: '공이 움직이는 중'인가(양쪽 타수표 리셋 차단용 칩으로만 사용).
+        // '공이 움직이는 중'인가(양쪽 타수표 리셋 차단용 칩으로만 사용).
         bool _botShotInFlight;
 
         float Time_;
@@ -291,7 +291,7 @@ namespace TalvaTo
         {
             // The flag is set before the shot event so the scoreboard reset is already blocked
             // when the ball starts moving.
-            _botShotInFlight = true; // v21: 이 후 공이 정착할 때까지 타수표 리셋 차단
+            _botShotInFlight = true; // 이 후 공이 정착할 때까지 타수표 리셋 차단
             // Aim is fixed just before the force event, so the shot leaves along the corrected
             // direction.
             if (_botObAimPending) AimBotAtHoleAfterOb(true); // OB 후 샷 이벤트 직전 확정 조준
@@ -582,7 +582,7 @@ namespace TalvaTo
         {
             if (_dragRot == null)
             {
-                if (_dragRotFindCd-- > 0) return; // v30: 프리팹이 없거나 FSM disabled일 때 매 프레임 FindObjectOfType 방지
+                if (_dragRotFindCd-- > 0) return; // 프리팹이 없거나 FSM disabled일 때 매 프레임 FindObjectOfType 방지
                 _dragRotFindCd = 60;
                 _dragRot = FindObjectOfType<DragRotation>(true);
                 if (_dragRot == null) return;
@@ -626,7 +626,7 @@ namespace TalvaTo
             // FSM 복구(타이 + 밖 나옴 + State일 때)
             if (_rotCtrlFsm == null)
             {
-                if (_rotCtrlFindCd-- > 0) return; // v30: 미발견 시 60프레임 간격 재검색(매프레임 FindObjectsOfType 방지)
+                if (_rotCtrlFindCd-- > 0) return; // 미발견 시 60프레임 간격 재검색(매프레임 FindObjectsOfType 방지)
                 _rotCtrlFindCd = 60;
                 foreach (var f in FindObjectsOfType<PlayMakerFSM>(true))
                 {
@@ -674,7 +674,7 @@ namespace TalvaTo
                 // is kept and never searched again.
                 if (_showDistVars == null)
                 {
-                    if (_showDistFindCd-- <= 0) // v30: 못 찾으면 60프레임마다만 재시도
+                    if (_showDistFindCd-- <= 0) // 못 찾으면 60프레임마다만 재시도
                     {
                         _showDistFindCd = 60;
                         var vs = new System.Collections.Generic.List<FsmFloat>();

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace TalvaTo
 {
-    // 서버에 보낼 JSON에서 lastSwing을 .csv에 쓰는 것과 동일한 정규화(이슈#121):
+    // 서버에 보낼 JSON에서 lastSwing을 .csv에 쓰는 것과 동일한 정규화:
     //  ① 숫자를 invariant(점/하이픈)로, ② 저장(saveTime)을 한국 시간(KST, UTC+9)으로.
     public static class SwingServerCopy
     {

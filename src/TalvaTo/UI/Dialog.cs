@@ -30,7 +30,7 @@ namespace TalvaTo.UI
         const float TOP_WITH_TITLE = 144f;  // 160 - TITLE_BLOCK 16
         const float TOP_NO_TITLE   = 72f;   // 와인드업처럼 큰 제목 칸 없이 바로 시작
         const float BOTTOM_CHROME  = 172f;
-        const float MIN_CARD_H     = 360f;  // 본문이 비어도 이 이하로는 안 줄인다 (2026-08-19 회의)
+        const float MIN_CARD_H     = 360f;  // 본문이 비어도 이 이하로는 안 줄인다
 
         // ---- 참조 ----
         [Header("참조")]
@@ -115,7 +115,7 @@ namespace TalvaTo.UI
         }
 
         // 카드를 정해진 크기로만 만들 게 아니다. 기준정보 미등록처럼 할 말이 짧은 다이얼로그가
-        // 783×653 에 담기면 위아래가 멀어 "입력하고 등록해 주세요" 가 공중에 떠 보인다. 2026-08-19 회의.
+        // 783×653 에 담기면 위아래가 멀어 "입력하고 등록해 주세요" 가 공중에 떠 보인다.
         void FitHeight(string title, string body, string caption, Vector2 full)
         {
             if (card == null || bodyText == null) return;
