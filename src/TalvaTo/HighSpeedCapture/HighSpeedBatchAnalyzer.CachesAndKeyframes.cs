@@ -313,7 +313,7 @@ namespace TalvaTo.HighSpeedCapture
         }
 
         // ─────────────────────────────────────────────────────────────────────
-        // v9 보정 단계 (DocV2 에서는 건너뜀 — 다른 단계와 같은 규칙)
+        // 보정 단계 (DocV2 에서는 건너뜀 — 다른 단계와 같은 규칙)
         // ─────────────────────────────────────────────────────────────────────
 
         /// <summary>Carries the shaft angle from anchored frames to their neighbours in one direction: each

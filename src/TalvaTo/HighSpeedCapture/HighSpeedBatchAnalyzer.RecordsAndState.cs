@@ -17,7 +17,7 @@ namespace TalvaTo.HighSpeedCapture
     public static partial class HighSpeedBatchAnalyzer
     {
         // ════════════════════════════════════════════════════════════════════════
-        // [2026-07-23] v2 PoC 전용 헬퍼 — 손 세그먼트 평균 좌표 (포즈 인덱스 15~22)
+        // v2 전용 헬퍼 — 손 세그먼트 평균 좌표 (포즈 인덱스 15~22)
         // ════════════════════════════════════════════════════════════════════════
         private static bool HandMean(OpenCVForUnityExample.DnnModel.MediaPipePoseEstimator.ScreenLandmark[] lm, out Vector2 h)
         {
@@ -41,7 +41,7 @@ namespace TalvaTo.HighSpeedCapture
             return true;
         }
 
-        /// <summary>[v3.5] landmarks_screen 전체 — 인덱스=MediaPipe 포즈 인덱스</summary>
+        /// <summary>landmarks_screen 전체 — 인덱스=MediaPipe 포즈 인덱스</summary>
         private static string BuildLmJson(MediaPipePoseEstimator.ScreenLandmark[] screen)
         {
             // Each landmark is written as an inner array [x,y,z,visibility,presence] with fixed
@@ -61,7 +61,7 @@ namespace TalvaTo.HighSpeedCapture
             return sb.ToString();
         }
 
-        /// <summary>[v3.4 T1] 회전 각도(0/90/180/270) 역변환: 회전 프레임 픽셀좌표 → 원본 프레임 픽셀좌표.</summary>
+        /// <summary>회전 각도(0/90/180/270) 역변환: 회전 프레임 픽셀좌표 → 원본 프레임 픽셀좌표.</summary>
         private static OpenCVForUnity.CoreModule.Point InvRot(int rotateDeg, int rotW, int rotH, float x, float y)
         {
             switch (rotateDeg)
@@ -101,10 +101,10 @@ namespace TalvaTo.HighSpeedCapture
         {
             public int orientation;
             public bool front;
-            public int actualFps;        // [v3.4] CSV 실제 캡처 FPS
-            public int sensor = -1;      // [v3.2] -1 N/A
-            public int disp = -1;        // [v3.2] -1 N/A
-            public int impactIndex = -1; // [v3.5] 캡처 시 사용자 지정 임팩트 인덱스(-1 = 미지정)
+            public int actualFps;        // CSV 실제 캡처 FPS
+            public int sensor = -1;      // -1 N/A
+            public int disp = -1;        // -1 N/A
+            public int impactIndex = -1; // 캡처 시 사용자 지정 임팩트 인덱스(-1 = 미지정)
             public Dictionary<int, long> ts = new Dictionary<int, long>();
         }
 
@@ -126,36 +126,36 @@ namespace TalvaTo.HighSpeedCapture
             public float cf, scaleS;
             public string method;
             public string file;
-            public MediaPipePoseEstimator.ScreenLandmark[] screenLm; // [v3.4] PhaseEngine용 원본 좌표 보관
+            public MediaPipePoseEstimator.ScreenLandmark[] screenLm; // PhaseEngine용 원본 좌표 보관
             public bool anchored;
         }
 
-        // [v3.6 PoC] 마스크 상단 잘라내기 비율.
+        // 마스크 상단 잘라내기 비율.
         private static float s_maskTopFrac = 0f;
-        // [v3.6 PoC] 모션 게이트.
+        // 모션 게이트.
         private static bool s_motionGate = false;
-        // [v3.6 PoC] 시드 kf 정제.
+        // 시드 kf 정제.
         private static bool s_kfRefine = false;
         public static bool DocV2 = true;
-        // [v9-A] 배경 diff 중앙값 이웃 오프셋(자기 자신 0 제외)
+        // 배경 diff 중앙값 이웃 오프셋(자기 자신 0 제외)
         private static readonly int[] BG_OFFSETS = { -8, -6, -4, -2, -1, 2, 4, 6, 8 };
 
-        // [v10.2] PreDownswingSkip
+        // PreDownswingSkip
         public static bool PreDownswingSkip = true;
 
-        // [Phase 5-29 확장] HsvWindowLimit — hsv 캐시를 디코드 대상 창으로 한정
+        // HsvWindowLimit — hsv 캐시를 디코드 대상 창으로 한정
         public static bool HsvWindowLimit = true;
-        // [v10.2] 이번 배치의 top-of-backswing 프레임 인덱스(없으면 -1).
+        // 이번 배치의 top-of-backswing 프레임 인덱스(없으면 -1).
         private static int s_topIdx = -1;
-        // [v10.2] 이번 배치에서 스킵된 시드 횟수.
+        // 이번 배치에서 스킵된 시드 횟수.
         private static int s_preSkipped = 0;
 
         private static readonly Dictionary<string, Mat> s_grayCache = new Dictionary<string, Mat>();
 
-        // [2026-07-26 v4.1] PASS 루프가 던진 프레임을 집계해 단일 경고로 요약
+        // PASS 루프가 던진 프레임을 집계해 단일 경고로 요약
         private static readonly List<string> s_passErr = new List<string>();
 
-        // [v9-B] HSV blur 컬러 캐시 — s_grayCache와 같은 키.
+        // HSV blur 컬러 캐시 — s_grayCache와 같은 키.
         private static readonly Dictionary<string, Mat> s_hsvCache = new Dictionary<string, Mat>();
         /// <summary>
         /// Start inverted so that the first frame placed in the window sets both bounds.
@@ -169,7 +169,7 @@ namespace TalvaTo.HighSpeedCapture
         /// </summary>
         private static int[] s_docKf = new int[] { -1, -1, -1, -1, -1, -1 };
         private static bool s_docLeadLeft = true;
-        private static float s_impactBlurPx = -1f;    // CS-06 --- 스윙당 임팩트 기준 번짐
+        private static float s_impactBlurPx = -1f;    // 스윙당 임팩트 기준 번짐
         private static float s_headSpeedMph = -1f;
         private static string s_docNote = "";
 

@@ -168,7 +168,7 @@ namespace TalvaTo.HighSpeedCapture
                     // Two-sided (leaving) components also require motion into the path: the
                     // returning tip vanishes symmetrically from both, but the PREVIOUS club
                     // footprint (prev-next on a still background) exists ONLY at previous-
-                    // club positions -> two-sided fits double the true length (v57 V015
+                    // club positions -> two-sided fits double the true length (V015
                     // probe: 1.54L vs true ~1.1L).
                     if (forwardEdge && nxt != null) diff = Mathf.Min(diff, Mathf.Abs((cur[idx] & 0xFF) - (nxt[idx] & 0xFF)));
                     cnt++; sum += Mathf.Min(diff, 80f);
@@ -190,7 +190,7 @@ namespace TalvaTo.HighSpeedCapture
             while (lo > 0 && sums[lo - 1] >= floor) lo--;
             while (hi < sums.Count - 1 && sums[hi + 1] >= floor) hi++;
             // outDeg: arc CENTRE (normal timing). A finish LATENCY shifts the leading edge by up
-            // to a couple of frames along the swing sweep (v57 delta at the max frame span: ~+90°
+            // to a couple of frames along the swing sweep (delta at the max frame span: ~+90°
             // i.e. ~28° = 0.07L) and a trailing club edge lies behind the centre (measured true
             // lag up to ~0.14L across the dataset). The lagging setup axis (predDeg) would drag
             // the centre up to the predicted axis (V066: 50° -> 65°). Like/forward class ONLY
@@ -325,13 +325,13 @@ namespace TalvaTo.HighSpeedCapture
         /// </summary>
         private static void FinishTrailShoulder(System.Collections.Generic.List<FrameRec> recs, int impactIdx, float L, int rotateDeg)
         {
-            if (DocV2) return; // V2 v2-update §3+§4: 'finishSh' frame editing forbidden (false-
+            if (DocV2) return; // 'finishSh' frame editing forbidden (false-
             try                // impact media; replaced by the upcoming swing-phase approach).
             {
                 if (L < 1f) return;
                 var fl = recs.Where(r => r.screenLm != null).OrderBy(r => r.idx).ToList();
                 if (fl.Count < 4) return;
-                // v57 NG-ORIENT §4.9/§5: tie-source cross-track direction. The shaft-pixel
+                // Tie-source cross-track direction. The shaft-pixel
                 // primary's 2.6L-5L scan follows whatever the downswing direction scan found on a
                 // cross-track video; when no downswing line list survives OrderDeterministic can
                 // keep timing but leave the tie direction pitch-contaminated. The host-frame hand
@@ -398,7 +398,7 @@ namespace TalvaTo.HighSpeedCapture
         }
 
         /// <summary>
-        /// Data-driven club-visibility extent (doc [036][§6.3], v1.1.1): walk from the grip
+        /// Data-driven club-visibility extent: walk from the grip
         /// along the swing axis; break only after >=0.16L of REAL background (or the frame).
         /// A gap segment that discards the very edges setting the extent (segment 47%/59%
         /// of L with tail edges at 47.6%/59.7%: 039/V095 telemetry) or one far beyond the
@@ -438,7 +438,7 @@ namespace TalvaTo.HighSpeedCapture
             return lastEdge;
         }
 
-        /// <summary>Re-measure the club-visible extent (doc v1.1.1 (6.3) data-driven) after a
+        /// <summary>Re-measure the club-visible extent (data-driven) after a
         /// trust-genuine micro-shift: line walk from the applied grip along the applied axis,
         /// break only after >=0.16L of background (39/V095/V096).</summary>
         private static float MeasureExtentForFrame(FrameRec r, int rotateDeg, float L)
@@ -474,7 +474,7 @@ namespace TalvaTo.HighSpeedCapture
 
         /// <summary>
         /// Direct-evidence fraction along a ray (grip+angle):
-        /// doc [036][§6.2] rule (1): a ray carrying more direct club edge than the final line is
+        /// A ray carrying more direct club edge than the final line is
         /// the better observation (the diagonal ray found 011's bottom line; the axis-aligned
         /// walk, the grip or limb issues clipped it).
         /// </summary>
@@ -488,7 +488,7 @@ namespace TalvaTo.HighSpeedCapture
             float jitter = Mathf.Max(4f, 0.045f * L);
             float hrr = hr * hr;
             float margin = 0.05f * L;
-            // v1.1.1(v50) §6.2 rule (1): probe from grip+25% — the club DOWN edge often lies
+            // Probe from grip+25% — the club DOWN edge often lies
             // in the grip neighbourhood (the grip finder may have hit an edge foreign for the
             // chosen ray: 001/V006/V014 FF had UP slightly ahead but DOWN ran 7% further out).
             for (float r = RATIO_IMPACT_TOL * L; r <= 1.02f * L; r += jitter)
@@ -503,7 +503,7 @@ namespace TalvaTo.HighSpeedCapture
                 if (!near && hr > 0f) { float dx = px - hcx, dy = py - hcy; if (dx * dx + dy * dy < hrr) near = true; }
                 if (!near && NearLimb(lm, new UnityEngine.Vector2(px, py), margin)) near = true;
                 if (!near && s_maskTopFrac > 0f && py < s_maskTopFrac * H) near = true;
-                // v57 §3.1a: the published club is exactly the CLUB mask's ink — a ray band
+                // The published club is exactly the CLUB mask's ink — a ray band
                 // direct up-frame of the blue away-hand tip clump (13.5% of U043/A's *030
                 // line-1 35px inside the tip cap + wash around it) carries club-line evidence
                 // the clump congruent with ink outside pointsTouchingTheClub released; the
@@ -513,7 +513,7 @@ namespace TalvaTo.HighSpeedCapture
                 if (!near && mv != null && mv[iy * W + ix] == 0) near = true;
                 if (!near)
                 {
-                    // §6.2 rule (1), radical change (v52): the dark х<95 band alone is
+                    // The dark х<95 band alone is
                     // mask-congruent by construction (MeasureVisibleExtent's -1 discipline: a
                     // stitched 3D chain that detaches kills the whole attempt), recovering 2 of
                     // 7 (015/@14/DN4 only; 036/mini@47 and 011/T139 salt-pepper arcs survived
@@ -574,7 +574,7 @@ namespace TalvaTo.HighSpeedCapture
                 wrists += new Vector2(lm[k].x, lm[k].y); wc++;
             }
             if (wc == 0) return false;
-            // Arm AXIS wrist→hand (v1.1.1 (6.3) post-merge, 047-hard: wrist-wrist ~0):
+            // Arm AXIS wrist→hand (047-hard: wrist-wrist ~0):
             // club runs from the hands, which sit at or past the wrists after impact. Wrist center
             // is averaged even when a single wrist is visible (047-hard: lonely-wrist
             // fallback fit the stitched 2025 detector's upper band and placed the grip mid-shaft,
