@@ -252,14 +252,14 @@ public class Ballistics : MonoBehaviour
         localRot.z += (sideAndSpin / 10) * deltaTime;
         transform.localEulerAngles = localRot;
         Vector3 locCurrPos = ball.calcCurrPosition(atmosphere, ball, deltaTime, Debugmode);
-        float temporaryFloat = locCurrPos.x;
-        float temporaryFloat2 = locCurrPos.y;
-        float temporaryFloat3 = locCurrPos.z;
+        float ballX = locCurrPos.x;
+        float ballY = locCurrPos.y;
+        float ballZ = locCurrPos.z;
         // The ball model's axes are remapped into Unity's frame: ball x becomes z, y becomes x and
         // z becomes y.
-        locCurrPos.z = temporaryFloat;
-        locCurrPos.y = temporaryFloat3;
-        locCurrPos.x = temporaryFloat2;
+        locCurrPos.z = ballX;
+        locCurrPos.y = ballZ;
+        locCurrPos.x = ballY;
 
         Vector3 offset = Vector3.zero;
         // The ball's centre rests half a diameter plus 1 mm above the surface hit point.

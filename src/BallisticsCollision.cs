@@ -131,12 +131,12 @@ public class BallisticsCollision : MonoBehaviour
         result = pos;
         result -= offset;
 
-        float temporari = dir.x;
-        float temporaryFloat2 = dir.y;
-        float temporaryFloat3 = dir.z;
-        dir.z = temporari;
-        dir.y = temporaryFloat3;
-        dir.x = temporaryFloat2;
+        float dirX = dir.x;
+        float dirY = dir.y;
+        float dirZ = dir.z;
+        dir.z = dirX;
+        dir.y = dirZ;
+        dir.x = dirY;
 
         pos.y = 1000.0f;
         bool ground = Physics.Raycast(pos, Vector3.down, out hitInfo);
