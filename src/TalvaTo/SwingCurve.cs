@@ -1003,9 +1003,9 @@ namespace TalvaTo
 
 			if (files.Length > 0)
 			{
-				Array.Sort(files, (FileInfo user1, FileInfo user2) =>
+				Array.Sort(files, (FileInfo file1, FileInfo file2) =>
 				{
-					return user1.Name.CompareTo(user2.Name);
+					return file1.Name.CompareTo(file2.Name);
 				});
 
 				// The loop runs from the last index down while i > Length − 16, which visits at

@@ -250,8 +250,8 @@ namespace TalvaTo
             if (files.Length != 0)
             {
                 Array.Sort<FileInfo>(files,
-                    delegate (FileInfo user1, FileInfo user2)
-                    { return user1.Name.CompareTo(user2.Name); });
+                    delegate (FileInfo file1, FileInfo file2)
+                    { return file1.Name.CompareTo(file2.Name); });
 
 
                     int j = 0;
