@@ -31,7 +31,7 @@ public partial class AiPlayerManager : MonoBehaviour {
         if (extra <= 0) return;                                           // 아직 네이티브 +1이 적용되기 전 — 다음 진입을 기다림
         // Tops the hole total up to exactly three, so a native +1 yields +2 and a native +3 or
         // more adds nothing. Example: score 4 at detection, now 5, extra 1, apply 2, total 7.
-        int apply = Mathf.Clamp(3 - extra, 0, 3);
+        int apply = Mathf.Clamp(OB_SHOT_TOTAL - extra, 0, OB_SHOT_TOTAL);
         if (apply > 0) v.Value += apply;
         ScoreTrace.Log("[OB-PENALTY] E-5 적용: 네이티브가 이미 +" + extra + " -> 우리가 +" + apply + " (합계 " + (extra + apply)
             + "타 = 스트로크1+벌타2) cp=" + _obPenaltyCp + " " + (_obPenaltyCp == 0 ? "mainScore=" : "opponentScore=") + v.Value
