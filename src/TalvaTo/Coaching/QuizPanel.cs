@@ -22,8 +22,8 @@ namespace TalvaTo.Coaching
 
         static GameObject root;
         public static bool RetryUntilCorrect = false;
-        static Image[] choiceBg = new Image[4];
-        static Text[] choiceText = new Text[4];
+        static Image[] choiceBg = new Image[MAX_CHOICES];
+        static Text[] choiceText = new Text[MAX_CHOICES];
         static Text title, counter, question, feedbackText, explain, doneTitle, doneBody, nextLabel, hint;
         static Image[] dots = new Image[0];
         static Image feedbackChip;
@@ -95,7 +95,7 @@ namespace TalvaTo.Coaching
             }
             // All four slots are walked so that slots left over from a longer previous question
             // get hidden.
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < MAX_CHOICES; slot++)
             {
                 bool used = slot < n;
                 choiceBg[slot].gameObject.SetActive(used);
@@ -261,7 +261,7 @@ namespace TalvaTo.Coaching
             questionGroup = CoachUi.Stretch(body, "Question").gameObject;
             var q = questionGroup.transform;
             question = CoachUi.Label(q, "Text", 160f, 0f, 1600f, 170f, 44, CoachUi.Body, FontStyle.Bold, TextAnchor.MiddleCenter);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MAX_CHOICES; i++)
             {
                 // slot is copied per iteration so each lambda captures its own index instead of
                 // the shared loop variable.
