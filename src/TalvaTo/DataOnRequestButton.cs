@@ -18,22 +18,22 @@ namespace TalvaTo
         public FsmObject bleManagerOBJ;
         BLEManager blemanager_;
         int trtcount_ = 0;
-        int entryId_ = 0;
+        int entry_ = 0;
 
         public override void OnEnter()
         {
-            entryId_++;
+            entry_++;
             StartCoroutine(DataRequestON());
         }
 
         public override void OnExit()
         {
-            entryId_++;
+            entry_++;
         }
 
         IEnumerator DataRequestON()
         {
-            int myEntry = entryId_;
+            int my = entry_;
             blemanager_ = (BLEManager)bleManagerOBJ.Value;
 
             for (int TryCount = 0; TryCount < 3; TryCount++)
@@ -43,7 +43,7 @@ namespace TalvaTo
                 for (int DataRequestTime = 0; DataRequestTime < 10; DataRequestTime++)
                 {
                     yield return new WaitForSeconds(0.2f);
-                    if (myEntry != entryId_)
+                    if (my != entry_)
                     {
                         yield break;
                     }
