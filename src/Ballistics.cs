@@ -200,7 +200,7 @@ public class Ballistics : MonoBehaviour
 
     /// <summary>
     /// Order matters here: SetSpeed sets the launch speed and vertical angle first, then SetAngle
-    /// overwrites the launch speed and adds the side angle and side spin.
+    /// adds the side angle and side spin.
     /// </summary>
     private void hitButton_Click()
     {
@@ -432,8 +432,7 @@ public class Ballistics : MonoBehaviour
             yAngle = (PathAngle - faceAngle - club.faceAngle) / 2.0f;
             leftMax = PathAngle + faceAngle - club.faceAngle;
             result = ((PathAngle - faceAngle - club.faceAngle) / 2.0f);
-            // A half-angle outside ±90° leaves the ball with SetSpeed's velocity and skips the
-            // side spin update.
+            // A half-angle outside ±90° skips the side angle and the side spin update.
             if (result < -90.0f || 90.0f < result)
             {
                 v = 0;
@@ -443,7 +442,6 @@ public class Ballistics : MonoBehaviour
                 return;
             }
 
-            ball.setInitVelocity(v);
             ball.setYAngle(result);
         }
         catch (OverflowException)

@@ -71,6 +71,9 @@ public class BallisticsCollision : MonoBehaviour
         // ground below, so the ball is airborne.
         bool result2 = Physics.Raycast(origin + speed, Vector3.down, out hitInfo);
         result = origin;
+        // On a miss the ball has reached the ground, so the bounce takes the surface's normal
+        // from a cast down from above it.
+        if (!result2) Physics.Raycast(new Vector3(origin.x, 1000.0f, origin.z), Vector3.down, out hitInfo);
         normal = hitInfo.normal;
 
         return result2;

@@ -56,17 +56,17 @@ public class FlightTests : EngineTest
         return b;
     }
 
-    static Vector3 Fly(Ballistics b, float speed, float face, float path, float loft = 12f)
+    static Vector3 Fly(Ballistics b, float speed, float face, float path, float loft = 12f, Action watch = null)
     {
         Engine.Frame();
         b.club.attack = loft;
-        b.club.HeadMass = 0.2f;
+        b.club.HeadMass = 200f;   // grams, as the presets hold it
         b.clubHeadSpeed = speed;
         b.faceAngle = face;
         b.PathAngle = path;
         b.start = true;
         Engine.Frame();
-        Assert.True(Engine.RunUntil(() => b.end, 60 * 120), "the ball never stopped");
+        Assert.True(Engine.RunUntil(() => { watch?.Invoke(); return b.end; }, 60 * 120), "the ball never stopped");
         return b.transform.position;
     }
 
@@ -101,6 +101,24 @@ public class FlightTests : EngineTest
         Assert.True(faceMinus < -1f && facePlus > 1f, $"face -6: {faceMinus}, face +6: {facePlus}");
         float pathRight = Again(b, 40f, 0f, 6f).x;
         Assert.True(pathRight > 1f, $"path +6: {pathRight}");
+    }
+
+    [Fact]
+    public void ScriptedFlight_launches_at_the_balls_own_speed_and_bounces_up_off_the_ground()
+    {
+        Ballistics b = ScriptedBall(cor: 0.6f);
+        float top = 0f, bounce = 0f;
+        bool landed = false;
+        Fly(b, 40f, 0f, 0f, 12f, () =>
+        {
+            float y = b.transform.position.y;
+            if (landed) bounce = Mathf.Max(bounce, y);
+            top = Mathf.Max(top, y);
+            landed |= top > 2f && y < 0.1f;
+        });
+        var ball = (Ball)typeof(Ballistics).GetField("ball", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(b);
+        Assert.True(bounce > 0.5f, $"rose {bounce} m after landing");
+        Assert.InRange(ball.getInitVelocity(), 49f, 51f);   // 40 m/s of head, 200 g, 12°, off centre: the ball leaves at 1.25×
     }
 
     [Fact]
