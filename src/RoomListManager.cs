@@ -110,13 +110,7 @@ public class RoomListManager : MonoBehaviourPunCallbacks
         // Keeps the existing bot cards instead of destroying and recreating them on every update
         // while no real room exists.
         if (BotCardsStillValid()) return;
-        // Rebuilds only while fewer than 10 cards exist; at 10 or more, updates change RoomList
-        // but not the cards.
-        if (roomsContentList.transform.childCount < 10)
-        {
-            SetRoomssScrollView();
-            return;
-        }
+        SetRoomssScrollView();
     }
 
     public void SetRoomssScrollView()

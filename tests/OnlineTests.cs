@@ -82,6 +82,28 @@ public class OnlineTests : EngineTest
     }
 
     [Fact]
+    public void AnEleventhRoomStillGetsItsCard()
+    {
+        RoomListManager m = MakeRoomList(out GameObject content);
+        Assert.True(Engine.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMaster, 60));
+        for (int i = 1; i <= 11; i++)
+        {
+            PhotonNetwork.CreateRoom("Room" + i, new RoomOptions
+            {
+                MaxPlayers = 2, EmptyRoomTtl = 600000, CustomRoomProperties = new Hashtable { ["grade"] = 1, ["point"] = "0", ["mapCode"] = "KR-01" },
+                CustomRoomPropertiesForLobby = new[] { "grade", "point", "mapCode" },
+            });
+            Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 60));
+            PhotonNetwork.LeaveRoom();
+            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 600));
+            Engine.Run(5);
+        }
+        Assert.Equal(11, m.RoomList.Count);
+        Assert.Equal(11, content.transform.childCount);
+        Assert.Contains(content.transform.Cast<Transform>(), c => c.GetChild(2).GetComponent<Text>().text == "Room11");
+    }
+
+    [Fact]
     public void AClosedRoomCardShowsFullAndAnUnknownRoomCannotBeJoined()
     {
         RoomListManager m = MakeRoomList(out GameObject content);
