@@ -43,19 +43,16 @@ public class PlayMakerKeyEventProxy : MonoBehaviour
 
     void Update()
     {
-        if(Input.GetKeyDown(key))
+        // With instantStart the first press fires at once. Otherwise a press fires once delay has
+        // passed since the start or since the last event.
+        if(Input.GetKeyDown(key) && delay <= remainedDelay)
         {
-            // With instantStart the first press fires at once. Otherwise each press adds only one
-            // frame's time until delay is reached, so many presses may be needed.
-            if(delay <= remainedDelay)
-            {
-                _fsm.Fsm.Event(_fsmEventTarget, eventName);
-                remainedDelay = 0;
-            }
-            else
-            {
-                remainedDelay += Time.deltaTime;
-            }
+            _fsm.Fsm.Event(_fsmEventTarget, eventName);
+            remainedDelay = 0;
+        }
+        else
+        {
+            remainedDelay += Time.deltaTime;
         }
     }
 }

@@ -233,6 +233,16 @@ public class AvatarTvTests : EngineTest
         Input.PressKey(KeyCode.Space);
         Engine.Run(2);
         Assert.Equal("Menu", fsm.ActiveStateName);
+
+        // with a delay, a press fires only once that time has passed since the last event
+        fsm.Fsm.AddTransition("Menu", "START", "Title");
+        typeof(PlayMakerKeyEventProxy).GetField("delay", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(proxy, 0.5f);
+        void Press() { Input.ReleaseKey(KeyCode.Space); Engine.Frame(); Input.PressKey(KeyCode.Space); Engine.Run(2); }
+        Press();
+        Assert.Equal("Menu", fsm.ActiveStateName);
+        Engine.Run(30);
+        Press();
+        Assert.Equal("Title", fsm.ActiveStateName);
     }
 
     [Fact]
