@@ -148,6 +148,9 @@ public class AccountTests : EngineTest
         Assert.StartsWith("otpauth://totp/", uri);
         Directory.CreateDirectory(DataRoot);
         Assert.Equal(uri, QrText((Texture2D)qrUi.qrImage.texture, DataRoot));   // the QR carries the URI
+        qrPanel.SetActive(false);
+        qrPanel.SetActive(true);
+        Assert.True(Until(() => qrUi.qrImage.texture != null));                    // shown again after a re-open
         string secret = uri.Split("secret=")[1].Split('&')[0];
 
         long step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;

@@ -90,6 +90,7 @@ namespace TalvaTo
                 pollCoroutine = null;
             }
             ClearQr();
+            currentDisplayedUri = "";
         }
 
         private void OnDestroy()
@@ -121,8 +122,8 @@ namespace TalvaTo
 
         private void UpdateQrIfChanged(string uri)
         {
-            // currentDisplayedUri is never cleared on disable, so after re-enabling, an unchanged
-            // URI is not redrawn.
+            // OnDisable clears currentDisplayedUri with the texture, so re-enabling redraws the
+            // same URI.
             if (uri == currentDisplayedUri) return;
             currentDisplayedUri = uri;
             ClearQr();
