@@ -291,10 +291,7 @@ public class Club
     private static Club iron6 = new Club(ClubType.Iron6, 95.25f, 442f, 265f, 125f, 52f, 34f, 62.5f, 0f);
     private static Club iron7 = new Club(ClubType.Iron7, 93.98f, 449f, 272f, 125f, 52f, 38f, 63f, 0f);
     private static Club iron8 = new Club(ClubType.Iron8, 92.71f, 456f, 279f, 125f, 52f, 42f, 64f, 0f);
-    /// <summary>
-    /// This preset is built with ClubType.Iron8, so its clubType reads Iron8, not Iron9.
-    /// </summary>
-    private static Club iron9 = new Club(ClubType.Iron8, 91.44f, 463f, 286f, 125f, 52f, 46.5f, 64f, 0f);
+    private static Club iron9 = new Club(ClubType.Iron9, 91.44f, 463f, 286f, 125f, 52f, 46.5f, 64f, 0f);
     private static Club pitchingWedge = new Club(ClubType.Pitch, 91.95f, 469f, 292f, 125f, 52f, 50, 63.5f, 0f);
     private static Club gapWedge = new Club(ClubType.Gap, 91.95f, 493f, 316f, 125f, 52f, 52, 64f, 0f);
     private static Club sandWedge = new Club(ClubType.Sand, 91.95f, 477f, 300f, 125f, 52f, 56, 64.5f, 0f);

@@ -490,6 +490,29 @@ public class SwingTests : EngineTest
     }
 
     [Fact]
+    public void APeakBetween87And93PercentOfHeadSpeedIsTheMiddleTier_AndTheImpactZoneRunsWithoutAQtManager()
+    {
+        var s = Scene(false);
+        s.RecordSwing(SwingScene.SensorFile(DataRoot, false, 6f, 4f, 1f));
+        s.Curve.HeadVelocity = s.Curve.MaxVelocity / 0.9f;
+        s.Curve.MaxSpeedCompare(SwingScene.Dt);
+        Assert.Equal(1, Math.Abs(s.Curve.speedAIswitch));
+
+        var zone = s.System.AddComponent<TestImpact>();
+        zone.swingCurve = s.Curve;
+        zone.swingAnalyser = s.Analyser;
+        zone.TestAnalyzeCurve();
+        zone.HeadVelocity = 0f;                           // the estimate alone: below 100 the head speed leaves it be
+        zone.MaxSpeedCompare(SwingScene.Dt);
+        zone.HeadVelocity = zone.MaxVelocity / 0.9f;
+        zone.MaxSpeedCompare(SwingScene.Dt);
+        Assert.Equal(1, Math.Abs(zone.speedAIswitch));
+        QtManager.instance = null;
+        zone.TestAnalyzeCurve();
+        Assert.True(zone.analyzed);
+    }
+
+    [Fact]
     public void LeftHandedSwingIsRecordedAndAnalysedMirrored()
     {
         var s = Scene(false);

@@ -3134,8 +3134,8 @@ namespace TalvaTo
 		/// <summary>
 		/// Samples the downswing from −30° to +30° in 5° steps and keeps the point with the largest
 		/// gyro z plus accel x, forming a second speed estimate from it. speedAIswitch compares the
-		/// two. It is 0 when that estimate is at most 93% of head speed. Otherwise, the magnitude 1
-		/// or 2 says whether it is within 87% or above, and the sign says whether the peak came
+		/// two. It is 0 when that estimate is at most 87% of head speed. Otherwise, the magnitude 1
+		/// or 2 says whether it is within 93% or above, and the sign says whether the peak came
 		/// after (+) or before (−) 0°.
 		/// </summary>
 		public void MaxSpeedCompare(float time)
@@ -3178,11 +3178,11 @@ namespace TalvaTo
 				MaxVelocity = (dd + cc) / 100;
 			}
 
-            if (HeadVelocity * 0.93f >= MaxVelocity)
+            if (HeadVelocity * 0.87f >= MaxVelocity)
             {
                 speedAIswitch = 0;
             }
-            else if (HeadVelocity * 0.87f >= MaxVelocity)
+            else if (HeadVelocity * 0.93f >= MaxVelocity)
             {
                 if(0 < CheckMaxRollAngle)
                 {

@@ -358,8 +358,9 @@ namespace TalvaTo
 					}
 
 					// The saturation offsets are the same as in CalcluateVelocity: 0.1 per accel-x
-					// count and 2 per gyro-z count. QtManager.instance is not null-checked here,
-					// and this method has no try/catch.
+					// count and 2 per gyro-z count. Without a QtManager there is no estimate, as
+					// CalcluateVelocity gives none either.
+					if(QtManager.instance == null) return;
 					float TempaX_range = Mathf.Abs(tepmx + (QtManager.instance.SaturationCount_accel_x*0.1f));
 					float Tempz_range = Mathf.Abs(tepm_z + (QtManager.instance.SaturationCount_gyro_z*2));
 
@@ -378,12 +379,12 @@ namespace TalvaTo
 						Max_Accel_Velocity = TempaX_range * swingCurve.PlayerClub.defaultClub.length * temp_AccelCorrection / time;
 						MaxVelocity = (Max_Gyro_Velocity + Max_Accel_Velocity)/100;
 					}
-					// The speed AI switch is set as follows: 0 if the peak is at most 93% of the
-					// head speed, ±1 if it is at most 87%, and ±2 otherwise. The sign is positive
+					// The speed AI switch is set as follows: 0 if the peak is at most 87% of the
+					// head speed, ±1 if it is at most 93%, and ±2 otherwise. The sign is positive
 					// when the peak occurred at a positive roll angle.
-					if(HeadVelocity*0.93f >= MaxVelocity){
+					if(HeadVelocity*0.87f >= MaxVelocity){
 						speedAIswitch = 0;
-					}else if(HeadVelocity*0.87f >= MaxVelocity){
+					}else if(HeadVelocity*0.93f >= MaxVelocity){
 						if(Maxroll>0){
 							speedAIswitch = 1;
 						}else{
