@@ -81,23 +81,26 @@ public class OnlineTests : EngineTest
         Assert.Equal("KR-09", PhotonNetwork.CurrentRoom.CustomProperties["mapCode"]);
     }
 
+    // Makes a room (it outlives its last player), leaves it and waits back in the lobby, where the list shows it.
+    static void ListRoom(string name, int maxPlayers, int grade, string mapCode)
+    {
+        PhotonNetwork.CreateRoom(name, new RoomOptions
+        {
+            MaxPlayers = maxPlayers, EmptyRoomTtl = 600000, CustomRoomProperties = new Hashtable { ["grade"] = grade, ["point"] = "0", ["mapCode"] = mapCode },
+            CustomRoomPropertiesForLobby = new[] { "grade", "point", "mapCode" },
+        });
+        Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 60));
+        PhotonNetwork.LeaveRoom();
+        Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 600));
+        Engine.Run(5);
+    }
+
     [Fact]
     public void AnEleventhRoomStillGetsItsCard()
     {
         RoomListManager m = MakeRoomList(out GameObject content);
         Assert.True(Engine.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMaster, 60));
-        for (int i = 1; i <= 11; i++)
-        {
-            PhotonNetwork.CreateRoom("Room" + i, new RoomOptions
-            {
-                MaxPlayers = 2, EmptyRoomTtl = 600000, CustomRoomProperties = new Hashtable { ["grade"] = 1, ["point"] = "0", ["mapCode"] = "KR-01" },
-                CustomRoomPropertiesForLobby = new[] { "grade", "point", "mapCode" },
-            });
-            Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 60));
-            PhotonNetwork.LeaveRoom();
-            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 600));
-            Engine.Run(5);
-        }
+        for (int i = 1; i <= 11; i++) ListRoom("Room" + i, 2, 1, "KR-01");
         Assert.Equal(11, m.RoomList.Count);
         Assert.Equal(11, content.transform.childCount);
         Assert.Contains(content.transform.Cast<Transform>(), c => c.GetChild(2).GetComponent<Text>().text == "Room11");
@@ -108,15 +111,7 @@ public class OnlineTests : EngineTest
     {
         RoomListManager m = MakeRoomList(out GameObject content);
         Assert.True(Engine.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMaster, 60));
-        PhotonNetwork.CreateRoom("Solo", new RoomOptions
-        {
-            MaxPlayers = 1, EmptyRoomTtl = 60000, CustomRoomProperties = new Hashtable { ["grade"] = 0, ["point"] = "0", ["mapCode"] = "JP-18" },
-            CustomRoomPropertiesForLobby = new[] { "grade", "point", "mapCode" },
-        });
-        Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 60));
-        PhotonNetwork.LeaveRoom();
-        Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 600));
-        Engine.Run(5);
+        ListRoom("Solo", 1, 0, "JP-18");
         Transform card = content.transform.GetChild(content.transform.childCount - 1);
         Assert.Equal("Casual", card.GetChild(3).GetComponent<Text>().text);
         Assert.False(card.GetChild(9).gameObject.activeSelf);       // a one-player room swaps in the "full" badge
